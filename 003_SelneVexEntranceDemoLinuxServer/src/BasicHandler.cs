@@ -1,0 +1,23 @@
+using SelneVex.Server.UserManagement.Model;
+using ESPlus.Application.Basic.Server;
+
+namespace SelneVex.EntranceDemo.Linux.Server
+{
+    public class BasicHandler : IBasicHandler
+    {
+  
+        public string HandleQueryBeforeLogin(AgileIPE clientAddr, int queryType, string query)
+        {
+            return "";
+        }
+
+        public bool VerifyUser(string systemToken, string userID, string password, out string failureCause)
+        {
+            failureCause = "";
+
+            return true;
+        }
+
+   
+    }
+}

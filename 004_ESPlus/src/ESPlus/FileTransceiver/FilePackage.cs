@@ -1,0 +1,16 @@
+using System;
+
+namespace ESPlus.FileTransceiver
+{
+    /// <summary>
+    /// Index is a byte, so it holds only values 0 to 255.
+    /// </summary>
+    [Serializable]
+    public class FilePackage
+    {
+        public string ProjectID { get; set; }
+        public byte Index { get; set; }
+        public byte[] Data { get; set; }
+        public PackageType PackageType { get; set; }
+    }
+}

@@ -1,0 +1,47 @@
+using System.Runtime.CompilerServices;
+namespace SessionBridge
+{
+    /// <summary>
+    /// Every session member here is a no-op or returns a fixed value, so the session lifecycle
+    /// leaves no state behind.
+    /// </summary>
+    internal class ServiceSessionHandler : ClusterServiceBase
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetLogger(ESBasic.Loggers.IAgileLogger a)
+        {
+        }
+
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IChannelSelector CreateSession()
+        {
+            // A new ChannelHandler is created for each call; instances are never cached or reused.
+            return new ChannelHandler();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CloseSession(IChannelSelector a)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplySettings(ISendTarget a)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Messages.Message Transform(Messages.Message a)
+        {
+            // Transform always yields null, whatever message it is given.
+            Messages.Message b = null;
+            return b;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ServiceSessionHandler()
+            : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace ESPlus.Application.FileTransfering
+{
+    using ESPlus.FileTransceiver;
+}

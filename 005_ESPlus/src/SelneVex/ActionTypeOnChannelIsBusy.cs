@@ -1,0 +1,10 @@
+namespace SelneVex
+{
+    /// <summary>
+    /// Continue is value zero, so it is what an unset setting holds.
+    /// </summary>
+    public enum ActionTypeOnChannelIsBusy
+    {
+        Continue, Discard
+    }
+}

@@ -1,0 +1,10 @@
+namespace SelneVex.Passive
+{
+    /// <summary>
+    /// TransferByServer is value zero, so falling back to the server is the default.
+    /// </summary>
+    public enum ActionTypeOnNoP2PChannel
+    {
+        TransferByServer, Discard
+    }
+}
