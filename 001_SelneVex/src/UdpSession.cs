@@ -187,7 +187,7 @@ internal class UdpSession
                 // fragment but the last carries exactly _maxPayloadSize bytes.
                 if (data.Length <= this._maxPayloadSize)
                 {
-                    SendPackage(data, 0, data.Length, FragmentKind.e4J51qhdq);
+                    SendPackage(data, 0, data.Length, FragmentKind.Whole);
                 }
                 else
                 {
@@ -199,12 +199,12 @@ internal class UdpSession
                         //除了最后一个,其余都是full
                         if (i < packageCount - 1)
                         {
-                            FragmentKind type = i == 0 ? FragmentKind.rGWOm8gmp : FragmentKind.yc8V36JKO;
+                            FragmentKind type = i == 0 ? FragmentKind.First : FragmentKind.Middle;
                             SendPackage(data, i * this._maxPayloadSize, this._maxPayloadSize, type);
                         }
                         else//最后一个:由于对方总是在收到full时就返回下一个Package,所以最后一个一定是fin
                         {
-                            SendPackage(data, i * this._maxPayloadSize, data.Length - i * this._maxPayloadSize, FragmentKind.k8AFxksHA);
+                            SendPackage(data, i * this._maxPayloadSize, data.Length - i * this._maxPayloadSize, FragmentKind.Last);
                         }
                     }
                 }
@@ -278,18 +278,18 @@ internal class UdpSession
     /// <param name="data"></param>
     public void OnReceive(byte[] data)
     {
-        GramHeader mbb = GramHeader.e4J51qhdq(data);
+        GramHeader mbb = GramHeader.ReadFrom(data);
         if (mbb == null) return;
 
         //处理session identity,用于识别对方机器的ip更改问题
-        if (this._sessionIdentity == 0) this._sessionIdentity = mbb.gyc9u4pFD();
-        if (mbb.gyc9u4pFD() != this._sessionIdentity)
+        if (this._sessionIdentity == 0) this._sessionIdentity = mbb.GetSessionToken();
+        if (mbb.GetSessionToken() != this._sessionIdentity)
         {
-            this._sessionIdentity = mbb.gyc9u4pFD();
+            this._sessionIdentity = mbb.GetSessionToken();
             this.ResetSession(SessionResetCause.IdentityChangedOnOtherside);
         }
 
-        if (mbb.yc8V36JKO() == 1)
+        if (mbb.GetGramType() == 1)
         {
             RawBody p = RawBody.ReadFrom(data, 4);
 
@@ -297,7 +297,7 @@ internal class UdpSession
             this._rawQueue.Enqueue(p.GetData());
             return;
         }
-        else if (mbb.yc8V36JKO() == 0)//是数据包
+        else if (mbb.GetGramType() == 0)//是数据包
         {
             BinaryGram dtp = BinaryGram.Parse(data, 4);
 
@@ -311,7 +311,7 @@ internal class UdpSession
                 this.SessionClosed(this._ipe, SessionClosedCause.DatagramIDOutOfRange);
             }
         }
-        else if (mbb.yc8V36JKO() == 2)//是ack
+        else if (mbb.GetGramType() == 2)//是ack
         {
             AckPacket xack = AckPacket.ReadFrom(data, 4);
             // Only the newest ack is kept. Its cache count drives flow control in IsQueueFull.
@@ -320,14 +320,14 @@ internal class UdpSession
             //Sending
             this._sender.HandleSelectiveAck(xack.GetIdArray());
         }
-        else if (mbb.yc8V36JKO() == 3)//ping
+        else if (mbb.GetGramType() == 3)//ping
         {
             this._pingReceivedCount++;
             this._lastPingTime = System.DateTime.Now;
-            TimestampMessage p = TimestampMessage.e4J51qhdq(data, 4);
-            this._sender.SendTimestamp(p.ci(), this._receiveEngine.GetMaxId(), this._receiveEngine.GetCount());
+            TimestampMessage p = TimestampMessage.ReadFrom(data, 4);
+            this._sender.SendTimestamp(p.GetTimestamp(), this._receiveEngine.GetMaxId(), this._receiveEngine.GetCount());
         }
-        else if (mbb.yc8V36JKO() == 4)//pingack
+        else if (mbb.GetGramType() == 4)//pingack
         {
             TimingPacket wack = TimingPacket.ReadFrom(data, 4);
 
@@ -357,19 +357,19 @@ internal class UdpSession
                 this.IncreaseMTU();
             }
         }
-        else if (mbb.yc8V36JKO() == 5)//xEggShell
+        else if (mbb.GetGramType() == 5)//xEggShell
         {
-            MtuProbePacket xegg = MtuProbePacket.e4J51qhdq(data, 4);
+            MtuProbePacket xegg = MtuProbePacket.ReadFrom(data, 4);
 
             // The reply gives the body length that actually arrived, which is the largest size
             // that got through.
-            _sender.SendMtuAck((ushort)xegg.bp().Length);
+            _sender.SendMtuAck((ushort)xegg.GetData().Length);
         }
-        else if (mbb.yc8V36JKO() == 6)//xMaxPduAck
+        else if (mbb.GetGramType() == 6)//xMaxPduAck
         {
-            MtuAckPacket pak = MtuAckPacket.e4J51qhdq(data, 4);
+            MtuAckPacket pak = MtuAckPacket.ReadFrom(data, 4);
 
-            int mtu = pak.cn() + _headerOverhead + 4;
+            int mtu = pak.GetMaxPduAccepted() + _headerOverhead + 4;
             // The MTU is only raised, and never above the local MTU, so old or duplicate acks
             // cannot shrink it.
             if (mtu > this._currentMTU && mtu <= this._mtuOfCurrentMachine)
@@ -379,7 +379,7 @@ internal class UdpSession
                 this.IncreaseMTU();
             }
         }
-        else if (mbb.yc8V36JKO() == 7)//遇到SessionPartner重置会话
+        else if (mbb.GetGramType() == 7)//遇到SessionPartner重置会话
         {
             this.ResetSession(SessionResetCause.SessionRebuildOnOtherside);
         }

@@ -384,7 +384,7 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF {
             if (v != null) {
                 // A null cause is replaced by the helper's wording for this direction and
                 // disruption type. A cause that was supplied is shown as it stands.
-                cause = cause ?? FileTransHelper.GetTipMessage4FileTransDisruptted(info.IsSender, disrupttedType, cause == "转为离线发送");
+                cause = cause ?? FileTransferingHelper.GetDescription4DisrupttedType(disrupttedType, info.IsSender);
                 string status = info.IsSender ? "上传" : "下载";
                 string message =info.ProjectName+status+ " 失败：" + cause;
                 this.parent.FileTransferState(message);

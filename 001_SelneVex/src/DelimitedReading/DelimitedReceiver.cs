@@ -2,6 +2,7 @@ using System;
 
 using ESBasic;
 using SelneVex.Core;
+using UserConnections;
 
 namespace DelimitedReading
 {

@@ -1,7 +1,4 @@
-using BodySerialization;
-using ChannelOperations;
 using DelimitedReading;
-using Es5OnfwuKljeq3MWpp;
 using MessageReceiving;
 using System;
 using System.Collections.Generic;
@@ -20,7 +17,7 @@ namespace GramProtocol
 
         private int offset = 0;
 
-        private FragmentKind gramType = FragmentKind.Start;
+        private FragmentKind gramType = FragmentKind.First;
 
         public BinaryGram(ulong gramID, byte[] _data, int _offset, int len, FragmentKind type)
         {

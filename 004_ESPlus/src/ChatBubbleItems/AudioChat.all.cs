@@ -31,6 +31,17 @@ namespace ChatBubbleItems
         object payload;
         bool playing;
 
+        public AudioChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName, int durationSeconds, object payload)
+            : base(basicRender, renderDataProvider, surfaceWidth, messageID, speakerID, isMe, showSpeakerName)
+        {
+            this.padding = 8;
+            this.durationSeconds = durationSeconds;
+            this.durationText = durationSeconds + "\"";
+            this.payload = payload;
+            // Idle until StartPlayback.
+            this.animationTimer = new System.Threading.Timer(this.OnAnimationTimerTick, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+        }
+
 
         public object GetPayload()
         {
@@ -60,7 +71,7 @@ namespace ChatBubbleItems
         public override void Render(ISysRender surface, int topSpace)
         {
             base.Render(surface, topSpace);
-            Color color = RenderSettings.xor83ujhO2(IsMe);
+            Color color = RenderSettings.PickBackColor(IsMe);
             surface.FillTriangle(color, new Point(Triangle[0].X, Triangle[0].Y + topSpace), new Point(Triangle[1].X, Triangle[1].Y + topSpace), new Point(Triangle[2].X, Triangle[2].Y + topSpace));
             Rectangle contentBodyRect = new Rectangle(MainBody.X, MainBody.Y + topSpace, MainBody.Width, MainBody.Height);
             FillRectangle(surface, color, contentBodyRect, RenderSettings.EmotionPadding);

@@ -24,6 +24,19 @@ namespace ChatCardItems
         string title;
         bool hovered;
 
+        /// <summary>
+        /// The card shows the user's name as title and the user ID as subtitle; it is as wide as
+        /// a file card and its footer ends at y 102.
+        /// </summary>
+        public CardChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName, string cardUserID)
+            : base(basicRender, renderDataProvider, surfaceWidth, messageID, speakerID, isMe, showSpeakerName)
+        {
+            this.userId = cardUserID;
+            this.title = renderDataProvider.GetUserName(cardUserID);
+            this.subTitle = cardUserID;
+            this.cardSize = new Size(296, 102);
+        }
+
 
         public string GetUserId()
         {

@@ -40,6 +40,28 @@ namespace ChatFileTransfer {
 
         private event CbGeneric<string, FileBoxButtonType, bool, string> ButtonClicked;
 
+        /// <summary>
+        /// The card is 296x98 with the progress bar at y 65, below the icon, name and size.
+        /// </summary>
+        public FileChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName, string fileName, ulong fileSize, FileTransState transState)
+            : base(basicRender, renderDataProvider, surfaceWidth, messageID, speakerID, isMe, showSpeakerName) {
+            this.fileName = fileName;
+            this.fileSize = fileSize;
+            this.fileSizeText = PublicHelper.GetSizeString(fileSize);
+            this.transState = transState;
+            this.fileIcon = renderDataProvider.GetImageOfFileType(System.IO.Path.GetExtension(fileName).TrimStart('.'));
+            this.mainBodySize = new Size(296, 98);
+            this.progressBarTop = 65;
+            this.buttons = new List<LinkLabel>();
+        }
+
+        /// <summary>
+        /// false keeps a receiver from taking a cancelled or broken offline transfer.
+        /// </summary>
+        public void SetButtonEnable(bool enable) {
+            offlineReceiveDisabled = !enable;
+        }
+
         public void AddButtonClicked(CbGeneric<string, FileBoxButtonType, bool, string> handler) {
             ButtonClicked += handler;
         }
@@ -195,7 +217,7 @@ namespace ChatFileTransfer {
                 // zero-size file shows a full bar instead of dividing by zero.
                 int doneWidth = fileSize == 0 ? barWidth : (int)((ulong)(barWidth * (long)transferredSize) / fileSize);
                 render.FillRectangle(RenderSettings.OnlineColor, new Rectangle(bounds.X + 1, bounds.Y + progressBarTop, doneWidth, barHeight));
-                render.DrawString(RenderSettings.klSOx4CJED, new Point(bounds.X + 14, bounds.Y + 70), speedText, RenderSettings.IconSpacing, 0, null);
+                render.DrawString(RenderSettings.ActiveLinkColor, new Point(bounds.X + 14, bounds.Y + 70), speedText, RenderSettings.IconSpacing, 0, null);
             }
 
             if (transState == FileTransState.Paused) {

@@ -31,7 +31,7 @@ namespace ChatPanel
 
         IFileController4Render fileController;
         IFileController4Render fileOutter;
-        Func<ITransferingProject, bool> filter4MyProject;
+        System.Func<ITransferingProject, bool> filter4MyProject;
         IFileOperator pcOperator;
         ISysRender sysRender;
         IChatControl sufaceControl;
@@ -119,11 +119,11 @@ namespace ChatPanel
             this.sufaceControl.SetRenderTotalHeight(this.totalChatHeights);
         }
 
-        public void RegisterFileController(IFileController4Render fileController, Func<ITransferingProject, bool> filter, IFileOperator fileOperator)
+        public void RegisterFileController(IFileController4Render fileController, System.Func<ITransferingProject, bool> filter, IFileOperator fileOperator)
         {
             this.RegisterFileController(fileController, fileController, filter, fileOperator);
         }
-        public void RegisterFileController(IFileController4Render fileController, IFileController4Render renderTarget, Func<ITransferingProject, bool> filter, IFileOperator fileOperator)
+        public void RegisterFileController(IFileController4Render fileController, IFileController4Render renderTarget, System.Func<ITransferingProject, bool> filter, IFileOperator fileOperator)
         {
             // TTF resources are used only when the render target is a passive file outter.
             RenderSettings.UseTtfResources = renderTarget is ESPlus.Application.FileTransfering.Passive.IFileOutter;
@@ -223,9 +223,9 @@ namespace ChatPanel
             switch (reason)
             {
                 case FileTransDisrupttedType.ActiveCancel:
-                    state = FileTransState.ActiveCancel; break;
+                    state = FileTransState.Cancelled; break;
                 default:
-                    state = FileTransState.Fail; break;
+                    state = FileTransState.Disruptted; break;
             }
             // Transfer events for projects with no file item in this conversation are ignored.
             FileChatItem rendData = fileChatItems.Get(project.ProjectID);

@@ -251,7 +251,7 @@ namespace FileTransferManagement
             if (this.waitingProjectManager.Contains(projectID))
             {
                 TransferingProject transferingProject = this.waitingProjectManager.Get(projectID);
-                transferingProject.qOuYBhT9ex(desc);
+                transferingProject.SetDisruptMessage(desc);
                 this.waitingProjectManager.Remove(projectID);
                 this.FileTransDisruptted(transferingProject, disruptType, desc);
                 return;
@@ -389,7 +389,7 @@ namespace FileTransferManagement
         private void OnTransferDisruptted(string projectID, FileTransDisrupttedType disruptType, string desc)
         {
             TransferingProject transferingProject = FindProject(projectID);
-            transferingProject.qOuYBhT9ex(desc);
+            transferingProject.SetDisruptMessage(desc);
 
             TransferTask transferTask = this.transferTaskManager.Get(projectID);
             ResumedProjectItem item;

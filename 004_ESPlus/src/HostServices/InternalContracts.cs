@@ -73,8 +73,8 @@ namespace SessionCore
     /// </summary>
     internal interface ISessionChannel : SessionBase.IBusyResponder, IDisposable
     {
-        ChannelModel.ChannelInfo GetConnectionInfo();
-        void SetConnectionInfo(ChannelModel.ChannelInfo info);
+        Channels.ChannelInfo GetConnectionInfo();
+        void SetConnectionInfo(Channels.ChannelInfo info);
         bool CheckReady();
         UdpSessions.ReliableUdpManagerBase GetServerStatus();
     }

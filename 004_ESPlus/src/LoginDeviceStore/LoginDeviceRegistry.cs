@@ -9,6 +9,13 @@ namespace LoginDeviceStore
     /// </summary>
     internal sealed class LoginDeviceRegistry
     {
+        public LoginDeviceRegistry()
+        {
+            this.syncLock = new object();
+            this.devicesByLoginId = new Dictionary<string, SelneVex.Server.UserManagement.LoginDeviceData>();
+            this.loginIdsByEndPoint = new Dictionary<IPEndPoint, string>();
+        }
+
         public void Add(SelneVex.Server.UserManagement.LoginDeviceData device)
         {
             lock (this.syncLock)

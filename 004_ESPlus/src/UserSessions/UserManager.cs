@@ -1,5 +1,6 @@
 using ESBasic;
 using ESBasic.ObjectManagement.Managers;
+using LoginSessions;
 using SelneVex;
 using SelneVex.Server;
 using SelneVex.Server.UserManagement;
@@ -14,7 +15,7 @@ namespace UserSessions
     /// </summary>
     class UserManager : IUserManager
     {
-        private SessionBackend sessionBackend;
+        private LoginSessionManager sessionBackend;
         private ObjectManager<string, UserData> userDataManager;
         private DeviceEventSink deviceEventSink;
         public event CbGeneric<LoginDeviceData, DisconnectedType> ClientDeviceDisconnected;
@@ -25,6 +26,21 @@ namespace UserSessions
         public event CbGeneric<string, byte[]> UserTagChanged;
         public event CbGeneric<LoginDeviceData> ClientDeviceBeingPushedOut;
         public event CbGeneric<string, P2PAddress> P2PAddressChanged;
+        public event CbGeneric<UserData> SomeOneConnected;
+        public event CbGeneric<UserData, DisconnectedType> SomeOneDisconnected;
+
+        public UserManager(LoginSessionManager sessionBackend)
+        {
+            this.sessionBackend = sessionBackend;
+            this.userDataManager = new ObjectManager<string, UserData>();
+            this.sessionBackend.SomeOneConnected += new CbGeneric<LoginDeviceData>(this.OnDeviceConnected);
+            this.sessionBackend.SomeOneDisconnected += new CbGeneric<LoginDeviceData, DisconnectedType>(this.OnDeviceDisconnected);
+        }
+
+        /// <summary>
+        /// Read by the logon path when a login ID that is already online logs on again.
+        /// </summary>
+        public RelogonMode RelogonMode { get; set; }
 
         /// <summary>
         /// Counts users, not devices, so a user signed in on several devices counts once.
@@ -147,6 +163,7 @@ namespace UserSessions
         public void SetP2PAddress(string userID, P2PAddress address)
         {
             sessionBackend.SetP2PAddress(userID, address);
+            RaiseP2PAddressChanged(userID, address);
         }
 
         private void RaiseP2PAddressChanged(string userID, P2PAddress address)
@@ -185,13 +202,18 @@ namespace UserSessions
                 return;
             }
 
-            userData.S6pAOoB7Md(device.ClientType);
+            userData.RemoveDevice(device.ClientType);
             if (userData.DeviceCount == 0)
             {
                 userDataManager.Remove(userID);
                 if (UserDisconnected != null)
                 {
                     UserDisconnected(userID);
+                }
+
+                if (SomeOneDisconnected != null)
+                {
+                    SomeOneDisconnected(userData, disconnectedType);
                 }
 
                 if (UserCountChanged != null)
@@ -226,11 +248,16 @@ namespace UserSessions
                 userData = new UserData(device);
                 // The subscription is made once per UserData, when the entry is created, so each
                 // tag change is raised once.
-                userData.q8nAfy0sH5(new CbGeneric<UserData>(OnUserTagChanged));
+                userData.SetTagChangedCallback(new CbGeneric<UserData>(OnUserTagChanged));
                 userDataManager.Add(userID, userData);
                 if (UserConnected != null)
                 {
                     UserConnected(userID);
+                }
+
+                if (SomeOneConnected != null)
+                {
+                    SomeOneConnected(userData);
                 }
 
                 if (UserCountChanged != null)
@@ -240,7 +267,7 @@ namespace UserSessions
             }
             else
             {
-                userData.DE6A8CyOtk(device);
+                userData.AddOrUpdateDevice(device);
             }
 
             // Device notifications come after the user-level ones, so handlers of

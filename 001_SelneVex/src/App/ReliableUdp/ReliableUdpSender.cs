@@ -7,6 +7,7 @@ using ESBasic;
 using SelneVex.Engine.Udp.Enhanced;
 using ESBasic.Threading.Engines;
 using Packets;
+using GramProtocol;
 
 namespace App.ReliableUdp
 {
@@ -115,7 +116,7 @@ namespace App.ReliableUdp
                 SentDatagram dt = this._sendingCircleBuffer.Peek(idOfPackage + 1);
                 if (dt != null)
                 {
-                    this._client.Send(dt.k8AFxksHA(), dt.k8AFxksHA().Length, this._destIpe);
+                    this._client.Send(dt.GetData(), dt.GetData().Length, this._destIpe);
                     this._totalSentCount++;
                 }
             }
@@ -147,7 +148,7 @@ namespace App.ReliableUdp
                 SentDatagram dt = this._sendingCircleBuffer.Peek(miss);
                 if (dt != null)
                 {
-                    this._client.Send(dt.k8AFxksHA(), dt.k8AFxksHA().Length, this._destIpe);
+                    this._client.Send(dt.GetData(), dt.GetData().Length, this._destIpe);
                     this._totalSentCount++;
                 }
 
@@ -256,15 +257,15 @@ namespace App.ReliableUdp
                 SentDatagram package = _sendingCircleBuffer.GetMinObject();
                 if (package != null)
                 {
-                    if ( (DateTime.Now - package.gyc9u4pFD()).TotalSeconds > _resendTimeoutInSecs)
+                    if ( (DateTime.Now - package.GetCreatedTime()).TotalSeconds > _resendTimeoutInSecs)
                     {
                         // The empty handler added in the constructor means Closed is never null
-                        // here.
-                        this.Closed.BeginInvoke(null, null);
+                        // here. Raised on a pool thread: delegate BeginInvoke is not supported on .NET Core.
+                        ThreadPool.QueueUserWorkItem(state => this.Closed());
                         return false;
                     }
                     //重发
-                    this._client.Send(package.k8AFxksHA(), package.k8AFxksHA().Length, _destIpe);
+                    this._client.Send(package.GetData(), package.GetData().Length, _destIpe);
                     this._totalSentCount++;
                 }
 

@@ -13,6 +13,19 @@ namespace Chat.Animated
         Size imageSize; //按最大限制转换后的图片大小
         int frameIndex; //当前帧的索引号。
 
+        public GifChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName, GifImage gifImage)
+            : base(basicRender, renderDataProvider, surfaceWidth, messageID, speakerID, isMe, showSpeakerName)
+        {
+            this.gifImage = gifImage;
+            GifFrame first = gifImage.Frames[0];
+            Size oriSize = new Size((int)first.Width, (int)first.Height);
+            // Sized like a still picture: only one larger than RenderSettings.MaxWidth is scaled down.
+            this.imageSize = (oriSize.Width > RenderSettings.MaxWidth || oriSize.Height > RenderSettings.MaxWidth) ? ChatRenderHelper.GetBitmapMaxSize(oriSize, RenderSettings.MaxWidth) : oriSize;
+            // The first frame shows for its own delay; a single frame is never advanced.
+            int dueTime = gifImage.Frames.Count > 1 ? (int)first.Delay.TotalMilliseconds : System.Threading.Timeout.Infinite;
+            this.playTimer = new System.Threading.Timer(this.OnPlayTimerTick, null, dueTime, 0);
+        }
+
         public override ChatMessageType ChatMessageType
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -22,6 +22,15 @@ namespace Chat.Progress
         /// </summary>
         IProgressObserverable progressObserver; //图片发送中或接收中。
         Size imageSize; //按最大限制转换后的图片大小
+
+        public ProgressImageChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName, object image, Size oriSize, IProgressObserverable progressObserver)
+            : base(basicRender, renderDataProvider, surfaceWidth, messageID, speakerID, isMe, showSpeakerName)
+        {
+            this.image = image;
+            this.progressObserver = progressObserver;
+            // Only a picture larger than RenderSettings.MaxWidth is scaled down to fit it.
+            this.imageSize = (oriSize.Width > RenderSettings.MaxWidth || oriSize.Height > RenderSettings.MaxWidth) ? ChatRenderHelper.GetBitmapMaxSize(oriSize, RenderSettings.MaxWidth) : oriSize;
+        }
         public override ChatMessageType ChatMessageType
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

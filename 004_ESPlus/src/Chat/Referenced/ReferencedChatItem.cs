@@ -16,6 +16,30 @@ namespace Chat.Referenced
         Size textSize; //文本渲染后的大小。
         Size imageSize; //图片渲染后的大小。
 
+        /// <summary>
+        /// The quote shows its speaker's name and, by type, the text, the file name or the card's
+        /// user name.
+        /// </summary>
+        public ReferencedChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, bool isMe, ReferencedChatMessage referencedMessage)
+            : base(basicRender, renderDataProvider, surfaceWidth, "", "", isMe, false)
+        {
+            this.referencedMessage = referencedMessage;
+            string content = "";
+            if (referencedMessage.ChatMessageType == ChatMessageType.TextEmotion)
+            {
+                content = referencedMessage.TextContent;
+            }
+            else if (referencedMessage.ChatMessageType == ChatMessageType.File)
+            {
+                content = referencedMessage.FileName;
+            }
+            else if (referencedMessage.ChatMessageType == ChatMessageType.Card)
+            {
+                content = renderDataProvider.GetUserName(referencedMessage.CardUserID);
+            }
+            this.text = ChatRenderFactory.ParseEmotionRichText(renderDataProvider.GetUserName(referencedMessage.SpeakerID) + ": " + content, out this.emotionMap);
+        }
+
         public override ChatMessageType ChatMessageType
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -16,7 +16,13 @@ namespace Chat.Text
         
         Size textSize;
         object icon;
-     
+
+        public TextChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName, string text, bool isAudioCommunicate)
+            : base(basicRender, renderDataProvider, surfaceWidth, messageID, speakerID, isMe, showSpeakerName)
+        {
+            this.text = text;
+            this.icon = isAudioCommunicate ? renderDataProvider.GetImageOfAudioCall() : renderDataProvider.GetImageOfVideoCall();
+        }
 
         public override ChatMessageType ChatMessageType
         {

@@ -8,25 +8,25 @@ namespace FileTransfer.Client
     /// <summary>
     /// Sends file packages as request messages through the shared message sender.
     /// </summary>
-    internal class FileUploadHandler : FileTransfer.TransferHandlerBase
+    internal class FileUploadHandler : FileHandling.TransferHandlerBase
     {
         private string currentUserID;
         private Messaging.Sending.IMessageSender messageSender;
         private Dispatch2.ContractFactory contractFactory;
         private int priority;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SendFilePackage(string loginID, FilePackage package)
+        public void WritePackage(string loginID, FilePackage package)
         {
             ClientType? clientType = null;
             // Splits the login id into the receiver user id and, when one is present, the client
             // type the message is routed to.
             string receiverID = MSideHelper.ParseLoginID(loginID, out clientType);
-            Messages.RequestMessage message = contractFactory.SendRequest<FilePackage>(currentUserID, priority, package, receiverID);
+            Messages.Message message = contractFactory.SendRequest<FilePackage>(currentUserID, priority, package, receiverID);
             // Continue means a busy channel does not stop this send.
             messageSender.SendMessage(false, message, clientType, ActionTypeOnChannelIsBusy.Continue);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public int GetRetryCount() => 0;
+        public int GetPendingCount() => 0;
     }
 }
 namespace Messaging.Requests
@@ -37,12 +37,19 @@ namespace Messaging.Requests
     internal abstract class MessageSenderBase : Dispatch2.ContractFactory, Messaging.Abstractions.IRequestSender
     {
         private int sequenceNumber;
-        public abstract Messaging.Channels.ChannelInfo GetChannel();
+        public abstract Channels.ChannelInfo CurrentState();
+        public abstract TBody ReadMessage<TBody>(Messages.Message message) where TBody : class, new();
+        public abstract Messages.Message CreateMessage<TBody>(Messaging.Protocol.IClientMessage request, TBody body) where TBody : class;
+        public abstract Messages.Message CreateMessage<TBody>(string targetID, int messageType, TBody body, string tag, int fragmentSize) where TBody : class;
+        public abstract Messages.Message CreateMessage<TBody>(string targetID, int messageType, TBody body, string tag) where TBody : class;
+        public abstract Messages.Message CreateMessage<TBody>(string targetID, int messageType, TBody body) where TBody : class;
+        public abstract Messages.Message SendEmpty(string targetID, int messageType);
+        public abstract Messaging.Protocol.IClientMessage EncryptPayload(Messaging.Protocol.IClientMessage message);
         /// <summary>
         /// All the overloads below end here, and each supplies its own sequence number.
         /// </summary>
-        public abstract Messages.RequestMessage SendRequest<TContract>(string senderID, int priority, TContract contract, string receiverID, int sequence) where TContract : class;
-        public abstract TMessage CreateMessage<TMessage>(Messages.RequestMessage message) where TMessage : class, new();
+        public abstract Messages.Message SendRequest<TContract>(string senderID, int priority, TContract contract, string receiverID, int sequence) where TContract : class;
+        public abstract TMessage CreateMessage<TMessage>(Messages.Message message) where TMessage : class, new();
         [MethodImpl(MethodImplOptions.NoInlining)]
         private int NextSequenceNumber()
         {
@@ -55,17 +62,17 @@ namespace Messaging.Requests
             return Interlocked.Increment(ref sequenceNumber);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Messages.RequestMessage SendRequest(string senderID, int priority) => SendRequest<Routing.InviteRequestContract>(senderID, priority, (Routing.InviteRequestContract)null, ResourceCipher.StringTable.Get(2232), NextSequenceNumber());
+        public Messages.Message SendRequest(string senderID, int priority) => SendRequest<Routing.InviteRequestContract>(senderID, priority, (Routing.InviteRequestContract)null, ResourceCipher.StringTable.Get(2232), NextSequenceNumber());
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Messages.RequestMessage SendRequest<TContract>(string senderID, int priority, TContract contract) where TContract : class => SendRequest<TContract>(senderID, priority, contract, ResourceCipher.StringTable.Get(2232), NextSequenceNumber());
+        public Messages.Message SendRequest<TContract>(string senderID, int priority, TContract contract) where TContract : class => SendRequest<TContract>(senderID, priority, contract, ResourceCipher.StringTable.Get(2232), NextSequenceNumber());
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Messages.RequestMessage SendRequest<TContract>(string senderID, int priority, TContract contract, string receiverID) where TContract : class => SendRequest<TContract>(senderID, priority, contract, receiverID, NextSequenceNumber());
+        public Messages.Message SendRequest<TContract>(string senderID, int priority, TContract contract, string receiverID) where TContract : class => SendRequest<TContract>(senderID, priority, contract, receiverID, NextSequenceNumber());
         /// <summary>
         /// Reuses the incoming message's names, priority and id, so the request keeps the original
         /// sequence number.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Messages.RequestMessage SendRequest<TContract>(Messaging.Protocol.IClientMessage message, TContract contract) where TContract : class => SendRequest<TContract>(message.GetSenderName(), message.GetPriority(), contract, message.GetReceiverName(), message.MessageID);
+        public Messages.Message SendRequest<TContract>(Messaging.Protocol.IClientMessage message, TContract contract) where TContract : class => SendRequest<TContract>(message.GetSenderName(), message.GetPriority(), contract, message.GetReceiverName(), message.MessageID);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Messaging.Protocol.IClientMessage CopyMessage(Messaging.Protocol.IClientMessage message)
         {

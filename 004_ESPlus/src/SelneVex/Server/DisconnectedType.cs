@@ -2,7 +2,6 @@ using ESBasic.Loggers;
 using ESBasic;
 using ESPlus.Application.CustomizeInfo.Passive;
 using SelneVex.Server.UserManagement;
-using SelneVex.Engine.Tcp.Passive.Server;
 using ESPlus.Application.Basic.Server;
 
 namespace SelneVex.Server

@@ -198,7 +198,7 @@ namespace SelneVex.Engine.Tcp
         /// </summary>
         /// <param name="_clientStream"></param>
         /// <param name="_client"></param>
-        private void OnNewClient(NetworkStream _clientStream, EndPoint _client)
+        internal void OnNewClient(NetworkStream _clientStream, EndPoint _client)
         {
             _clientStream.WriteTimeout = _writeTimeoutInMSecs; //-1代表永远等待，这时大批量写数据会导致连提下来
             NetworkStream _serverStream = null;

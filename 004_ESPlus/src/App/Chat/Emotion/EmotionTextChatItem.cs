@@ -79,7 +79,7 @@ namespace App.Chat.Emotion
 		public override void Render(ISysRender sysRender, int top)
 		{
 			base.Render(sysRender, top);
-			Color backColor = RenderSettings.xor83ujhO2(base.IsMe);
+			Color backColor = RenderSettings.PickBackColor(base.IsMe);
 			sysRender.FillTriangle(backColor, new Point(base.Triangle[0].X, base.Triangle[0].Y + top), new Point(base.Triangle[1].X, base.Triangle[1].Y + top), new Point(base.Triangle[2].X, base.Triangle[2].Y + top));
 			Rectangle rect = new Rectangle(base.MainBody.X, base.MainBody.Y + top, base.MainBody.Width, base.MainBody.Height);
 			FillRectangle(sysRender, backColor, rect, RenderSettings.EmotionPadding);

@@ -6,6 +6,12 @@ namespace App.Chat.Snap
 	{
 		private int padding;
 		private string text;
+		public SnapChatItem(IRender renderCallback, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName)
+			: base(renderCallback, renderDataProvider, surfaceWidth, messageID, speakerID, isMe, showSpeakerName)
+		{
+			padding = 8;
+			text = "Snap";
+		}
 		public override ChatMessageType ChatMessageType
 		{
 			get
@@ -17,13 +23,13 @@ namespace App.Chat.Snap
 		{
 			Size result = base.basicRender.ComputeStringRenderSize(text, RenderSettings.BaseFontSize);
 			// Body is the measured text plus padding on every side, with two extra pixels of
-			// height; with padding 0 (never assigned here) a 40x14 string gives 40x16.
+			// height; with padding 8 a 40x14 string gives 56x32.
 			return new Size(result.Width + 2 * padding, result.Height + 2 * padding + 2);
 		}
 		public override void Render(ISysRender sysRender, int top)
 		{
 			base.Render(sysRender, top);
-			Color color = RenderSettings.xor83ujhO2(base.IsMe);
+			Color color = RenderSettings.PickBackColor(base.IsMe);
 			// Triangle points are stored relative to the item, so each gets the canvas offset top
 			// added before drawing.
 			sysRender.FillTriangle(color, new Point(base.Triangle[0].X, base.Triangle[0].Y + top), new Point(base.Triangle[1].X, base.Triangle[1].Y + top), new Point(base.Triangle[2].X, base.Triangle[2].Y + top));

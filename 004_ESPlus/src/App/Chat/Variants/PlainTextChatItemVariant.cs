@@ -2,9 +2,14 @@ using App.Chat.Text;
 namespace App.Chat.Variants
 {
 	/// <summary>
-	/// Inherits all layout and drawing of the plain notice line unchanged.
+	/// The time line: a plain notice line showing the time as ChatRenderHelper.GetTimeString gives
+	/// it, with all layout and drawing inherited unchanged.
 	/// </summary>
 	internal class PlainTextChatItemVariant : PlainTextChatItem
 	{
+		public PlainTextChatItemVariant(SelneVex.Extensions.ChatRendering.IRender renderCallback, int surfaceWidth, System.DateTime time)
+			: base(renderCallback, surfaceWidth, SelneVex.Extensions.ChatRendering.ChatRenderHelper.GetTimeString(time), null)
+		{
+		}
 	}
 }

@@ -36,6 +36,21 @@ namespace SelneVex.Extensions.ChatRendering
         /// </summary>
         Rectangle mainBody;
 
+        /// <summary>
+        /// Only keeps the arguments; the layout is computed by Initialize, after the subclass has
+        /// set its own fields.
+        /// </summary>
+        public BaseChatItem(IRender basicRender, IRenderDataProvider renderDataProvider, int surfaceWidth, string messageID, string speakerID, bool isMe, bool showSpeakerName)
+        {
+            this.basicRender = basicRender;
+            this.renderDataProvider = renderDataProvider;
+            this.displayItemMaxWidth = surfaceWidth;
+            this.messageid = messageID;
+            this.speakerID = speakerID;
+            this.isMe = isMe;
+            this.showTriangle = showSpeakerName;
+        }
+
         protected Rectangle MainBody
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -22,13 +22,13 @@ namespace SelneVex.Extensions.ChatRendering
         {
             var chatRender = new EmotionTextRenderer(provider.GetEmotions());
             ChatRenderer renderBase = new ChatRenderer();
-            renderBase.Init(chatRender, provider, ctrl, myID, destID, isGroup);
+            renderBase.Inject(chatRender, provider, ctrl, myID, destID, isGroup);
             return renderBase;
         }
         public static IChatRender CreateChatRender(ISysRender sysRender, IRenderDataProvider provider, IChatControl ctrl, string myID, string destID, bool isGroup)
         {
             ChatRenderer renderBase = new ChatRenderer();
-            renderBase.Init(sysRender, provider, ctrl, myID, destID, isGroup);
+            renderBase.Inject(sysRender, provider, ctrl, myID, destID, isGroup);
             return renderBase;
         }
         static WinRenderType winRenderType;

@@ -23,6 +23,17 @@ namespace SelneVex.Extensions.ChatRendering
 
         public bool Visiable { get; set; }
 
+        public LinkLabel(IRender render, string text, FileBoxButtonType tag, int fontSize)
+        {
+            this.render = render;
+            this.Tag = tag;
+            this.normalColor = RenderSettings.LinkColor;
+            this.mouseOnColor = RenderSettings.ActiveLinkColor;
+            // fontSize first: setting Text measures with it.
+            this.fontSize = fontSize;
+            this.Text = text;
+        }
+
         public string Text
         {
             get

@@ -84,7 +84,7 @@ namespace SelneVex.Engine.Tcp.Server
                 MessageInvalidType invalidType = MessageInvalidType.InvalidHeader;
                 if (messageHeader != null)
                 {
-                    invalidType = messageHeader.StartToken == this._messageHelp.MessageStartToken ? MessageInvalidType.MessageSizeOverflow : MessageInvalidType.TokenError;
+                    invalidType = messageHeader.StartToken == this._messageHelp.MessageStartToken ? MessageInvalidType.MessageSizeOverflow : MessageInvalidType.InvalidToken;
                 }
                 DisposeUser(streamKey.UserAddress, DisconnectedType.InvalidMessage);
                 this.esfLogger.Log(StringHelpers.DecodeBase64Unicode("RQByAHIAbwByAE0AZQBzAHMAYQBnAGUA"), string.Format(StringHelpers.DecodeBase64Unicode("UwBvAHUAcgBjAGUAIABBAGQAZAByAGUAcwBzADoAewAwAH0AIAAsAE0AZQBzAHMAYQBnAGUASQBuAHYAYQBsAGkAZABUAHkAcABlADoAewAxAH0A"), streamKey.UserAddress, invalidType), StringHelpers.DecodeBase64Unicode("RQBTAEYAcgBhAG0AZQB3AG8AcgBrAC4ARQBuAGcAaQBuAGUALgBUAGMAcAAuAFMAZQByAHYAZQByAC4AUwB0AHIAZQBhAG0AVABjAHAARQBuAGcAaQBuAGUALgBFAG4AZABSAGUAYQBkAE8AbgBlAE0AZQBzAHMAYQBnAGUA"), ESBasic.Loggers.ErrorLevel.Standard);

@@ -9,7 +9,6 @@ using ESBasic.ObjectManagement.Managers;
 using ESBasic;
 
 using DelimitedReading;
-using MessageStreaming;
 
 
 namespace SelneVex.Engine.Tcp.Server
@@ -49,7 +48,7 @@ namespace SelneVex.Engine.Tcp.Server
         internal override UserConnections.ConnectionKey CreateContextKey(NetworkStream stream, UserAddress userAddress)
         {
             ReceiveSource factory = new ReceiveSource(stream, this.MaxMessageSize, this._messageHelp.StartToken, this._messageHelp.EndToken, this._messageHelp);        
-            return new DelimitedReceiver(factory, userAddress, base._clientBufferSize);
+            return new DelimitedReceiver(factory, userAddress, this.HandOverMessage);
         }
 
         internal override void ReceiveFirstMessage(UserConnections.ConnectionKey key)

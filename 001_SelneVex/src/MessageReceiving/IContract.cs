@@ -1,0 +1,10 @@
+namespace MessageReceiving
+{
+    /// <summary>
+    /// Reads the next message from a connection or socket, or null when none is complete yet.
+    /// </summary>
+    internal interface IContract
+    {
+        N8Z5i0WVL0oPJneZNR.ReceivedMessage Receive();
+    }
+}

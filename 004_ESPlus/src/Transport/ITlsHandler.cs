@@ -1,0 +1,6 @@
+namespace Transport
+{
+    internal interface ITlsHandler
+    {
+    }
+}
