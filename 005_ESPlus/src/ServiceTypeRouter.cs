@@ -4,7 +4,7 @@ using System.Reflection;
 using ESBasic.Helpers;
 using ESPlus.Core;
 
-internal class ServiceTypeRouter : IServiceTypeNameMatcher
+internal class RoomManager : IServiceTypeNameMatcher
 {
     private IDictionary<int, string> serviceNames;
     private List<IMessageTypeRoom> rooms;
@@ -13,7 +13,7 @@ internal class ServiceTypeRouter : IServiceTypeNameMatcher
     /// <summary>
     /// The fields are cleared before being assigned so that roomList and sink end up set.
     /// </summary>
-    public ServiceTypeRouter(IEnumerable<IMessageTypeRoom> roomList, IKeyRangeSink sink)
+    public RoomManager(IEnumerable<IMessageTypeRoom> roomList, IKeyRangeSink sink)
     {
         this.serviceNames = new Dictionary<int, string>();
         this.rooms = new List<IMessageTypeRoom>();
@@ -59,7 +59,7 @@ internal class ServiceTypeRouter : IServiceTypeNameMatcher
             {
                 // Uses the same property filter as BaseMessageTypeRoom.Initialize, so names line
                 // up with the shifted values.
-                if (!(p.CanWrite && p.PropertyType == typeof(int)) || p.Name == "PackageIDKeyScope") continue;
+                if (!(p.CanWrite && p.PropertyType == typeof(int)) || p.Name == "StartKey" || p.Name == "PackageIDKeyScope") continue;
                 int sValue = (int)p.GetValue(room, null);
                 string s = string.Format("{0}.{1}", sName, p.Name);
                 lock (serviceNames)

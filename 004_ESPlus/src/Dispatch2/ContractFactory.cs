@@ -19,6 +19,7 @@ namespace Dispatch2
         Message CreateMessage<TBody>(string targetID, int messageType, TBody body, string tag) where TBody : class;
         Message CreateMessage<TBody>(string targetID, int messageType, TBody body) where TBody : class;
         Message SendEmpty(string targetID, int messageType);
+        Message SendRequest<TContract>(string senderID, int priority, TContract contract, string receiverID) where TContract : class;
         IClientMessage EncryptPayload(IClientMessage message);
     }
 }

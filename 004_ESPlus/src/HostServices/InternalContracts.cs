@@ -41,8 +41,8 @@ namespace PeerTransport
         void Query(Messages.Message message, int timeoutSec, Callbacks.CompletionCallback callback, object tag);
         Messages.Message FetchResponse(Messages.Message message, int? timeoutSec);
         void AwaitCallback(Messages.Message message, int timeoutSec, Callbacks.CompletionCallback callback, object tag);
-        DataChannels.ChannelContext GetDataChannel();
-        void SetDataChannel(DataChannels.ChannelContext channel);
+        ChannelContexts.ChannelContext GetDataChannel();
+        void SetDataChannel(ChannelContexts.ChannelContext channel);
         ResponseQueue2.ISendThrottle GetResponseQueue();
         void SetResponseQueue(ResponseQueue2.ISendThrottle queue);
     }

@@ -342,7 +342,7 @@ namespace RapidClient
 			messageQueue.Start();
 
 			var roomManager = new RoomManager(new ESPlus.Core.IMessageTypeRoom[] { basicRoom, customizeRoom, fileRoom, contactsRoom, groupRoom, p2pRoom }, messageQueue);
-			roomManager.Start();
+			roomManager.RegisterKeys();
 			var roomConnector = new RoomConnector(new SendTargetAdapter(new MessageSourceAdapter(messageQueue)), channelHandler, false);
 			roomConnector.SetLogger(logger);
 
@@ -697,7 +697,7 @@ namespace RapidClient
 			messageQueue.Start();
 
 			var roomManager = new RoomManager(new ESPlus.Core.IMessageTypeRoom[] { basicRoom, customizeRoom, fileRoom, contactsRoom, groupRoom }, messageQueue);
-			roomManager.Start();
+			roomManager.RegisterKeys();
 			var roomConnector = new RoomConnector(new SendTargetAdapter(new MessageSourceAdapter(messageQueue)), channelHandler, false);
 			roomConnector.SetLogger(logger);
 

@@ -14,15 +14,23 @@ namespace SecureSocketServer
         private System.Security.Authentication.SslProtocols sslProtocols;
         private bool sslForAll;
 
+        public SslClientSession(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, System.Security.Authentication.SslProtocols sslProtocols, bool sslForAll)
+        {
+            this.certificate = certificate;
+            this.sslProtocols = sslProtocols;
+            this.sslForAll = sslForAll;
+            this.sslClientIps = new IpFilter();
+        }
+
         public override ChannelInfo GetReceiveMode() => default(ChannelInfo);
 
-        public override void SetOwner(IRequestSender sender)
+        public override void SetOwner(SerializationBase.IRequestSender sender)
         {
             if (!(sender is SslServer owner)) throw new ArgumentException("SecureSessionManager needs SecureServerSideSuperSocket.");
             server = owner;
         }
 
-        public override IRequestSender GetOwner() => server;
+        public override SerializationBase.IRequestSender GetOwner() => server;
 
         internal override IConnection CreateConnection(System.Net.Sockets.NetworkStream networkStream, System.Net.IPEndPoint remoteEndPoint)
         {
@@ -120,7 +128,7 @@ namespace SecureSocketServer
                 {
                     // Any message of another type closes the session at once, and messages left in
                     // the buffer are not processed.
-                    if (message.GetPacket().GetMessageType() != server.GetExpectedMessageType())
+                    if (message.GetHeader().GetMessageType() != server.GetExpectedMessageType())
                     {
                         SelneVex.Core.MessageInvalidType t = SelneVex.Core.MessageInvalidType.InvalidHeader;
                         CloseSession(session, SelneVex.Server.DisconnectedType.InvalidMessage);

@@ -1,4 +1,7 @@
 using System.Runtime.CompilerServices;
+using ConnectionEvents;
+using EventHandling;
+using HostServices;
 namespace SessionBridge
 {
     /// <summary>
@@ -14,24 +17,24 @@ namespace SessionBridge
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public IChannelSelector CreateSession()
+        public IChannelSelector GetState()
         {
             // A new ChannelHandler is created for each call; instances are never cached or reused.
             return new ChannelHandler();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CloseSession(IChannelSelector a)
+        public void SetState(IChannelSelector a)
         {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ApplySettings(ISendTarget a)
+        public void SetHandler(ISendTarget a)
         {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Messages.Message Transform(Messages.Message a)
+        public Messages.Message ProcessMessage(Messages.Message a)
         {
             // Transform always yields null, whatever message it is given.
             Messages.Message b = null;

@@ -492,7 +492,7 @@ namespace RapidPassiveClient
             this.receiveMessageDispatcher.SetLogger(this.m_logger);
             this.receiveMessageDispatcher.Start();
 
-            ServiceTypeRouter serviceTypeRouter = new ServiceTypeRouter(new IMessageTypeRoom[]{
+            RoomManager serviceTypeRouter = new RoomManager(new IMessageTypeRoom[]{
             basicMessageTypeRoom, customizeMessageTypeRoom,
             fileMessageTypeRoom, p2pSessionMessageTypeRoom,
             contactsMessageTypeRoom, dynamicGroupMessageTypeRoom }, this.receiveMessageDispatcher);
@@ -803,7 +803,7 @@ namespace RapidPassiveClient
             this.receiveMessageDispatcher.SetLogger(this.m_logger);
             this.receiveMessageDispatcher.Start();
 
-            ServiceTypeRouter serviceTypeRouter = new ServiceTypeRouter(new IMessageTypeRoom[]{
+            RoomManager serviceTypeRouter = new RoomManager(new IMessageTypeRoom[]{
             basicMessageTypeRoom, customizeMessageTypeRoom,
             fileMessageTypeRoom, p2pSessionMessageTypeRoom,
             contactsMessageTypeRoom, dynamicGroupMessageTypeRoom }, this.receiveMessageDispatcher);

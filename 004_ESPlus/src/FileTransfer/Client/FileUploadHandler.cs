@@ -11,7 +11,7 @@ namespace FileTransfer.Client
     internal class FileUploadHandler : FileHandling.TransferHandlerBase
     {
         private string currentUserID;
-        private Messaging.Sending.IMessageSender messageSender;
+        private global::Messaging.Sending.IMessageSender messageSender;
         private Dispatch2.ContractFactory contractFactory;
         private int priority;
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -62,7 +62,7 @@ namespace Messaging.Requests
             return Interlocked.Increment(ref sequenceNumber);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Messages.Message SendRequest(string senderID, int priority) => SendRequest<Routing.InviteRequestContract>(senderID, priority, (Routing.InviteRequestContract)null, ResourceCipher.StringTable.Get(2232), NextSequenceNumber());
+        public Messages.Message SendRequest(string senderID, int priority) => SendRequest<global::Routing.InviteRequestContract>(senderID, priority, (global::Routing.InviteRequestContract)null, ResourceCipher.StringTable.Get(2232), NextSequenceNumber());
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Messages.Message SendRequest<TContract>(string senderID, int priority, TContract contract) where TContract : class => SendRequest<TContract>(senderID, priority, contract, ResourceCipher.StringTable.Get(2232), NextSequenceNumber());
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -26,8 +26,8 @@ namespace ESPlus.Core
             for (int i = 0; i < properties.Length; i++)
             {
                 PropertyInfo p = properties[i];
-                // PackageIDKeyScope is skipped so it keeps its unshifted value.
-                if (!p.CanWrite || p.PropertyType != typeof(int) || p.Name == "PackageIDKeyScope") continue;
+                // StartKey and PackageIDKeyScope are skipped so they keep their unshifted values.
+                if (!p.CanWrite || p.PropertyType != typeof(int) || p.Name == "StartKey" || p.Name == "PackageIDKeyScope") continue;
                 int v = (int)p.GetValue(this, null);
                 int num = v + startKey;
                 bool flag = num > maxKeyValue;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ESBasic.Collections;
-using madMg1uyfVqFc57lP2A;
-using tXNnwZuWn82LGSBgBHW;
+using Sinks;
 
 namespace Messaging.Routing
 {
@@ -11,23 +10,23 @@ namespace Messaging.Routing
     /// </summary>
     internal sealed class ProcessorResolver : ProgressSourceFactory
     {
-        private SortedArray<int, HandlerBase> cache;
+        private SortedArray<int, ControllerBase> cache;
         private object cacheLock;
-        private IList<HandlerBase> processors;
+        private IList<ControllerBase> processors;
 
-        public ProcessorResolver(IEnumerable<HandlerBase> handlers)
+        public ProcessorResolver(IEnumerable<ControllerBase> handlers)
         {
-            cache = new SortedArray<int, HandlerBase>();
+            cache = new SortedArray<int, ControllerBase>();
             cacheLock = new object();
-            processors = new List<HandlerBase>();
-            processors = new List<HandlerBase>(handlers);
+            processors = new List<ControllerBase>();
+            processors = new List<ControllerBase>(handlers);
         }
 
         /// <summary>
         /// Cached entries are kept, so types resolved earlier still map to handlers from the
         /// previous list.
         /// </summary>
-        public void SetProcessors(IList<HandlerBase> value)
+        public void SetProcessors(IList<ControllerBase> value)
         {
             processors = value;
         }
@@ -36,15 +35,15 @@ namespace Messaging.Routing
         /// Returns null when no handler accepts the type; null results are not cached, so the list
         /// is scanned again next time.
         /// </summary>
-        public HandlerBase GetProcessor(int messageType)
+        public ControllerBase GetProcessor(int messageType)
         {
             if (cache.ContainsKey(messageType))
             {
                 return cache[messageType];
             }
 
-            HandlerBase found = null;
-            foreach (HandlerBase handler in processors)
+            ControllerBase found = null;
+            foreach (ControllerBase handler in processors)
             {
                 if (handler.CanProcess(messageType))
                 {

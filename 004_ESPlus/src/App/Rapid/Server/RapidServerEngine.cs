@@ -535,7 +535,7 @@ namespace App.Rapid.Server
 
             //消息处理器
             this.messageProcessor = new RoomManager(rooms, null);
-            this.messageProcessor.Initialize();
+            this.messageProcessor.RegisterKeys();
 
             //登录会话
             this.loginManager = new LoginSessionManager();

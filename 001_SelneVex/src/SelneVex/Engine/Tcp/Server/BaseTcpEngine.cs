@@ -73,6 +73,7 @@ namespace SelneVex.Engine.Tcp.Server
 
         internal void OnClientConnected(NetworkStream stream, EndPoint endPoint)
         {
+            // A stand-alone engine is no part of an application-server cluster: its users are on server 0.
             UserAddress address = new UserAddress((IPEndPoint)endPoint, 0);
             ConnectionKey key = this.CreateContextKey(stream, address);
             if (this.AsynMessageQueueEnabled && key.AsynMessageQueue == null)

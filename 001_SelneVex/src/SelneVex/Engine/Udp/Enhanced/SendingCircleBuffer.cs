@@ -74,7 +74,7 @@ namespace SelneVex.Engine.Udp.Enhanced
             {
                 T item;
                 this.items.TryGetValue(id, out item);
-                return null;
+                return item;
             }
         }
 
@@ -129,7 +129,7 @@ namespace SelneVex.Engine.Udp.Enhanced
             {
                 foreach (T item in this.items.Values)
                 {
-                    return null;
+                    return item;
                 }
                 return null;
             }

@@ -1,0 +1,59 @@
+namespace ConnectionEvents
+{
+    /// <summary>
+    /// The state a session handler keeps for one connection's channel.
+    /// </summary>
+    internal interface IChannelSelector
+    {
+    }
+}
+
+namespace ItemLookup
+{
+    /// <summary>
+    /// The owner a send target reports to.
+    /// </summary>
+    internal interface SendTargetBase
+    {
+    }
+}
+
+namespace SessionBase
+{
+    /// <summary>
+    /// A channel that can be asked whether it is busy.
+    /// </summary>
+    internal interface IBusyResponder
+    {
+    }
+}
+
+namespace UdpSessions
+{
+    /// <summary>
+    /// The manager of the reliable UDP sessions of a P2P channel.
+    /// </summary>
+    internal interface ReliableUdpManagerBase
+    {
+    }
+}
+
+namespace Monitoring
+{
+    /// <summary>
+    /// Reports the state of the client's connection to the server.
+    /// </summary>
+    internal interface ConnectionStatusReporter
+    {
+    }
+}
+
+namespace MessageSending
+{
+    /// <summary>
+    /// Watches the messages of the P2P channels.
+    /// </summary>
+    internal interface ChannelObserver
+    {
+    }
+}

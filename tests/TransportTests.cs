@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using ConnectionEvents;
+using Messages;
+using SelneVex;
+using Sinks;
+using Transport;
+using Xunit;
+
+namespace SelneVex.Tests
+{
+    /// <summary>
+    /// The server's binary transport, entered behind its licence checks: a connection is handed to
+    /// it the way its accept engine would, and messages travel in the framing of the header class.
+    /// </summary>
+    public class TransportTests
+    {
+        private class EchoController : ControllerBase
+        {
+            public bool CanProcess(int messageType) => messageType == 7;
+
+            public Message ProcessMessage(Message message)
+            {
+                return new Message(new LocalIdentity().EncryptPayload(message.GetHeader()), message.GetBody());
+            }
+        }
+
+        private static (PassThroughTlsHandler, NetworkStream) Connect()
+        {
+            PassThroughTlsHandler transport = new PassThroughTlsHandler();
+            transport.SetIdentity(new LocalIdentity());
+            transport.SetSessionHandler(new RoomConnector(new SendTargetAdapter(new Messaging.Routing.ProcessorResolver(new ControllerBase[] { new EchoController() })), new ChannelHandler(), true));
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TcpClient client = new TcpClient();
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            TcpClient accepted = listener.AcceptTcpClient();
+            listener.Stop();
+            transport.OnClientConnected(accepted.GetStream(), (IPEndPoint)accepted.Client.RemoteEndPoint);
+            client.ReceiveTimeout = 5000;
+            return (transport, client.GetStream());
+        }
+
+        private static Message Read(NetworkStream stream)
+        {
+            byte[] header = ReadExactly(stream, Messaging.Packets.MessagePacket.HeaderLength);
+            int bodyLength = BitConverter.ToInt32(header, 8);
+            byte[] whole = new byte[header.Length + bodyLength];
+            header.CopyTo(whole, 0);
+            ReadExactly(stream, bodyLength).CopyTo(whole, header.Length);
+            return Message.Parse(whole, 0);
+        }
+
+        private static byte[] ReadExactly(NetworkStream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            int read = 0;
+            while (read < count)
+            {
+                int n = stream.Read(buffer, read, count - read);
+                if (n == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                read += n;
+            }
+            return buffer;
+        }
+
+        [Fact]
+        public void ListeningIsRefusedWithoutLicence()
+        {
+            PassThroughTlsHandler transport = new PassThroughTlsHandler();
+            transport.SetPort(0);
+            Assert.ThrowsAny<Exception>(() => transport.Initialize());
+        }
+
+        [Fact]
+        public void FramedMessagesReachTheirControllerAndTheReplyComesBack()
+        {
+            (PassThroughTlsHandler transport, NetworkStream stream) = Connect();
+            LocalIdentity alice = new LocalIdentity("alice", ClientType.DotNET);
+            byte[] first = alice.CreateMessage<Routing.InviteRequestContract>("bob", 9, null).ToStream();
+            byte[] second = alice.CreateMessage<ESPlus.FileTransceiver.FoldTransferingNextFileInfo>("bob", 7, new ESPlus.FileTransceiver.FoldTransferingNextFileInfo { RelativeFilePath = "a/b.txt", FileLength = 12 }).ToStream();
+            byte[] both = new byte[first.Length + second.Length];
+            first.CopyTo(both, 0);
+            second.CopyTo(both, first.Length);
+            stream.Write(both, 0, 50);
+            stream.Flush();
+            System.Threading.Thread.Sleep(50);
+            stream.Write(both, 50, both.Length - 50);
+
+            Message reply = Read(stream);
+            Assert.Equal(7, reply.GetHeader().GetPriority());
+            Assert.Equal("alice", reply.GetHeader().GetReceiverName());
+            Assert.Equal("a/b.txt", new LocalIdentity().ReadMessage<ESPlus.FileTransceiver.FoldTransferingNextFileInfo>(reply).RelativeFilePath);
+            Assert.Equal(1, transport.ConnectionCount);
+        }
+
+        [Fact]
+        public void AHeaderOfAnotherProtocolClosesTheConnection()
+        {
+            (PassThroughTlsHandler transport, NetworkStream stream) = Connect();
+            byte[] bad = new LocalIdentity("alice", ClientType.DotNET).SendEmpty("bob", 7).ToStream();
+            bad[0] = 99;
+            stream.Write(bad, 0, bad.Length);
+            Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+            Assert.Equal(0, transport.ConnectionCount);
+        }
+    }
+}
