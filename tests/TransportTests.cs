@@ -81,9 +81,9 @@ namespace SelneVex.Tests
         public void FramedMessagesReachTheirControllerAndTheReplyComesBack()
         {
             (PassThroughTlsHandler transport, NetworkStream stream) = Connect();
-            LocalIdentity alice = new LocalIdentity("alice", ClientType.DotNET);
-            byte[] first = alice.CreateMessage<Routing.InviteRequestContract>("bob", 9, null).ToStream();
-            byte[] second = alice.CreateMessage<ESPlus.FileTransceiver.FoldTransferingNextFileInfo>("bob", 7, new ESPlus.FileTransceiver.FoldTransferingNextFileInfo { RelativeFilePath = "a/b.txt", FileLength = 12 }).ToStream();
+            LocalIdentity alice = new LocalIdentity(ClientType.DotNET);
+            byte[] first = alice.CreateMessage<Routing.InviteRequestContract>("alice", 9, null, "bob").ToStream();
+            byte[] second = alice.CreateMessage<ESPlus.FileTransceiver.FoldTransferingNextFileInfo>("alice", 7, new ESPlus.FileTransceiver.FoldTransferingNextFileInfo { RelativeFilePath = "a/b.txt", FileLength = 12 }).ToStream();
             byte[] both = new byte[first.Length + second.Length];
             first.CopyTo(both, 0);
             second.CopyTo(both, first.Length);
@@ -103,7 +103,7 @@ namespace SelneVex.Tests
         public void AHeaderOfAnotherProtocolClosesTheConnection()
         {
             (PassThroughTlsHandler transport, NetworkStream stream) = Connect();
-            byte[] bad = new LocalIdentity("alice", ClientType.DotNET).SendEmpty("bob", 7).ToStream();
+            byte[] bad = new LocalIdentity(ClientType.DotNET).SendEmpty("alice", 7).ToStream();
             bad[0] = 99;
             stream.Write(bad, 0, bad.Length);
             Assert.Equal(0, stream.Read(new byte[1], 0, 1));

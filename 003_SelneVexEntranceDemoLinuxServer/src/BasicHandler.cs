@@ -11,7 +11,7 @@ namespace SelneVex.EntranceDemo.Linux.Server
             return "";
         }
 
-        public bool VerifyUser(string systemToken, string userID, string password, out string failureCause)
+        public bool VerifyUser(ClientType clientType, string systemToken, string userID, string password, out string failureCause)
         {
             failureCause = "";
 

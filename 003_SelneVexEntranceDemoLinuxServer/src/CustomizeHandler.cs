@@ -8,7 +8,7 @@ namespace SelneVex.EntranceDemo.Linux.Server
 {
     public class CustomizeHandler : ICustomizeHandler
     {
-        public void HandleInformation(String sourceUserID, Int32 informationType, Byte[] info)
+        public void HandleInformation(String sourceUserID, SelneVex.ClientType clientType, Int32 informationType, Byte[] info)
         {
             //收到消息，这些消息是由客户端传递过来的用户自定义消息
             string json = Encoding.UTF8.GetString(info);
@@ -39,7 +39,7 @@ namespace SelneVex.EntranceDemo.Linux.Server
         }
 
 
-        public Byte[] HandleQuery(String sourceUserID, Int32 informationType, Byte[] info)
+        public Byte[] HandleQuery(String sourceUserID, SelneVex.ClientType clientType, Int32 informationType, Byte[] info)
         {
             if (informationType == 4)
             {

@@ -42,7 +42,7 @@ namespace Telrorix.Demos.VideoChat.Server.NetCore
             
         }
 
-        private void RapidServerEngine_MessageReceived(string sourceUserID, int informationType, byte[] info, string tag)
+        private void RapidServerEngine_MessageReceived(string sourceUserID, SelneVex.ClientType clientType, int informationType, byte[] info, string tag)
         {
             // Only the sender and numeric type are printed; the payload bytes and tag are never
             // read.

@@ -8,7 +8,7 @@ using System;
 
 using Messaging.Sending;
 
-using ChannelMessage = Messages.ChannelMessage;
+using ChannelMessage = Messages.Message;
 
 /// <summary>
 /// Every forward goes through the target with this owner's ID; exceptions are logged at high level

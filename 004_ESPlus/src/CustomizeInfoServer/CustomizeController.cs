@@ -20,7 +20,7 @@ using ResourceCipher;
 using Responses;
 using Routing;
 using Sinks;
-using Throttling;
+using ResponseQueue2;
 using WorkDispatch;
 
 namespace CustomizeInfoServer
@@ -183,6 +183,7 @@ namespace CustomizeInfoServer
             // Must run after MessageWindow and MessageTimeout are set, since the response queue
             // copies them at construction.
             this.responseQueue = new ResponseQueue(this.messageWindow, this.messageTimeout);
+            this.informationService = new InformationService();
             this.userManager.UserDisconnected += this.OnUserDisconnected;
 
             // Only in task-queue mode is a worker pool created; otherwise messageQueue stays null
@@ -225,7 +226,7 @@ namespace CustomizeInfoServer
             bool flag = message.GetHeader().GetPriority() == messageTypeRoom.InformationBySend || message.GetHeader().GetPriority() == messageTypeRoom.InformationByPost;
             if (flag)
             {
-                BinaryInformationContract binaryInformationContract = messageFactory.ParseContract<BinaryInformationContract>(message);
+                BinaryInformationContract binaryInformationContract = messageFactory.ReadMessage<BinaryInformationContract>(message);
                 this.customizeHandler.HandleInformation(message.GetHeader().GetPayloadText(), message.GetHeader().GetClientType(), binaryInformationContract.InformationType, binaryInformationContract.Content);
                 return;
             }
@@ -236,7 +237,7 @@ namespace CustomizeInfoServer
                 || message.GetHeader().GetPriority() == messageTypeRoom.BlobByRapidEngineToSpecialDevice;
             if (flag2)
             {
-                BlobFragmentContract fragment = messageFactory.ParseContract<BlobFragmentContract>(message);
+                BlobFragmentContract fragment = messageFactory.ReadMessage<BlobFragmentContract>(message);
                 // AppendFragment returns null until the last fragment of a blob arrives; only then
                 // is the assembled information handled.
                 Information info = this.informationService.AppendFragment(message.GetHeader().GetPayloadText(), message.GetHeader().GetReceiverName(), fragment);
@@ -266,7 +267,7 @@ namespace CustomizeInfoServer
             #region 大容量信息查询
             if (message.GetHeader().GetPriority() == messageTypeRoom.BlobQuery)
             {
-                BlobFragmentContract fragment = messageFactory.ParseContract<BlobFragmentContract>(message);
+                BlobFragmentContract fragment = messageFactory.ReadMessage<BlobFragmentContract>(message);
                 // Blob queries are reassembled keyed by sender name, unlike the other blob types
                 // above, which key by payload text.
                 Information info = this.informationService.AppendFragment(message.GetHeader().GetSenderName(), message.GetHeader().GetReceiverName(), fragment);
@@ -291,12 +292,12 @@ namespace CustomizeInfoServer
             {
                 // The Ack is sent before the handler runs, so the sender is released even if
                 // handling later fails or is slow.
-                IClientMessage ackHeader = messageFactory.CreateReplyHeader(message.GetHeader());
+                IClientMessage ackHeader = messageFactory.EncryptPayload(message.GetHeader());
                 ackHeader.SetPriority(messageTypeRoom.Ack);
                 ServerMessage ackMessage = messageFactory.CreateMessage<InviteRequestContract>(ackHeader, null);
                 this.messageSender.SendMessage(true, ackMessage, message.GetSourceClientType(), ActionTypeOnChannelIsBusy.Continue);
 
-                BinaryInformationContract binaryInformationContract = messageFactory.ParseContract<BinaryInformationContract>(message);
+                BinaryInformationContract binaryInformationContract = messageFactory.ReadMessage<BinaryInformationContract>(message);
                 this.customizeHandler.HandleInformation(message.GetHeader().GetPayloadText(), message.GetHeader().GetClientType(), binaryInformationContract.InformationType, binaryInformationContract.Content);
                 return;
             }
@@ -308,9 +309,9 @@ namespace CustomizeInfoServer
                 return;
             }
 
-            IClientMessage responseHeader = messageFactory.CreateReplyHeader(message.GetHeader());
+            IClientMessage responseHeader = messageFactory.EncryptPayload(message.GetHeader());
             responseHeader.SetPriority(messageTypeRoom.Response);
-            BinaryInformationContract requestContract = messageFactory.ParseContract<BinaryInformationContract>(message);
+            BinaryInformationContract requestContract = messageFactory.ReadMessage<BinaryInformationContract>(message);
             BinaryInformationContract contract = null;
             // The reply is sent in finally, so the requester always gets a Response even when the
             // handler throws; in that case the contract is null and the exception still propagates
@@ -509,7 +510,7 @@ namespace CustomizeInfoServer
                     bool flag3 = flag2;
                     if (!flag3)
                     {
-                        BinaryInformationContract binaryInformationContract = messageFactory.ParseContract<BinaryInformationContract>(message);
+                        BinaryInformationContract binaryInformationContract = messageFactory.ReadMessage<BinaryInformationContract>(message);
                         Information arg = new Information(message.GetHeader().GetPayloadText(), message.GetHeader().GetReceiverName(), binaryInformationContract.InformationType, binaryInformationContract.Content);
                         bool flag4 = this.transmitFailed != null;
                         if (flag4)
@@ -624,7 +625,7 @@ namespace CustomizeInfoServer
             ServerMessage message = messageFactory.CreateMessage<BinaryInformationContract>(StringTable.Get(2232), messageTypeRoom.Request, new BinaryInformationContract(informationType, content), loginId);
             this.messageSender.SendMessage(false, message, new ClientType?(clientType), ActionTypeOnChannelIsBusy.Continue);
             ServerMessage response = this.responseQueue.PickupResponse(messageTypeRoom.Response, message.GetHeader().MessageID);
-            BinaryInformationContract binaryInformationContract = messageFactory.ParseContract<BinaryInformationContract>(response);
+            BinaryInformationContract binaryInformationContract = messageFactory.ReadMessage<BinaryInformationContract>(response);
             // A response without a contract is reported as a handling failure for that user and
             // information type.
             bool flag2 = binaryInformationContract == null;
@@ -669,7 +670,7 @@ namespace CustomizeInfoServer
             bool flag = error == null;
             if (flag)
             {
-                BinaryInformationContract binaryInformationContract = messageFactory.ParseContract<BinaryInformationContract>(response);
+                BinaryInformationContract binaryInformationContract = messageFactory.ReadMessage<BinaryInformationContract>(response);
                 bool flag2 = binaryInformationContract == null;
                 if (flag2)
                 {
@@ -701,7 +702,7 @@ namespace CustomizeInfoServer
             // Asks only the first device in the user's device list for its time.
             messageSender.SendMessage(false, message, userData.DeviceTypeList[0], ActionTypeOnChannelIsBusy.Continue);
             ServerMessage response = responseQueue.PickupResponse(messageTypeRoom.GetClientTimeResponse, message.GetHeader().MessageID);
-            ResGetTimeContract resGetTimeContract = messageFactory.ParseContract<ResGetTimeContract>(response);
+            ResGetTimeContract resGetTimeContract = messageFactory.ReadMessage<ResGetTimeContract>(response);
             // Throws if the parsed contract is null.
             return resGetTimeContract.Time;
         }

@@ -31,6 +31,14 @@ namespace ESPlus
         }
 
         /// <summary>
+        /// Sets the longest user ID a header carries, which sets the header's layout.
+        /// </summary>
+        public static void SetMaxLengthOfUserID(byte maxLength)
+        {
+            Messaging.Packets.MessagePacket.ComputeLayout(maxLength);
+        }
+
+        /// <summary>
         /// Keeps the licensed user and password for the licence checks.
         /// </summary>
         public static void SetAuthorizedUser(string user, string password)

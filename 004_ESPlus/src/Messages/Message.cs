@@ -19,6 +19,7 @@ namespace Messages
     {
         private IClientMessage header;
         private byte[] body;
+        private System.Net.IPEndPoint remoteEndPoint;
 
         public Message(IClientMessage header, byte[] body)
         {
@@ -35,6 +36,19 @@ namespace Messages
         public byte[] GetBody()
         {
             return this.body;
+        }
+
+        /// <summary>
+        /// The address of the connection a received message came from.
+        /// </summary>
+        public System.Net.IPEndPoint GetRemoteEndPoint()
+        {
+            return this.remoteEndPoint;
+        }
+
+        public void SetRemoteEndPoint(System.Net.IPEndPoint endPoint)
+        {
+            this.remoteEndPoint = endPoint;
         }
 
         /// <summary>

@@ -33,6 +33,7 @@ namespace SecureSocketServer
         }
 
         public ChannelStatus Status { get; set; }
+        public SelneVex.ClientType ClientType { get; set; }
         public DateTime LastActiveTime { get; set; }
 
         public Stream GetStream() => this.stream;

@@ -43,6 +43,8 @@ namespace SecureSocketServer
 
         public event CbGeneric<IPEndPoint> SomeOneConnected;
         public event CbGeneric<IPEndPoint, DisconnectedType> SomeOneDisconnected;
+        public event CbGeneric<IPEndPoint, string, ClientType> ConnectionBound;
+        public event CbGeneric<IPEndPoint> SomeOneActivated;
 
         public abstract ChannelInfo GetReceiveMode();
         public abstract void SetOwner(SerializationBase.IRequestSender sender);
@@ -196,10 +198,14 @@ namespace SecureSocketServer
 
         /// <summary>
         /// A message passes only if the channel manager lets it through in the connection's state;
-        /// the session handler's reply, if any, goes back on the same connection.
+        /// the session handler's reply, if any, goes back on the same connection. The message
+        /// keeps the address it came from.
         /// </summary>
         internal void HandleMessage(IConnection session, Message message)
         {
+            message.SetRemoteEndPoint(session.GetRemoteEndPoint());
+            session.ClientType = message.GetHeader().GetClientType();
+            this.SomeOneActivated?.Invoke(session.GetRemoteEndPoint());
             if (this.channelManager != null && !this.channelManager.AllowConnection(session.GetRemoteEndPoint(), session.Status, message))
             {
                 return;
@@ -211,12 +217,16 @@ namespace SecureSocketServer
             }
         }
 
-        public void AddUserEndPoint(IPEndPoint endPoint, string userID)
+        /// <summary>
+        /// A device has logged on over this connection: its channel is bound to the login ID.
+        /// </summary>
+        public void AddUserEndPoint(IPEndPoint endPoint, string loginID)
         {
             IConnection session;
             if (this.sessions.TryGetValue(endPoint, out session))
             {
                 session.Status = ChannelStatus.Bound;
+                this.ConnectionBound?.Invoke(endPoint, loginID, session.ClientType);
             }
         }
 
@@ -281,6 +291,7 @@ namespace SecureSocketServer
     internal interface IConnection
     {
         ChannelStatus Status { get; set; }
+        ClientType ClientType { get; set; }
         DateTime LastActiveTime { get; set; }
         IPEndPoint GetRemoteEndPoint();
         bool IsClosed();

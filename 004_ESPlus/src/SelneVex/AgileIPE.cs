@@ -16,6 +16,22 @@ namespace SelneVex
 
         private IPEndPoint endPoint;
 
+        public AgileIPE()
+        {
+        }
+
+        public AgileIPE(string ip, int port)
+        {
+            this.IPAddress = ip;
+            this.port = port;
+        }
+
+        public AgileIPE(IPEndPoint endPoint)
+            : this(endPoint.Address.ToString(), endPoint.Port)
+        {
+            this.endPoint = endPoint;
+        }
+
         public string IPAddress
         {
             get

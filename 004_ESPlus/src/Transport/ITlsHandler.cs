@@ -14,6 +14,8 @@ namespace Transport
     {
         event CbGeneric<IPEndPoint> SomeOneConnected;
         event CbGeneric<IPEndPoint, DisconnectedType> SomeOneDisconnected;
+        event CbGeneric<IPEndPoint, string, SelneVex.ClientType> ConnectionBound;
+        event CbGeneric<IPEndPoint> SomeOneActivated;
 
         int Port { get; }
         int ConnectionCount { get; }

@@ -7,29 +7,23 @@ using SelneVex;
 namespace Transport
 {
     /// <summary>
-    /// Builds and reads the messages of one side: the server, or a client logged on under a login
-    /// ID. Contracts travel as the message body, written by the compact serializer; an empty body
-    /// stands for no contract.
+    /// Builds and reads the messages of one side, the server or a client device: their headers
+    /// carry its client type. A message left without receiver goes to the server. Contracts travel
+    /// as the message body, written by the compact serializer; an empty body stands for no
+    /// contract.
     /// </summary>
     internal class LocalIdentity : Messaging.Requests.MessageSenderBase
     {
-        private string loginID;
         private ClientType clientType;
 
         public LocalIdentity()
-            : this(ResourceCipher.StringTable.Get(2232), ClientType.ServerSide)
+            : this(ClientType.ServerSide)
         {
         }
 
-        public LocalIdentity(string loginID, ClientType clientType)
+        public LocalIdentity(ClientType clientType)
         {
-            this.loginID = loginID;
             this.clientType = clientType;
-        }
-
-        public string LoginID
-        {
-            get { return this.loginID; }
         }
 
         public override ChannelInfo CurrentState()
@@ -50,24 +44,24 @@ namespace Transport
             return new Message(request, bytes);
         }
 
-        public override Message CreateMessage<TBody>(string targetID, int messageType, TBody body, string tag, int fragmentSize)
+        public override Message CreateMessage<TBody>(string sourceID, int messageType, TBody body, string receiverID, int fragmentSize)
         {
-            return this.SendRequest<TBody>(this.loginID, messageType, body, targetID);
+            return this.SendRequest<TBody>(sourceID, messageType, body, receiverID);
         }
 
-        public override Message CreateMessage<TBody>(string targetID, int messageType, TBody body, string tag)
+        public override Message CreateMessage<TBody>(string sourceID, int messageType, TBody body, string receiverID)
         {
-            return this.SendRequest<TBody>(this.loginID, messageType, body, targetID);
+            return this.SendRequest<TBody>(sourceID, messageType, body, receiverID);
         }
 
-        public override Message CreateMessage<TBody>(string targetID, int messageType, TBody body)
+        public override Message CreateMessage<TBody>(string sourceID, int messageType, TBody body)
         {
-            return this.SendRequest<TBody>(this.loginID, messageType, body, targetID);
+            return this.SendRequest<TBody>(sourceID, messageType, body);
         }
 
-        public override Message SendEmpty(string targetID, int messageType)
+        public override Message SendEmpty(string sourceID, int messageType)
         {
-            return this.SendRequest<object>(this.loginID, messageType, null, targetID);
+            return this.SendRequest(sourceID, messageType);
         }
 
         public override TBody ReadMessage<TBody>(Message message)

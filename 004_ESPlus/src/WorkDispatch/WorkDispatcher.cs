@@ -3,14 +3,14 @@ using ESBasic.Threading.Engines;
 
 namespace WorkDispatch
 {
-    internal class WorkDispatcher : ESBasic.Threading.Engines.IWorkProcesser<Messages.WorkItem>
+    internal class WorkDispatcher : ESBasic.Threading.Engines.IWorkProcesser<Messages.Message>
     {
-        private ESBasic.Threading.Engines.WorkerEngine<Messages.WorkItem> workerEngine;
-        private ESBasic.CbGeneric<Messages.WorkItem> processHandler;
+        private ESBasic.Threading.Engines.WorkerEngine<Messages.Message> workerEngine;
+        private ESBasic.CbGeneric<Messages.Message> processHandler;
 
-        public WorkDispatcher(int workThreadCount, CbGeneric<Messages.WorkItem> process)
+        public WorkDispatcher(int workThreadCount, CbGeneric<Messages.Message> process)
         {
-            this.workerEngine = new WorkerEngine<Messages.WorkItem>();
+            this.workerEngine = new WorkerEngine<Messages.Message>();
             this.processHandler = process;
             this.workerEngine.WorkerThreadCount = workThreadCount;
             // The engine calls Process on this instance from its worker threads, so the handler
@@ -22,12 +22,12 @@ namespace WorkDispatch
             this.workerEngine.Start();
         }
 
-        public void Process(Messages.WorkItem task)
+        public void Process(Messages.Message task)
         {
             this.processHandler(task);
         }
 
-        public void Enqueue(Messages.WorkItem task)
+        public void Enqueue(Messages.Message task)
         {
             this.workerEngine.AddWork(task);
         }

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using SelneVex;
+using Transport;
+using WorkDispatch;
 
 namespace ESPlus.Advanced
 {
@@ -56,5 +58,18 @@ namespace ESPlus.Advanced
         /// connections open.
         /// </summary>
         public int TcpExpiredSpanInSecs { get; set; }
+
+        /// <summary>
+        /// The recorder of handled information, once the engine has started with diagnostics on.
+        /// </summary>
+        public IDiagnosticsViewer DiagnosticsViewer { get; private set; }
+
+        /// <summary>
+        /// Ties the settings to the running engine's parts.
+        /// </summary>
+        public void Bind(ITlsHandler transport, IDiagnosticsViewer monitor, WorkDispatcher messageQueue)
+        {
+            this.DiagnosticsViewer = monitor;
+        }
     }
 }

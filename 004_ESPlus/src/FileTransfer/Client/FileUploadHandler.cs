@@ -40,10 +40,10 @@ namespace Messaging.Requests
         public abstract Channels.ChannelInfo CurrentState();
         public abstract TBody ReadMessage<TBody>(Messages.Message message) where TBody : class, new();
         public abstract Messages.Message CreateMessage<TBody>(Messaging.Protocol.IClientMessage request, TBody body) where TBody : class;
-        public abstract Messages.Message CreateMessage<TBody>(string targetID, int messageType, TBody body, string tag, int fragmentSize) where TBody : class;
-        public abstract Messages.Message CreateMessage<TBody>(string targetID, int messageType, TBody body, string tag) where TBody : class;
-        public abstract Messages.Message CreateMessage<TBody>(string targetID, int messageType, TBody body) where TBody : class;
-        public abstract Messages.Message SendEmpty(string targetID, int messageType);
+        public abstract Messages.Message CreateMessage<TBody>(string sourceID, int messageType, TBody body, string receiverID, int fragmentSize) where TBody : class;
+        public abstract Messages.Message CreateMessage<TBody>(string sourceID, int messageType, TBody body, string receiverID) where TBody : class;
+        public abstract Messages.Message CreateMessage<TBody>(string sourceID, int messageType, TBody body) where TBody : class;
+        public abstract Messages.Message SendEmpty(string sourceID, int messageType);
         public abstract Messaging.Protocol.IClientMessage EncryptPayload(Messaging.Protocol.IClientMessage message);
         /// <summary>
         /// All the overloads below end here, and each supplies its own sequence number.

@@ -12,6 +12,16 @@ namespace ESPlus.Application.Basic
         /// Backing field for UserBeKickedOut, the ID of the user to be kicked out.
         /// </summary>
         private string userID;
+
+        public KickOutContract()
+        {
+        }
+
+        public KickOutContract(string userID)
+        {
+            this.userID = userID;
+        }
+
         /// <summary>
         /// 被踢的人
         /// </summary>
@@ -79,6 +89,11 @@ namespace ESPlus.Application.Basic
     public class ResUsersContract 
     {
         private System.Collections.Generic.List<string> userIDList;
+
+        public ResUsersContract()
+        {
+        }
+
         /// <summary>
         /// The list passed in is stored as given, not copied. Later changes by the caller show
         /// through UserList, and a null argument leaves UserList null.

@@ -46,6 +46,19 @@ namespace ESPlus.Application.Basic
         private bool useAsP2PServer;
         private bool groupRelationEnabled;
 
+        public LogonFullResponse()
+        {
+        }
+
+        public LogonFullResponse(LogonResult result, string failureCause, bool p2pEnabled, bool groupRelationEnabled, bool useAsP2PServer)
+        {
+            this.logonResult = result;
+            this.failureCause = failureCause;
+            this.p2pEnabled = p2pEnabled;
+            this.groupRelationEnabled = groupRelationEnabled;
+            this.useAsP2PServer = useAsP2PServer;
+        }
+
         public bool P2PEnabled
         {
             get

@@ -7,6 +7,15 @@ namespace ESPlus.Application.Contacts
         /// </summary>
         private string groupID;
 
+        public GroupContract()
+        {
+        }
+
+        public GroupContract(string groupID)
+        {
+            this.groupID = groupID;
+        }
+
         public string GroupID
         {
             get { return groupID; }

@@ -16,6 +16,10 @@ namespace ESPlus.Application.Contacts
             set { users = value; }
         }
 
+        public ResContactsContract()
+        {
+        }
+
         public ResContactsContract(List<string> users)
         {
             this.users = users;
