@@ -19,11 +19,13 @@ namespace ChannelActions
         private ChannelHandler channelHandler;
         private ITlsHandler engine;
         private INotifier notifier;
+        private bool isConnected;
 
         public void SetUserManager(IUserManager manager) { this.userManager = manager; }
         public void SetChannelHandler(ChannelHandler handler) { this.channelHandler = handler; }
         public void SetEngine(ITlsHandler tlsHandler) { this.engine = tlsHandler; }
         public void SetNotifier(INotifier value) { this.notifier = value; }
+        public void SetIsConnected(bool connected) { this.isConnected = connected; }
 
         protected abstract void Forward(Message message, string destUserID, ClientType clientType, bool flag, ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy);
         protected abstract bool TryForward(Message message, string destUserID, bool flag, ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy);
@@ -73,6 +75,17 @@ namespace ChannelActions
         public bool SendToClient(bool post, Message message, ClientType clientType, ActionTypeOnChannelIsBusy action)
         {
             return this.SendMessage(post, message, clientType, action);
+        }
+
+        public bool QueueMessage(Message message, string destLoginID, string tag, int number, bool flag)
+        {
+            ClientType? clientType;
+            string destUserID = MSideHelper.ParseLoginID(destLoginID, out clientType);
+            if (this.userManager.GetUserData(destUserID) == null)
+            {
+                return this.TryForwardTo(message, destLoginID, tag, number, flag);
+            }
+            return this.SendMessage(true, message, clientType, ActionTypeOnChannelIsBusy.Continue);
         }
     }
 }

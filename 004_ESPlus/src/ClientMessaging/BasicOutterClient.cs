@@ -187,16 +187,16 @@ namespace ClientMessaging
 
             // The ping ack is collected from the response manager by the outgoing message ID, so
             // the round trip is matched to this request rather than to any other ping answer.
-            var response = channel.GetResponseManager().PickupResponse(messageTypeRoom.PingAck, request.GetHeader().MessageID);
+            var response = channel.GetResponseQueue().PickupResponse(messageTypeRoom.PingAck, request.GetHeader().MessageID);
             TimeSpan elapsed = DateTime.Now - start;
             return (int)elapsed.TotalMilliseconds;
         }
 
         public IPEndPoint GetMyIPE()
         {
-            var request = contractFactory.CreateMessage(userID, messageTypeRoom.GetMyIPE);
+            var request = contractFactory.SendEmpty(userID, messageTypeRoom.GetMyIPE);
             var response = channel.Query(request, messageTypeRoom.GetMyIPE);
-            var contract = contractFactory.ParseBody<UserIpeResContract>(response);
+            var contract = contractFactory.ReadMessage<UserIpeResContract>(response);
             // Trim removes surrounding whitespace that IPAddress.Parse would reject; unlike
             // GetUserIPE there is no null check here.
             IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(contract.IP.Trim()), contract.Port);
@@ -205,9 +205,9 @@ namespace ClientMessaging
 
         public List<ClientType> GetMyOnlineDevice()
         {
-            var request = contractFactory.CreateMessage(userID, messageTypeRoom.GetMyOnlineDevice);
+            var request = contractFactory.SendEmpty(userID, messageTypeRoom.GetMyOnlineDevice);
             var response = channel.Query(request, messageTypeRoom.GetMyOnlineDevice);
-            var types = contractFactory.ParseBody<List<int>>(response);
+            var types = contractFactory.ReadMessage<List<int>>(response);
             List<ClientType> devices = new List<ClientType>();
             foreach (int type in types)
             {
@@ -223,7 +223,7 @@ namespace ClientMessaging
         {
             var request = contractFactory.CreateMessage<QueryIPEContract>(userID, messageTypeRoom.GetUserIPE, new QueryIPEContract(destUserID));
             var response = channel.Query(request, messageTypeRoom.GetUserIPE);
-            var contract = contractFactory.ParseBody<UserIpeResContract>(response);
+            var contract = contractFactory.ReadMessage<UserIpeResContract>(response);
             // A null IP means the target user has no known endpoint, so null is returned instead
             // of throwing from IPAddress.Parse.
             if (contract.IP == null)
@@ -237,9 +237,9 @@ namespace ClientMessaging
 
         public List<string> GetAllOnlineUsers()
         {
-            var request = contractFactory.CreateMessage(userID, messageTypeRoom.GetAllOnlineUsers);
+            var request = contractFactory.SendEmpty(userID, messageTypeRoom.GetAllOnlineUsers);
             var response = channel.Query(request, messageTypeRoom.GetAllOnlineUsers);
-            var contract = contractFactory.ParseBody<ResUsersContract>(response);
+            var contract = contractFactory.ReadMessage<ResUsersContract>(response);
             return contract.UserList;
         }
 
@@ -248,7 +248,7 @@ namespace ClientMessaging
             QueryOnlineContract query = new QueryOnlineContract(destUserID);
             var request = contractFactory.CreateMessage<QueryOnlineContract>(userID, messageTypeRoom.QueryOnline, query);
             var response = channel.Query(request, messageTypeRoom.QueryOnline);
-            var contract = contractFactory.ParseBody<ResOnlineContract>(response);
+            var contract = contractFactory.ReadMessage<ResOnlineContract>(response);
             bool online = contract.Online;
             return online;
         }
@@ -263,18 +263,18 @@ namespace ClientMessaging
 
             var request = contractFactory.CreateMessage<List<string>>(userID, messageTypeRoom.QueryOnlines, userIDs);
             var response = channel.Query(request, messageTypeRoom.QueryOnlines);
-            var result = contractFactory.ParseBody<Dictionary<string, bool>>(response);
+            var result = contractFactory.ReadMessage<Dictionary<string, bool>>(response);
             return result;
         }
 
-        public LogonFullResponse Logon(string logonPassword, string systemToken)
+        public LogonFullResponse Logon(string systemToken, string logonPassword)
         {
             // The logon request carries the shared credential token alongside the password and
             // system token.
             ReqLogonContract contract = new ReqLogonContract(systemToken, logonPassword, CredentialProvider.GetInstance().Token);
             var request = contractFactory.CreateMessage<ReqLogonContract>(userID, messageTypeRoom.Logon, contract);
             var response = channel.Query(request, messageTypeRoom.Logon);
-            var result = contractFactory.ParseBody<ResLogonContract>(response);
+            var result = contractFactory.ReadMessage<ResLogonContract>(response);
 
             // Relies on an assignment conversion from ResLogonContract to LogonFullResponse.
             LogonFullResponse fullResponse = result;
@@ -291,7 +291,7 @@ namespace ClientMessaging
 
             var request = contractFactory.CreateMessage<QueryBeforeLoginContract>(userID, messageTypeRoom.QueryBeforeLogin, contract);
             var response = channel.Query(request, messageTypeRoom.QueryBeforeLogin);
-            var result = contractFactory.ParseBody<ResQueryBeforeLoginContract>(response);
+            var result = contractFactory.ReadMessage<ResQueryBeforeLoginContract>(response);
 
             string answer = result.Response;
             return answer;

@@ -22,7 +22,7 @@ namespace ContactMessageRouting
     /// </summary>
     internal class RoomDispatcher : ControllerBase
     {
-        private InformationService informationService;
+        private InformationService informationService = new InformationService();
         private ContactsMessageTypeRoom messageTypeRoom;
         private ContractFactory messageParser;
         private PassiveContactsHandler clientNotifier;
@@ -32,12 +32,12 @@ namespace ContactMessageRouting
             messageTypeRoom = a;
         }
 
-        public void SetMessageParser(ContractFactory a)
+        public void SetLocalIdentity(ContractFactory a)
         {
             messageParser = a;
         }
 
-        public void SetClientNotifier(PassiveContactsHandler a)
+        public void SetContactsOutter(PassiveContactsHandler a)
         {
             clientNotifier = a;
         }
@@ -50,9 +50,9 @@ namespace ContactMessageRouting
             return messageTypeRoom.Contains(a);
         }
 
-        public NetMessage ProcessMessage(NetMessage message)
+        public Message ProcessMessage(Message message)
         {
-            NetMessage result = null;
+            Message result = null;
             bool connectedType;
             ESPlus.Application.Contacts.UserContract connectedContract;
             bool broadcastByServer;
@@ -64,7 +64,7 @@ namespace ContactMessageRouting
 
             // The type checks run in a fixed order, and each matching branch returns at once. A
             // message therefore raises at most one event.
-            if (message.GetPacket().GetMessageType() == messageTypeRoom.ContactsOfflineNotify)
+            if (message.GetHeader().GetPriority() == messageTypeRoom.ContactsOfflineNotify)
             {
                 offlineType = true;
             }
@@ -83,7 +83,7 @@ namespace ContactMessageRouting
                 return result;
             }
 
-            if (message.GetPacket().GetMessageType() == messageTypeRoom.ContactsConnectedNotify)
+            if (message.GetHeader().GetPriority() == messageTypeRoom.ContactsConnectedNotify)
             {
                 connectedType = true;
             }
@@ -101,7 +101,7 @@ namespace ContactMessageRouting
                 return result;
             }
 
-            if (message.GetPacket().GetMessageType() == messageTypeRoom.BroadcastByServer)
+            if (message.GetHeader().GetPriority() == messageTypeRoom.BroadcastByServer)
             {
                 broadcastByServer = true;
             }
@@ -118,22 +118,22 @@ namespace ContactMessageRouting
                 string broadcasterID;
                 // A broadcast whose sender ID equals this table string is raised with a null
                 // broadcaster.
-                if (message.GetPacket().GetUserID() == ResourceCipher.StringTable.GetString(2232))
+                if (message.GetHeader().GetUserID() == ResourceCipher.StringTable.GetString(2232))
                 {
                     broadcasterID = null;
                 }
                 else
                 {
-                    broadcasterID = message.GetPacket().GetUserID();
+                    broadcasterID = message.GetHeader().GetUserID();
                 }
                 clientNotifier.RaiseBroadcastReceived(broadcasterID,
-                    message.GetPacket().GetClientType(), broadcastContractByserver.GroupID, broadcastContractByserver.InformationType, broadcastContractByserver.Content, broadcastContractByserver.Tag);
+                    message.GetHeader().GetClientType(), broadcastContractByserver.GroupID, broadcastContractByserver.InformationType, broadcastContractByserver.Content, broadcastContractByserver.Tag);
 
                 return result;
             }
 
 
-            if (message.GetPacket().GetMessageType() == messageTypeRoom.BroadcastBlob)
+            if (message.GetHeader().GetPriority() == messageTypeRoom.BroadcastBlob)
             {
                 broadcastBlob = true;
             }
@@ -147,18 +147,18 @@ namespace ContactMessageRouting
                 bfc = messageParser.ReadMessage<ESPlus.Application.BlobFragmentContract>(message);
                 // The sender ID and destination ID from the packet go to the information service
                 // along with the fragment.
-                ESPlus.Application.Information information = informationService.ReceiveBlobFragment(message.GetPacket().GetUserID(),
-                    message.GetPacket().GetDestUserID(), bfc);
+                ESPlus.Application.Information information = informationService.AppendFragment(message.GetHeader().GetUserID(),
+                    message.GetHeader().GetDestUserID(), bfc);
 
                 string senderID;
                 // Fragments sent by a server user are reported with a null source.
-                if (SelneVex.NetServer.IsServerUser(message.GetPacket().GetUserID()))
+                if (SelneVex.NetServer.IsServerUser(message.GetHeader().GetUserID()))
                 {
                     senderID = null;
                 }
                 else
                 {
-                    senderID = message.GetPacket().GetUserID();
+                    senderID = message.GetHeader().GetUserID();
                 }
                 sourceID = senderID;
                 // When no information comes back, no event is raised. Control then falls through
@@ -168,7 +168,7 @@ namespace ContactMessageRouting
                     // The content is read as a BlobAndTagContract starting at offset 0. Its
                     // Message and Tag become the broadcast payload.
                     ESPlus.Application.BlobAndTagContract batContract = ESPlus.Serialization.CompactPropertySerializer.Default.Deserialize<ESPlus.Application.BlobAndTagContract>(information.Content, 0);
-                    clientNotifier.RaiseBroadcastReceived(sourceID, message.GetPacket().GetClientType(), information.DestID, information.InformationType, batContract.Message, batContract.Tag);
+                    clientNotifier.RaiseBroadcastReceived(sourceID, message.GetHeader().GetClientType(), information.DestID, information.InformationType, batContract.Message, batContract.Tag);
 
                     return result;
                 }

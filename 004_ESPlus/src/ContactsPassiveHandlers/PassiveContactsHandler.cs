@@ -54,7 +54,7 @@ namespace ContactsPassiveHandlers
             this.interPeerService = factory;
         }
 
-        public void SetMessageChannel(MessageChannel channel)
+        public void SetChannel(MessageChannel channel)
         {
             this.client = channel;
         }
@@ -131,10 +131,10 @@ namespace ContactsPassiveHandlers
             var contract = new ReqContactsContract(showIsBusy, groupID);
 
             var peerService = this.interPeerService;
-            var sentData = peerService.PeerPackData(this.serverToken, this.contactsMessageTypeRoom.GetContracts, contract);
+            var sentData = peerService.CreateMessage(this.serverToken, this.contactsMessageTypeRoom.GetContracts, contract);
             // Blocks until the server answers under the same message type.
-            var receivedData = this.client.SendAndReceive(sentData, this.contactsMessageTypeRoom.GetContracts);
-            var resContract = peerService.PeerUnpackData<ResContactsContract>(receivedData);
+            var receivedData = this.client.Query(sentData, this.contactsMessageTypeRoom.GetContracts);
+            var resContract = peerService.ReadMessage<ResContactsContract>(receivedData);
 
             return resContract.UserList;
         }
@@ -143,16 +143,16 @@ namespace ContactsPassiveHandlers
         {
             // The group ID decides which server the request is routed to.
             var token = SelneVex.NetServer.GetServerTokenFromGroupID(groupID);
-            var sentData = this.interPeerService.PeerPackData(this.serverToken, this.contactsMessageTypeRoom.GetGroupMembers, new GroupContract(groupID), token);
-            var receivedData = this.client.SendAndReceive(sentData, this.contactsMessageTypeRoom.GetGroupMembers);
-            return this.interPeerService.PeerUnpackData<GroupmatesContract>(receivedData);
+            var sentData = this.interPeerService.CreateMessage(this.serverToken, this.contactsMessageTypeRoom.GetGroupMembers, new GroupContract(groupID), token);
+            var receivedData = this.client.Query(sentData, this.contactsMessageTypeRoom.GetGroupMembers);
+            return this.interPeerService.ReadMessage<GroupmatesContract>(receivedData);
         }
 
         public void Broadcast(string groupID, int type, byte[] data, string requestID, ActionTypeOnChannelIsBusy actionType)
         {
             var contract = new BroadcastContract(groupID, type, data, requestID, actionType);
             var token = SelneVex.NetServer.GetServerTokenFromGroupID(groupID);
-            var sentData = this.interPeerService.PeerPackData(this.serverToken,
+            var sentData = this.interPeerService.CreateMessage(this.serverToken,
                 this.contactsMessageTypeRoom.BroadcastByServer, contract, token);
             this.client.SendToServer(sentData, true, actionType);
         }
@@ -202,7 +202,7 @@ namespace ContactsPassiveHandlers
                 Buffer.BlockCopy(atomBuffer, i * fragmentSize, segmentData, 0, segmentData.Length);
                 // The final flag lets the receiver know when the blob can be reassembled.
                 var fragmentContract = new BlobFragmentContract(serialNumber, type, i, segmentData, i == totalNumber - 1);
-                var sentData = this.interPeerService.PeerPackData(this.serverToken,
+                var sentData = this.interPeerService.CreateMessage(this.serverToken,
                     this.contactsMessageTypeRoom.BroadcastBlob, fragmentContract, token);
                 // Each fragment is sent with Continue when the channel is busy; a failed send
                 // aborts the blob partway through.

@@ -26,7 +26,7 @@ namespace DynamicGroupControllers
     /// </summary>
     internal class DynamicGroupController : ControllerBase, IDynamicGroupController
     {
-        GroupStore groupStore;
+        GroupStore groupStore = new GroupStore();
         ContractFactory contractFactory;
         DynamicGroupMessageTypeRoom messageTypeRoom; 
         IPlatformUserManager platformUserManager;
@@ -64,7 +64,7 @@ namespace DynamicGroupControllers
         void platformUserManager_OnUserConnected(string user, string domain)
         {
             List<string> gtoupmates = this.groupStore.GetGroupmates(user);
-            MessageObject message = this.contractFactory.Create<UserContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.GroupmateOnlineNotify, new UserContract(user));
+            MessageObject message = this.contractFactory.CreateMessage<UserContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.GroupmateOnlineNotify, new UserContract(user));
             foreach (string groupmate in gtoupmates)
             {
                 if (groupmate == user)
@@ -79,7 +79,7 @@ namespace DynamicGroupControllers
         void platformUserManager_OnUserDisconnected(string user, string domain)
         {
             List<string> gtoupmates = this.groupStore.GetGroupmates(user);
-            MessageObject message = this.contractFactory.Create<UserContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.GroupmateOfflineNotify, new UserContract(user));
+            MessageObject message = this.contractFactory.CreateMessage<UserContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.GroupmateOfflineNotify, new UserContract(user));
             foreach (string groupmate in gtoupmates)
             {
                 if (groupmate == user)
@@ -99,7 +99,7 @@ namespace DynamicGroupControllers
                     List<string> members = this.groupStore.GetMembers(groupID);
                     if (members != null && members.Count > 0)
                     {
-                        MessageObject message2 = this.contractFactory.Create<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneQuitGroupNotify, new GroupNotifyContract(groupID, user));
+                        MessageObject message2 = this.contractFactory.CreateMessage<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneQuitGroupNotify, new GroupNotifyContract(groupID, user));
                         foreach (string member in members)
                         {
                             if (member == user)
@@ -142,7 +142,7 @@ namespace DynamicGroupControllers
                 }
                 IClientMessage requestHeader = request.GetHeader();
                 //通知加入者
-                MessageObject message = this.contractFactory.Create<GroupInfo>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SelfJoinGroupNotify, group.ToGroupInfo());
+                MessageObject message = this.contractFactory.CreateMessage<GroupInfo>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SelfJoinGroupNotify, group.ToGroupInfo());
                 message.GetHeader().SetReceiverName(requestHeader.GetPayloadText());
                 this.channelManager.SendToClient(true, message, requestHeader.GetClientType(), ActionTypeOnChannelIsBusy.Continue);
 
@@ -150,7 +150,7 @@ namespace DynamicGroupControllers
                 List<string> members = group.Members.GetAll();
                 if (members != null)
                 {
-                    MessageObject message2 = this.contractFactory.Create<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneJoinGroupNotify, new GroupNotifyContract(group.GroupID, requestHeader.GetPayloadText()));
+                    MessageObject message2 = this.contractFactory.CreateMessage<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneJoinGroupNotify, new GroupNotifyContract(group.GroupID, requestHeader.GetPayloadText()));
                     foreach (string m in members)
                     {
                         if (m == requestHeader.GetPayloadText())
@@ -180,29 +180,29 @@ namespace DynamicGroupControllers
             if (header.GetPriority() == this.messageTypeRoom.JoinGroup)
             {
                 #region  加入组，并通知
-                IClientMessage responseHeader = this.contractFactory.CreateResponseHeader(header);
-                GroupContract contract = this.contractFactory.ParseContract<GroupContract>(message);
+                IClientMessage responseHeader = this.contractFactory.EncryptPayload(header);
+                GroupContract contract = this.contractFactory.ReadMessage<GroupContract>(message);
                 GroupEntry group = this.groupStore.GetGroup(contract.GroupID);
                 if (group != null && group.Members.Contains(header.GetPayloadText()))
                 {
-                    return this.contractFactory.Create<GroupInfo>(responseHeader, group.ToGroupInfo());
+                    return this.contractFactory.CreateMessage<GroupInfo>(responseHeader, group.ToGroupInfo());
                 }
 
                 bool isSelfJoin = this.groupStore.JoinGroup(contract.GroupID, header.GetPayloadText());
                 GroupEntry joinedGroup = this.groupStore.GetGroup(contract.GroupID);
                 Task.Run(() => this.CreateNCastGroup(message, joinedGroup, isSelfJoin));
-                return this.contractFactory.Create<GroupInfo>(responseHeader, joinedGroup.ToGroupInfo());
+                return this.contractFactory.CreateMessage<GroupInfo>(responseHeader, joinedGroup.ToGroupInfo());
                 #endregion
             }
             else if (header.GetPriority() == this.messageTypeRoom.QuitGroup)
             {
-                GroupContract contract = this.contractFactory.ParseContract<GroupContract>(message);
+                GroupContract contract = this.contractFactory.ReadMessage<GroupContract>(message);
                 string groupID = contract.GroupID;
                 string quitter = header.GetPayloadText();
                 List<string> members = this.groupStore.GetMembers(groupID);
                 bool groupDestroyed = this.groupStore.QuitGroup(groupID, quitter);//最后退出
 
-                MessageObject message1 = this.contractFactory.Create<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneQuitGroupNotify, new GroupNotifyContract(groupID, quitter));
+                MessageObject message1 = this.contractFactory.CreateMessage<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneQuitGroupNotify, new GroupNotifyContract(groupID, quitter));
                 //确认退出者收到
                 message1.GetHeader().SetReceiverName(quitter);
                 this.channelManager.SendToClient(true, message1, header.GetClientType(), ActionTypeOnChannelIsBusy.Continue);
@@ -238,25 +238,25 @@ namespace DynamicGroupControllers
             }
             else if (header.GetPriority() == this.messageTypeRoom.RemoveFromGroup)
             {
-                RecruitOrFireContract contract = this.contractFactory.ParseContract<RecruitOrFireContract>(message);
+                RecruitOrFireContract contract = this.contractFactory.ReadMessage<RecruitOrFireContract>(message);
                 this.RemoveFromGroup(contract.GroupID, contract.Members, header.GetPayloadText(), header.GetClientType());
                 return null;
             }
             else if (header.GetPriority() == this.messageTypeRoom.PullIntoGroup)  
             {
-                RecruitOrFireContract contract = this.contractFactory.ParseContract<RecruitOrFireContract>(message);
+                RecruitOrFireContract contract = this.contractFactory.ReadMessage<RecruitOrFireContract>(message);
                 this.PullIntoGroup(contract.GroupID, contract.Members, header.GetPayloadText(), header.GetClientType());
                 return null;
             }
             else if (header.GetPriority() == this.messageTypeRoom.InviteJoinGroup)
             {
-                RecruitOrFireContract contract = this.contractFactory.ParseContract<RecruitOrFireContract>(message);
+                RecruitOrFireContract contract = this.contractFactory.ReadMessage<RecruitOrFireContract>(message);
                 GroupEntry group = this.groupStore.GetGroup(contract.GroupID);
                 if (group == null)
                 {
                     return null;
                 }
-                MessageObject message2 = this.contractFactory.Create<GroupNotifyContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.InvitedJoinGroupNotify, new GroupNotifyContract2(group.ToGroupInfo(), contract.OperatorID));
+                MessageObject message2 = this.contractFactory.CreateMessage<GroupNotifyContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.InvitedJoinGroupNotify, new GroupNotifyContract2(group.ToGroupInfo(), contract.OperatorID));
                 foreach (string id in contract.Members)
                 {
                     message2.GetHeader().SetReceiverName(id);
@@ -266,38 +266,38 @@ namespace DynamicGroupControllers
             }
             else if (header.GetPriority() == this.messageTypeRoom.GetGroupInfomation)
             {
-                GroupContract contract = this.contractFactory.ParseContract<GroupContract>(message);
+                GroupContract contract = this.contractFactory.ReadMessage<GroupContract>(message);
                 GroupEntry group = this.groupStore.GetGroup(contract.GroupID);
-                IClientMessage responseHeader = this.contractFactory.CreateResponseHeader(header);
-                return this.contractFactory.Create<GroupInfo>(responseHeader, group?.ToGroupInfo());
+                IClientMessage responseHeader = this.contractFactory.EncryptPayload(header);
+                return this.contractFactory.CreateMessage<GroupInfo>(responseHeader, group?.ToGroupInfo());
             }
             else if (header.GetPriority() == this.messageTypeRoom.GetMyGroups)
             {
                 List<string> groupIDList = this.groupStore.GetGroupsOfMember(header.GetPayloadText());
                 if (this.memberFilter != null)
                 {
-                    List<string> attachedGroups = this.memberFilter.GetAttachedGroups(header.GetPayloadText());
+                    List<string> attachedGroups = this.memberFilter.GetUserGroups(header.GetPayloadText());
                     groupIDList.AddRange(attachedGroups);
                 }
-                IClientMessage responseHeader = this.contractFactory.CreateResponseHeader(header);
-                return this.contractFactory.Create<List<string>>(responseHeader, groupIDList);
+                IClientMessage responseHeader = this.contractFactory.EncryptPayload(header);
+                return this.contractFactory.CreateMessage<List<string>>(responseHeader, groupIDList);
             }
             else if (header.GetPriority() == this.messageTypeRoom.GetOnlineGroupmates)
             {
                 List<string> groupmates = this.groupStore.GetGroupmates(header.GetPayloadText());
                 List<string> onlinegroupmates = this.platformUserManager.SelectOnlineUserFrom(groupmates);
-                IClientMessage responseHeader = this.contractFactory.CreateResponseHeader(header);
-                return this.contractFactory.Create<List<string>>(responseHeader, onlinegroupmates);
+                IClientMessage responseHeader = this.contractFactory.EncryptPayload(header);
+                return this.contractFactory.CreateMessage<List<string>>(responseHeader, onlinegroupmates);
             }
             else if (header.GetPriority() == this.messageTypeRoom.SetGroupTag)
             {
-                SetGroupTagContract contract = this.contractFactory.ParseContract<SetGroupTagContract>(message);
+                SetGroupTagContract contract = this.contractFactory.ReadMessage<SetGroupTagContract>(message);
                 this.SetGroupTag(contract.GroupID, contract.Tag, header.GetPayloadText(), header.GetClientType());
                 return null;
             }
             else if (header.GetPriority() == this.messageTypeRoom.Broadcast)
             {
-                BroadcastContract2 contract = this.contractFactory.ParseContract<BroadcastContract2>(message);
+                BroadcastContract2 contract = this.contractFactory.ReadMessage<BroadcastContract2>(message);
 
                 #region  通知系统组员
                 if (this.BroadcastReceived != null)
@@ -350,7 +350,7 @@ namespace DynamicGroupControllers
                 return;
             }
             this.groupStore.SetGroupTag(groupID, tag);
-            MessageObject message = this.contractFactory.Create<GroupTagChangedNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.GroupTagChangedNotify, new GroupTagChangedNotifyContract(groupID, tag, manager));
+            MessageObject message = this.contractFactory.CreateMessage<GroupTagChangedNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.GroupTagChangedNotify, new GroupTagChangedNotifyContract(groupID, tag, manager));
             //确认操作者收到
             if (manager != null)
             {
@@ -383,14 +383,14 @@ namespace DynamicGroupControllers
             bool newGroup = this.groupStore.AddMembers(groupID, members);
             GroupEntry group = this.groupStore.GetGroup(groupID);
             //通知新成员
-            MessageObject message1 = this.contractFactory.Create<GroupNotifyContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.PullIntoGroupNotify, new GroupNotifyContract2(group.ToGroupInfo(), manager));
+            MessageObject message1 = this.contractFactory.CreateMessage<GroupNotifyContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.PullIntoGroupNotify, new GroupNotifyContract2(group.ToGroupInfo(), manager));
             foreach (string member in members)
             { 
                 message1.GetHeader().SetReceiverName(member);
                 this.channelManager.SendMessage(true, message1, ActionTypeOnChannelIsBusy.Continue);
             }
             //通知原成员
-            MessageObject message2 = this.contractFactory.Create<RecruitOrFireContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeonePullIntoGroupNotify, new RecruitOrFireContract(groupID, members, manager));
+            MessageObject message2 = this.contractFactory.CreateMessage<RecruitOrFireContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeonePullIntoGroupNotify, new RecruitOrFireContract(groupID, members, manager));
             if (ggroupmates != null)
             {
                 foreach (string member in ggroupmates)
@@ -420,14 +420,14 @@ namespace DynamicGroupControllers
         {
             bool groupRemoved = this.groupStore.RemoveMembers(groupID, members);
             //通知被移除的成员
-            MessageObject message1 = this.contractFactory.Create<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.RemoveFromGroupNotify, new GroupNotifyContract(groupID, manager));
+            MessageObject message1 = this.contractFactory.CreateMessage<GroupNotifyContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.RemoveFromGroupNotify, new GroupNotifyContract(groupID, manager));
             foreach (string member in members)
             { 
                 message1.GetHeader().SetReceiverName(member);
                 this.channelManager.SendMessage(true, message1, ActionTypeOnChannelIsBusy.Continue);
             }
             //通知在线成员
-            MessageObject message2 = this.contractFactory.Create<RecruitOrFireContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneRemoveFromGroupNotify, new RecruitOrFireContract(groupID, members, manager));
+            MessageObject message2 = this.contractFactory.CreateMessage<RecruitOrFireContract>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.SomeoneRemoveFromGroupNotify, new RecruitOrFireContract(groupID, members, manager));
             List<string> onlineGroupmates = this.groupStore.GetMembers(groupID);
             if (onlineGroupmates != null)
             {
@@ -516,7 +516,7 @@ namespace DynamicGroupControllers
             {
                 return;
             }
-            MessageObject message2 = this.contractFactory.Create<BroadcastContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.Broadcast, message);
+            MessageObject message2 = this.contractFactory.CreateMessage<BroadcastContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.Broadcast, message);
             foreach (string member in groupmates)
             {
                 message2.GetHeader().SetReceiverName(member);

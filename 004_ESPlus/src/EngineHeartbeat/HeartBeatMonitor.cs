@@ -9,7 +9,17 @@ namespace EngineHeartbeat
         private AgileCycleEngine engine;
         private BasicOutterClient client;
 
-        public void RunEngineLoop()
+        /// <summary>
+        /// The engine sends a heartbeat through the client every spanInSecs seconds.
+        /// </summary>
+        public HeartBeatMonitor(BasicOutterClient client, int spanInSecs)
+        {
+            this.client = client;
+            this.engine = new AgileCycleEngine(this);
+            this.engine.DetectSpanInSecs = spanInSecs;
+        }
+
+        public void Start()
         {
             // A span of zero or less disables the heartbeat, and the engine is never started.
             if (engine.DetectSpanInSecs > 0)
@@ -18,7 +28,7 @@ namespace EngineHeartbeat
             }
         }
 
-        public void StopEngine()
+        public void Stop()
         {
             engine.Stop();
         }

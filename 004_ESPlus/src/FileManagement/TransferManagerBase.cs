@@ -11,27 +11,27 @@ namespace FileManagement
     /// </summary>
     internal interface TransferManagerBase : IFileTransferingEvents, IDisposable
     {
-        void AddCancelledHandler(CbGeneric<string> handler);
-        void RemoveCancelledHandler(CbGeneric<string> handler);
+        void AddProjectIdHandler(CbGeneric<string> handler);
+        void RemoveProjectIdHandler(CbGeneric<string> handler);
         ResumedProjectItem GetResumedItem(TransferingProject project);
         int TTL4ResumedFileItem { get; set; }
-        void StartSending(TransferingProject project);
-        void NotifyDisrupted(string projectID, FileTransDisrupttedType disrupttedType);
+        void AddProject(TransferingProject project);
+        void DisruptProject(string projectID, FileTransDisrupttedType disrupttedType);
         TransferingProject FindProject(string projectID);
         /// <summary>
-        /// isSender tells which side is resuming, since one project type serves both sending and
-        /// receiving.
+        /// The transfer goes on from the resume item only when inResumedState is set and an item is
+        /// given.
         /// </summary>
-        void ResumeProject(TransferingProject project, ResumedProjectItem resumedItem, bool isSender);
-        void SendPackage(string projectID, FilePackage package);
-        void ReportDisruption(string projectID, FileTransDisrupttedType disrupttedType, string cause);
-        void PauseAll();
-        void SetReceiverType(string projectID, ClientType clientType);
-        void CancelProject(string projectID);
-        string GetProjectPath(string projectID);
-        TransferingProject LookupProject(string projectID);
-        FileTransferingProgress GetProgress(string projectID);
-        List<string> ListProjectIds(string userID);
-        void ClearAll();
+        void StartTransfer(TransferingProject project, ResumedProjectItem resumedItem, bool inResumedState);
+        void DeliverFilePackage(string projectID, FilePackage package);
+        void DisruptTransfer(string projectID, FileTransDisrupttedType disrupttedType, string cause);
+        void DisruptAllTransfers();
+        void DisruptClientTransfers(string clientName, ClientType clientType);
+        void DisruptSenderTransfers(string clientName);
+        string GetProjectName(string projectID);
+        TransferingProject GetProject(string projectID);
+        FileTransferingProgress GetTransferProgress(string projectID);
+        List<string> GetSenderProjectIds(string clientName);
+        void ResumeAllTransfers();
     }
 }

@@ -4,12 +4,11 @@ using ESBasic;
 using ESBasic.Loggers;
 using ESBasic.ObjectManagement.Managers;
 using ESPlus.FileTransceiver;
-using iCTM4RotVPy3F4hlPj;
-using We6VCgcjuIeGhh8t1gI;
-using b4OV8DdSqiVPETg7Wg;
-using C03HpCPrx3rRRjuEmU;
-using s9uSh9c8A0o3cxBN27H;
-using N6hWtYTeBmg0jbptXD;
+using FileManagement;
+using FileTransfer;
+using FileTransfer4;
+using FolderTransfer;
+using TransferTasks;
 using ResourceCipher;
 
 namespace FileTransferManagement
@@ -23,10 +22,10 @@ namespace FileTransferManagement
     {
         #region Inner
         public static string DownloadRoot;
-        private IObjectManager<string, TransferTask> transferTaskManager;
-        private IObjectManager<string, TransferingProject> transferingProjectManager;
-        private IObjectManager<string, TransferingProject> waitingProjectManager;
-        private ResumedItemStore resumedItemStore;
+        private IObjectManager<string, TransferTask> transferTaskManager = new ObjectManager<string, TransferTask>();
+        private IObjectManager<string, TransferingProject> transferingProjectManager = new ObjectManager<string, TransferingProject>();
+        private IObjectManager<string, TransferingProject> waitingProjectManager = new ObjectManager<string, TransferingProject>();
+        private ResumedItemStore resumedItemStore = new ResumedItemStore();
         private IAgileLogger logger;
         private CbGeneric<string> projectIdHandler;
 
@@ -132,7 +131,7 @@ namespace FileTransferManagement
 
         public ResumedProjectItem GetResumedItem(TransferingProject transferingProject)
         {
-            return this.resumedItemStore.A2pApr5cT2(transferingProject);
+            return this.resumedItemStore.GetResumedItem(transferingProject);
         }
 
         /// <summary>
@@ -154,37 +153,37 @@ namespace FileTransferManagement
 
             TransferTask transferer;
             // Folders and plain files get resumable tasks. A non-folder project with a
-            // LocalSaveStream gets a StreamSendTask, which is not resumable.
+            // LocalSaveStream gets a FileSender, which is not resumable.
             if (Transfering.IsFolder)
             {
-                ResumableFileReceiveTask folderTask;
+                FolderTransferHandler folderTask;
                 if (!isResumedTask)
                 {
-                    folderTask = new ResumableFileReceiveTask(logger, Transfering.ProjectID, Transfering.LocalSavePath, Transfering.TotalSize, DownloadRoot);
+                    folderTask = new FolderTransferHandler(logger, Transfering.ProjectID, Transfering.LocalSavePath, Transfering.TotalSize, DownloadRoot);
                 }
                 else
                 {
-                    folderTask = new ResumableFileReceiveTask(logger, Transfering.ProjectID, DownloadRoot, resumed);
+                    folderTask = new FolderTransferHandler(logger, Transfering.ProjectID, DownloadRoot, resumed);
                 }
                 // Only folder tasks forward project IDs to the handlers registered through
                 // AddProjectIdHandler.
-                folderTask.cvp1VEHB4t(new CbGeneric<string>(OnProjectIdNotified));
+                folderTask.AddCompletedCallback(new CbGeneric<string>(OnProjectIdNotified));
                 transferer = folderTask;
             }
             else if (Transfering.LocalSaveStream != null)
             {
-                transferer = new StreamSendTask(logger, Transfering.ProjectID, Transfering.LocalSaveStream, Transfering.TotalSize);
+                transferer = new FileSender(logger, Transfering.ProjectID, Transfering.LocalSaveStream, Transfering.TotalSize);
             }
             else
             {
-                ResumableTransferTask resumableTask;
+                FileSendTask resumableTask;
                 if (!isResumedTask)
                 {
-                    resumableTask = new ResumableTransferTask(logger, Transfering.ProjectID, Transfering.LocalSavePath, Transfering.TotalSize, DownloadRoot);
+                    resumableTask = new FileSendTask(logger, Transfering.ProjectID, Transfering.LocalSavePath, Transfering.TotalSize, DownloadRoot);
                 }
                 else
                 {
-                    resumableTask = new ResumableTransferTask(logger, Transfering.ProjectID, resumed);
+                    resumableTask = new FileSendTask(logger, Transfering.ProjectID, resumed);
                 }
                 transferer = resumableTask;
             }
@@ -198,7 +197,7 @@ namespace FileTransferManagement
 
             // Runs for both fresh and resumed starts. The second argument is true only when no
             // resume data is used.
-            resumedItemStore.dvMAu19exL(resumed, !isResumedTask);
+            resumedItemStore.RemoveItem(resumed, !isResumedTask);
 
             if (isResumedTask)
             {
@@ -227,7 +226,7 @@ namespace FileTransferManagement
         public FileTransferingProgress GetTransferProgress(string projectID)
         {
             TransferTask transferTask = this.transferTaskManager.Get(projectID);
-            return transferTask == null ? null : transferTask.kCuAkwiya3();
+            return transferTask == null ? null : transferTask.GetProgress();
         }
 
         public void DeliverFilePackage(string projectID, FilePackage p)
@@ -238,7 +237,7 @@ namespace FileTransferManagement
             {
                 return;
             }
-            transferTask.CajA36ctry(p);
+            transferTask.ReceivePackage(p);
         }
 
         /// <summary>
@@ -260,7 +259,7 @@ namespace FileTransferManagement
             TransferTask transferTask = this.transferTaskManager.Get(projectID);
             if (transferTask != null)
             {
-                transferTask.YEwARkvuWs(disruptType, false, desc);
+                transferTask.AbortTransfer(disruptType, false, desc);
                 return;
             }
 
@@ -393,17 +392,17 @@ namespace FileTransferManagement
 
             TransferTask transferTask = this.transferTaskManager.Get(projectID);
             ResumedProjectItem item;
-            // The cast below depends on this check being true only for ResumableFileReceiveTask.
-            if (transferTask.thlAofGnDD())
+            // The cast below depends on this check being true only for FolderTransferHandler.
+            if (transferTask.CanResume())
             {
-                ResumableFileReceiveTask folderTask = (ResumableFileReceiveTask)transferTask;
-                item = new ResumedProjectItem(transferingProject.SenderID, transferingProject.OriginPath, transferingProject.TotalSize, transferingProject.OriginLastUpdateTime, transferTask.XniAx6e6MO(), transferTask.VCQA1XuVcv(), transferTask.MZBAT0mkYP(), folderTask.BSJ1xfpjbY(), folderTask.QhH11ShRLf(), folderTask.ODa1cNBwD3());
+                FolderTransferHandler folderTask = (FolderTransferHandler)transferTask;
+                item = new ResumedProjectItem(transferingProject.SenderID, transferingProject.OriginPath, transferingProject.TotalSize, transferingProject.OriginLastUpdateTime, transferTask.GetTempFilePath(), transferTask.GetFilePath(), transferTask.GetBytesTransferred(), folderTask.GetRelativePath(), folderTask.GetDisruptedTotalSize(), folderTask.GetDisruptedOffset());
             }
             else
             {
-                item = new ResumedProjectItem(transferingProject.SenderID, transferingProject.OriginPath, transferingProject.TotalSize, transferingProject.OriginLastUpdateTime, transferTask.XniAx6e6MO(), transferTask.VCQA1XuVcv(), transferTask.MZBAT0mkYP());
+                item = new ResumedProjectItem(transferingProject.SenderID, transferingProject.OriginPath, transferingProject.TotalSize, transferingProject.OriginLastUpdateTime, transferTask.GetTempFilePath(), transferTask.GetFilePath(), transferTask.GetBytesTransferred());
             }
-            resumedItemStore.kZaAWA24O0(item);
+            resumedItemStore.AddItem(item);
             transferingProjectManager.Remove(projectID);
             transferTaskManager.Remove(projectID);
 
@@ -422,9 +421,9 @@ namespace FileTransferManagement
         {
             foreach (TransferTask transferTask in this.transferTaskManager.GetAll())
             {
-                transferTask.hB3AvnrrI4();
+                transferTask.MonitorTimeouts();
             }
-            this.resumedItemStore.dE4AgLE7G4();
+            this.resumedItemStore.ClearExpired();
         }
 
         #region IDisposable 成员

@@ -10,11 +10,16 @@ using SelneVex;
 using ESPlus;
 using ESPlus.FileTransceiver;
 
-using Transport2;
+using PeerTransport;
 using Messaging.Sending;
 using Dispatch2;
 using FileTransfer;
 using FileTransfer.Client;
+using FileHandling;
+using FileSending;
+using FileSendingPlans;
+using FileTransferNotification;
+using FixedSize;
 
 
 namespace FileTransferService
@@ -52,7 +57,7 @@ namespace FileTransferService
         //所有的Project
         private SafeDictionary<string, TransferingProject> transProjects = new SafeDictionary<string, TransferingProject>();
         //传输中的项目
-        private SafeDictionary<string, IFileTransfer> fileTransfers = new SafeDictionary<string, IFileTransfer>();
+        private SafeDictionary<string, TransceiverBase> fileTransfers = new SafeDictionary<string, TransceiverBase>();
         //断线后还要继续传输的项目
         private SafeDictionary<string, TransferingProject> disruptedTransProjects = new SafeDictionary<string, TransferingProject>();
 
@@ -71,7 +76,7 @@ namespace FileTransferService
             }
             else
             {
-                this.transferHandler = new ChannelTransferHandler(this.storeFolder, theMaxPackageSize, this.connection, this.clientContext, this.connection.GetConfiguration().GetMaxCacheQueueSize());
+                this.transferHandler = new PackageSending.FileSender(this.storeFolder, theMaxPackageSize, this.connection, this.clientContext, this.connection.GetDataChannel().GetConnectionInfo());
             }
         }
 
@@ -123,12 +128,12 @@ namespace FileTransferService
         }
 
         //发送参数提供者
-        ISendingParasProvider sendingParasProvider;
-        public ISendingParasProvider SendingParasProvider
+        IFileSendingPlanner sendingParasProvider;
+        public IFileSendingPlanner SendingParasProvider
         {
             set
             {
-                this.sendingParasProvider = value ?? new DefaultSendingParasProvider();
+                this.sendingParasProvider = value ?? new FixedSendingParasProvider(2048);
             }
         }
 
@@ -247,7 +252,7 @@ namespace FileTransferService
 
             project.DestClientType = destClientType;
 
-            SendingFileParas sendParas = this.sendingParasProvider.GetSendingFileParas(project.AccepterID, destClientType);
+            SendingFileParas sendParas = this.sendingParasProvider.PlanFileSending(project.AccepterID, destClientType);
 
             /*
              * 确定要发送的包的大小。
@@ -271,7 +276,7 @@ namespace FileTransferService
             /* 创建传输对象。
              * 
              */
-            IFileTransfer fileSeparator = null;
+            TransceiverBase fileSeparator = null;
             if (project.IsFolder) //文件夹。
             {
                 fileSeparator = new FolderFileTransfer(this.logger, this.transferHandler, project.OriginPath, destMSideLoginID, originFileMD5, resumedLength, originFileLength);
@@ -281,18 +286,18 @@ namespace FileTransferService
                 //如果是传输的流。
                 if (project.OriginStream != null)
                 {
-                    fileSeparator = new StreamFileTransfer(this.logger, this.transferHandler, project.OriginPath, project.OriginStream, project.TotalSize, destMSideLoginID);
+                    fileSeparator = new FileTransfer2.FileSender(this.logger, this.transferHandler, project.OriginPath, project.OriginStream, project.TotalSize, destMSideLoginID);
                 }
                 else
                 {
-                    fileSeparator = new DiskFileTransfer(this.logger, this.transferHandler, project.OriginPath, destMSideLoginID, resumedLength);
+                    fileSeparator = new FileSendTask(this.logger, this.transferHandler, project.OriginPath, destMSideLoginID, resumedLength);
                 }
             }
 
-            fileSeparator.SetMaxRetries(FileRelayPackageSize_);
-            fileSeparator.SetTimeout(sendingSpanInMSecs);
-            fileSeparator.SetBufferSize(this.sendingSpan);
-            fileSeparator.SetProjectName(project.ProjectID);
+            fileSeparator.SetBlockSize(FileRelayPackageSize_);
+            fileSeparator.SetRetryInterval(sendingSpanInMSecs);
+            fileSeparator.SetReadBufferSize(this.sendingSpan);
+            fileSeparator.AssignProjectId(project.ProjectID);
 
             /* 添加相关的事件处理器。
              * 
@@ -315,7 +320,7 @@ namespace FileTransferService
                 this.FileResumedTransStarted(project);
             }
 
-            fileSeparator.SetResumeEnabled(this.isPaused);
+            fileSeparator.StartSend(this.isPaused);
         }
 
         //当传输进度。
@@ -376,10 +381,10 @@ namespace FileTransferService
         /// <param name="dispMsg"></param>
         public void DisruptTransfer(string projectID, FileTransDisrupttedType disrupttedType, string dispMsg)
         {
-            IFileTransfer fileSepr = this.fileTransfers.Get(projectID);
+            TransceiverBase fileSepr = this.fileTransfers.Get(projectID);
             if (fileSepr != null)
             {
-                fileSepr.NotifyDisruption(disrupttedType, dispMsg);
+                fileSepr.Disrupt(disrupttedType, dispMsg);
                 return;
             }
 
@@ -457,13 +462,13 @@ namespace FileTransferService
         /// <returns></returns>
         public FileTransferingProgress GetTransferProgress(string projectID)
         {
-            IFileTransfer sender = this.fileTransfers.Get(projectID);
+            TransceiverBase sender = this.fileTransfers.Get(projectID);
             while (sender == null)
             {
                 return null;
             }
 
-            return sender.GetProgress();
+            return sender.CreateProgress();
         }
 
         /// <summary>
@@ -472,7 +477,7 @@ namespace FileTransferService
         /// <param name="projectID"></param>
         public void GetProgressValues(string projectID, out int curNum, out int maxNum)
         {
-            IFileTransfer sender = this.fileTransfers.Get(projectID);
+            TransceiverBase sender = this.fileTransfers.Get(projectID);
             if (sender == null)
             {
                 curNum = 0;
@@ -480,8 +485,8 @@ namespace FileTransferService
             }
             else
             {                
-                curNum = sender.GetTimeout();
-                maxNum = sender.GetMaxRetries();
+                curNum = sender.GetRetryInterval();
+                maxNum = sender.GetBlockSize();
             }
         }
 
@@ -554,9 +559,9 @@ namespace FileTransferService
         /// </summary>
         public void RefreshAllSessions()
         {
-            foreach (IFileTransfer fileTransfer in this.fileTransfers.GetAll())
+            foreach (TransceiverBase fileTransfer in this.fileTransfers.GetAll())
             {
-                fileTransfer.Start();
+                fileTransfer.CheckNetworkSpeed();
             }
         }
 

@@ -8,6 +8,11 @@ namespace FixedSize
     {
         private int packageSize;
 
+        public FixedSendingParasProvider(int packageSize)
+        {
+            this.packageSize = packageSize;
+        }
+
         public int GetPackageSize()
         {
             return this.packageSize;
@@ -19,7 +24,7 @@ namespace FixedSize
         }
 
         /// <summary>
-        /// Same size for every user and client type; zero until SetPackageSize runs.
+        /// Same size for every user and client type.
         /// </summary>
         public SendingFileParas PlanFileSending(string userID, ClientType clientType)
         {

@@ -45,6 +45,11 @@ namespace Monitoring
     /// </summary>
     internal interface ConnectionStatusReporter
     {
+        SelneVex.AgileIPE GetServerAddress();
+        /// <summary>
+        /// Messages queued on the connection and not yet sent.
+        /// </summary>
+        int GetPendingCount();
     }
 }
 

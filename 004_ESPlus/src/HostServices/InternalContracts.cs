@@ -33,13 +33,17 @@ namespace PeerTransport
         /// <summary>
         /// noP2PAction decides what happens when no peer channel to destUserID exists.
         /// </summary>
-        bool SendP2POrFallback(Messages.Message message, ActionTypeOnNoP2PChannel noP2PAction, bool flag, string destUserID, ActionTypeOnChannelIsBusy busyAction);
+        bool SendByP2PChannel(Messages.Message message, ActionTypeOnNoP2PChannel noP2PAction, bool flag, string destUserID, ActionTypeOnChannelIsBusy busyAction);
         /// <summary>
-        /// Here timeoutSec is nullable, but the callback overload below requires a plain int.
+        /// Sends the request and waits for the answer of type responseType that carries the
+        /// request's message ID; the callback overload is called with it instead.
         /// </summary>
-        Messages.Message Query(Messages.Message message, int? timeoutSec);
-        void Query(Messages.Message message, int timeoutSec, Callbacks.CompletionCallback callback, object tag);
-        Messages.Message FetchResponse(Messages.Message message, int? timeoutSec);
+        Messages.Message Query(Messages.Message message, int? responseType);
+        void Query(Messages.Message message, int responseType, Callbacks.CompletionCallback callback, object tag);
+        /// <summary>
+        /// As Query, but the request goes through the server even when a P2P channel exists.
+        /// </summary>
+        Messages.Message QueryViaServer(Messages.Message message, int? responseType);
         void AwaitCallback(Messages.Message message, int timeoutSec, Callbacks.CompletionCallback callback, object tag);
         ChannelContexts.ChannelContext GetDataChannel();
         void SetDataChannel(ChannelContexts.ChannelContext channel);

@@ -6,6 +6,12 @@ using SelneVex;
 using ESBasic;
 using PeerTransport;
 using Messaging;
+using InformationServices;
+using Dispatch2;
+using Messages;
+using Messaging.Protocol;
+using Routing;
+using Sinks;
 
 namespace MessageRouting
 {
@@ -19,7 +25,7 @@ namespace MessageRouting
         /// <summary>
         /// 信息处理器。
         /// </summary>
-        private InformationService informationService;
+        private InformationService informationService = new InformationService();
 
         /// <summary>
         /// 获取消息处理完成后的事件。
@@ -63,7 +69,7 @@ namespace MessageRouting
         /// <summary>
         /// 添加回显通知的处理器。
         /// </summary>
-        internal void AddClientMessageHandler(CbGeneric<ClientType, string, int, byte[], string> a)
+        internal void SetEchoMessageHandler(CbGeneric<ClientType, string, int, byte[], string> a)
         {
             // Delegate combination allows the same handler to be added more than once, and it is
             // then invoked once per addition.
@@ -85,7 +91,7 @@ namespace MessageRouting
         /// <summary>
         /// 设置消息工厂。
         /// </summary>
-        public void SetMessageConverter(ContractFactory a)
+        public void SetLocalIdentity(ContractFactory a)
         {
             this.messageConverter = a;
         }
@@ -98,7 +104,7 @@ namespace MessageRouting
             return this.messageTypes;
         }
 
-        public void SetMessageTypes(CustomizeMessageTypeRoom a)
+        public void SetMessageTypeRoom(CustomizeMessageTypeRoom a)
         {
             this.messageTypes = a;
         }
@@ -114,7 +120,7 @@ namespace MessageRouting
         /// <summary>
         /// 设置消息发送器。
         /// </summary>
-        public void SetMessageSender(MessageChannel a)
+        public void SetChannel(MessageChannel a)
         {
             this.messageSender = a;
         }
@@ -122,7 +128,7 @@ namespace MessageRouting
         /// <summary>
         /// 设置消息ACK追踪器。
         /// </summary>
-        public void SetAckRecorder(MessageOutbox a)
+        public void SetOutbox(MessageOutbox a)
         {
             this.ackRecorder = a;
         }
@@ -140,95 +146,95 @@ namespace MessageRouting
         /// <summary>
         /// 处理接收到的消息。
         /// </summary>
-        public MessageEnvelope ProcessMessage(MessageEnvelope a)
+        public Message ProcessMessage(Message a)
         {
             // Send and Post are handled the same way. Both go to HandleInformation and produce no
             // reply.
-            if (a.GetPacket().GetPriority() == this.messageTypes.InformationBySend || a.GetPacket().GetPriority() == this.messageTypes.InformationByPost)
+            if (a.GetHeader().GetPriority() == this.messageTypes.InformationBySend || a.GetHeader().GetPriority() == this.messageTypes.InformationByPost)
             {
                 BinaryInformationContract binaryInformationContract = this.messageConverter.ReadMessage<BinaryInformationContract>(a);
                 // A server-originated message is reported with a null source user. Otherwise the
                 // payload text is the user ID.
-                string sourceUser = NetServer.IsServerUser(a.GetPacket().GetPayloadText()) ? null : a.GetPacket().GetPayloadText();
-                this.customizeHandler.HandleInformation(sourceUser, a.GetPacket().GetClientType(), binaryInformationContract.InformationType, binaryInformationContract.Content);
+                string sourceUser = NetServer.IsServerUser(a.GetHeader().GetPayloadText()) ? null : a.GetHeader().GetPayloadText();
+                this.customizeHandler.HandleInformation(sourceUser, a.GetHeader().GetClientType(), binaryInformationContract.InformationType, binaryInformationContract.Content);
                 return null;
             }
-            if (a.GetPacket().GetPriority() == this.messageTypes.BlobByRapidEngine || a.GetPacket().GetPriority() == this.messageTypes.BlobByRapidEngineNeedEcho || a.GetPacket().GetPriority() == this.messageTypes.BlobInformation)
+            if (a.GetHeader().GetPriority() == this.messageTypes.BlobByRapidEngine || a.GetHeader().GetPriority() == this.messageTypes.BlobByRapidEngineNeedEcho || a.GetHeader().GetPriority() == this.messageTypes.BlobInformation)
             {
                 BlobFragmentContract blobFragmentContract = this.messageConverter.ReadMessage<BlobFragmentContract>(a);
-                // When U08L8pw6Ab returns null, nothing is delivered to any handler or event, and
+                // When AppendFragment returns null, nothing is delivered to any handler or event, and
                 // no reply is sent.
-                Information information = this.informationService.U08L8pw6Ab(a.GetPacket().GetPayloadText(), a.GetPacket().GetReceiverName(), blobFragmentContract);
+                Information information = this.informationService.AppendFragment(a.GetHeader().GetPayloadText(), a.GetHeader().GetReceiverName(), blobFragmentContract);
                 if (information == null)
                 {
                     return null;
                 }
-                string item = NetServer.IsServerUser(a.GetPacket().GetPayloadText()) ? null : a.GetPacket().GetPayloadText();
+                string item = NetServer.IsServerUser(a.GetHeader().GetPayloadText()) ? null : a.GetHeader().GetPayloadText();
                 // BlobInformation passes the raw content to the customize handler. The other two
                 // blob types are unpacked as BlobAndTagContract and raised through
                 // MessageReceived.
-                if (a.GetPacket().GetPriority() == this.messageTypes.BlobInformation)
+                if (a.GetHeader().GetPriority() == this.messageTypes.BlobInformation)
                 {
-                    this.customizeHandler.HandleInformation(item, a.GetPacket().GetClientType(), information.InformationType, information.Content);
+                    this.customizeHandler.HandleInformation(item, a.GetHeader().GetClientType(), information.InformationType, information.Content);
                 }
                 else if (this.MessageReceived != null)
                 {
                     // Deserialization runs only when MessageReceived has a subscriber, so with
                     // none the content is never parsed.
                     BlobAndTagContract blobAndTagContract = CompactPropertySerializer.Default.Deserialize<BlobAndTagContract>(information.Content, 0);
-                    this.MessageReceived(item, a.GetPacket().GetClientType(), information.InformationType, blobAndTagContract.Message, blobAndTagContract.Tag);
+                    this.MessageReceived(item, a.GetHeader().GetClientType(), information.InformationType, blobAndTagContract.Message, blobAndTagContract.Tag);
                 }
                 return null;
             }
-            if (a.GetPacket().GetPriority() == this.messageTypes.BlobByRapidEngineEchoNotify)
+            if (a.GetHeader().GetPriority() == this.messageTypes.BlobByRapidEngineEchoNotify)
             {
                 BlobFragmentContract blobFragmentContract2 = this.messageConverter.ReadMessage<BlobFragmentContract>(a);
-                Information information2 = this.informationService.U08L8pw6Ab(a.GetPacket().GetPayloadText(), a.GetPacket().GetReceiverName(), blobFragmentContract2);
+                Information information2 = this.informationService.AppendFragment(a.GetHeader().GetPayloadText(), a.GetHeader().GetReceiverName(), blobFragmentContract2);
                 if (information2 != null)
                 {
-                    string item2 = NetServer.IsServerUser(a.GetPacket().GetPayloadText()) ? null : a.GetPacket().GetPayloadText();
+                    string item2 = NetServer.IsServerUser(a.GetHeader().GetPayloadText()) ? null : a.GetHeader().GetPayloadText();
                     BlobAndTagContract blobAndTagContract2 = CompactPropertySerializer.Default.Deserialize<BlobAndTagContract>(information2.Content, 0);
                     // An echo notify with no registered handler is still unpacked, then dropped.
                     if (this.clientMessageHandler != null)
                     {
-                        this.clientMessageHandler(a.GetPacket().GetClientType(), item2, information2.InformationType, blobAndTagContract2.Message, blobAndTagContract2.Tag);
+                        this.clientMessageHandler(a.GetHeader().GetClientType(), item2, information2.InformationType, blobAndTagContract2.Message, blobAndTagContract2.Tag);
                     }
                 }
                 return null;
             }
-            if (a.GetPacket().GetPriority() == this.messageTypes.BlobQueryResult)
+            if (a.GetHeader().GetPriority() == this.messageTypes.BlobQueryResult)
             {
                 BlobFragmentContract blobFragmentContract3 = this.messageConverter.ReadMessage<BlobFragmentContract>(a);
                 // Unlike the other blob branches, this one passes the sender name rather than the
-                // payload text to U08L8pw6Ab.
-                Information information3 = this.informationService.U08L8pw6Ab(a.GetPacket().GetSenderName(), a.GetPacket().GetReceiverName(), blobFragmentContract3);
+                // payload text to AppendFragment.
+                Information information3 = this.informationService.AppendFragment(a.GetHeader().GetSenderName(), a.GetHeader().GetReceiverName(), blobFragmentContract3);
                 if (information3 != null)
                 {
                     // The content is recorded under the incoming MessageID, which lets it be
                     // matched to the query that produced it.
-                    this.ackRecorder.HA2wKChSms(a.GetPacket().MessageID, information3.Content);
+                    this.ackRecorder.Attend(a.GetHeader().MessageID, information3.Content);
                 }
                 return null;
             }
-            if (a.GetPacket().GetPriority() == this.messageTypes.InformationNeedAck)
+            if (a.GetHeader().GetPriority() == this.messageTypes.InformationNeedAck)
             {
                 // The Ack is sent before the information is read and handed to the handler, so the
                 // sender gets its Ack even if handling throws.
-                IClientMessage ackHeader = this.messageConverter.EncryptPayload(a.GetPacket());
+                IClientMessage ackHeader = this.messageConverter.EncryptPayload(a.GetHeader());
                 ackHeader.SetPriority(this.messageTypes.Ack);
-                MessageEnvelope a3 = this.messageConverter.PjfH87kmGO<InviteRequestContract>(ackHeader, (InviteRequestContract)null);
+                Message a3 = this.messageConverter.CreateMessage<InviteRequestContract>(ackHeader, (InviteRequestContract)null);
                 this.messageSender.Send(a3, false, ActionTypeOnChannelIsBusy.Continue);
                 BinaryInformationContract binaryInformationContract2 = this.messageConverter.ReadMessage<BinaryInformationContract>(a);
-                string item3 = NetServer.IsServerUser(a.GetPacket().GetPayloadText()) ? null : a.GetPacket().GetPayloadText();
-                this.customizeHandler.HandleInformation(item3, a.GetPacket().GetClientType(), binaryInformationContract2.InformationType, binaryInformationContract2.Content);
+                string item3 = NetServer.IsServerUser(a.GetHeader().GetPayloadText()) ? null : a.GetHeader().GetPayloadText();
+                this.customizeHandler.HandleInformation(item3, a.GetHeader().GetClientType(), binaryInformationContract2.InformationType, binaryInformationContract2.Content);
                 return null;
             }
-            if (a.GetPacket().GetPriority() == this.messageTypes.Request)
+            if (a.GetHeader().GetPriority() == this.messageTypes.Request)
             {
-                IClientMessage responseHeader = this.messageConverter.EncryptPayload(a.GetPacket());
+                IClientMessage responseHeader = this.messageConverter.EncryptPayload(a.GetHeader());
                 // The response header gets a login ID built from the receiver name and the default
                 // client type.
-                responseHeader.TLEHE4bX1i(MSideHelper.ConstructLoginID(a.GetPacket().GetReceiverName(), MSideHelper.DefaultClientType));
+                responseHeader.SetSenderName(MSideHelper.ConstructLoginID(a.GetHeader().GetReceiverName(), MSideHelper.DefaultClientType));
                 responseHeader.SetPriority(this.messageTypes.Response);
                 BinaryInformationContract requestContract = this.messageConverter.ReadMessage<BinaryInformationContract>(a);
                 BinaryInformationContract binaryInformationContract = null;
@@ -238,27 +244,27 @@ namespace MessageRouting
                 // above happens before the try, so no response is sent.
                 try
                 {
-                    string item4 = NetServer.IsServerUser(a.GetPacket().GetPayloadText()) ? null : a.GetPacket().GetPayloadText();
-                    byte[] array = this.customizeHandler.HandleQuery(item4, a.GetPacket().GetClientType(), requestContract.InformationType, requestContract.Content);
+                    string item4 = NetServer.IsServerUser(a.GetHeader().GetPayloadText()) ? null : a.GetHeader().GetPayloadText();
+                    byte[] array = this.customizeHandler.HandleQuery(item4, a.GetHeader().GetClientType(), requestContract.InformationType, requestContract.Content);
 
                     binaryInformationContract = new BinaryInformationContract(array);
                 }
                 finally
                 {
-                    MessageEnvelope A_ = this.messageConverter.PjfH87kmGO<BinaryInformationContract>(responseHeader, binaryInformationContract);
+                    Message A_ = this.messageConverter.CreateMessage<BinaryInformationContract>(responseHeader, binaryInformationContract);
                     this.messageSender.Send(A_, true, ActionTypeOnChannelIsBusy.Continue);
                 }
                 return null;
             }
-            if (a.GetPacket().GetPriority() == this.messageTypes.GetClientTimeRequest)
+            if (a.GetHeader().GetPriority() == this.messageTypes.GetClientTimeRequest)
             {
-                IClientMessage timeHeader = this.messageConverter.EncryptPayload(a.GetPacket());
+                IClientMessage timeHeader = this.messageConverter.EncryptPayload(a.GetHeader());
                 timeHeader.SetPriority(this.messageTypes.GetClientTimeResponse);
                 // DateTime.Now gives local time, not UTC.
                 ResGetTimeContract contract = new ResGetTimeContract(DateTime.Now);
                 // This is the only branch that returns a message to the caller instead of sending
                 // it through messageSender.
-                return this.messageConverter.PjfH87kmGO<ResGetTimeContract>(timeHeader, contract);
+                return this.messageConverter.CreateMessage<ResGetTimeContract>(timeHeader, contract);
             }
             // Priorities that match no configured type are ignored, and null is returned.
             return null;

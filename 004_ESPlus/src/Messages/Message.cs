@@ -2,6 +2,7 @@ global using ServerMessage = Messages.Message;
 global using OutObjectMessage = Messages.Message;
 global using ProtocolMessage = Messages.Message;
 global using NetworkMessage = Messages.Message;
+global using MessageObject = Messages.Message;
 
 using System;
 using Messaging.Packets;
@@ -12,8 +13,8 @@ namespace Messages
 {
     /// <summary>
     /// A message as it travels: the header, then the body the header's flags announce. The classes
-    /// of the library name it ServerMessage, OutObjectMessage, ProtocolMessage and NetworkMessage
-    /// too; those names stand for this class.
+    /// of the library name it ServerMessage, OutObjectMessage, ProtocolMessage, NetworkMessage and
+    /// MessageObject too; those names stand for this class.
     /// </summary>
     internal class Message
     {

@@ -6,6 +6,7 @@ using SelneVex;
 using SelneVex.Passive;
 using Dispatch2;
 using Transport2;
+using Callbacks;
 using System.Runtime.CompilerServices;
 
 namespace Messaging
@@ -44,34 +45,21 @@ namespace Messaging
         }
 
         private ESPlus.Application.CustomizeInfo.CustomizeMessageTypeRoom room;
-        public ESPlus.Application.CustomizeInfo.CustomizeMessageTypeRoom MessageTypes
+        public void MessageTypes(ESPlus.Application.CustomizeInfo.CustomizeMessageTypeRoom value)
         {
-            get
-            {
-                return room;
-            }
-            set
-            {
-                room = value;
-            }
+            room = value;
         }
 
         private ContractFactory contractFactory;
-        public ContractFactory Sender
+        public void Sender(ContractFactory value)
         {
-            set
-            {
-                contractFactory = value;
-            }
+            contractFactory = value;
         }
 
         private MessageChannel channel;
-        public MessageChannel Channel
+        public void Channel(MessageChannel value)
         {
-            set
-            {
-                channel = value;
-            }
+            channel = value;
         }
 
         public bool Send(string loginID, int informationType, Byte[] content, bool isPost, ActionTypeOnChannelIsBusy actionOnBusy)
@@ -91,15 +79,15 @@ namespace Messaging
             int code;
             if (isPost)
             {
-                code = this.MessageTypes.InformationByPost;
+                code = this.room.InformationByPost;
             }
             else
             {
-                code = this.MessageTypes.InformationBySend;
+                code = this.room.InformationBySend;
             }
 
             ESPlus.Application.CustomizeInfo.BinaryInformationContract binaryContract = new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, content);
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, code, binaryContract, loginID);
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, code, binaryContract, loginID);
 
             bool ret;
             // The server as target, or the TransferByServer mode, always sends straight to the
@@ -131,15 +119,15 @@ namespace Messaging
             int code;
             if (isPost)
             {
-                code = this.MessageTypes.InformationByPost;
+                code = this.room.InformationByPost;
             }
             else
             {
-                code = this.MessageTypes.InformationBySend;
+                code = this.room.InformationBySend;
             }
 
             ESPlus.Application.CustomizeInfo.BinaryInformationContract binaryContract = new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, content);
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, code, binaryContract, loginID);
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, code, binaryContract, loginID);
 
             bool ret;           
             ret = this.channel.SendByP2PChannel(mc, actionTypeOnNoP2P, isPost, loginID, actionOnBusy);
@@ -149,11 +137,10 @@ namespace Messaging
 
         public void TransferByServer(string loginID, int informationType, Byte[] content)
         {
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.MessageTypes.InformationBySend,
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.room.InformationBySend,
                 new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, content), loginID);
-            // Always sent through the server, as a send rather than a post, with no completion
-            // callback.
-            this.channel.SendViaServer(mc, null);
+            // Always sent through the server, as a send rather than a post.
+            this.channel.SendToServer(mc, false, ActionTypeOnChannelIsBusy.Continue);
         }
 
 
@@ -164,10 +151,10 @@ namespace Messaging
                 loginID = GlobalConst.STR_SERVER_NAME;
             }
 
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.MessageTypes.InformationNeedAck,
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.room.InformationNeedAck,
                new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, content), loginID);
             // Waits for the Ack message type, which is what marks the information as delivered.
-            this.channel.SendWithAck(mc, this.MessageTypes.Ack);
+            this.channel.Query(mc, this.room.Ack);
 
         }
 
@@ -178,13 +165,13 @@ namespace Messaging
                 loginID = GlobalConst.STR_SERVER_NAME;
             }
 
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.MessageTypes.InformationNeedAck,
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.room.InformationNeedAck,
                 new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, content), loginID);
-            this.channel.SendWithAck(mc, this.MessageTypes.Ack, new CompletionCallback(this.OnSendClientAssistantInformationResult), new ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.ResultHandler>(handler, tag));
+            this.channel.Query(mc, this.room.Ack, new CompletionCallback(this.OnSendClientAssistantInformationResult), new ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.ResultHandler>(handler, tag));
 
         }
 
-        private void OnSendClientAssistantInformationResult(Exception ex, Messages.MessageContract cmc, object tag)
+        private void OnSendClientAssistantInformationResult(Exception ex, Messages.Message cmc, object tag)
         {
             // The tag is always the CallbackState built in SendCertainly, so this cast matches it.
             ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.ResultHandler> state = (ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.ResultHandler>)tag;
@@ -198,7 +185,7 @@ namespace Messaging
 
         public void SendBlob(string loginID, int informationType, Byte[] content, int fragmentSize, SelneVex.IProgressObserver observer = null)
         {
-            this.SendBlobPrivate(loginID, informationType, content, fragmentSize, this.MessageTypes.BlobInformation, observer);
+            this.SendBlobPrivate(loginID, informationType, content, fragmentSize, this.room.BlobInformation, observer);
         }
 
         private int SondBlobWithTransID = 0;
@@ -231,7 +218,7 @@ namespace Messaging
                 // An empty or null blob still sends one fragment, with index 0, no data and the
                 // last flag set, so the receiver gets a complete blob of length zero.
                 ESPlus.Application.BlobFragmentContract blobFragmentContract = new ESPlus.Application.BlobFragmentContract(trans, informationType, 0, null, true);
-                Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, realInformationType, blobFragmentContract, loginID);
+                Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, realInformationType, blobFragmentContract, loginID);
 
                 isOK = this.channel.SendToServer(mc, false, ActionTypeOnChannelIsBusy.Continue);
                 if (!isOK)
@@ -298,7 +285,7 @@ namespace Messaging
 
 
                 ESPlus.Application.BlobFragmentContract contract = new ESPlus.Application.BlobFragmentContract(trans, informationType, i, fragment, i == fragmentAmount - 1);
-                Messages.MessageContract fragmentMc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, realInformationType, contract, loginID);
+                Messages.Message fragmentMc = this.contractFactory.CreateMessage<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, realInformationType, contract, loginID);
                 // Only the ID of the last fragment survives the loop and is returned to the
                 // caller.
                 messageID = fragmentMc.GetHeader().MessageID;
@@ -341,11 +328,11 @@ namespace Messaging
             // needEcho only chooses the message type; the sending path is the same for both.
             if (needEcho)
             {
-                code = this.MessageTypes.BlobByRapidEngineNeedEcho;
+                code = this.room.BlobByRapidEngineNeedEcho;
             }
             else
             {
-                code = this.MessageTypes.BlobByRapidEngine;
+                code = this.room.BlobByRapidEngine;
             }
 
             this.SendBlobPrivate(loginID, informationType, content, fragmentSize, code, observer);
@@ -367,7 +354,7 @@ namespace Messaging
             // The whole serialized blob and tag go as a single fragment marked last, with no
             // splitting by fragment size.
             ESPlus.Application.BlobFragmentContract contract = new ESPlus.Application.BlobFragmentContract(trans, informationType, 0, content, true);
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, this.MessageTypes.BlobByRapidEngine, contract, realID);
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, this.room.BlobByRapidEngine, contract, realID);
 
             // Tries the P2P channel first and discards the message if there is no link. When that
             // fails, it sends the same fragment through the server under the special-device
@@ -375,7 +362,7 @@ namespace Messaging
             bool isOK = this.channel.SendByP2PChannel(mc, ActionTypeOnNoP2PChannel.Discard, true, realID, ActionTypeOnChannelIsBusy.Continue);
             if (!isOK)
             {
-                Messages.MessageContract serverMc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, this.MessageTypes.BlobByRapidEngineToSpecialDevice, contract, realID);
+                Messages.Message serverMc = this.contractFactory.CreateMessage<ESPlus.Application.BlobFragmentContract>(tagForWillAddTransactionID, this.room.BlobByRapidEngineToSpecialDevice, contract, realID);
                 this.channel.SendToServer(serverMc, true, ActionTypeOnChannelIsBusy.Continue);
             }
         }
@@ -409,13 +396,13 @@ namespace Messaging
                 loginID = GlobalConst.STR_SERVER_NAME;
             }
 
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.MessageTypes.Request,
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.room.Request,
                 new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, content), loginID);
 
-            Messages.MessageContract back = this.channel.SendWithAck(mc, this.MessageTypes.Response);
+            Messages.Message back = this.channel.Query(mc, this.room.Response);
             // If the reply has no readable body, a HandingException is thrown that names the
             // target and the information type.
-            ESPlus.Application.CustomizeInfo.BinaryInformationContract resultBc = this.contractFactory.ExtractBody<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(back);
+            ESPlus.Application.CustomizeInfo.BinaryInformationContract resultBc = this.contractFactory.ReadMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(back);
             if (resultBc == null)
             {
                 throw new ESPlus.Application.CustomizeInfo.HandingException(string.Format(GlobalConst.STR_RECEIVED_NO_RESPONSE_CONTTACT, loginID, informationType));
@@ -432,20 +419,20 @@ namespace Messaging
             {
                 loginID = GlobalConst.STR_SERVER_NAME;
             }
-            Messages.MessageContract mc = this.contractFactory.ConstructAppMessageContract<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.MessageTypes.Request,
+            Messages.Message mc = this.contractFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(tagForWillAddTransactionID, this.room.Request,
                 new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, content), loginID);
 
-            this.channel.SendWithAck(mc, this.MessageTypes.Response, new CompletionCallback(this.OnQueryClientAssistantInformationResult), new ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.CallbackHandler>(handler, tag));
+            this.channel.Query(mc, this.room.Response, new CompletionCallback(this.OnQueryClientAssistantInformationResult), new ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.CallbackHandler>(handler, tag));
         }
 
-        private void OnQueryClientAssistantInformationResult(Exception ex, Messages.MessageContract backMc, object tag)
+        private void OnQueryClientAssistantInformationResult(Exception ex, Messages.Message backMc, object tag)
         {
             ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.CallbackHandler> state = (ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.CallbackHandler>)tag;
             byte[] content = null;
             if (ex == null)
             {
 
-                ESPlus.Application.CustomizeInfo.BinaryInformationContract resultBc = this.contractFactory.ExtractBody<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(backMc);
+                ESPlus.Application.CustomizeInfo.BinaryInformationContract resultBc = this.contractFactory.ReadMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(backMc);
                 if (resultBc == null)
                 {
                     // In the async path, a reply without a body is reported to the handler as an
@@ -470,7 +457,7 @@ namespace Messaging
         {
             // Blob queries always use 1200-byte fragments and go to the server, because the login
             // ID is null. The reply is picked up by the number returned here.
-            int trans = this.SendBlobPrivate(null, informationType, content, 1200, this.MessageTypes.BlobQuery, null);
+            int trans = this.SendBlobPrivate(null, informationType, content, 1200, this.room.BlobQuery, null);
             DateTime ddt = DateTime.Now;
 
             while (true)
@@ -487,7 +474,7 @@ namespace Messaging
 
                 var ts = DateTime.Now - ddt;
 
-                if (ts.TotalSeconds >= this.channel.GetConfiguration().TimeoutSec)
+                if (ts.TotalSeconds >= this.channel.GetResponseQueue().TimeoutSec)
                 {
                     throw new TimeoutException("try to get blob from engine, but timeout.");
                 }

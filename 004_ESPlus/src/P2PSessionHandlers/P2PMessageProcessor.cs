@@ -66,20 +66,20 @@ namespace P2PSessionHandlers
             return messageTypeRoom.Contains(a);
         }
 
-        public Messages.NetworkMessage ProcessMessage(Messages.NetworkMessage a)
+        public Messages.Message ProcessMessage(Messages.Message a)
         {
             // Branches compare the header priority against type-room codes; the first match wins
             // and the rest are not checked.
             bool flag = a.GetHeader().GetPriority() == messageTypeRoom.P2PLogon;
             if (flag)
             {
-                ESPlus.Application.P2PSession.P2PLogonContract p2PLogonContract = contractFactory.ParseContract<ESPlus.Application.P2PSession.P2PLogonContract>(a);
+                ESPlus.Application.P2PSession.P2PLogonContract p2PLogonContract = contractFactory.ReadMessage<ESPlus.Application.P2PSession.P2PLogonContract>(a);
                 // The sender's direct-connection address is stored under its login name, so later
                 // ReqUserData lookups from friends can find it.
                 userManager.SetP2PAddress(a.GetHeader().GetSenderName(), p2PLogonContract.P2PAddress);
                 // Only a public-IP logon touches the sender's connected state; either way no reply
                 // is sent.
-                var result = p2PLogonContract!.IsPublicIP ? ((Func<Messages.NetworkMessage>)delegate
+                var result = p2PLogonContract!.IsPublicIP ? ((Func<Messages.Message>)delegate
                 {
                     messageSender.SetIsConnected(p2PLogonContract.IsPublicIP);
                     return null;
@@ -95,7 +95,7 @@ namespace P2PSessionHandlers
             if (flag2)
             {
                 ESPlus.Application.P2PSession.ReqUserDataContract reqUserDataContract =
-                    contractFactory.ParseContract<ESPlus.Application.P2PSession.ReqUserDataContract>(a);
+                    contractFactory.ReadMessage<ESPlus.Application.P2PSession.ReqUserDataContract>(a);
                 SelneVex.Server.UserManagement.UserData userData =
                     platformUserManager.GetUserData(reqUserDataContract.FriendID);
                 // A missing user or a user not logged in on the requested client type leaves
@@ -103,7 +103,7 @@ namespace P2PSessionHandlers
                 SelneVex.Server.UserManagement.LoginDeviceData device = userData == null ? null : userData.GetDevice(reqUserDataContract.ClientType);
 
                 Messaging.Protocol.IClientMessage responseHeader =
-                    contractFactory.CreateResponseHeader(a.GetHeader());
+                    contractFactory.EncryptPayload(a.GetHeader());
                 // The response is always sent; when no device was found its body is null instead
                 // of an address.
                 var result3 = contractFactory.CreateMessage<ESPlus.Application.P2PSession.ResUserDataContract>(
@@ -118,7 +118,7 @@ namespace P2PSessionHandlers
             if (flag3)
             {
                 // Invite messages are passed on unchanged and nothing is returned to the sender.
-                return ((Func<Messages.NetworkMessage>)delegate
+                return ((Func<Messages.Message>)delegate
                 {
                     messageSender.SendMessage(true, a, null, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                     return null;
@@ -129,7 +129,7 @@ namespace P2PSessionHandlers
             if (flag4)
             {
                 Messaging.Protocol.IClientMessage responseHeader2 =
-                    contractFactory.CreateResponseHeader(a.GetHeader());
+                    contractFactory.EncryptPayload(a.GetHeader());
                 // The address is the one the server sees for the sender's connection, which is
                 // what the client uses as its public endpoint; a sender with no known address
                 // would throw here.
@@ -148,7 +148,7 @@ namespace P2PSessionHandlers
             bool flag5 = a.GetHeader().GetPriority() == messageTypeRoom.Help4UDP_FeedbackVacancy;
             if (flag5)
             {
-                return ((Func<Messages.NetworkMessage>)delegate
+                return ((Func<Messages.Message>)delegate
                 {
                     messageSender.SendMessage(true, a, null, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                     return null;
@@ -158,7 +158,7 @@ namespace P2PSessionHandlers
             bool flag6 = a.GetHeader().GetPriority() == messageTypeRoom.Help4UDP_SynAck;
             if (flag6)
             {
-                return ((Func<Messages.NetworkMessage>)delegate
+                return ((Func<Messages.Message>)delegate
                 {
                     messageSender.SendMessage(true, a, null, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                     return null;
@@ -168,7 +168,7 @@ namespace P2PSessionHandlers
             bool flag7 = a.GetHeader().GetPriority() == messageTypeRoom.Help4UDP_Exit;
             if (flag7)
             {
-                return ((Func<Messages.NetworkMessage>)delegate
+                return ((Func<Messages.Message>)delegate
                 {
                     messageSender.SendMessage(true, a, null, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                     return null;
@@ -178,7 +178,7 @@ namespace P2PSessionHandlers
             bool flag8 = a.GetHeader().GetPriority() == messageTypeRoom.Help4UDP_PMTUTestAck;
             if (flag8)
             {
-                return ((Func<Messages.NetworkMessage>)delegate
+                return ((Func<Messages.Message>)delegate
                 {
                     messageSender.SendMessage(true, a, null, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                     return null;

@@ -30,22 +30,22 @@ namespace RoomMessaging
 			}
 
         private ContractFactory messageSerializer;
-        public void SetMessageSerializer(ContractFactory serializer){
+        public void SetLocalIdentity(ContractFactory serializer){
 				messageSerializer=serializer;
 			}
 
         private MessageChannel serverSender;
-        public void SetServerSender(MessageChannel sender){
+        public void SetChannel(MessageChannel sender){
 				serverSender=sender;
 			}
 
         private ConnectionStatusReporter endpointProvider;
-        public void SetEndpointProvider(ConnectionStatusReporter provider){
+        public void SetEngine(ConnectionStatusReporter provider){
 				endpointProvider=provider;
 			}
 
         private BasicOutterClient clientStateHandler;
-        internal void SetClientStateHandler(BasicOutterClient handler){
+        internal void SetBasicOutter(BasicOutterClient handler){
 				clientStateHandler=handler;
 			}
 
@@ -62,40 +62,40 @@ namespace RoomMessaging
         /// <summary>
         /// 处理消息。
         /// </summary>
-        public MessageEnvelope ProcessMessage(MessageEnvelope message)
+        public Message ProcessMessage(Message message)
         {
             // The packet's GetPriority value picks the branch. A type in the room that matches
             // none of these branches is ignored and null is returned.
-            if (message.GetPacket().GetPriority() == messageTypeRoom.PingByP2PChannel)
+            if (message.GetHeader().GetPriority() == messageTypeRoom.PingByP2PChannel)
             {
                 //PingByP2PChannel
-                IClientMessage pingAck = messageSerializer.EncryptPayload(message.GetPacket());
+                IClientMessage pingAck = messageSerializer.EncryptPayload(message.GetHeader());
                 // The ack is built from the incoming ping packet. Only its type changes, to
                 // PingAck.
                 pingAck.SetPriority(messageTypeRoom.PingAck);
-                MessageEnvelope ackMessage = messageSerializer.SendEmpty<InviteRequestContract>(pingAck, null);
+                Message ackMessage = messageSerializer.CreateMessage<InviteRequestContract>(pingAck, null);
                 // Both ping kinds are acknowledged to the server, never over a P2P channel.
                 // Continue is the policy chosen for a busy channel.
                 serverSender.SendToServer(ackMessage, true, ActionTypeOnChannelIsBusy.Continue);
             }
-            else if (message.GetPacket().GetPriority() == messageTypeRoom.PingByServer)
+            else if (message.GetHeader().GetPriority() == messageTypeRoom.PingByServer)
             {
                 //PingByServer
-                IClientMessage pingAck = messageSerializer.EncryptPayload(message.GetPacket());
+                IClientMessage pingAck = messageSerializer.EncryptPayload(message.GetHeader());
                 pingAck.SetPriority(messageTypeRoom.PingAck);
-                MessageEnvelope ackMessage = messageSerializer.SendEmpty<InviteRequestContract>(pingAck, null);
+                Message ackMessage = messageSerializer.CreateMessage<InviteRequestContract>(pingAck, null);
                 serverSender.SendToServer(ackMessage, true, ActionTypeOnChannelIsBusy.Continue);
             }
-            else if (message.GetPacket().GetPriority() == messageTypeRoom.CallClient)
+            else if (message.GetHeader().GetPriority() == messageTypeRoom.CallClient)
             {
                 //CallClient
                 CallClientContract info = messageSerializer.ReadMessage<CallClientContract>(message);//主叫
                 CallbackRegistry callInfo = new CallbackRegistry();
                 // Registers the caller's InstanceID against this client's agile endpoint address
                 // and port. The registry object is local to this branch.
-                callInfo.Register(info.InstanceID, endpointProvider.GetAgileEndpoint().IPAddress, endpointProvider.GetAgileEndpoint().Port);
+                callInfo.Register(info.InstanceID, endpointProvider.GetServerAddress().IPAddress, endpointProvider.GetServerAddress().Port);
             }
-            else if (message.GetPacket().GetPriority() == messageTypeRoom.DeviceOnOfflineNotify)
+            else if (message.GetHeader().GetPriority() == messageTypeRoom.DeviceOnOfflineNotify)
             {
                 //设备上线下线
                 var info = messageSerializer.ReadMessage<DeviceOnOfflineContract>(message);
@@ -103,12 +103,12 @@ namespace RoomMessaging
                 // kick-out and push-out notice fails on null.
                 clientStateHandler.RaiseDeviceStatusChanged(info.ClientType, info.Online);
             }
-            else if (message.GetPacket().GetPriority() == messageTypeRoom.BeingKickedOutNotify)
+            else if (message.GetHeader().GetPriority() == messageTypeRoom.BeingKickedOutNotify)
             {
                 //BeingKickedOutNotify
                 clientStateHandler.InvokeKickOutCallbacks();
             }
-            else if (message.GetPacket().GetPriority() == messageTypeRoom.BeingPushedOutNotify)
+            else if (message.GetHeader().GetPriority() == messageTypeRoom.BeingPushedOutNotify)
             {
             //BeingPushedOutNotify
 			clientStateHandler.InvokePushOutCallbacks();

@@ -4,11 +4,9 @@ using ESPlus.Application.Basic.Server;
 using ESPlus.Application.Contacts.Server;
 
 using ESPlus.Application;
-using ESPlus.Application.Customization;
 using ESPlus.Application.Basic.Server;
 using ESPlus.Application.Basic;
 
-using SelneVex.Server.Contacts;
 using ESBasic.ObjectManagement.Managers;
 using ESBasic.Security;
 using SelneVex;

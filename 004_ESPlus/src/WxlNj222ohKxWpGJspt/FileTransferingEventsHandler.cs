@@ -5,11 +5,24 @@ using ESPlus.FileTransceiver;
 namespace WxlNj222ohKxWpGJspt
 {
     /// <summary>
-    /// Implements IFileTransferingEvents. Each event has a private raiser that calls subscribers
-    /// only when at least one is attached; otherwise the notification is dropped.
+    /// Implements IFileTransferingEvents. Each event has a private raiser, attached to the sources'
+    /// events, that calls subscribers only when at least one is attached; otherwise the
+    /// notification is dropped.
     /// </summary>
     class FileTransferingEventsHandler : IFileTransferingEvents
     {
+        /// <summary>
+        /// Raises here the events of a source, so one handler reports the transfers of several.
+        /// </summary>
+        public void Attach(IFileTransferingEvents source)
+        {
+            source.FileTransStarted += this.RaiseFileTransStarted;
+            source.FileResumedTransStarted += this.RaiseFileResumedTransStarted;
+            source.FileTransProgress += this.RaiseFileTransProgress;
+            source.FileTransDisruptted += this.RaiseFileTransDisruptted;
+            source.FileTransCompleted += this.RaiseFileTransCompleted;
+        }
+
         public event CbGeneric<ITransferingProject> FileTransStarted;
 
         /// <summary>

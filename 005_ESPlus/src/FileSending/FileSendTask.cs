@@ -9,8 +9,21 @@ using EmbeddedTextCodec;
 
 namespace FileSending
 {
-	internal class FileSendTask : Transceiver.TransceiverBase
+	internal class FileSendTask : FileTransferNotification.TransceiverBase
 	{
+		/// <summary>
+		/// Sends the file at filePath to destUserID from startOffset on (0 for a new transfer).
+		/// </summary>
+		public FileSendTask(IAgileLogger logger, FileHandling.TransferHandlerBase packageChannel, string filePath, string destUserID, ulong startOffset)
+		{
+			this.logger = logger;
+			this.packageChannel = packageChannel;
+			this.filePath = filePath;
+			this.destUserID = destUserID;
+			this.startOffset = startOffset;
+			this.disruptLocker = new object();
+		}
+
 		public event CbFileSendedProgress FileTransProgress = delegate { };
 
 		public event CbFileTransDisruptted FileTransDisruptted = delegate { };
@@ -162,12 +175,12 @@ namespace FileSending
 						int waitCount = 0;
 						// Waits while the channel reports 3 or more, polling every 5 ms for at
 						// most 200 tries (about 1 second), then sends anyway.
-						while (this.packageChannel.MvBdoV8huC() >= 3 && waitCount < 200)
+						while (this.packageChannel.GetPendingCount() >= 3 && waitCount < 200)
 						{
 							waitCount++;
 							Thread.Sleep(5);
 						}
-						this.packageChannel.gR0d468ACD(this.destUserID, package);
+						this.packageChannel.WritePackage(this.destUserID, package);
 						this.FileTransProgress(this.ProjectID, this.fileLength, this.sentSize);
 						if (this.retryInterval > 0 && !this.isStopped)
 						{
@@ -183,7 +196,7 @@ namespace FileSending
 						Buffer.BlockCopy(readBuffer, blockCount * this.blockSize, lastBlock, 0, lastBlockLength);
 						this.sentSize += (ulong)lastBlock.Length;
 						FilePackage lastPackage = new FilePackage(this.projectID, ++packageIndex, lastBlock, PackageType.FileTransferingPackage);
-						this.packageChannel.gR0d468ACD(this.destUserID, lastPackage);
+						this.packageChannel.WritePackage(this.destUserID, lastPackage);
 						this.FileTransProgress(this.ProjectID, this.fileLength, this.sentSize);
 						if (this.retryInterval > 0 && !this.isStopped)
 						{
@@ -284,7 +297,7 @@ namespace FileSending
 			FileSendTask.random = new Random();
 		}
 
-		private Packaging.PackageChannel packageChannel;
+		private FileHandling.TransferHandlerBase packageChannel;
 
 		private IAgileLogger logger;
 

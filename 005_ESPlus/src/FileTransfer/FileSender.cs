@@ -5,10 +5,11 @@ using ESBasic;
 using ESBasic.Helpers;
 using ESBasic.Loggers;
 using EmbeddedTextCodec;
+using TransferTasks;
 
 namespace FileTransfer
 {
-    class FileSender : IFileTransferTask
+    class FileSender : TransferTask
     {
         private EventSafeTrigger eventTrigger;
         private IAgileLogger logger;
@@ -30,22 +31,36 @@ namespace FileTransfer
             get { return totalSize; }
         }
 
+        /// <summary>
+        /// Writes the project's packages to the given stream, which the caller keeps and closes.
+        /// </summary>
+        public FileSender(IAgileLogger logger, string projectID, System.IO.Stream stream, ulong totalSize)
+        {
+            this.logger = logger;
+            this.projectID = projectID;
+            this.projectName = projectID;
+            this.fileStream = stream;
+            this.totalSize = totalSize;
+            this.filePackages = new FilePackage[byte.MaxValue + 1];
+            this.eventTrigger = new EventSafeTrigger(logger, "FileSender");
+        }
+
         public event CbFileSendedProgress FileTransProgress = delegate { };
         
         public event CbFileTransDisruptted FileTransDisruptted = delegate { };
         public event CbGeneric<string> FileTransCompleted = delegate { };
 
-        public string GetTitle()
+        public string GetTempFilePath()
         {
             return EmbeddedTextLoader.ReadEmbeddedString(5948);
         }
 
-        public string GetCaption()
+        public string GetFilePath()
         {
             return EmbeddedTextLoader.ReadEmbeddedString(5948);
         }
 
-        public ulong GetBytesSent()
+        public ulong GetBytesTransferred()
         {
             return this.receivedLen;
         }
@@ -66,7 +81,7 @@ namespace FileTransfer
             {
                 return;
             }
-            // Counts every arrival, including out-of-order ones, so MonitorSpeed sees activity
+            // Counts every arrival, including out-of-order ones, so MonitorTimeouts sees activity
             // even while nothing can be written yet.
             this.receivedFilePackageNum++; 
             // Indices are bytes, so the expected index wraps from 255 back to 0; filePackages must
@@ -127,7 +142,7 @@ namespace FileTransfer
                 {
                     return;
                 }
-                // Set before flushing so ReceivePackage and MonitorSpeed stop as soon as an abort
+                // Set before flushing so ReceivePackage and MonitorTimeouts stop as soon as an abort
                 // begins, even if the flush throws.
                 interruptedInner = true;
                 fileStream.Flush();
@@ -142,7 +157,7 @@ namespace FileTransfer
             return new FileTransferingProgress(projectID, totalSize, receivedLen);
         }
 
-        public bool IsPaused()
+        public bool CanResume()
         {
             return false;
         }
@@ -150,7 +165,7 @@ namespace FileTransfer
         #region 传输速度慢导致的文献中断
         private int lastObservedCount = 0;
         private bool firstFragmentReceived = false;
-        public void MonitorSpeed()
+        public void MonitorTimeouts()
         {
             if (interruptedInner)
             {

@@ -7,9 +7,9 @@ using ESBasic.Loggers;
 using ESPlus.FileTransceiver;
 using EmbeddedTextCodec;
 namespace FileTransfer2 {
-    internal class FileSender : Transceiver.TransceiverBase {
+    internal class FileSender : FileTransferNotification.TransceiverBase {
         private static System.Random random = new System.Random();
-        private Packaging.PackageChannel channel;
+        private FileHandling.TransferHandlerBase channel;
         private ESBasic.Loggers.IAgileLogger logger;
         private volatile bool cancelled;
         private ESPlus.FileTransceiver.FileTransDisrupttedType disruptedType;
@@ -30,12 +30,24 @@ namespace FileTransfer2 {
         private object disruptLocker;
         private ulong lastSentSize;
         private bool checkingStarted;
+        /// <summary>
+        /// Sends totalSize bytes of the stream to destUserID; filePath only names the project.
+        /// </summary>
+        public FileSender(ESBasic.Loggers.IAgileLogger logger, FileHandling.TransferHandlerBase channel, string filePath, System.IO.Stream fileStream, ulong totalSize, string destUserID) {
+            this.logger = logger;
+            this.channel = channel;
+            this.filePath = filePath;
+            this.fileStream = fileStream;
+            this.totalSize = totalSize;
+            this.destUserID = destUserID;
+            this.disruptLocker = new object();
+        }
         public event ESPlus.FileTransceiver.CbFileSendedProgress FileTransProgress = delegate { };
         public event ESPlus.FileTransceiver.CbFileTransDisruptted FileTransDisruptted = delegate { };
         public event ESPlus.FileTransceiver.CbFileTransCompleted FileTransCompleted = delegate { };
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         [SpecialName]
-        public bool IsCancelable() {
+        public bool IsSendingPaused() {
             return false;
         }
         public string ProjectID {
@@ -46,7 +58,7 @@ namespace FileTransfer2 {
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         [SpecialName]
-        public void SetProjectId(string a) {
+        public void AssignProjectId(string a) {
             projectID = a;
         }
         public string ProjectName {
@@ -57,7 +69,7 @@ namespace FileTransfer2 {
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         [SpecialName]
-        public int GetRetryCount() {
+        public int GetBlockSize() {
             return blockSize;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -67,12 +79,12 @@ namespace FileTransfer2 {
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         [SpecialName]
-        public int GetSendInterval() {
+        public int GetRetryInterval() {
             return sendInterval;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         [SpecialName]
-        public void SetSendInterval(int a) {
+        public void SetRetryInterval(int a) {
             sendInterval = a;
         }
         public ulong TotalSize {
@@ -85,12 +97,12 @@ namespace FileTransfer2 {
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         [SpecialName]
-        public int GetCurrentBlockSize() {
+        public int GetReadBufferSize() {
             return currentBlockSize;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         [SpecialName]
-        public void SetCurrentBlockSize(int a) {
+        public void SetReadBufferSize(int a) {
             currentBlockSize = a;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -98,7 +110,7 @@ namespace FileTransfer2 {
             return new ESPlus.FileTransceiver.FileTransferingProgress(projectID, totalSize, sentSize);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void StartSending(bool a) {
+        public void StartSend(bool a) {
             // true runs SendFile on the thread pool; false starts a dedicated thread.
             if (a) {
                 System.Threading.Tasks.Task.Run(() => this.SendFile());
@@ -113,7 +125,7 @@ namespace FileTransfer2 {
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void SendFile() {
-            // CheckTransferState reads this flag to tell a thread that never ran apart from a
+            // CheckNetworkSpeed reads this flag to tell a thread that never ran apart from a
             // stalled transfer.
             sendThreadStarted = true;
 
@@ -144,7 +156,7 @@ namespace FileTransfer2 {
                         readBuffer = new byte[leftSize];
                         ESBasic.Helpers.FileHelper.ReadFileData(fileStream, readBuffer, (int)leftSize, 0);
                     }
-                    // Set after the first read returns; if the read blocks, CheckTransferState
+                    // Set after the first read returns; if the read blocks, CheckNetworkSpeed
                     // reports ReadFileBlocked.
                     hasReadFile = true;
                     int blockCount = readBuffer.Length / blockSize;
@@ -158,7 +170,7 @@ namespace FileTransfer2 {
                         // the send.
                         sentSize += (ulong)blockBuffer.Length;
                         ESPlus.FileTransceiver.FilePackage pa = new ESPlus.FileTransceiver.FilePackage(projectID, ++packageIndex, blockBuffer, ESPlus.FileTransceiver.PackageType.FileTransferingPackage);
-                        channel.gR0d468ACD(destUserID, pa);
+                        channel.WritePackage(destUserID, pa);
                         FileTransProgress(this.ProjectID, totalSize, sentSize);
                         if (sendInterval > 0 && !cancelled) {
                             Thread.Sleep(sendInterval);
@@ -169,15 +181,15 @@ namespace FileTransfer2 {
                         System.Buffer.BlockCopy(readBuffer, blockCount * blockSize, lastBlock, 0, lastBlockSize);
                         sentSize += (ulong)lastBlock.Length;
                         ESPlus.FileTransceiver.FilePackage ra = new ESPlus.FileTransceiver.FilePackage(projectID, ++packageIndex, lastBlock, ESPlus.FileTransceiver.PackageType.FileTransferingPackage);
-                        channel.gR0d468ACD(destUserID, ra);
+                        channel.WritePackage(destUserID, ra);
                         FileTransProgress(this.ProjectID, totalSize, sentSize);
                         if (sendInterval > 0 && !cancelled) {
                             Thread.Sleep(sendInterval);
                         }
                     }
                 }
-                // A NetworkSpeedSlow cancel was already raised by CheckTransferState. Other cancel
-                // types set through SetDisruption are raised here once the loop exits.
+                // A NetworkSpeedSlow cancel was already raised by CheckNetworkSpeed. Other cancel
+                // types set through Disrupt are raised here once the loop exits.
                 if (!cancelled) {
                     FileTransCompleted(this.ProjectID);
                 } else if (disruptedType != ESPlus.FileTransceiver.FileTransDisrupttedType.NetworkSpeedSlow) {
@@ -189,7 +201,7 @@ namespace FileTransfer2 {
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void SetDisruption(ESPlus.FileTransceiver.FileTransDisrupttedType type, string description) {
+        public void Disrupt(ESPlus.FileTransceiver.FileTransDisrupttedType type, string description) {
             this.cancelled = true;
             this.disruptedType = type;
             disruptedDescription = description;
@@ -200,7 +212,7 @@ namespace FileTransfer2 {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void RaiseDisrupted(ESPlus.FileTransceiver.FileTransDisrupttedType type, string description) {
             // The lock and flag ensure FileTransDisruptted fires at most once, even when SendFile,
-            // SetDisruption and CheckTransferState all try to raise it.
+            // Disrupt and CheckNetworkSpeed all try to raise it.
             lock (disruptLocker) {
                 if (!disruptedRaised) {
                     disruptedRaised = true;
@@ -209,7 +221,7 @@ namespace FileTransfer2 {
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void CheckTransferState() {
+        public void CheckNetworkSpeed() {
             if (cancelled) {
                 return;
             }

@@ -6,6 +6,7 @@ using ESBasic.Helpers;
 using System.IO;
 using ESBasic.Loggers;
 using EmbeddedTextCodec;
+using TransferTasks;
 
 
 namespace FileTransfer4
@@ -13,7 +14,7 @@ namespace FileTransfer4
     /// <summary>
     /// 可以向内部写文件
     /// </summary>
-    class FileSendTask : IDataReceiver
+    class FileSendTask : TransferTask
     {
         /// <summary>
         /// 用于触发事件
@@ -50,6 +51,46 @@ namespace FileTransfer4
         }
 
         public ulong TotalSize {get{ return this.totalSize;}}
+
+        /// <summary>
+        /// A new file: the packages go to a temp file in tempFolder, named after the project, which
+        /// is moved to savePath once the last byte is written.
+        /// </summary>
+        public FileSendTask(IAgileLogger logger, string projectID, string savePath, ulong totalSize, string tempFolder)
+        {
+            this.logger = logger;
+            this.projectName = projectID;
+            this.downloadGuid = projectID;
+            this.desPath = savePath;
+            this.totalSize = totalSize;
+            this.tmpPath = Path.Combine(tempFolder, projectID + ".tmp");
+            this.eventTrigger = new EventSafeTrigger(logger, "FileSendTask");
+            Directory.CreateDirectory(tempFolder);
+            string saveFolder = Path.GetDirectoryName(savePath);
+            if (!string.IsNullOrEmpty(saveFolder))
+            {
+                Directory.CreateDirectory(saveFolder);
+            }
+            this.fStream = new FileStream(this.tmpPath, FileMode.Create, FileAccess.Write, FileShare.Read);
+        }
+
+        /// <summary>
+        /// A file cut off earlier: its temp file goes on from the bytes the resume item counts.
+        /// </summary>
+        public FileSendTask(IAgileLogger logger, string projectID, ResumedProjectItem resumedItem)
+        {
+            this.logger = logger;
+            this.projectName = projectID;
+            this.downloadGuid = projectID;
+            this.desPath = resumedItem.LocalSavePath;
+            this.tmpPath = resumedItem.TempFilePath;
+            this.totalSize = resumedItem.TotalSize;
+            this.innerPosition = resumedItem.ReceivedCount;
+            this.eventTrigger = new EventSafeTrigger(logger, "FileSendTask");
+            this.fStream = new FileStream(this.tmpPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+            this.fStream.SetLength((long)this.innerPosition);
+            this.fStream.Seek(0, SeekOrigin.End);
+        }
 
         #region 事件
 
@@ -162,7 +203,7 @@ namespace FileTransfer4
         /// <param name="type"></param>
         /// <param name="canResume"></param>
         /// <param name="reason"></param>
-        public void FinishTransfer(FileTransDisrupttedType type, bool canResume, string reason)
+        public void AbortTransfer(FileTransDisrupttedType type, bool canResume, string reason)
         {
             try
             {
@@ -235,11 +276,11 @@ namespace FileTransfer4
             // started and then stalled.
             if (this.interReceivedCount == 0)
             {
-                FinishTransfer(FileTransDisrupttedType.Timeout4FirstPackage, false, "");
+                AbortTransfer(FileTransDisrupttedType.Timeout4FirstPackage, false, "");
                 return;
             }
 
-            FinishTransfer(FileTransDisrupttedType.NetworkSpeedSlow, false, "");
+            AbortTransfer(FileTransDisrupttedType.NetworkSpeedSlow, false, "");
         }
 
         private int lastTimeCheckServerSidePosition = 0;

@@ -3,8 +3,9 @@ using ESPlus.FileTransceiver;
 namespace FileTransferNotification
 {
     /// <summary>
-    /// Uses the same delegate types as the FileTransceiver events, so handlers written for those
-    /// attach here unchanged.
+    /// The sending end of one project (a file, a stream or a folder), cut into packages for a
+    /// TransferHandlerBase. Uses the same delegate types as the FileTransceiver events, so handlers
+    /// written for those attach here unchanged.
     /// </summary>
     internal interface TransceiverBase
     {
@@ -12,25 +13,31 @@ namespace FileTransferNotification
         event CbFileTransDisruptted FileTransDisruptted;
         event CbFileTransCompleted FileTransCompleted;
 
-        void NotifyTransferState(bool finishedNormally);
-        void ReportDisruption(FileTransDisrupttedType problem, string explanation);
+        /// <summary>
+        /// true sends on the thread pool, false on a thread of its own.
+        /// </summary>
+        void StartSend(bool onThreadPool);
+        void Disrupt(FileTransDisrupttedType disrupttedType, string cause);
 
-        FileTransferingProgress GetCurrentProgress();
-        void ClearNotifications();
+        FileTransferingProgress CreateProgress();
+        /// <summary>
+        /// Called periodically; a sender that sent nothing since the previous call gives up.
+        /// </summary>
+        void CheckNetworkSpeed();
 
-        bool IsTransferActive();
+        bool IsSendingPaused();
         string ProjectName { get; }
         string ProjectID { get; }
-        /// <summary>
-        /// ProjectName has no setter, so it changes only through SetProjectName.
-        /// </summary>
-        void SetProjectName(string value);
+        void AssignProjectId(string projectID);
         ulong TotalSize { get; }
-        int GetRetryCount();
-        void SetRetryCount(int retryCount);
         int GetBlockSize();
         void SetBlockSize(int blockSize);
-        int GetPendingCount();
-        void SetPendingCount(int pendingCount);
+        /// <summary>
+        /// The pause in milliseconds after each package.
+        /// </summary>
+        int GetRetryInterval();
+        void SetRetryInterval(int retryInterval);
+        int GetReadBufferSize();
+        void SetReadBufferSize(int readBufferSize);
     }
 }

@@ -14,9 +14,7 @@ using ESBasic.Network.Tcp;
 using ESBasic.Network.Messages;
 using ESPlus.Rapid;
 using ESPlus.Application.Basic;
-using ESPlus.Application.FileTransceiver;
 using SelneVex;
-using SelneVex.ProgramDataManager;
 using ESBasic.Helpers;
 using ESPlus.Serialization;
 using FileTransfer4;
@@ -25,10 +23,10 @@ using TransferTasks;
 
 namespace FolderTransfer
 {
-    internal class FolderTransferHandler : ITransferTask
+    internal class FolderTransferHandler : TransferTask
     {
         string saveFolderPath;
-        public string GetLocalRoot()
+        public string GetFilePath()
         {
             return this.saveFolderPath;
         }
@@ -39,12 +37,12 @@ namespace FolderTransfer
         }
 
         string lastFilePath;
-        public string GetSourceRoot()
+        public string GetTempFilePath()
         {
             return this.lastFilePath;
         }
 
-        public ulong GetTransferredBytes()
+        public ulong GetBytesTransferred()
         {
             return this.haveBeenTransSize;
         }
@@ -64,7 +62,7 @@ namespace FolderTransfer
         string peerID;
         private EventSafeTrigger sendSafeTrigger;
 
-        public bool IsReady()
+        public bool CanResume()
         {
             return true;
         }
@@ -204,12 +202,28 @@ namespace FolderTransfer
         }
 
         /// <summary>
+        /// A folder cut off earlier: the files before the one it stopped in are done, and that file
+        /// goes on from the bytes it had.
+        /// </summary>
+        public FolderTransferHandler(IAgileLogger logger, string projectName, string peerID, ResumedProjectItem resumedItem)
+            : this(logger, projectName, resumedItem.LocalSavePath, resumedItem.TotalSize, peerID)
+        {
+            this.haveBeenTransSize = resumedItem.ReceivedCount;
+            this.hisHavedSendSize = resumedItem.ReceivedCount - resumedItem.DisruptedFileOffset;
+            ResumedProjectItem fileItem = new ResumedProjectItem(resumedItem.SenderID, resumedItem.OriginPath, resumedItem.DisruptedFileSize, resumedItem.OriginLastUpdateTime, resumedItem.TempFilePath, this.saveFolderPath + resumedItem.RelativePath, resumedItem.DisruptedFileOffset);
+            this.ftm = new FileSendTask(logger, projectName, fileItem);
+            this.ftm.FileTransDisruptted += this.OnChildFileDisruptted;
+            this.ftm.FileTransCompleted += this.OnChildFileCompleted;
+            this.ftm.FileTransProgress += this.OnChildFileProgress;
+        }
+
+        /// <summary>
         /// Dispatches one package of the folder transfer. Any package type other than a new
         /// subfolder, the next file or file data is taken as the end of the whole folder and raises
         /// FileTransCompleted. Exceptions, including a rejected path, are logged and not rethrown,
         /// so the remaining packages keep being processed.
         /// </summary>
-        public void ProcessPackage(FilePackage package)
+        public void ReceivePackage(FilePackage package)
         {
             try
             {
@@ -292,11 +306,11 @@ namespace FolderTransfer
         /// <summary>
         /// Interruption and stopping act only on the file currently being received.
         /// </summary>
-        public void NotifyDisrupted(FileTransDisrupttedType disrupttedType, bool needFeedbackEndMsg, string errInfo)
+        public void AbortTransfer(FileTransDisrupttedType disrupttedType, bool needFeedbackEndMsg, string errInfo)
         {
-            this.ftm.FinishTransfer(disrupttedType, needFeedbackEndMsg, errInfo);
+            this.ftm.AbortTransfer(disrupttedType, needFeedbackEndMsg, errInfo);
         }
-        public void StopTransfer()
+        public void MonitorTimeouts()
         {
             this.ftm.MonitorTimeouts();
         }

@@ -8,6 +8,18 @@ namespace ESPlus.FileTransceiver
     [Serializable]
     public class FilePackage
     {
+        public FilePackage()
+        {
+        }
+
+        public FilePackage(string projectID, byte index, byte[] data, PackageType packageType)
+        {
+            this.ProjectID = projectID;
+            this.Index = index;
+            this.Data = data;
+            this.PackageType = packageType;
+        }
+
         public string ProjectID { get; set; }
         public byte Index { get; set; }
         public byte[] Data { get; set; }

@@ -50,11 +50,36 @@ namespace App.Rapid.Server
         private string serverID;
         private FileTransferManagement.FileTransferManager fileTransferManager;
         private FileTransferService.FileTransferManager transferService;
-        private DiagnosticsHandler diagnosticsHandler;
+        private ServerProxies.ForwardingHandler diagnosticsHandler;
         private bool hasInitialized = false;
         private string platformServerIP;
         private int platformServerPort;
         private AdvancedConfiguration configuration;
+
+        /// <summary>
+        /// A server that runs on its own.
+        /// </summary>
+        public RapidServerEngine()
+        {
+            this.tokenManager = new ServerTokenManager();
+            this.platformUserManager = new UserManagerRouter();
+            this.contactsController = new ContactsServiceController();
+            this.dynamicGroupController = new DynamicGroupControllers.DynamicGroupController();
+            this.diagnosticsHandler = new ServerProxies.ForwardingHandler();
+            this.configuration = new AdvancedConfiguration();
+        }
+
+        /// <summary>
+        /// A server of a cluster: it registers with the platform server at the address given.
+        /// </summary>
+        public RapidServerEngine(string serverID, string platformServerIP, int platformServerPort)
+            : this()
+        {
+            this.serverID = serverID;
+            this.platformServerIP = platformServerIP;
+            this.platformServerPort = platformServerPort;
+            this.serverManager = new ServerCustomize.CustomizeHandler();
+        }
 
         #region 公共事件
         private CbGeneric<String, ClientType, int, byte[], String> messageReceived = null;
@@ -190,7 +215,7 @@ namespace App.Rapid.Server
         {
             get
             {
-                return this.serverManager.PassiveEngine().Connected;
+                return this.serverManager != null && this.serverManager.PassiveEngine.Connected;
             }
         }
         public IAdvancedController Advanced
@@ -424,7 +449,7 @@ namespace App.Rapid.Server
 
         public bool IsInCluster
         {
-            get { return true; }
+            get { return this.serverManager != null; }
         }
 
         /// <summary>
@@ -477,6 +502,20 @@ namespace App.Rapid.Server
         /// </summary>
         /// <param name="port"></param>
         public void Initialize(int port, ICustomizeHandler customizeBusiness, IBasicHandler customerBasicController)
+        {
+            var parts = this.Compose(port, customizeBusiness, customerBasicController);
+            bool expired = DateTime.Now > DateTime.Parse(StringTable.GetString(2240));
+            this.ConfigureServer(port, parts.LocalIdentity, parts.Connector, expired);
+            // All transport settings must be applied before this Initialize call.
+            this.serverEngine.Initialize();
+            this.CompleteInitialize(port, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
+        }
+
+        /// <summary>
+        /// Builds the transport, the rooms, the user management and the controllers, and the
+        /// connector that routes messages to them.
+        /// </summary>
+        internal (LocalIdentity LocalIdentity, ActionForwarder Forwarder, RoomConnector Connector, ICustomizeHandler CustomizeHandler, IBasicHandler BasicHandler) Compose(int port, ICustomizeHandler customizeBusiness, IBasicHandler customerBasicController)
         {
             //日志
             if (this.logger == null)
@@ -546,7 +585,7 @@ namespace App.Rapid.Server
             this.loginManager.SetServer(this.serverEngine);
             this.loginManager.Initialize();
             this.userManager = new UserSessions.UserManager(this.loginManager);
-            this.platformUserManager.Initialize(this.serverManager.ServerManager(), this.userManager);
+            this.platformUserManager.Initialize(this.serverManager != null ? (IPlatformUserManager)this.serverManager.ServerManager : this.CreateLocalPlatformUserManager(), this.userManager);
 
             ActionForwarder actionForwarder = new ActionForwarder();
             actionForwarder.SetOwnerID(this.serverID);
@@ -599,7 +638,7 @@ namespace App.Rapid.Server
             // The handle mode and worker count must be set before Initialize creates MessageQueue,
             // which the next line binds to the transport.
             customizeServer.Initialize(this.configuration.CustomizeInfoHandleMode, this.configuration.QueueWorkerThreadCount);
-            this.configuration.Bind(this.serverEngine, this.configuration.DiagnosticsEnabled ? this.diagnosticsHandler.GetMonitor() : null, customizeServer.MessageQueue);
+            this.configuration.Bind(this.serverEngine, this.configuration.DiagnosticsEnabled ? this.diagnosticsHandler.GetInfoTracker() : null, customizeServer.MessageQueue);
             this.customizeController = customizeServer;
 
             //创建P2PSession服务器
@@ -659,7 +698,7 @@ namespace App.Rapid.Server
             this.dynamicGroupController.SetChannel(actionForwarder);
             this.dynamicGroupController.SetUserManager(this.userManager);
             this.dynamicGroupController.SetPlatformUserManager(this.platformUserManager);
-            this.dynamicGroupController.SetMemberFilter(this.serverManager.ServerManager());
+            this.dynamicGroupController.SetMemberFilter(this.serverManager != null ? (IUserSessionEvents)this.serverManager.ServerManager : null);
             this.dynamicGroupController.SubscribeUserEvents();
 
             //消息路由
@@ -668,8 +707,14 @@ namespace App.Rapid.Server
             // was created earlier, so the forwarder and this connector share it.
             RoomConnector roomConnector = new RoomConnector(new SendTargetAdapter(new MessageSourceAdapter(controllers)), channelHandler, true);
             roomConnector.SetLogger(this.logger);
-            bool expired = DateTime.Now > DateTime.Parse(StringTable.GetString(2240));
+            return (localIdentity, actionForwarder, roomConnector, customizeBusiness, customerBasicController);
+        }
 
+        /// <summary>
+        /// Sets the transport up; an expired engine drops every message.
+        /// </summary>
+        internal void ConfigureServer(int port, LocalIdentity localIdentity, RoomConnector roomConnector, bool expired)
+        {
             //初始化下层平台
             this.serverEngine.SetServerID(this.serverID);
             this.serverEngine.SetClusterMode(true);
@@ -696,8 +741,14 @@ namespace App.Rapid.Server
             this.serverEngine.AsynConnectionEvent = this.configuration.AsynConnectionEvent;
             this.serverEngine.UncompletedSendingCount4Busy = this.configuration.UncompletedSendingCount4Busy;
             this.serverEngine.SetTcpExpiredSpanInSecs(this.configuration.TcpExpiredSpanInSecs);
-            // All transport settings must be applied before this Initialize call.
-            this.serverEngine.Initialize();
+        }
+
+        /// <summary>
+        /// What follows a started transport: the security log, the P2P server, the diagnostics
+        /// handler and, for a cluster server, the registration with the platform server.
+        /// </summary>
+        internal void CompleteInitialize(int port, ActionForwarder actionForwarder, ICustomizeHandler customizeBusiness, IBasicHandler customerBasicController)
+        {
 
             if (this.securityLogEnabled)
             {
@@ -714,7 +765,7 @@ namespace App.Rapid.Server
 
             // This call runs whether or not diagnostics is enabled, and it hands the diagnostics
             // handler the real business handlers it stands in for.
-            this.diagnosticsHandler.Initialize(customizeBusiness, customerBasicController, this.contactsManager);
+            this.diagnosticsHandler.SetHandlers(customizeBusiness, customerBasicController, this.contactsManager);
 
             //配置管理器
             ServerConfiguration sConfiguration = new ServerConfiguration();
@@ -724,22 +775,41 @@ namespace App.Rapid.Server
             sConfiguration.Port = port;
 
             //集群
-            this.serverManager.Logger(this.logger);
-            this.serverManager.MessageSender(actionForwarder);
-            this.serverManager.ServerConfig(sConfiguration);
-            // A reconnect interval of -1 is passed to the cluster manager.
-            this.serverManager.ReconnectIntervalSecs(-1);
-            this.serverManager.UserManager(this.userManager);
-            this.serverManager.PlatformCallback(this.platformCallbackHandler);
-            this.serverManager.UserQueryService(this);
-            this.serverManager.ClientNotifier(this.tokenManager);
-            // The forward target is set only after the cluster connection starts, so the forwarder
-            // gains the cluster route last.
-            this.serverManager.StartServer(this.platformServerIP, this.platformServerPort, this);
-            actionForwarder.SetForwardTarget(this.serverManager);
+            if (this.serverManager != null)
+            {
+                this.serverManager.Logger = this.logger;
+                this.serverManager.MessageSender = actionForwarder;
+                this.serverManager.ServerConfig = sConfiguration;
+                // A reconnect interval of -1 is passed to the cluster manager.
+                this.serverManager.ReconnectIntervalSecs = -1;
+                this.serverManager.UserManager = this.userManager;
+                this.serverManager.PlatformCallback = this.platformCallbackHandler;
+                this.serverManager.UserQueryService = this;
+                this.serverManager.ClientNotifier = this.tokenManager;
+                // The forward target is set only after the cluster connection starts, so the
+                // forwarder gains the cluster route last.
+                this.serverManager.StartServer(this.platformServerIP, this.platformServerPort, this);
+                actionForwarder.SetForwardTarget(this.serverManager);
+            }
 
             // The guarded setters start throwing from this point on.
             this.hasInitialized = true;
+        }
+
+        /// <summary>
+        /// A server on its own is the whole platform: its users are all the users there are.
+        /// </summary>
+        private IPlatformUserManager CreateLocalPlatformUserManager()
+        {
+            UserManagement.Platform.PlatformUserManager local = new UserManagement.Platform.PlatformUserManager();
+            local.AttachUserManager(this.userManager);
+            return local;
+        }
+
+        public List<string> QueryLoginIDs(string userID)
+        {
+            UserData userData = this.userManager.GetUserData(userID);
+            return userData == null ? new List<string>() : userData.GetDevices().ConvertAll(device => device.LoginID);
         }
 
         private void OnUserEndPointNotified(string userID, IPEndPoint endPoint)
@@ -807,7 +877,10 @@ namespace App.Rapid.Server
             {
                 this.loginManager.Dispose();
             }
-            this.serverManager.Stop();
+            if (this.serverManager != null)
+            {
+                this.serverManager.Stop();
+            }
             this.hasInitialized = false;
         }
 
@@ -823,7 +896,7 @@ namespace App.Rapid.Server
                 return true;
             }
 
-            int messageType = message.GetHeader().GetMessageType();
+            int messageType = message.GetHeader().GetPriority();
             // Before logon, only the logon, heartbeat and pre-login query types, plus the fixed
             // type 100, are accepted. Anything else is logged and the connection is refused.
             bool accepted = messageType == this.logonMessageType
@@ -854,7 +927,7 @@ namespace App.Rapid.Server
 
             // When diagnostics is on, the handling time is recorded. A handler exception marks the
             // record as failed and is rethrown, and EndHandle always runs.
-            int handle = this.diagnosticsHandler.GetMonitor().BeginHandle(informationType, InformationStyle.DirectByRapidEngine);
+            int handle = this.diagnosticsHandler.GetInfoTracker().BeginRecord(informationType, InformationStyle.DirectByRapidEngine);
             bool failed = false;
             try
             {
@@ -867,7 +940,7 @@ namespace App.Rapid.Server
             }
             finally
             {
-                this.diagnosticsHandler.GetMonitor().EndHandle(handle, failed);
+                this.diagnosticsHandler.GetInfoTracker().EndRecord(handle, failed);
             }
         }
 

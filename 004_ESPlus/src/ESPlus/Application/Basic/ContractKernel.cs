@@ -34,6 +34,15 @@ namespace ESPlus.Application.Basic
 
     public class QueryIPEContract
     {
+        public QueryIPEContract()
+        {
+        }
+
+        public QueryIPEContract(string userID)
+        {
+            this.userID = userID;
+        }
+
         private string userID;
 
         public string UserID
@@ -45,6 +54,15 @@ namespace ESPlus.Application.Basic
 
     public class QueryOnlineContract
     {
+        public QueryOnlineContract()
+        {
+        }
+
+        public QueryOnlineContract(string userID)
+        {
+            this.userID = userID;
+        }
+
         private string userID;
 
         public string UserID

@@ -2,6 +2,16 @@ namespace ESPlus.Application.Contacts
 {
     public class ReqContactsContract
     {
+        public ReqContactsContract()
+        {
+        }
+
+        public ReqContactsContract(bool justOnline, string tag)
+        {
+            this.justOnline = justOnline;
+            this.tag = tag;
+        }
+
         private bool justOnline;
         /// <summary>
         /// 是否只获取在线用户

@@ -7,7 +7,6 @@ using ESBasic.ObjectManagement.Managers;
 using SelneVex;
 using ESPlus.FileTransceiver;
 using ESBasic.Logger;
-using ESPlus.FileSystem;
 
 namespace ESPlus.Application.FileTransfering
 {

@@ -55,6 +55,8 @@ namespace ESPlus.Application.P2PSession
             get { return p2pAddress; }
             set { p2pAddress = value; }
         }
+
+        public ClientType ClientType { get; set; }
     }
 
     public class ReqUserDataContract
@@ -68,14 +70,36 @@ namespace ESPlus.Application.P2PSession
             get { return friendID; }
             set { friendID = value; }
         }
+
+        public ClientType ClientType { get; set; }
     }
 
     public class ResUserDataContract : UserAddressInfo
     {
+        public ResUserDataContract()
+        {
+        }
+
+        public ResUserDataContract(string userID, ClientType clientType, P2PAddress p2pAddress)
+        {
+            this.UserID = userID;
+            this.ClientType = clientType;
+            this.P2PAddress = p2pAddress;
+        }
     }
 
     public class PublicIPEResponseContract
     {
+        public PublicIPEResponseContract()
+        {
+        }
+
+        public PublicIPEResponseContract(string ip, int publicPort)
+        {
+            this.ip = ip;
+            this.publicPort = publicPort;
+        }
+
         private string ip;
         public string IP
         {
