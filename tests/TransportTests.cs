@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using ConnectionEvents;
 using Messages;
@@ -32,41 +30,7 @@ namespace SelneVex.Tests
             PassThroughTlsHandler transport = new PassThroughTlsHandler();
             transport.SetIdentity(new LocalIdentity());
             transport.SetSessionHandler(new RoomConnector(new SendTargetAdapter(new Messaging.Routing.ProcessorResolver(new ControllerBase[] { new EchoController() })), new ChannelHandler(), true));
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            TcpClient client = new TcpClient();
-            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            TcpClient accepted = listener.AcceptTcpClient();
-            listener.Stop();
-            transport.OnClientConnected(accepted.GetStream(), (IPEndPoint)accepted.Client.RemoteEndPoint);
-            client.ReceiveTimeout = 5000;
-            return (transport, client.GetStream());
-        }
-
-        private static Message Read(NetworkStream stream)
-        {
-            byte[] header = ReadExactly(stream, Messaging.Packets.MessagePacket.HeaderLength);
-            int bodyLength = BitConverter.ToInt32(header, 8);
-            byte[] whole = new byte[header.Length + bodyLength];
-            header.CopyTo(whole, 0);
-            ReadExactly(stream, bodyLength).CopyTo(whole, header.Length);
-            return Message.Parse(whole, 0);
-        }
-
-        private static byte[] ReadExactly(NetworkStream stream, int count)
-        {
-            byte[] buffer = new byte[count];
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, read, count - read);
-                if (n == 0)
-                {
-                    throw new EndOfStreamException();
-                }
-                read += n;
-            }
-            return buffer;
+            return (transport, Wire.Connect(transport));
         }
 
         [Fact]
@@ -92,7 +56,7 @@ namespace SelneVex.Tests
             System.Threading.Thread.Sleep(50);
             stream.Write(both, 50, both.Length - 50);
 
-            Message reply = Read(stream);
+            Message reply = Wire.Read(stream);
             Assert.Equal(7, reply.GetHeader().GetPriority());
             Assert.Equal("alice", reply.GetHeader().GetReceiverName());
             Assert.Equal("a/b.txt", new LocalIdentity().ReadMessage<ESPlus.FileTransceiver.FoldTransferingNextFileInfo>(reply).RelativeFilePath);

@@ -66,7 +66,7 @@ namespace SelneVex.Demos.Ftp.Server
             fileController.FileRequestReceived += new CbFileRequestReceived(fileController_FileRequestReceived);
         }
 
-        void fileController_FileRequestReceived(string fileID, string senderID, string fileName, ulong fileLength, ESPlus.FileTransceiver.ResumedProjectItem resumedProjectItem, string comment)
+        void fileController_FileRequestReceived(string fileID, string senderID, ClientType senderType, string fileName, ulong fileLength, ESPlus.FileTransceiver.ResumedProjectItem resumedProjectItem, string comment)
         {
             //请求的文件格式：(客户端所在的绝对路径)
             //C:\a.doc
@@ -78,7 +78,7 @@ namespace SelneVex.Demos.Ftp.Server
             fileController.BeginReceiveFile(fileID, recievePath); 
         }
         
-        public void HandleInformation(string sourceUserID, int informationType, byte[] info)
+        public void HandleInformation(string sourceUserID, ClientType clientType, int informationType, byte[] info)
         {
             // Information type 1 carries a serialized DownloadContract; other types are ignored.
             if (informationType == 1)
@@ -89,12 +89,12 @@ namespace SelneVex.Demos.Ftp.Server
                    "FileFold" + "\\" + Path.GetFileName(downloadContract.FileName);
                 string messageID;
                 //发送文件给客户端
-                fileController.BeginSendFile(sourceUserID, sendPath, null, out messageID);
+                fileController.BeginSendFile(sourceUserID, clientType, sendPath, null, out messageID);
             }
         }
 
         // 处理客户端提交的查询请求
-        public byte[] HandleQuery(string sourceUserID, int informationType, byte[] info)
+        public byte[] HandleQuery(string sourceUserID, ClientType clientType, int informationType, byte[] info)
         {
             // Query type 0 returns every file name currently in FileFold; any other type gets null
             // back.

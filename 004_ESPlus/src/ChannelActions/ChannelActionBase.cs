@@ -13,7 +13,7 @@ namespace ChannelActions
     /// connections to this server. A user who is not on this server is left to the forwarding of
     /// the subclass (the cluster).
     /// </summary>
-    internal abstract class ChannelActionBase : IMessageSender
+    internal abstract class ChannelActionBase : IMessageSender, ChannelSender
     {
         private IUserManager userManager;
         private ChannelHandler channelHandler;
@@ -86,6 +86,21 @@ namespace ChannelActions
                 return this.TryForwardTo(message, destLoginID, tag, number, flag);
             }
             return this.SendMessage(true, message, clientType, ActionTypeOnChannelIsBusy.Continue);
+        }
+
+        public Message ProcessMessage(Message message)
+        {
+            return this.engine.ProcessMessage(message);
+        }
+
+        public void DispatchMessage(Message message)
+        {
+            this.SendMessage(true, message, ActionTypeOnChannelIsBusy.Continue);
+        }
+
+        bool ChannelSender.SendMessage(bool post, Message message, System.Net.IPEndPoint address, ActionTypeOnChannelIsBusy action)
+        {
+            return this.engine.SendMessage(address, message);
         }
     }
 }

@@ -15,10 +15,14 @@ namespace ChannelContexts
         /// </summary>
         bool? Connected { get; }
         bool IsP2PChannelExist(string userID);
-        bool SendMessage(Message message, bool encrypt, bool compress, ActionTypeOnChannelIsBusy actionType);
+        /// <summary>
+        /// To the receiver over its P2P channel where one exists, else to the server; serverOnly
+        /// always sends to the server. post queues the message instead of writing it at once.
+        /// </summary>
+        bool SendMessage(Message message, bool post, bool serverOnly, ActionTypeOnChannelIsBusy actionType);
         /// <summary>
         /// actionType4NoP2PChannel decides what happens when no P2P channel to toUserID exists.
         /// </summary>
-        bool SendWithFallback(Message message, ActionTypeOnNoP2PChannel actionType4NoP2PChannel, bool encrypt4P2PChannel, string toUserID, ActionTypeOnChannelIsBusy actionType);
+        bool SendWithFallback(Message message, ActionTypeOnNoP2PChannel actionType4NoP2PChannel, bool post, string toUserID, ActionTypeOnChannelIsBusy actionType);
     }
 }

@@ -10,7 +10,7 @@ using SelneVex;
 using ESPlus;
 using ESPlus.FileTransceiver;
 
-using PeerTransport;
+using Transport2;
 using Messaging.Sending;
 using Dispatch2;
 using FileTransfer;

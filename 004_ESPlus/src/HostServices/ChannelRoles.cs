@@ -45,6 +45,8 @@ namespace Monitoring
     /// </summary>
     internal interface ConnectionStatusReporter
     {
+        event ESBasic.CbGeneric ConnectionInterrupted;
+        event ESBasic.CbGeneric ConnectionRebuildStart;
         SelneVex.AgileIPE GetServerAddress();
         /// <summary>
         /// Messages queued on the connection and not yet sent.
@@ -60,5 +62,10 @@ namespace MessageSending
     /// </summary>
     internal interface ChannelObserver
     {
+        bool IsP2PChannelExist(string userID);
+        /// <summary>
+        /// Sends over the P2P channel to the user; false when there is none.
+        /// </summary>
+        bool SendMessage(string userID, Messages.Message message, bool post, SelneVex.ActionTypeOnChannelIsBusy actionType);
     }
 }

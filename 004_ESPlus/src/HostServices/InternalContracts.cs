@@ -44,7 +44,10 @@ namespace PeerTransport
         /// As Query, but the request goes through the server even when a P2P channel exists.
         /// </summary>
         Messages.Message QueryViaServer(Messages.Message message, int? responseType);
-        void AwaitCallback(Messages.Message message, int timeoutSec, Callbacks.CompletionCallback callback, object tag);
+        /// <summary>
+        /// As the callback form of Query, but through the server even when a P2P channel exists.
+        /// </summary>
+        void AwaitCallback(Messages.Message message, int responseType, Callbacks.CompletionCallback callback, object tag);
         ChannelContexts.ChannelContext GetDataChannel();
         void SetDataChannel(ChannelContexts.ChannelContext channel);
         ResponseQueue2.ISendThrottle GetResponseQueue();

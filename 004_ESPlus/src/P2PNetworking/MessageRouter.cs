@@ -1,5 +1,12 @@
 using System.Runtime.CompilerServices;
+using ChannelContexts;
+using ConnectionEvents;
+using MessageSending;
+using Messages;
 using Monitoring;
+using SelneVex;
+using SelneVex.Passive;
+using Transport;
 
 namespace P2PNetworking
 {
@@ -13,25 +20,32 @@ namespace P2PNetworking
         private ChannelObserver p2pChannelManager;
         private ConnectionStatusReporter session;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [SpecialName]
-        public void SetChannelSelector(IChannelSelector selector)
+        public MessageRouter(ConnectionStatusReporter session, IChannelSelector selector, ChannelObserver manager)
         {
-            // A null selector is replaced by a default instance, so later use of channelSelector
-            // never sees null.
-            channelSelector = selector ?? new DefaultChannelSelector();
+            this.SetConnectionInfo(session);
+            this.SetStatus(selector);
+            this.SetPacketHandler(manager);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        public void SetP2PChannelManager(ChannelObserver manager)
+        public void SetStatus(IChannelSelector selector)
+        {
+            // A null selector is replaced by a default instance, so later use of channelSelector
+            // never sees null.
+            channelSelector = selector ?? new ChannelHandler();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        [SpecialName]
+        public void SetPacketHandler(ChannelObserver manager)
         {
             p2pChannelManager = manager ?? new DefaultP2PChannelManager();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        public void SetSession(ConnectionStatusReporter reporter)
+        public void SetConnectionInfo(ConnectionStatusReporter reporter)
         {
             // Unlike the other setters, null is stored as given here.
             session = reporter;
@@ -39,7 +53,7 @@ namespace P2PNetworking
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        public ConnectionStatusReporter GetSession()
+        public ConnectionStatusReporter GetConnectionInfo()
         {
             return session;
         }
@@ -55,15 +69,53 @@ namespace P2PNetworking
                 {
                     return null;
                 }
-                return settings.Connected;
+                return settings.IsConnected();
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsP2PChannelExist(string userID)
         {
-            // Throws if no manager has been set, since the field starts null.
             return p2pChannelManager.IsP2PChannelExist(userID);
+        }
+
+        public bool SendMessage(Message message, bool post, bool serverOnly, ActionTypeOnChannelIsBusy actionType)
+        {
+            string receiverID = message.GetHeader().GetReceiverName();
+            if (!serverOnly && !NetServer.IsServerUser(receiverID) && p2pChannelManager.IsP2PChannelExist(receiverID))
+            {
+                return p2pChannelManager.SendMessage(receiverID, message, post, actionType);
+            }
+            return ((ClientSettings)session).SendMessage(message, post, actionType);
+        }
+
+        public bool SendWithFallback(Message message, ActionTypeOnNoP2PChannel actionType4NoP2PChannel, bool post, string toUserID, ActionTypeOnChannelIsBusy actionType)
+        {
+            if (p2pChannelManager.IsP2PChannelExist(toUserID))
+            {
+                return p2pChannelManager.SendMessage(toUserID, message, post, actionType);
+            }
+            if (actionType4NoP2PChannel == ActionTypeOnNoP2PChannel.Discard)
+            {
+                return false;
+            }
+            return ((ClientSettings)session).SendMessage(message, post, actionType);
+        }
+    }
+
+    /// <summary>
+    /// The P2P channel manager of a client without P2P: there is no channel to anyone.
+    /// </summary>
+    internal class DefaultP2PChannelManager : ChannelObserver
+    {
+        public bool IsP2PChannelExist(string userID)
+        {
+            return false;
+        }
+
+        public bool SendMessage(string userID, Message message, bool post, ActionTypeOnChannelIsBusy actionType)
+        {
+            return false;
         }
     }
 }

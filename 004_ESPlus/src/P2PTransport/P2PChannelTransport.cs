@@ -9,16 +9,16 @@ namespace P2PTransport
     internal interface P2PChannelTransport
     {
         /// <summary>
-        /// A lookup needs the client type as well as the user ID, unlike RemoveUser and ClearUser.
+        /// A lookup needs the client type as well as the user ID.
         /// </summary>
         UserAddressInfo GetUserData(string userID, ClientType clientType);
-        void RemoveUser(string userID);
-        void ClearUser(string userID);
-        IPEndPoint GetLocalEndPoint();
-        void RegisterAddress(P2PAddress address);
-        void SendFeedback(string userID, FeedbackVacancyBody body);
-        void ConnectTo(string userID, AgileIPE address, string token);
-        void PunchHole(AgileIPE address, string userID);
-        void ForwardToPort(string userID, ushort port);
+        void InviteTcp(string targetPeerId);
+        void InviteUdp(string targetPeerId);
+        IPEndPoint GetPublicEndPoint();
+        void SendLogon(P2PAddress address);
+        void SendFeedbackVacancy(string targetPeerId, FeedbackVacancyBody body);
+        void SendSynAck(string callerPeerID, AgileIPE agileIPE, string targetPeerId);
+        void SendExit(AgileIPE agileIPE, string targetPeerId);
+        void SendPmtuTestAck(string targetPeerId, ushort pmtu);
     }
 }

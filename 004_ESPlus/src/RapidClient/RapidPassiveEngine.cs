@@ -1,13 +1,19 @@
 using System;
 using System.Threading.Tasks;
-using App.Messaging;
 using ClientMessaging;
+using ConnectionEvents;
+using ContactMessageRouting;
 using ContactsPassiveHandlers;
+using EngineHeartbeat;
+using GroupClient;
+using MessageRouting;
 using Messaging;
 using P2PNetworking;
 using P2PSession.Dispatch;
 using P2PSession.Sender;
 using ResourceCipher;
+using RoomMessaging;
+using Responses;
 using Sinks;
 using Transport;
 
@@ -56,6 +62,13 @@ namespace RapidClient
 		public event ESBasic.CbGeneric<ESPlus.Application.Basic.LogonResponse> RelogonCompleted;
 		public event ESBasic.CbGeneric<string, SelneVex.ClientType, int, byte[], string> MessageReceived;
 		public event ESBasic.CbGeneric<SelneVex.ClientType, string, int, byte[], string> EchoMessageReceived;
+
+		public RapidPassiveEngine()
+		{
+			advanced = new ESPlus.Advanced.AdvancedOptions();
+			localIdentity = new LocalIdentity(SelneVex.MSideHelper.DefaultClientType);
+			eventSafeTrigger = new ESBasic.Helpers.EventSafeTrigger();
+		}
 
 		internal LocalIdentity GetLocalIdentity() => localIdentity;
 
@@ -154,7 +167,7 @@ namespace RapidClient
 		}
 
 		public SelneVex.ClientType CurrentClientType {
-			get { return SelneVex.MSideHelper.LocalClientType;}
+			get { return SelneVex.MSideHelper.DefaultClientType;}
 		}
 
 		public SelneVex.AgileIPE P2PServerAddress {
@@ -202,7 +215,7 @@ namespace RapidClient
 			if (userID.StartsWith("===")) throw new Exception("系统保留前缀：\"===\"");
 			// The login ID is built from the user ID and the local client type. It is what the
 			// outters are initialized with.
-			loginID = SelneVex.MSideHelper.ConstructLoginID(userID, SelneVex.MSideHelper.LocalClientType);
+			loginID = SelneVex.MSideHelper.ConstructLoginID(userID, SelneVex.MSideHelper.DefaultClientType);
 
 			if (logger == null) {
 				if (logFilePath == null)
@@ -225,7 +238,7 @@ namespace RapidClient
 			// In every other case it is 10.
 			responseQueue = new ResponseQueue(advanced.CheckResponseTTL4Query && isPaused ? 0 : 10, waitResponseTimeoutInSecs);
 			responseQueue.Attach(clientEngine);
-			var router = new MessageRouter(clientEngine, channelHandler, null);
+			var router = new P2PNetworking.MessageRouter(clientEngine, channelHandler, null);
 			var channel = new ChannelSession(responseQueue, router);
 
 			var basicRoom = new ESPlus.Application.Basic.BasicMessageTypeRoom();
@@ -366,7 +379,7 @@ namespace RapidClient
 			clientEngine.ConnectionRebuildStart += OnConnectionRebuildStart;
 			clientEngine.Initialize();
 
-			ESPlus.Application.Basic.LogonFullResponse response = basicOutter.Logon(systemToken, password);
+			ESPlus.Application.Basic.LogonFullResponse response = basicOutter.Logon(password, systemToken);
 			// On a failed logon the connection is shut down and initialized stays false. The
 			// locked setters remain usable and Initialize can be called again, which builds a
 			// fresh stack.
@@ -401,7 +414,7 @@ namespace RapidClient
 					p2pContext.SetMessageTypeRoom(p2pRoom);
 					p2pContext.P2PChannelClosed += OnP2PChannelClosed;
 					p2pContext.Initialize(loginID, securityLogEnabled);
-					router.SetP2PChannelManager(p2pContext);
+					router.SetPacketHandler(p2pContext);
 					p2pRouter.Initialize(p2pContext);
 					fileTransferService.SendingParasProvider = new P2PRoomArgs(p2pContext);
 				}
@@ -460,7 +473,7 @@ namespace RapidClient
 		{
 			try {
 				// Relogon after a rebuild reuses the token and password stored by Initialize.
-				ESPlus.Application.Basic.LogonResponse response = basicOutter.Logon(systemToken, password);
+				ESPlus.Application.Basic.LogonResponse response = basicOutter.Logon(password, systemToken);
 				if (response.LogonResult == ESPlus.Application.Basic.LogonResult.Succeed)
 				{
 					// This repeats the post-logon steps of Initialize. P2P, though, is not set up
@@ -590,7 +603,7 @@ namespace RapidClient
 			clientEngine = TransportFactory.CreateStreamAdapter(default(ChannelInfo));
 			responseQueue = new ResponseQueue(advanced.CheckResponseTTL4Query && isPaused ? 0 : 10, waitResponseTimeoutInSecs);
 			responseQueue.Attach(clientEngine);
-			var router = new MessageRouter(clientEngine, channelHandler, null);
+			var router = new P2PNetworking.MessageRouter(clientEngine, channelHandler, null);
 			var channel = new ChannelSession(responseQueue, router);
 
 			var basicRoom = new ESPlus.Application.Basic.BasicMessageTypeRoom();

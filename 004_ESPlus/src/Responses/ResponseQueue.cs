@@ -20,6 +20,7 @@ namespace Responses
         private Dictionary<long, ArrivedResponse> arrivedResponses = new Dictionary<long, ArrivedResponse>();
         private Dictionary<long, WaitingCallback> waitingCallbacks = new Dictionary<long, WaitingCallback>();
         private Timer timer;
+        private Transport.ClientSettings connection;
 
         public ResponseQueue(int responseTTL, int timeoutSec)
         {
@@ -37,6 +38,33 @@ namespace Responses
         {
             get { return this.timeoutSec; }
         }
+
+        /// <summary>
+        /// Ties the queue to the connection its responses come on: when that connection is lost,
+        /// the calls waiting for a response fail at once instead of waiting out their time.
+        /// </summary>
+        public void Attach(Transport.ClientSettings connection)
+        {
+            this.connection = connection;
+            connection.ConnectionInterrupted += this.OnConnectionInterrupted;
+        }
+
+        private void OnConnectionInterrupted()
+        {
+            List<WaitingCallback> failed;
+            lock (this.locker)
+            {
+                failed = new List<WaitingCallback>(this.waitingCallbacks.Values);
+                this.waitingCallbacks.Clear();
+                Monitor.PulseAll(this.locker);
+            }
+            foreach (WaitingCallback waiting in failed)
+            {
+                waiting.Callback(new System.IO.IOException(ConnectionLost), null, waiting.Tag);
+            }
+        }
+
+        private const string ConnectionLost = "The connection was lost before the response came.";
 
         private static long GetKey(int messageType, int callID)
         {
@@ -87,7 +115,8 @@ namespace Responses
         }
 
         /// <summary>
-        /// Waits for the response; throws a TimeoutException when none came in TimeoutSec seconds.
+        /// Waits for the response; throws a TimeoutException when none came in TimeoutSec seconds,
+        /// and an IOException when the attached connection is lost meanwhile.
         /// </summary>
         public Message PickupResponse(int messageType, int callID)
         {
@@ -102,6 +131,10 @@ namespace Responses
                     {
                         this.arrivedResponses.Remove(key);
                         return arrived.Response;
+                    }
+                    if (this.connection != null && !this.connection.IsConnected())
+                    {
+                        throw new System.IO.IOException(ConnectionLost);
                     }
                     if (this.timeoutSec <= 0)
                     {

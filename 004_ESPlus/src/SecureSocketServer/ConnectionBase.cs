@@ -230,6 +230,11 @@ namespace SecureSocketServer
             }
         }
 
+        public Message ProcessMessage(Message message)
+        {
+            return this.sessionHandler.ProcessMessage(message);
+        }
+
         public bool SendMessage(IPEndPoint endPoint, Message message)
         {
             IConnection session;

@@ -37,6 +37,19 @@ namespace ServerCluster
 
         public event ESBasic.CbGeneric<string> ServerUnregistered;
 
+        /// <summary>
+        /// The cycle engine reselects the server to log on to every detectSpanInSecs seconds.
+        /// </summary>
+        public ServerClusterController(ServerAssignedPolicy policy, IAgileLogger agileLogger, int detectSpanInSecs)
+        {
+            this.servers = new ESBasic.ObjectManagement.Managers.ObjectManager<string, ApplicationServerInfo>();
+            this.assignedPolicy = policy;
+            this.logger = agileLogger;
+            this.cycleEngine = new AgileCycleEngine(this);
+            this.cycleEngine.DetectSpanInSecs = detectSpanInSecs;
+            this.cycleEngine.Start();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public IClusterControlService CreateProxy()
         {

@@ -20,6 +20,7 @@ using Messaging.Sending;
 using RapidClient;
 using ResourceCipher;
 using Server.Registry;
+using Transport;
 using UserSessions2;
 
 namespace ServerCustomize
@@ -32,7 +33,7 @@ namespace ServerCustomize
     {
         private IRapidServerEngine serverEngine;
 
-        private RapidPassiveEngine passiveEngine;
+        private RapidPassiveEngine passiveEngine = new RapidPassiveEngine();
         /// <summary>
         /// Server for calling. 
         /// </summary>
@@ -41,7 +42,7 @@ namespace ServerCustomize
             get { return this.passiveEngine; }
         }
 
-        private RapidUserManager rapidUserManager;
+        private RapidUserManager rapidUserManager = new RapidUserManager();
 
         public IServerRegistry ServerManager
         {
@@ -164,7 +165,7 @@ namespace ServerCustomize
             // empty password, and passes this object as the customize handler, so inbound
             // information and queries arrive at HandleInformation and HandleQuery.
             LogonResponse response = this.passiveEngine.Initialize(this.serverConfig.ServerID, "", address, port, this);
-            if (response.LogonResult != LogonResult.Success)
+            if (response.LogonResult != LogonResult.Succeed)
             {
                 // HadLoggedOn means the ID is taken, and it is reported with the same message as
                 // the pre-login check; any other failure adds the result name to a separate
@@ -220,7 +221,7 @@ namespace ServerCustomize
         /// </summary>
         private void OnRelogonCompleted(LogonResponse response)
         {
-            if (response.LogonResult != LogonResult.Success)
+            if (response.LogonResult != LogonResult.Succeed)
             {
                 return;
             }
@@ -254,11 +255,9 @@ namespace ServerCustomize
             if (infoType == 0)//TransferedMessageContract
             {
                 TransferedMessageContract tmc = CompactPropertySerializer.Default.Deserialize<TransferedMessageContract>(infoValue, 0);
-                MessagePacket byteBlock = MessagePacket.Parse(tmc.Msg, 0);
-                // The buffer is sized by the length read from the packet header, so a Msg longer
+                // The body is sized by the length read from the packet header, so a Msg longer
                 // than one packet has its extra bytes ignored.
-                DataBuffer db = new DataBuffer(tmc.Msg, byteBlock.GetPacketLength(), byteBlock.GetFlags());
-                ProtocolMessage message = new ProtocolMessage((MessageBase)byteBlock, db, null);
+                ProtocolMessage message = ProtocolMessage.Parse(tmc.Msg, 0);
                 // The destination is a user ID here, not a login ID, so the message goes to every
                 // device of that user connected to this server. If the user is not here, the
                 // message is dropped without notice.
@@ -276,9 +275,7 @@ namespace ServerCustomize
             else if (infoType == 1)//TransferedMessageContract2
             {
                 TransferedMessageContract2 tmc = CompactPropertySerializer.Default.Deserialize<TransferedMessageContract2>(infoValue, 0);
-                MessagePacket byteBlock = MessagePacket.Parse(tmc.Msg, 0);
-                DataBuffer db = new DataBuffer(tmc.Msg, byteBlock.GetPacketLength(), byteBlock.GetFlags());
-                ProtocolMessage message = new ProtocolMessage((MessageBase)byteBlock, db, null);
+                ProtocolMessage message = ProtocolMessage.Parse(tmc.Msg, 0);
                 // Type 1 already lists each target login ID, and IDs not connected here are
                 // skipped inside SendToLocalUser.
                 foreach (string loginID in tmc.DestLoginIDList)
@@ -290,9 +287,7 @@ namespace ServerCustomize
             else if (infoType == 2) //TransferedDependentMessageContract
             {
                 TransferedDependentMessageContract tmc = CompactPropertySerializer.Default.Deserialize<TransferedDependentMessageContract>(infoValue, 0);
-                MessagePacket byteBlock = MessagePacket.Parse(tmc.Msg, 0);
-                DataBuffer db = new DataBuffer(tmc.Msg, byteBlock.GetPacketLength(), byteBlock.GetFlags());
-                ProtocolMessage message = new ProtocolMessage((MessageBase)byteBlock, db, null);
+                ProtocolMessage message = ProtocolMessage.Parse(tmc.Msg, 0);
                 this.SendDependentToLocalUser(message, tmc.DestLoginID, true, tmc.Token4RecordPosting, tmc.DiscardPostingCount, tmc.DependOnPre);
                 return;
             }
@@ -300,8 +295,8 @@ namespace ServerCustomize
             {
                 // Type 3 carries a raw message stream with no contract wrapper, so it is parsed
                 // directly. A null result from ProcessMessage means there is nothing to dispatch.
-                Messages.NetMessage message = this.passiveEngine.GetLocalIdentity().ParseMessage(infoValue, 0);
-                Messages.NetMessage processed = this.messageSender.ProcessMessage(message);
+                Messages.Message message = Messages.Message.Parse(infoValue, 0);
+                Messages.Message processed = this.messageSender.ProcessMessage(message);
                 if (processed != null)
                 {
                     this.messageSender.DispatchMessage(processed);
@@ -388,7 +383,7 @@ namespace ServerCustomize
         /// The message is queued only when the login ID has a local address. Ordering and discard
         /// behaviour follow token4RecordPosting, discardPostingCount and dependOnPre.
         /// </summary>
-        private bool SendDependentToLocalUser(Messages.NetMessage message, string destLoginID, bool SupportSingleOnlyChannel, string token4RecordPosting, int discardPostingCount, bool dependOnPre)//only for user
+        private bool SendDependentToLocalUser(Messages.Message message, string destLoginID, bool SupportSingleOnlyChannel, string token4RecordPosting, int discardPostingCount, bool dependOnPre)//only for user
         {
             System.Net.IPEndPoint localUserAddress = this.userManager.GetUserAddressByLoginID(destLoginID);
             if (localUserAddress == null)
@@ -400,7 +395,7 @@ namespace ServerCustomize
                 return this.messageSender.QueueMessage(message, destLoginID, token4RecordPosting, discardPostingCount, dependOnPre);
             }
         }
-        private bool SendToLocalUser(Messages.NetMessage message, string destLoginID, bool SupportSingleOnlyChannel, ActionTypeOnChannelIsBusy actionType)//only for user
+        private bool SendToLocalUser(Messages.Message message, string destLoginID, bool SupportSingleOnlyChannel, ActionTypeOnChannelIsBusy actionType)//only for user
         {
 
             System.Net.IPEndPoint localUserAddress = this.userManager.GetUserAddressByLoginID(destLoginID);
@@ -411,8 +406,7 @@ namespace ServerCustomize
             }
             else
             {
-                IMessageSender c = (IMessageSender)this.messageSender;
-                return c.SendMessage(SupportSingleOnlyChannel, message, localUserAddress, actionType);
+                return this.messageSender.SendMessage(SupportSingleOnlyChannel, message, localUserAddress, actionType);
             }
         }
 
@@ -421,7 +415,7 @@ namespace ServerCustomize
         /// excluded one, so the sending device itself does not get an echo. For example, with three
         /// client types and one excluded, two login IDs are sent. A null login ID sends nothing.
         /// </summary>
-        public void BroadcastToClientTypes(string forwardEventKeyword, Messages.NetMessage content, string smdExceptLocalUserLoginID, ClientType smdExceptClientType, bool SupportSingleOnlyChannel, ActionTypeOnChannelIsBusy actionType)
+        public void Forward(string forwardEventKeyword, Messages.Message content, string smdExceptLocalUserLoginID, ClientType smdExceptClientType, bool SupportSingleOnlyChannel, ActionTypeOnChannelIsBusy actionType)
         {
             if (smdExceptLocalUserLoginID == null)
             {
@@ -447,9 +441,9 @@ namespace ServerCustomize
         /// <summary>
         /// 发送广播信息。
         /// </summary>
-        public bool SendMessage2(string forwardEventKeyword, Messages.NetMessage content, string smdOriginalLoginID, bool supportSingleOnlyChannel, ActionTypeOnChannelIsBusy actionType)
+        public bool Forward(string forwardEventKeyword, Messages.Message content, string smdOriginalLoginID, bool supportSingleOnlyChannel, ActionTypeOnChannelIsBusy actionType)
         {
-            TransferedMessageContract tmc = new TransferedMessageContract(content.ToStream(), smdOriginalLoginID, supportSingleOnlyChannel, actionType);
+            TransferedMessageContract tmc = new TransferedMessageContract { Msg = content.ToStream(), DestUserID = smdOriginalLoginID, Post = supportSingleOnlyChannel, Action = actionType };
             // Code 0 pairs with the type-0 branch, which takes smdOriginalLoginID as the
             // destination user ID and delivers it to all of that user's devices on the receiving
             // node.
@@ -459,15 +453,15 @@ namespace ServerCustomize
         /// 处理的依赖消息。(不要轻易修改token4RecordPosting参数,会影响发送逻辑)
         /// </summary>
         /// <returns>是否转发成功</returns>
-        public bool SendDependentMessage(string forwardEventKeyword, Messages.NetMessage content, string destLoginID, string token4RecordPosting, int discardPostingCount, bool dependOnPre)
+        public bool Forward(string forwardEventKeyword, Messages.Message content, string destLoginID, string token4RecordPosting, int discardPostingCount, bool dependOnPre)
         {
-            TransferedDependentMessageContract tmc = new TransferedDependentMessageContract(content.ToStream(), destLoginID, token4RecordPosting, discardPostingCount, dependOnPre);
+            TransferedDependentMessageContract tmc = new TransferedDependentMessageContract { Msg = content.ToStream(), DestLoginID = destLoginID, Token4RecordPosting = token4RecordPosting, DiscardPostingCount = discardPostingCount, DependOnPre = dependOnPre };
             // Dependent messages always use Continue when the channel is busy, whatever the caller
             // wants, so a queued chain is never dropped at this hop.
             return this.passiveEngine.CustomizeOutter.Send(null, 2, CompactPropertySerializer.Default.Serialize<TransferedDependentMessageContract>(tmc), true, ActionTypeOnChannelIsBusy.Continue);
         }
 
-        public bool SendMessageStream(string forwardEventKeyword, Messages.NetMessage content)
+        public bool ForwardRemoval(string forwardEventKeyword, Messages.Message content)
         {
             return this.passiveEngine.CustomizeOutter.Send(null, 3, content.ToStream(), true, ActionTypeOnChannelIsBusy.Continue);
         }
@@ -543,7 +537,7 @@ namespace ServerCustomize
                         // Only the count of online login devices is reported; the first two fields
                         // are always 0. lastReportTime is set only after a send that did not
                         // throw.
-                        this.passiveEngine.CustomizeOutter.Send(12, CompactPropertySerializer.Default.Serialize<PerformanceContract>(new PerformanceContract(0, 0, this.userManager.GetAllLoginDevice().Count)));
+                        this.passiveEngine.CustomizeOutter.Send(12, CompactPropertySerializer.Default.Serialize<PerformanceContract>(new PerformanceContract { OnlineCount = this.userManager.GetAllLoginDevice().Count }));
                         this.lastReportTime = DateTime.Now;
                     }
                     // The sleep is inside the try, so an exception skips the wait and the loop

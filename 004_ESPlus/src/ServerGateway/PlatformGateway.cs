@@ -59,7 +59,7 @@ namespace ServerGateway
             this.Logger = l;
             this.serverTokenAssigner = serverTokenAssigner??new ServerTokenAssigner();
             this.sameDevicePair = sameDevicePair;
-            this.mSideController = new cmE0n90P0LmhgkcGXr.AppServer();
+            this.mSideController = new App.Rapid.Server.RapidServerEngine();
             this.mSideController.WebSocketEnabled = false;
             this.mSideController.Initialize(appListenPort,this,this);
             this.mSideController.UserManager.ClientDeviceConnected += this.OnClientDeviceConnected;
@@ -240,7 +240,7 @@ namespace ServerGateway
                         return;
                     }
 
-                    IClientMessage message = this.mSideController.GetMessageParser().Parse(payload, 0);
+                    IClientMessage message = MessagePacket.Parse(payload, 0);
                     string token = message.GetReceiverName();
                     string serverID = this.serverTokenAssigner.GetServerIDByToken(srcUserID, token);
                     this.mSideController.CustomizeController.Send(serverID, 3, payload, true, ActionTypeOnChannelIsBusy.Continue, null);
@@ -443,7 +443,7 @@ namespace ServerGateway
         }
         public AcmsBaseInfo GetAcmsBaseInfo()
         {
-            return new AcmsBaseInfo(MessagePacket.HeaderLength, GlobalUtil.MaxLengthOfMessage);
+            return new AcmsBaseInfo { MessageHeaderLen = MessagePacket.HeaderLength, MaxLengthOfMessage = GlobalUtil.MaxLengthOfMessage };
         }
 
         public void RegisterLoginDevice(LoginDeviceData ldd)
@@ -763,7 +763,7 @@ namespace ServerGateway
         /// </summary>
         private ServerClusterController clusterInfo = null;
 
-        private cmE0n90P0LmhgkcGXr.AppServer mSideController = null;
+        private App.Rapid.Server.RapidServerEngine mSideController = null;
         #endregion
 
         #region ICustomizeHandler Members

@@ -54,7 +54,7 @@ namespace ServerHost
         public void Close()
         {
             // The cluster controller is stopped before the gateway is shut down.
-            clusterController.Stop();
+            clusterController.StopEngine();
             gateway.Shutdown();
         }
     }

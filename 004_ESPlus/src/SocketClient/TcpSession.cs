@@ -33,6 +33,14 @@ namespace SocketClient
 		{
 		}
 
+		public TcpSession(string host, int port, int localPort, string localAddress)
+		{
+			this.host = host;
+			this.port = port;
+			this.localPort = localPort;
+			this.localAddress = localAddress;
+		}
+
 		public string Host
 		{
 			get

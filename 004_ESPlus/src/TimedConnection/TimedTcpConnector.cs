@@ -19,6 +19,14 @@ namespace TimedConnection
 
 		private Exception exception;
 
+		public TimedTcpConnector(TcpClient tcpClient, string host, int port, int timeout)
+		{
+			this.tcpClient = tcpClient;
+			this.host = host;
+			this.port = port;
+			this.timeout = timeout;
+		}
+
 		/// <summary>
 		/// Runs the blocking connect on a background thread and waits at most the timeout in
 		/// milliseconds.

@@ -42,6 +42,10 @@ namespace Transport
         void SetTcpExpiredSpanInSecs(int spanInSecs);
         void AddUserEndPoint(IPEndPoint endPoint, string userID);
         bool SendMessage(IPEndPoint endPoint, Message message);
+        /// <summary>
+        /// Hands a message to the session handler as if it had come in on a connection.
+        /// </summary>
+        Message ProcessMessage(Message message);
         void CloseConnection(IPEndPoint endPoint, DisconnectedType disconnectedType);
         void Initialize();
         void Dispose();

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using App.Connection;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using MessageSessions;

@@ -2,24 +2,24 @@ namespace GroupClient
 {
     /// <summary>
     /// Client side of dynamic groups. It sends group requests to the server, keeps a local cache of
-    /// group details and raises events for the notices the server pushes. Call SetMessageTypes,
-    /// SetListenSettings, SetMessageSender and SetRpcInvoker before Start or any request, because
+    /// group details and raises events for the notices the server pushes. Call SetMessageTypeRoom,
+    /// SetEngine, SetChannel and SetLocalIdentity before SetCurrentUserId or any request, because
     /// every method uses those fields without a null check.
     /// </summary>
-    class DynamicGroupClient : ESPlus.Application.DynamicGroup.Passive.IDynamicGroupOutter
+    class DynamicGroupOutterImpl : ESPlus.Application.DynamicGroup.Passive.IDynamicGroupOutter
     {
         /// <summary>
         /// Local cache of group details, keyed by group ID. Notice handlers only patch groups
         /// already held here, so a group that is not cached gets no local update but still raises
         /// its event.
         /// </summary>
-        private ESBasic.ObjectManagement.Managers.SafeDictionary<string, ESPlus.Application.DynamicGroup.GroupInformation> groups;
+        private ESBasic.ObjectManagement.Managers.SafeDictionary<string, ESPlus.Application.DynamicGroup.GroupInfo> groups = new ESBasic.ObjectManagement.Managers.SafeDictionary<string, ESPlus.Application.DynamicGroup.GroupInfo>();
 
 
         /// <summary>
         /// 记录组友的在线状态（true 为在线，false 为掉线）
         /// </summary>
-        private ESBasic.ObjectManagement.Managers.ObjectManager<string, bool> groupmateStates;
+        private ESBasic.ObjectManagement.Managers.ObjectManager<string, bool> groupmateStates = new ESBasic.ObjectManagement.Managers.ObjectManager<string, bool>();
 
         private ESPlus.Application.DynamicGroup.DynamicGroupMessageTypeRoom messageTypes;
 
@@ -40,7 +40,7 @@ namespace GroupClient
         /// <summary>
         /// 用于收到被拉入某个组的通知
         /// </summary>
-        public event ESBasic.CbGeneric<ESPlus.Application.DynamicGroup.GroupInformation, string> BePulledIntoGroup;
+        public event ESBasic.CbGeneric<ESPlus.Application.DynamicGroup.GroupInfo, string> BePulledIntoGroup;
 
         /// <summary>
         /// 用于收到被从某个组移除的通知
@@ -50,7 +50,7 @@ namespace GroupClient
         /// <summary>
         /// 用于收到被邀请到某个组的通知
         /// </summary>
-        public event ESBasic.CbGeneric<ESPlus.Application.DynamicGroup.GroupInformation, string> BeInvitedJoinGroup;
+        public event ESBasic.CbGeneric<ESPlus.Application.DynamicGroup.GroupInfo, string> BeInvitedJoinGroup;
 
         public event ESBasic.CbGeneric<string, string, string> GroupTagChanged;
 
@@ -64,7 +64,7 @@ namespace GroupClient
         }
 
         //我被邀请加入某个组
-        internal void AddInvitedGroup(ESPlus.Application.DynamicGroup.GroupInformation groupInfo, string broadcastID)
+        internal void AddInvitedGroup(ESPlus.Application.DynamicGroup.GroupInfo groupInfo, string broadcastID)
         {
             // Caches the group before raising the event, so handlers can already read it through
             // GetGroupInformation.
@@ -138,7 +138,7 @@ namespace GroupClient
         }
 
         //我被拉入到某个组了
-        internal void HandleBePulledIntoGroup(ESPlus.Application.DynamicGroup.GroupInformation groupInfo, string broadcastID)
+        internal void HandleBePulledIntoGroup(ESPlus.Application.DynamicGroup.GroupInfo groupInfo, string broadcastID)
         {
             // Cached before the event, as with an invitation.
             this.groups.Add(groupInfo.ID, groupInfo);
@@ -220,28 +220,28 @@ namespace GroupClient
 
         private string currentUserID;
 
-        private Channels2.MessageSender messageSender;
+        private Transport2.MessageChannel messageSender;
 
-        private Connection.ListenSettings listenSettings;
+        private Monitoring.ConnectionStatusReporter listenSettings;
 
-        private ChannelMessages.MessageFactory messageFactory;
+        private Dispatch2.ContractFactory messageFactory;
 
-        public void SetMessageTypes(ESPlus.Application.DynamicGroup.DynamicGroupMessageTypeRoom messageTypeRoom)
+        public void SetMessageTypeRoom(ESPlus.Application.DynamicGroup.DynamicGroupMessageTypeRoom messageTypeRoom)
         {
             this.messageTypes = messageTypeRoom;
         }
 
-        public void SetListenSettings(Connection.ListenSettings settings)
+        public void SetEngine(Monitoring.ConnectionStatusReporter settings)
         {
             this.listenSettings = settings;
         }
 
-        public void SetMessageSender(Channels2.MessageSender sender)
+        public void SetChannel(Transport2.MessageChannel sender)
         {
             this.messageSender = sender;
         }
 
-        public void SetRpcInvoker(ChannelMessages.MessageFactory factory)
+        public void SetLocalIdentity(Dispatch2.ContractFactory factory)
         {
             this.messageFactory = factory;
         }
@@ -251,11 +251,11 @@ namespace GroupClient
             return this.isStarted;
         }
 
-        public void Start(string userID)
+        public void SetCurrentUserId(string userID)
         {
             this.currentUserID = userID;
-            // Subscribes here, so listenSettings must be set before Start. Calling Start twice
-            // subscribes the handler twice.
+            // Subscribes here, so listenSettings must be set before SetCurrentUserId. Calling it
+            // twice subscribes the handler twice.
             this.listenSettings.ConnectionInterrupted += this.OnConnectionInterrupted;
             this.isStarted = true;
         }
@@ -339,7 +339,7 @@ namespace GroupClient
             this.messageSender.Send(request, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
         }
 
-        public ESPlus.Application.DynamicGroup.GroupInformation GetGroupInformation(string groupID, bool useLocalCache)
+        public ESPlus.Application.DynamicGroup.GroupInfo GetGroupInformation(string groupID, bool useLocalCache)
         {
             // Passing false always asks the server. Passing true uses the cache and only queries
             // on a miss, which also fills the cache.
@@ -354,14 +354,14 @@ namespace GroupClient
         }
 
         //调用服务端的接口获取组信息
-        private ESPlus.Application.DynamicGroup.GroupInformation QueryGroupInformation(string groupID)
+        private ESPlus.Application.DynamicGroup.GroupInfo QueryGroupInformation(string groupID)
         {
             var serverToken = SelneVex.NetServer.GetServerTokenFromGroupID(groupID);
             var args = new ESPlus.Application.DynamicGroup.GroupContract(groupID);
             var request = this.messageFactory.CreateMessage<ESPlus.Application.DynamicGroup.GroupContract>(this.currentUserID, this.messageTypes.GetGroupInfomation, args, serverToken);
             // Blocks until the server replies to this message type.
             var reply = this.messageSender.Query(request, this.messageTypes.GetGroupInfomation);
-            var groupInfo = this.messageFactory.DeserializeContract<ESPlus.Application.DynamicGroup.GroupInformation>(reply);
+            var groupInfo = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.GroupInfo>(reply);
             // Keyed by the ID the server returns, not the ID that was asked for.
             this.groups.Add(groupInfo.ID, groupInfo);
             return groupInfo;
@@ -371,18 +371,18 @@ namespace GroupClient
         {
             // Unlike the per-group calls, no server token is passed, since this request is not
             // tied to one group.
-            var request = this.messageFactory.CreateMessage<Contracts.EmptyContract>(this.currentUserID, this.messageTypes.GetMyGroups, null);
+            var request = this.messageFactory.SendEmpty(this.currentUserID, this.messageTypes.GetMyGroups);
             var reply = this.messageSender.Query(request, this.messageTypes.GetMyGroups);
 
-            return this.messageFactory.DeserializeContract<System.Collections.Generic.List<string>>(reply);
+            return this.messageFactory.ReadMessage<System.Collections.Generic.List<string>>(reply);
         }
 
         public System.Collections.Generic.List<string> GetOnlineGroupmates()
         {
-            var request = this.messageFactory.CreateMessage<Contracts.EmptyContract>(this.currentUserID, this.messageTypes.GetOnlineGroupmates, null);
+            var request = this.messageFactory.SendEmpty(this.currentUserID, this.messageTypes.GetOnlineGroupmates);
             var reply = this.messageSender.Query(request, this.messageTypes.GetOnlineGroupmates);
 
-            return this.messageFactory.DeserializeContract<System.Collections.Generic.List<string>>(reply);
+            return this.messageFactory.ReadMessage<System.Collections.Generic.List<string>>(reply);
         }
 
         public void SetGroupTag(string groupID, string newTag)
@@ -405,9 +405,10 @@ namespace GroupClient
             var serverToken = SelneVex.NetServer.GetServerTokenFromGroupID(groupID);
             var args = new ESPlus.Application.DynamicGroup.BroadcastContract2(groupID, messageType, messageContent, broadcastID);
             var request = this.messageFactory.CreateMessage<ESPlus.Application.DynamicGroup.BroadcastContract2>(this.currentUserID, this.messageTypes.Broadcast, args, serverToken);
-            // Goes through SendBroadcast rather than Send. The broadcastID given here travels with
-            // the message and comes back to receivers in BroadcastReceived.
-            this.messageSender.SendBroadcast(request, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
+            // Goes to the server rather than over a P2P channel; the server hands it to the
+            // members. The broadcastID given here travels with the message and comes back to
+            // receivers in BroadcastReceived.
+            this.messageSender.SendToServer(request, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
         }
     }
 }

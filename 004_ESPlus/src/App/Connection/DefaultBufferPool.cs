@@ -2,7 +2,7 @@ using System;
 
 namespace App.Connection
 {
-    internal partial class DefaultBufferPool : MF54gnGspkSZGBRk91q.IChainLink, klGmepGCBDWxJxmGsky.IBufferPool, KwdpyDFSHSexfk7C338.IPeerChannelHost, oer962mDVHtKqy4J0J3.IBusyResponder, IDisposable, SessionCore.ISessionChannel
+    internal partial class DefaultBufferPool : MF54gnGspkSZGBRk91q.IChainLink, Transport.IBufferPool, KwdpyDFSHSexfk7C338.IPeerChannelHost, oer962mDVHtKqy4J0J3.IBusyResponder, IDisposable, SessionCore.ISessionChannel
     {
         /// <summary>
         /// False when no server status exists; otherwise the status decides.

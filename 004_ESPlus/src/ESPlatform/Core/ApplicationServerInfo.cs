@@ -9,6 +9,20 @@ namespace ESPlatform.Core
     [Serializable]
     public class ApplicationServerInfo : SelneVex.ServerConfiguration
     {
+        public ApplicationServerInfo()
+        {
+        }
+
+        /// <summary>
+        /// A server as its own configuration describes it.
+        /// </summary>
+        public ApplicationServerInfo(SelneVex.ServerConfiguration config)
+        {
+            this.IP = config.IP;
+            this.Port = config.Port;
+            this.ServerID = config.ServerID;
+            this.ServerName = config.ServerName;
+        }
      
         public string Address
         {

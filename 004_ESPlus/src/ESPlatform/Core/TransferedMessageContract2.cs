@@ -8,6 +8,10 @@ namespace ESPlatform.Core
     /// </summary>
     public class TransferedMessageContract2
     {
+        public TransferedMessageContract2()
+        {
+        }
+
         /// <summary>
         /// Fields are set from the arguments as given, and nothing is validated. A null list leaves
         /// DestLoginIDList null.

@@ -9,7 +9,7 @@ namespace ESPlatform.Platform
 {
     public class ServerTokenAssigner : IServerTokenAssigner
     {
-        private ESBasic.ObjectManagement.Managers.ObjectManager<string, string> tokenServerMap;
+        private ESBasic.ObjectManagement.Managers.ObjectManager<string, string> tokenServerMap = new ESBasic.ObjectManagement.Managers.ObjectManager<string, string>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetServerIDByToken(string sourceServerID, string serverToken)

@@ -24,7 +24,7 @@ namespace ESPlatform.Rapid
             int acmsTransferPort)
 		{
 			// The ACMS address and port are passed through untouched.
-			return new App.Rapid.Server.RapidServerEngine(
+			return new ESPlus.Rapid.RapidServerEngine(
                 currentServerID,
                 acmsIP,
                 acmsTransferPort);
@@ -44,7 +44,7 @@ namespace ESPlatform.Rapid
             ESPlatform.Platform.IServerTokenAssigner serverTokenAssigner = null)
 		{
 			// A new server is created on every call; nothing is cached or shared.
-			return new PlatformServers.PlatformServer(
+			return new ServerHost.PlatformServer(
                 transferPort,
                 serverAssignedPolicy,
                 incompatibleDevicePairList,

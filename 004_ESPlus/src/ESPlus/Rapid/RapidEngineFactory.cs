@@ -10,7 +10,15 @@ namespace ESPlus.Rapid
         /// </summary>
         public static IRapidServerEngine CreateServerEngine()
         {
-            return new App.Rapid.Server.RapidServerEngine();
+            return new RapidServerEngine();
+        }
+
+        /// <summary>
+        /// A client engine: Initialize connects it to a server and logs on.
+        /// </summary>
+        public static IRapidPassiveEngine CreatePassiveEngine()
+        {
+            return new RapidClient.RapidPassiveEngine();
         }
     }
 }

@@ -14,6 +14,18 @@ namespace FileTransfer.Client
         private global::Messaging.Sending.IMessageSender messageSender;
         private Dispatch2.ContractFactory contractFactory;
         private int priority;
+
+        /// <summary>
+        /// Packages go out as messages of type priority, sent under currentUserID.
+        /// </summary>
+        public FileUploadHandler(string currentUserID, int priority, global::Messaging.Sending.IMessageSender messageSender, Dispatch2.ContractFactory contractFactory)
+        {
+            this.currentUserID = currentUserID;
+            this.priority = priority;
+            this.messageSender = messageSender;
+            this.contractFactory = contractFactory;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void WritePackage(string loginID, FilePackage package)
         {

@@ -2,6 +2,7 @@ using ESPlus.Application.P2PSession;
 using Messages;
 using System.Linq;
 using System.Net;
+using P2PTransport;
 
 namespace P2PSession.Dispatch
 {
@@ -12,11 +13,11 @@ namespace P2PSession.Dispatch
     /// </summary>
     class P2PMessageRouter : Sinks.ControllerBase
     {
-        public P2PSessionMessageTypeRoom MessageTypes { set => messageTypes = value; }
+        public void MessageTypes(P2PSessionMessageTypeRoom value) { messageTypes = value; }
 
-        public Dispatch2.ContractFactory Serializer { set => serializer = value; }
+        public void SetLocalIdentity(Dispatch2.ContractFactory value) { serializer = value; }
 
-        internal P2PChannelTransport Transport { set => transport = value; }
+        internal void SetSender(P2PChannelTransport value) { transport = value; }
 
         internal void Initialize(P2PContext context)
         {
@@ -31,65 +32,65 @@ namespace P2PSession.Dispatch
             return messageTypes.Contains(messageType);
         }
 
-        public IMsgPara ProcessMessage(IMsgPara message)
+        public Message ProcessMessage(Message message)
         {
             // Nothing is returned for any type, so a query sent to this router never gets a reply.
-            if(message.GetHeader().GetMessageType() == messageTypes.InviteTcpP2P)
+            if(message.GetHeader().GetPriority() == messageTypes.InviteTcpP2P)
             {
                 // This branch blocks on a server query for the inviter's address, even when
                 // connector is null. TCP invites look up the source user id.
-                UserAddressInfo userInfo = transport.GetUserData(message.GetHeader().GetSourceUserId(), message.GetHeader().GetClientType());
+                UserAddressInfo userInfo = transport.GetUserData(message.GetHeader().GetSenderName(), message.GetHeader().GetClientType());
                 if (connector != null)
                 {
                     connector.P2PConnectAsyn(userInfo);
                 }
             }
-            else if(message.GetHeader().GetMessageType() == messageTypes.InviteUdpP2P)
+            else if(message.GetHeader().GetPriority() == messageTypes.InviteUdpP2P)
             {
                 // UDP invites look up GetUserId, not GetSourceUserId as the TCP branch does.
-                UserAddressInfo userInfo = transport.GetUserData(message.GetHeader().GetUserId(), message.GetHeader().GetClientType());
+                UserAddressInfo userInfo = transport.GetUserData(message.GetHeader().GetUserID(), message.GetHeader().GetClientType());
                 if (channelManager != null)
                 {
                     channelManager.P2PConnectAsyn(userInfo);
                 }
             }
-            else if (message.GetHeader().GetMessageType() == messageTypes.Help4UDP_SynAck)
+            else if (message.GetHeader().GetPriority() == messageTypes.Help4UDP_SynAck)
             {
                 if (channelManager != null)
                 {
-                    PublicIPEResponseContract resp = serializer.Deserialize<PublicIPEResponseContract>(message);
+                    PublicIPEResponseContract resp = serializer.ReadMessage<PublicIPEResponseContract>(message);
 
                     // The endpoint comes from the payload, not from the network source of the
                     // message.
-                    channelManager.RaiseMessageReceived(new IPEndPoint(IPAddress.Parse(resp.IP), resp.PublicPort), message.GetHeader().GetSourceUserId());
+                    channelManager.RaiseMessageReceived(new IPEndPoint(IPAddress.Parse(resp.IP), resp.PublicPort), message.GetHeader().GetSenderName());
                 }
             }
-            else if (message.GetHeader().GetMessageType() == messageTypes.Help4UDP_PMTUTestAck)
+            else if (message.GetHeader().GetPriority() == messageTypes.Help4UDP_PMTUTestAck)
             {
                 if (channelManager != null)
                 {
-                    PMTUTestAckContract resp = serializer.Deserialize<PMTUTestAckContract>(message);
-                    channelManager.RaiseChannelAddressReceived(message.GetHeader().GetSourceUserId(), resp.Pmtu);
+                    PMTUTestAckContract resp = serializer.ReadMessage<PMTUTestAckContract>(message);
+                    channelManager.RaiseChannelAddressReceived(message.GetHeader().GetSenderName(), resp.Pmtu);
                 }
             }
-            else if (message.GetHeader().GetMessageType() == messageTypes.Help4UDP_FeedbackVacancy)
+            else if (message.GetHeader().GetPriority() == messageTypes.Help4UDP_FeedbackVacancy)
             {
                 // Deserialized before the null check, so a malformed body throws even when there
                 // is no channel manager.
-                ExpectedVacancyBodyContract resp = serializer.Deserialize<ExpectedVacancyBodyContract>(message);
+                ExpectedVacancyBodyContract resp = serializer.ReadMessage<ExpectedVacancyBodyContract>(message);
                 SelneVex.Engine.Udp.Reliable.FeedbackVacancyBody request = SelneVex.Engine.Udp.Reliable.FeedbackVacancyBody.Parse(resp.Buff, 0, resp.Buff.Length);
 
                 if (channelManager != null)
                 {
-                    channelManager.NotifyFeedbackVacancy(message.GetHeader().GetSourceUserId(), request);
+                    channelManager.NotifyFeedbackVacancy(message.GetHeader().GetSenderName(), request);
                 }
             }
-            else if (message.GetHeader().GetMessageType() == messageTypes.Help4UDP_Exit)
+            else if (message.GetHeader().GetPriority() == messageTypes.Help4UDP_Exit)
             {
                 if (channelManager != null)
                 {
-                    PublicIPEResponseContract resp = serializer.Deserialize<PublicIPEResponseContract>(message);
-                    channelManager.RaiseDisconnected(message.GetHeader().GetSourceUserId(), new IPEndPoint(IPAddress.Parse(resp.IP), resp.PublicPort));
+                    PublicIPEResponseContract resp = serializer.ReadMessage<PublicIPEResponseContract>(message);
+                    channelManager.RaiseDisconnected(message.GetHeader().GetSenderName(), new IPEndPoint(IPAddress.Parse(resp.IP), resp.PublicPort));
                 }
             }
             

@@ -1,5 +1,6 @@
 using SelneVex.Engine.Udp;
 using Messages;
+using P2PTransport;
 
 namespace P2PSession.Sender
 {
@@ -8,6 +9,13 @@ namespace P2PSession.Sender
     /// </summary>
     class P2PSessionSender : P2PChannelTransport
     {
+        public P2PSessionSender(Transport2.MessageChannel channel, Dispatch2.ContractFactory serializer, ESPlus.Application.P2PSession.P2PSessionMessageTypeRoom messageTypes)
+        {
+            this.channel = channel;
+            this.serializer = serializer;
+            this.messageTypes = messageTypes;
+        }
+
         /// <summary>
         /// Becomes true only after SetPeerId; nothing in this class resets it.
         /// </summary>
@@ -51,11 +59,11 @@ namespace P2PSession.Sender
 
             string userId, SelneVex.ClientType clientType)
         {
-            IMsgPara myRequest = serializer.CreateMessage(currentPeerId, messageTypes.ReqUserData, new ESPlus.Application.P2PSession.ReqUserDataContract(userId, clientType));
-            IMsgPara response = channel.Query(myRequest, messageTypes.ReqUserData);
+            Message myRequest = serializer.CreateMessage(currentPeerId, messageTypes.ReqUserData, new ESPlus.Application.P2PSession.ReqUserDataContract(userId, clientType));
+            Message response = channel.Query(myRequest, messageTypes.ReqUserData);
 
             ESPlus.Application.P2PSession.ResUserDataContract resp =
-                serializer.Deserialize<ESPlus.Application.P2PSession.ResUserDataContract>(response);
+                serializer.ReadMessage<ESPlus.Application.P2PSession.ResUserDataContract>(response);
 
             return resp;
         }
@@ -64,16 +72,16 @@ namespace P2PSession.Sender
         {
             // Posted without waiting for a reply; the server is expected to forward it to the
             // target peer.
-            IMsgPara request = serializer.CreateMessage<Routing.InviteRequestContract>(currentPeerId, messageTypes.InviteTcpP2P, null, targetPeerId);
+            Message request = serializer.CreateMessage<Routing.InviteRequestContract>(currentPeerId, messageTypes.InviteTcpP2P, null, targetPeerId);
 
-            channel.Post(request);
+            channel.SendToServer(request, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
         }
 
         public void InviteUdp(string targetPeerId)
         {
-            IMsgPara request = serializer.CreateMessage<Routing.InviteRequestContract>(currentPeerId, messageTypes.InviteUdpP2P, null, targetPeerId);
+            Message request = serializer.CreateMessage<Routing.InviteRequestContract>(currentPeerId, messageTypes.InviteUdpP2P, null, targetPeerId);
 
-            channel.Post(request);
+            channel.SendToServer(request, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
         }
 
         /// <summary>
@@ -82,10 +90,10 @@ namespace P2PSession.Sender
         /// </summary>
         public System.Net.IPEndPoint GetPublicEndPoint()
         {
-            IMsgPara myRequest = serializer.CreateMessage(currentPeerId, messageTypes.GetMyPublicIPE);
-            IMsgPara response = channel.Query(myRequest, messageTypes.GetMyPublicIPE);
+            Message myRequest = serializer.SendEmpty(currentPeerId, messageTypes.GetMyPublicIPE);
+            Message response = channel.Query(myRequest, messageTypes.GetMyPublicIPE);
 
-            ESPlus.Application.P2PSession.PublicIPEResponseContract resp = serializer.Deserialize<ESPlus.Application.P2PSession.PublicIPEResponseContract>(response);
+            ESPlus.Application.P2PSession.PublicIPEResponseContract resp = serializer.ReadMessage<ESPlus.Application.P2PSession.PublicIPEResponseContract>(response);
             return new System.Net.IPEndPoint(System.Net.IPAddress.Parse(resp.IP.Trim()), resp.PublicPort);
         }
 
@@ -101,9 +109,9 @@ namespace P2PSession.Sender
                 byte[] buff = new byte[body.BodyTotalLength];
                 body.ToStream(buff, 0);
                 ESPlus.Application.P2PSession.ExpectedVacancyBodyContract resp = new ESPlus.Application.P2PSession.ExpectedVacancyBodyContract(buff);
-                IMsgPara myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_FeedbackVacancy, resp, targetPeerId);
+                Message myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_FeedbackVacancy, resp, targetPeerId);
 
-                channel.Post(myRequest);
+                channel.SendToServer(myRequest, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                 break;
             }
         }
@@ -117,9 +125,9 @@ namespace P2PSession.Sender
 
                 // Addressed to callerPeerID rather than targetPeerId, so the SynAck goes back to
                 // the peer that started the exchange.
-                IMsgPara myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_SynAck, resp, callerPeerID);
+                Message myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_SynAck, resp, callerPeerID);
 
-                channel.Post(myRequest);
+                channel.SendToServer(myRequest, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
 
                 break;
             }
@@ -130,9 +138,9 @@ namespace P2PSession.Sender
             while (true)
             {
                 ESPlus.Application.P2PSession.PMTUTestAckContract resp = new ESPlus.Application.P2PSession.PMTUTestAckContract(pmtu);
-                IMsgPara myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_PMTUTestAck, resp, targetPeerId);
+                Message myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_PMTUTestAck, resp, targetPeerId);
 
-                channel.Post(myRequest);
+                channel.SendToServer(myRequest, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                 break;
             }
         }
@@ -147,9 +155,9 @@ namespace P2PSession.Sender
                 ESPlus.Application.P2PSession.PublicIPEResponseContract resp =
                     new ESPlus.Application.P2PSession.PublicIPEResponseContract(agileIPE.IPAddress, agileIPE.Port);
 
-                IMsgPara myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_Exit, resp, targetPeerId);
+                Message myRequest = serializer.CreateMessage(currentPeerId, messageTypes.Help4UDP_Exit, resp, targetPeerId);
 
-                channel.Post(myRequest);
+                channel.SendToServer(myRequest, true, SelneVex.ActionTypeOnChannelIsBusy.Continue);
 
                 break;
             }

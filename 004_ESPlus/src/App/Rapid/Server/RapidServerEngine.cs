@@ -33,13 +33,13 @@ using Sinks;
 using Transport;
 using UserRouting;
 
-namespace App.Rapid.Server
+namespace ESPlus.Rapid
 {
     /// <summary>
     /// Engine for one server in a cluster. Every setter that throws after start must be set before
     /// Initialize, because Initialize copies those values into the components it builds.
     /// </summary>
-    internal class RapidServerEngine : IPlatformRapidServerEngine, IRapidServerEngine, IRapidEngine, ChannelManagerBase, IUserQuery
+    public class RapidServerEngine : IPlatformRapidServerEngine, IRapidServerEngine, IRapidEngine, ChannelManagerBase, IUserQuery
     {
         private ServerCustomize.CustomizeHandler serverManager;
         private INotifier tokenManager;
@@ -661,7 +661,7 @@ namespace App.Rapid.Server
             this.transferService.Transport = actionForwarder;
             this.transferService.ClientContext = localIdentity;
             this.transferService.SendingSpan = 1024 * 1024;
-            this.transferService.SendingParasProvider = new SendingParasProvider(2048);
+            this.transferService.SendingParasProvider = new FixedSize.FixedSendingParasProvider(2048);
             this.transferService.Initialize(StringTable.GetString(2232), fileRoom.FilePackageData);
             this.fileController = new FileServiceController(port);
             this.fileController.SetLogger(this.logger);
@@ -806,7 +806,7 @@ namespace App.Rapid.Server
             return local;
         }
 
-        public List<string> QueryLoginIDs(string userID)
+        List<string> IUserQuery.QueryLoginIDs(string userID)
         {
             UserData userData = this.userManager.GetUserData(userID);
             return userData == null ? new List<string>() : userData.GetDevices().ConvertAll(device => device.LoginID);
@@ -887,7 +887,7 @@ namespace App.Rapid.Server
         /// <summary>
         /// 验证新连接的首条消息，上层业务代码不要使用该方法。
         /// </summary>
-        public bool AllowConnection(IPEndPoint endPoint, ChannelStatus status, NetworkMessage message)
+        bool ChannelManagerBase.AllowConnection(IPEndPoint endPoint, ChannelStatus status, NetworkMessage message)
         {
             // Only the first message of a new channel, shown by a default status, is screened.
             // Channels already in progress are always allowed.
@@ -1002,7 +1002,7 @@ namespace App.Rapid.Server
 
         public List<string> GetDynamicGroupMembers(string groupID)
         {
-            return this.dynamicGroupController.GetUserGroups(groupID);
+            return this.dynamicGroupController.GetGroup(groupID)?.Members;
         }
     }
 }

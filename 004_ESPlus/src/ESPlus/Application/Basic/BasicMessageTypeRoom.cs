@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ESPlus.Core;
 
 namespace ESPlus.Application.Basic
@@ -33,5 +34,14 @@ namespace ESPlus.Application.Basic
         public int BeingKickedOutNotify { get; set; } = 15;
         public int BeingPushedOutNotify { get; set; } = 16;
         public int DeviceOnOfflineNotify { get; set; } = 17;
+
+        /// <summary>
+        /// The answers to the client's own requests: the client's receive queue pushes them into its
+        /// response queue, where the waiting call picks them up.
+        /// </summary>
+        public override IList<int> PushKeyList
+        {
+            get { return new List<int> { this.Logon, this.QueryBeforeLogin, this.GetMyIPE, this.GetUserIPE, this.GetMyOnlineDevice, this.GetAllOnlineUsers, this.QueryOnline, this.QueryOnlines, this.PingAck }; }
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ESPlus.Core;
 
 namespace ESPlus.Application.Contacts
@@ -22,5 +23,14 @@ namespace ESPlus.Application.Contacts
         public int BroadcastBlob { get; set; } = 4;
         public int ContactsConnectedNotify { get; set; } = 5;
         public int ContactsOfflineNotify { get; set; } = 6;
+
+        /// <summary>
+        /// The answers to the client's own requests: the client's receive queue pushes them into its
+        /// response queue, where the waiting call picks them up.
+        /// </summary>
+        public override IList<int> PushKeyList
+        {
+            get { return new List<int> { this.GetContracts, this.GetGroupMembers }; }
+        }
     }
 }

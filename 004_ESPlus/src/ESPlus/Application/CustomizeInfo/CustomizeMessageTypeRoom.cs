@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ESPlus.Core;
 
 namespace ESPlus.Application.CustomizeInfo
@@ -31,5 +32,14 @@ namespace ESPlus.Application.CustomizeInfo
         public int BlobByRapidEngineToSpecialDevice { get; set; } = 13;
         public int GetClientTimeRequest { get; set; } = 14;
         public int GetClientTimeResponse { get; set; } = 15;
+
+        /// <summary>
+        /// The answers to the client's own requests: the client's receive queue pushes them into its
+        /// response queue, where the waiting call picks them up.
+        /// </summary>
+        public override IList<int> PushKeyList
+        {
+            get { return new List<int> { this.Ack, this.Response }; }
+        }
     }
 }

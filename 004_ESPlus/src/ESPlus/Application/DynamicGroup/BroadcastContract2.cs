@@ -55,6 +55,16 @@ namespace ESPlus.Application.DynamicGroup
             set { tag = value; }
         }
 
-        
+        public BroadcastContract2()
+        {
+        }
+
+        public BroadcastContract2(string groupID, int informationType, byte[] content, string tag)
+        {
+            this.groupID = groupID;
+            this.informationType = informationType;
+            this.content = content;
+            this.tag = tag;
+        }
     }
 }

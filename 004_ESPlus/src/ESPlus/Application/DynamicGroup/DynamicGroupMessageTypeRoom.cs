@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ESPlus.Core;
 
 namespace ESPlus.Application.DynamicGroup
@@ -37,5 +38,14 @@ namespace ESPlus.Application.DynamicGroup
         public int GroupTagChangedNotify { get; set; } = 19;
         public int GroupmateOnlineNotify { get; set; } = 20;
         public int GroupmateOfflineNotify { get; set; } = 21;
+
+        /// <summary>
+        /// The answers to the client's own requests: the client's receive queue pushes them into its
+        /// response queue, where the waiting call picks them up.
+        /// </summary>
+        public override IList<int> PushKeyList
+        {
+            get { return new List<int> { this.GetGroupInfomation, this.GetMyGroups, this.GetOnlineGroupmates }; }
+        }
     }
 }

@@ -17,6 +17,11 @@ namespace ESPlus.Application.DynamicGroup
 
         }
 
+        public GroupContract(string groupID)
+        {
+            this.groupID = groupID;
+        }
+
         /// <summary>
         /// 群ID
         /// </summary>

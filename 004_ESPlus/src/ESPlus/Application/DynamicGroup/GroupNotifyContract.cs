@@ -10,6 +10,17 @@ namespace ESPlus.Application.DynamicGroup
         /// </summary>
         private string groupID;
         private string userID;
+
+        public GroupNotifyContract()
+        {
+        }
+
+        public GroupNotifyContract(string groupID, string userID)
+        {
+            this.groupID = groupID;
+            this.userID = userID;
+        }
+
         /// <summary>
         /// 群ID
         /// </summary>
@@ -40,6 +51,17 @@ namespace ESPlus.Application.DynamicGroup
         /// </summary>
         private GroupInfo groupInfo;
         private string userID;
+
+        public GroupNotifyContract2()
+        {
+        }
+
+        public GroupNotifyContract2(GroupInfo groupInfo, string userID)
+        {
+            this.groupInfo = groupInfo;
+            this.userID = userID;
+        }
+
         /// <summary>
         /// 群信息
         /// </summary>

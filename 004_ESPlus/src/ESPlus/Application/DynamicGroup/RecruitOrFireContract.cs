@@ -46,6 +46,10 @@ namespace ESPlus.Application.DynamicGroup
         
 
         
+        public RecruitOrFireContract()
+        {
+        }
+
         /// <summary>
         /// Members holds every user recruited or fired in this single operation.
         /// </summary>

@@ -11,6 +11,16 @@ namespace ESPlus.Application.DynamicGroup
         /// </summary>
         private string groupID;
         private string tag;
+
+        public SetGroupTagContract()
+        {
+        }
+
+        public SetGroupTagContract(string groupID, string tag)
+        {
+            this.groupID = groupID;
+            this.tag = tag;
+        }
         
 
         /// <summary>
@@ -45,6 +55,17 @@ namespace ESPlus.Application.DynamicGroup
         private string groupID;
         private string tag;
         private string operatorID;
+
+        public GroupTagChangedNotifyContract()
+        {
+        }
+
+        public GroupTagChangedNotifyContract(string groupID, string tag, string operatorID)
+        {
+            this.groupID = groupID;
+            this.tag = tag;
+            this.operatorID = operatorID;
+        }
 
         /// <summary>
         /// 群ID

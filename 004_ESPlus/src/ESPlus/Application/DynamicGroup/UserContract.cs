@@ -15,6 +15,11 @@ namespace ESPlus.Application.DynamicGroup
 
         }
 
+        public UserContract(string userID)
+        {
+            this.userID = userID;
+        }
+
         /// <summary>
         /// 用户ID
         /// </summary>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ESPlus.Core;
 
 namespace ESPlus.Application.P2PSession
@@ -26,5 +27,14 @@ namespace ESPlus.Application.P2PSession
         public int Help4UDP_PMTUTestAck { get; set; } = 8;
         public int Help4UDP_Exit { get; set; } = 9;
         public int TcpP2PChannelTest { get; set; } = 10;
+
+        /// <summary>
+        /// The answers to the client's own requests: the client's receive queue pushes them into its
+        /// response queue, where the waiting call picks them up.
+        /// </summary>
+        public override IList<int> PushKeyList
+        {
+            get { return new List<int> { this.ReqUserData, this.GetMyPublicIPE }; }
+        }
     }
 }

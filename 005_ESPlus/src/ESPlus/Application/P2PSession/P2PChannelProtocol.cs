@@ -10,6 +10,16 @@ namespace ESPlus.Application.P2PSession
     #region Bildirg_Help4TCP
     public class P2PLogonContract
     {
+        public P2PLogonContract()
+        {
+        }
+
+        public P2PLogonContract(SelneVex.Server.UserManagement.P2PAddress p2pAddress, bool isPublicIP)
+        {
+            this.p2pAddress = p2pAddress;
+            this.isPublicIP = isPublicIP;
+        }
+
         private SelneVex.Server.UserManagement.P2PAddress p2pAddress;
         /// <summary>
         /// P2P终端对外的地址
@@ -61,6 +71,16 @@ namespace ESPlus.Application.P2PSession
 
     public class ReqUserDataContract
     {
+        public ReqUserDataContract()
+        {
+        }
+
+        public ReqUserDataContract(string friendID, ClientType clientType)
+        {
+            this.friendID = friendID;
+            this.ClientType = clientType;
+        }
+
         /// <summary>
         /// 请求的好友ID
         /// </summary>
@@ -150,6 +170,15 @@ namespace ESPlus.Application.P2PSession
 
     public class PMTUTestAckContract
     {
+        public PMTUTestAckContract()
+        {
+        }
+
+        public PMTUTestAckContract(ushort pmtu)
+        {
+            this.pmtu = pmtu;
+        }
+
         private ushort pmtu;
         public ushort Pmtu
         {
@@ -163,6 +192,15 @@ namespace ESPlus.Application.P2PSession
     /// </summary>
     public class ExpectedVacancyBodyContract
     {
+        public ExpectedVacancyBodyContract()
+        {
+        }
+
+        public ExpectedVacancyBodyContract(byte[] buff)
+        {
+            this.buff = buff;
+        }
+
         /// <summary>
         /// 经过编码后的EUDPTMessageCoding.ExpectedVacancyBody
         /// </summary>

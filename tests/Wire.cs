@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Messages;
+using SecureSocketServer;
+
+namespace SelneVex.Tests
+{
+    /// <summary>
+    /// A client connection handed to a server transport the way its accept engine would (the
+    /// accept engine itself is behind the licence check), and the framing to read its messages.
+    /// </summary>
+    internal static class Wire
+    {
+        public static NetworkStream Connect(ConnectionBase transport)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TcpClient client = new TcpClient();
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            TcpClient accepted = listener.AcceptTcpClient();
+            listener.Stop();
+            transport.OnClientConnected(accepted.GetStream(), (IPEndPoint)accepted.Client.RemoteEndPoint);
+            client.ReceiveTimeout = 5000;
+            return client.GetStream();
+        }
+
+        public static void Write(NetworkStream stream, Message message)
+        {
+            byte[] bytes = message.ToStream();
+            stream.Write(bytes, 0, bytes.Length);
+        }
+
+        public static Message Read(NetworkStream stream)
+        {
+            byte[] header = ReadExactly(stream, Messaging.Packets.MessagePacket.HeaderLength);
+            int bodyLength = BitConverter.ToInt32(header, 8);
+            byte[] whole = new byte[header.Length + bodyLength];
+            header.CopyTo(whole, 0);
+            ReadExactly(stream, bodyLength).CopyTo(whole, header.Length);
+            return Message.Parse(whole, 0);
+        }
+
+        private static byte[] ReadExactly(NetworkStream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            int read = 0;
+            while (read < count)
+            {
+                int n = stream.Read(buffer, read, count - read);
+                if (n == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                read += n;
+            }
+            return buffer;
+        }
+    }
+}
