@@ -138,7 +138,7 @@ namespace MessageRouting
         /// </summary>
         public bool CanProcess(int a)
         {
-            // SetMessageTypes must be called before this. With messageTypes unset, this and
+            // SetMessageTypeRoom must be called before this. With messageTypes unset, this and
             // ProcessMessage throw NullReferenceException.
             return this.messageTypes.Contains(a);
         }

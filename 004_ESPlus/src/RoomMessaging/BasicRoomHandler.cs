@@ -99,7 +99,7 @@ namespace RoomMessaging
             {
                 //设备上线下线
                 var info = messageSerializer.ReadMessage<DeviceOnOfflineContract>(message);
-                // Relies on SetClientStateHandler having been called. Otherwise every device,
+                // Relies on SetBasicOutter having been called. Otherwise every device,
                 // kick-out and push-out notice fails on null.
                 clientStateHandler.RaiseDeviceStatusChanged(info.ClientType, info.Online);
             }

@@ -76,7 +76,6 @@ namespace Transport
         public void SetServerAddress(AgileIPE address) { this.serverAddress = address; }
         public AgileIPE GetServerAddress() { return this.serverAddress; }
         public void SetLocalIdentity(LocalIdentity identity) { this.localIdentity = identity; }
-        public LocalIdentity GetLocalIdentity() { return this.localIdentity; }
         public void SetRoomConnector(ClusterServiceBase handler) { this.sessionHandler = handler; }
         public void SetMaxMessageLength(int maxLength) { this.maxMessageLength = maxLength; }
         public void SetWriteTimeout(int timeoutInMSecs) { this.writeTimeout = timeoutInMSecs; }
