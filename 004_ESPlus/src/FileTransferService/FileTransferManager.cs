@@ -128,7 +128,7 @@ namespace FileTransferService
         }
 
         //发送参数提供者
-        IFileSendingPlanner sendingParasProvider;
+        IFileSendingPlanner sendingParasProvider = new FixedSendingParasProvider(2048);
         public IFileSendingPlanner SendingParasProvider
         {
             set

@@ -26,6 +26,13 @@ namespace SessionBase
     internal interface IBusyResponder
     {
     }
+
+    /// <summary>
+    /// A link of a session chain (App.Connection.DefaultBufferPool).
+    /// </summary>
+    internal interface IChainLink
+    {
+    }
 }
 
 namespace UdpSessions
@@ -35,6 +42,19 @@ namespace UdpSessions
     /// </summary>
     internal interface ReliableUdpManagerBase
     {
+        event ESBasic.CbGeneric<UdpSessionTypes.UdpSessionBase> UdpSessionOpened;
+        event ESBasic.CbGeneric<UdpSessionTypes.UdpSessionBase, SelneVex.Engine.Udp.Reliable.SessionClosedCause> UdpSessionClosed;
+        bool IsAddressReachable(System.Net.IPEndPoint address);
+        /// <summary>
+        /// Sends a connect request to the endpoint (one hole-punching attempt).
+        /// </summary>
+        void FlushPackets(System.Net.IPEndPoint destEP);
+        void CloseSessionActively(System.Net.IPEndPoint destEP);
+        void CloseAllSessions();
+        /// <summary>
+        /// Null when there is no session with the endpoint.
+        /// </summary>
+        bool? IsSessionLive(System.Net.IPEndPoint destEP);
     }
 }
 
@@ -67,5 +87,15 @@ namespace MessageSending
         /// Sends over the P2P channel to the user; false when there is none.
         /// </summary>
         bool SendMessage(string userID, Messages.Message message, bool post, SelneVex.ActionTypeOnChannelIsBusy actionType);
+    }
+}
+
+namespace P2PChannels2
+{
+    /// <summary>
+    /// The client's UDP P2P channel service (P2PChannelManager).
+    /// </summary>
+    internal interface IP2PChannelService
+    {
     }
 }

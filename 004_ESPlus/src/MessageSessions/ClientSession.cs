@@ -5,15 +5,11 @@ using ESBasic.Loggers;
 using System.IO;
 using System.Net;
 using System.Runtime.CompilerServices;
-using Servers;
-using Requests;
-using Networking;
-using Channels;
+using DelimitedReading;
 using Handlers;
-using Streams;
-using HeartBeats;
 using TcpChannels;
-using Headers;
+using SecureSocketServer;
+using SerializationBase;
 using Messages;
 using Security2;
 using ResourceCipher;
@@ -28,36 +24,41 @@ namespace MessageSessions
         /// 获取通讯协议。
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override ChannelInfo GetSessionMode() => ChannelInfo.TCP;
+        public override ChannelInfo GetReceiveMode() => ChannelInfo.Text;
 
         /// <summary>
         /// 获取消息处理器。
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override IRequestSender GetBoundClient() => this.messageHandler;
+        public override IRequestSender GetOwner() => this.messageHandler;
 
         /// <summary>
         /// 修改消息处理器。
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void BindClient(IRequestSender client)
+        public override void SetOwner(IRequestSender client)
         {
-            // Only a MessageHandler is accepted, because CreateSession later casts it to
-            // IHeartBeatHandler and uses its contract.
+            // Only a MessageHandler is accepted, because CreateConnection uses its contract and
+            // framing.
             MessageHandler handler = client as MessageHandler;
             if (handler == null) throw new ArgumentException(StringTable.GetString(23060));
             this.messageHandler = handler;
         }
 
         /// <summary>
+        /// SetIdentity gives this transport a MessageHandler.
+        /// </summary>
+        protected override IRequestSender CreateOwner() => new MessageHandler();
+
+        /// <summary>
         /// 构建信道。
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal override IConnection CreateSession(NetworkStream stream, IPEndPoint remoteEndPoint)
+        internal override IConnection CreateConnection(NetworkStream stream, IPEndPoint remoteEndPoint)
         {
-            var channel = new StreamChannel(stream, base.GetBufferSize(), this.messageHandler.GetContract(),
-                (IHeartBeatHandler)this.messageHandler);
-            return new TcpConnection(channel, remoteEndPoint, base.SendQueueCapacity, base.UncompletedSendingCount4Busy);
+            var contract = this.messageHandler.GetContract();
+            var channel = new ReceiveSource(stream, base.GetBufferSize(), contract.StartToken, contract.EndToken, contract);
+            return new TcpConnection(channel, remoteEndPoint, this.messageHandler);
         }
 
         /// <summary>
@@ -67,9 +68,8 @@ namespace MessageSessions
         public override void Initialize()
         {
             string error = null;
-            // With VerifyCredential off, error stays null and startup always continues; a non-null
-            // result from Validate aborts before base.Initialize runs.
-            if (this.VerifyCredential)
+            // A non-null result from Validate aborts before base.Initialize runs.
+            if (this.RequireCredential)
             {
                 error = CredentialProvider.GetInstance().Validate();
             }
@@ -100,7 +100,7 @@ namespace MessageSessions
                 // and anything else is logged.
                 if (ex is IOException || ex is ObjectDisposedException)
                 {
-                    this.DisconnectClient(connection, SelneVex.Server.DisconnectedType.NetworkInterrupted); //对方或自己关闭了连接（自己: heartbeat解析出问题)。
+                    this.CloseSession(connection, SelneVex.Server.DisconnectedType.NetworkInterrupted); //对方或自己关闭了连接（自己: heartbeat解析出问题)。
                 }
                 else
                 {
@@ -127,12 +127,13 @@ namespace MessageSessions
                 // dropped instead of reading again.
                 if (readCount <= 0)
                 {
-                    this.DisconnectClient(connection, SelneVex.Server.DisconnectedType.NetworkInterrupted); //对方关闭了连接。客户端异常退出时会受影响。
+                    this.CloseSession(connection, SelneVex.Server.DisconnectedType.NetworkInterrupted); //对方关闭了连接。客户端异常退出时会受影响。
                     return;
                 }
                 // Must run before TakeNextMessage so the newly read bytes are counted as buffered
                 // data.
                 connection.OnDataRead(readCount); //“实际”读取的字节数
+                this.OnDataReceived(connection, connection.GetBuffer());
 
                 //逐条取出已收完整的消息并处理。
                 string text = connection.TakeNextMessage();
@@ -141,36 +142,36 @@ namespace MessageSessions
                 // waits for the next read.
                 while (text != null)
                 {
-                    var header = this.messageHandler.ParseHeader(text);
-                    if (header == null)
+                    var message = this.messageHandler.ParseMessage(text);
+                    if (message == null)
                     {
                         // One unparsable header ends the whole connection; any messages still
                         // buffered behind it are dropped, not handled.
-                        this.DisconnectClient(connection, SelneVex.Server.DisconnectedType.InvalidMessage); //收到不完整头部。连接可能被拦截、串改。
+                        this.CloseSession(connection, SelneVex.Server.DisconnectedType.InvalidMessage); //收到不完整头部。连接可能被拦截、串改。
                         Logger.Log(StringTable.GetString(18754),
                             string.Format(StringTable.GetString(18782), connection.GetRemoteEndPoint(), SelneVex.Core.MessageInvalidType.InvalidHeader),
                             StringTable.GetString(23284), ErrorLevel.High);
-                        this.RaiseInvalidMessage(connection.GetRemoteEndPoint(), SelneVex.Core.MessageInvalidType.InvalidHeader);
+                        this.OnInvalidMessage(connection.GetRemoteEndPoint(), SelneVex.Core.MessageInvalidType.InvalidHeader);
                         return;
                     }
 
-                    this.HandleMessage(connection, new ReceivedMessage(header, text, connection.GetRemoteEndPoint()));
+                    this.HandleMessage(connection, message);
                     text = connection.TakeNextMessage();
                 }
 
                 //若没有收到完整消息则继续异步接收。
-                if (!this.Stopped && !connection.IsClosed())
+                if (!this.IsStopped && !connection.IsClosed())
                 {
                     // The full-buffer check follows message extraction: a buffer still full here
                     // holds one partial message larger than the buffer, and it could never
                     // complete, so the client is disconnected as an overflow.
                     if (connection.IsBufferFull())
                     {
-                        this.DisconnectClient(connection, SelneVex.Server.DisconnectedType.InvalidMessage);
+                        this.CloseSession(connection, SelneVex.Server.DisconnectedType.InvalidMessage);
                         Logger.Log(StringTable.GetString(18754),
                             string.Format(StringTable.GetString(18782), connection.GetRemoteEndPoint(), SelneVex.Core.MessageInvalidType.MessageSizeOverflow),
                             StringTable.GetString(23284), ErrorLevel.High);
-                        this.RaiseInvalidMessage(connection.GetRemoteEndPoint(), SelneVex.Core.MessageInvalidType.MessageSizeOverflow);
+                        this.OnInvalidMessage(connection.GetRemoteEndPoint(), SelneVex.Core.MessageInvalidType.MessageSizeOverflow);
                         return;
                     }
 
@@ -187,7 +188,7 @@ namespace MessageSessions
                 // further read is started.
                 if (ex is IOException || ex is ObjectDisposedException)
                 {
-                    this.DisconnectClient(connection, SelneVex.Server.DisconnectedType.NetworkInterrupted); //对方或自己关闭了连接。
+                    this.CloseSession(connection, SelneVex.Server.DisconnectedType.NetworkInterrupted); //对方或自己关闭了连接。
                 }
                 else
                 {

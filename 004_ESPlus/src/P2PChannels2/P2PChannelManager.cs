@@ -1,5 +1,3 @@
-using bYrG5JvJkOUovRAmPTh;
-using dbrSMUiHFA1ERdjQagE;
 using ESBasic;
 using ESBasic.Loggers;
 using ESBasic.ObjectManagement.Managers;
@@ -8,20 +6,21 @@ using SelneVex.Core;
 using SelneVex.Engine.Udp.Reliable;
 using ESPlus.Application.P2PSession;
 using ESPlus.Application.P2PSession.Passive;
-using hkimmvGJpW1c3McXplG;
-using HyGjQN8tRwbJiZIeFDL;
-using JdkIhsGkWJOWqUGQWtZ;
-using m7UxF2GfCQmMd6hKkMl;
 using Messages;
-using nKVT1A8XDPXUR1BGqRX;
 using ResourceCipher;
+using App.Connection;
+using MessageSending;
+using P2PTransport;
+using ReliableUdp;
+using Transport;
+using UdpSessions;
+using UdpSessionTypes;
+using UdpTransport;
 using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using UbMQiM8qAJdRb84TEsl;
-using V4huk1vQkhBeyEr2oVP;
 
 namespace P2PChannels2
 {
@@ -55,7 +54,7 @@ namespace P2PChannels2
 
 		private int publicPort;
 
-		private IUdpSocket udpSocket;
+		private UdpChannel udpSocket;
 
 		private CbGeneric<IPEndPoint, string> messageReceivedHandler;
 
@@ -127,7 +126,7 @@ namespace P2PChannels2
 
 		public int GetUdpSocketPort()
 		{
-			return udpSocket.Yd6sfAHJBx();
+			return udpSocket.GetLocalPort();
 		}
 
 		public int GetLocalPort()
@@ -137,7 +136,7 @@ namespace P2PChannels2
 
 		public ReliableUdpManagerBase GetUdpSession()
 		{
-			return udpEngine.KZPjGWVV8Mu();
+			return udpEngine.GetServerStatus();
 		}
 
 		public void Initialize(string userID, string publicIp, P2PChannelTransport channelTransport)
@@ -155,8 +154,8 @@ namespace P2PChannels2
 		/// </summary>
 		private void StartUdpSocket()
 		{
-			udpSocket = new IUdpSocket(0);
-			udpSocket.q1bjCj94o8F(OnUdpDataReceived);
+			udpSocket = new UdpChannel(0);
+			udpSocket.AddDataReceived(OnUdpDataReceived);
 			udpSocket.Initialize();
 			// The probe carries a fixed 4-byte Int32 and is sent three times, 10 ms apart, because
 			// UDP may drop any single copy. The server's answer arrives in OnUdpDataReceived.
@@ -173,35 +172,35 @@ namespace P2PChannels2
 			udpEngine = new DefaultBufferPool();
 			udpEngine.OHNjG6MGof8(settings.rMsHeQluAM());
 			udpEngine.B0TjG9kjWCG(settings.V3JjGXW7wJB());
-			udpEngine.X3Bf8x5QwI(logger);
+			udpEngine.SetLogger(logger);
 			udpEngine.lWrjGNV3Zbn(settings.FWdjGYfxj9M());
 			udpEngine.d4ZjGZ41BZ3(settings.oCljGSN9Xpb());
 			udpEngine.BuCjGsdtgsL(0);
 			udpEngine.SocketReceiveBuffSize = settings.SocketReceiveBuffSize;
 			udpEngine.SocketSendBuffSize = settings.SocketSendBuffSize;
 			udpEngine.bvjsCSDib3(udpSocket, true, this, currentUserID);
-			udpEngine.KZPjGWVV8Mu().UdpSessionClosed += OnUdpSessionClosed;
-			udpEngine.KZPjGWVV8Mu().UdpSessionOpened += OnUdpSessionOpened;
+			udpEngine.GetServerStatus().UdpSessionClosed += OnUdpSessionClosed;
+			udpEngine.GetServerStatus().UdpSessionOpened += OnUdpSessionOpened;
 		}
 
 		private void OnUdpSessionOpened(UdpSessionBase session)
 		{
 			// Sessions for which this check fails are not tracked as channels.
-			if (!session.o19jCeJr4rR())
+			if (!session.IsOpen())
 			{
 				return;
 			}
-			string loginID = MSideHelper.ParseLoginID(session.uO6jCJSdE7J(), out ClientType? clientType);
+			string loginID = MSideHelper.ParseLoginID(session.GetSessionId(), out ClientType? clientType);
 			// clientType.Value assumes ParseLoginID always yields a client type for a session key.
 			// A null here would throw inside the engine's event.
-			P2PChannelState p2PChannelState = new P2PChannelState(loginID, clientType.Value, ProtocolType.UDP, new AgileIPE(session.KHBjC8qgLjE()), DateTime.Now, allowNotification: true, originator: false)
+			P2PChannelState p2PChannelState = new P2PChannelState(loginID, clientType.Value, ProtocolType.UDP, new AgileIPE(session.GetRemoteEndPoint()), DateTime.Now, allowNotification: true, originator: false)
 			{
 				Enabled = enabled
 			};
 			// Existence is checked before Add, so a re-open replaces the stored state without
 			// raising a second open event.
-			bool existed = channelStates.Contains(session.uO6jCJSdE7J());
-			channelStates.Add(session.uO6jCJSdE7J(), p2PChannelState);
+			bool existed = channelStates.Contains(session.GetSessionId());
+			channelStates.Add(session.GetSessionId(), p2PChannelState);
 			if (!existed)
 			{
 				this.P2PChannelOpened(p2PChannelState);
@@ -210,18 +209,18 @@ namespace P2PChannels2
 
 		private void OnUdpSessionClosed(UdpSessionBase session, SessionClosedCause cause)
 		{
-			if (!session.o19jCeJr4rR())
+			if (!session.IsOpen())
 			{
 				return;
 			}
 			// A session that was already dropped by RemoveChannel has no state left here, so no
 			// second close event is raised.
-			P2PChannelState p2PChannelState = channelStates.Get(session.uO6jCJSdE7J());
+			P2PChannelState p2PChannelState = channelStates.Get(session.GetSessionId());
 			if (p2PChannelState == null)
 			{
 				return;
 			}
-			channelStates.Remove(session.uO6jCJSdE7J());
+			channelStates.Remove(session.GetSessionId());
 			this.P2PChannelClosed?.Invoke(p2PChannelState);
 		}
 
@@ -248,7 +247,7 @@ namespace P2PChannels2
 							// The handler is detached before StartEngine hands the socket to the
 							// engine, so later datagrams go to the engine and not here. The lock
 							// on udpSocket keeps two early replies from both starting an engine.
-							udpSocket.uLqjC7c9UbW(OnUdpDataReceived);
+							udpSocket.RemoveDataReceived(OnUdpDataReceived);
 							StartEngine();
 							// Ready handlers run only once the public port is known and the engine
 							// is built, so callers can punch holes and send as soon as they are
@@ -277,7 +276,7 @@ namespace P2PChannels2
 			{
 				return;
 			}
-			udpEngine.KZPjGWVV8Mu().X82jCE4DfNL();
+			udpEngine.GetServerStatus().CloseAllSessions();
 			channelStates.Clear();
 			publicPort = 0;
 			udpEngine.Dispose();
@@ -352,7 +351,7 @@ namespace P2PChannels2
 			int num = 0;
 			while (num < 3)
 			{
-				udpEngine.KZPjGWVV8Mu().kFXjCKoxNhH(desIPE);
+				udpEngine.GetServerStatus().FlushPackets(desIPE);
 				Thread.Sleep(100);
 				num++;
 			}
@@ -372,7 +371,7 @@ namespace P2PChannels2
 			}
 			// The engine session is closed before the state is removed and the close event is
 			// raised, so listeners never see a channel that is still open in the engine.
-			udpEngine.KZPjGWVV8Mu().oOfjCUpDbjQ(p2PChannelState.DestIPE.IPEndPoint);
+			udpEngine.GetServerStatus().CloseSessionActively(p2PChannelState.DestIPE.IPEndPoint);
 			channelStates.Remove(key);
 			this.P2PChannelClosed?.Invoke(p2PChannelState);
 		}
@@ -403,7 +402,7 @@ namespace P2PChannels2
 			{
 				return null;
 			}
-			return udpEngine.KZPjGWVV8Mu().vblj7s9KdC7(p2PChannelState.DestIPE.IPEndPoint);
+			return udpEngine.GetServerStatus().IsSessionLive(p2PChannelState.DestIPE.IPEndPoint);
 		}
 
 		/// <summary>
@@ -411,7 +410,7 @@ namespace P2PChannels2
 		/// disabled or the send throws. MessageSent is recorded only after a send that did not
 		/// throw.
 		/// </summary>
-		public bool SendMessage(string channelKey, k0mptLmcuRaxtaaTnc5 message, bool guarntee, ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy)
+		public bool SendMessage(string channelKey, Message message, bool guarntee, ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy)
 		{
 			bool result = false;
 			if (udpEngine == null)
@@ -429,11 +428,11 @@ namespace P2PChannels2
 						// busy-channel rule.
 						if (guarntee)
 						{
-							udpEngine.PXkj7LtCKnj(p2PChannelState.DestIPE.IPEndPoint, message, actionTypeOnChannelIsBusy);
+							udpEngine.Post(p2PChannelState.DestIPE.IPEndPoint, message, actionTypeOnChannelIsBusy);
 						}
 						else
 						{
-							udpEngine.Pibj7by5xlW(p2PChannelState.DestIPE.IPEndPoint, message, actionTypeOnChannelIsBusy);
+							udpEngine.TrySendWithPriority(p2PChannelState.DestIPE.IPEndPoint, message, actionTypeOnChannelIsBusy);
 						}
 						p2PChannelState.MessageSent();
 						result = true;
@@ -558,17 +557,17 @@ namespace P2PChannels2
 			{
 				return;
 			}
-			transport.S0Ez2fRAhL(publicEndPoint, content);
+			transport.SendExit(publicEndPoint, content);
 		}
 
 		public void ForwardSend(string userID, AgileIPE endPoint, string content)
 		{
-			transport.euvzCkyjDL(userID, endPoint, content);
+			transport.SendSynAck(userID, endPoint, content);
 		}
 
 		public void ForwardAddress(string address, ushort port)
 		{
-			transport.A2gz5KH7rC(address, port);
+			transport.SendPmtuTestAck(address, port);
 		}
 
 		/// <summary>
@@ -586,7 +585,7 @@ namespace P2PChannels2
 					break;
 				}
 			}
-			transport.wlizG5TvKT(destUserID, body);
+			transport.SendFeedbackVacancy(destUserID, body);
 		}
 
 		public void NotifyFeedbackVacancy(string channelKey, FeedbackVacancyBody body)

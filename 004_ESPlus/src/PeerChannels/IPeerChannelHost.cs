@@ -10,7 +10,7 @@ namespace PeerChannels
         string ServerID { get; }
         void SetServerID(string serverID);
         bool IsAddressReachable(IPEndPoint address);
-        bool TrySend(IPEndPoint address, Message message, ActionTypeOnChannelIsBusy actionType);
+        bool Post(IPEndPoint address, Message message, ActionTypeOnChannelIsBusy actionType);
         bool TrySendWithPriority(IPEndPoint address, Message message, ActionTypeOnChannelIsBusy actionType);
         /// <summary>
         /// Unlike the two sends above, this one takes a user ID, a fragment size and an encryption

@@ -11,20 +11,20 @@ namespace ReliableUdp
         /// Add and remove handlers in pairs. Pass the same delegate instance to Remove, or the
         /// handler stays attached.
         /// </summary>
-        void AddSessionOpenedHandler(CbGeneric<IPEndPoint, string> handler);
-        void RemoveSessionOpenedHandler(CbGeneric<IPEndPoint, string> handler);
-        void AddFeedbackHandler(CbGeneric<IPEndPoint, FeedbackVacancyBody> handler);
-        void RemoveFeedbackHandler(CbGeneric<IPEndPoint, FeedbackVacancyBody> handler);
-        void AddEndPointHandler(CbGeneric<IPEndPoint> handler);
-        void RemoveEndPointHandler(CbGeneric<IPEndPoint> handler);
-        void AddMessageHandler(CbGeneric<IPEndPoint, string, ushort> handler);
-        void RemoveMessageHandler(CbGeneric<IPEndPoint, string, ushort> handler);
+        void AddMessageReceivedHandler(CbGeneric<IPEndPoint, string> handler);
+        void RemoveMessageReceivedHandler(CbGeneric<IPEndPoint, string> handler);
+        void AddFeedbackVacancyHandler(CbGeneric<IPEndPoint, FeedbackVacancyBody> handler);
+        void RemoveFeedbackVacancyHandler(CbGeneric<IPEndPoint, FeedbackVacancyBody> handler);
+        void AddDisconnectedHandler(CbGeneric<IPEndPoint> handler);
+        void RemoveDisconnectedHandler(CbGeneric<IPEndPoint> handler);
+        void AddChannelAddressHandler(CbGeneric<IPEndPoint, string, ushort> handler);
+        void RemoveChannelAddressHandler(CbGeneric<IPEndPoint, string, ushort> handler);
         /// <summary>
-        /// Same signature as P2PChannelTransport.ConnectTo; ForwardToPort also matches.
+        /// Same signature as P2PChannelTransport.SendSynAck; ForwardAddress matches SendPmtuTestAck.
         /// </summary>
-        void ConnectTo(string userID, AgileIPE address, string token);
-        void SendFeedback(IPEndPoint remote, FeedbackVacancyBody body);
-        void ForwardToPort(string userID, ushort port);
-        void CloseSession(string userID);
+        void ForwardSend(string userID, AgileIPE address, string token);
+        void ForwardFeedbackToChannel(IPEndPoint remote, FeedbackVacancyBody body);
+        void ForwardAddress(string userID, ushort port);
+        void SendToPublicEndPoint(string userID);
     }
 }

@@ -128,7 +128,15 @@ namespace SecureSocketServer
         public void SetIdentity(LocalIdentity localIdentity)
         {
             this.identity = localIdentity;
-            this.SetOwner(new SslServer());
+            this.SetOwner(this.CreateOwner());
+        }
+
+        /// <summary>
+        /// The reader of the connections' frames that SetIdentity hands to SetOwner.
+        /// </summary>
+        protected virtual SerializationBase.IRequestSender CreateOwner()
+        {
+            return new SslServer();
         }
 
         /// <summary>

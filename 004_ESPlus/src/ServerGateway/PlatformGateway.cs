@@ -59,7 +59,7 @@ namespace ServerGateway
             this.Logger = l;
             this.serverTokenAssigner = serverTokenAssigner??new ServerTokenAssigner();
             this.sameDevicePair = sameDevicePair;
-            this.mSideController = new App.Rapid.Server.RapidServerEngine();
+            this.mSideController = new ESPlus.Rapid.RapidServerEngine();
             this.mSideController.WebSocketEnabled = false;
             this.mSideController.Initialize(appListenPort,this,this);
             this.mSideController.UserManager.ClientDeviceConnected += this.OnClientDeviceConnected;
@@ -763,7 +763,7 @@ namespace ServerGateway
         /// </summary>
         private ServerClusterController clusterInfo = null;
 
-        private App.Rapid.Server.RapidServerEngine mSideController = null;
+        private ESPlus.Rapid.RapidServerEngine mSideController = null;
         #endregion
 
         #region ICustomizeHandler Members

@@ -67,6 +67,14 @@ namespace Transport
         /// </summary>
         protected abstract Message ReadMessage(byte[] buffer, int count, out int consumed);
 
+        /// <summary>
+        /// The bytes a message is written as.
+        /// </summary>
+        protected virtual byte[] ToFrame(Message message)
+        {
+            return message.ToStream();
+        }
+
         public void SetLogger(IAgileLogger value)
         {
             this.logger = value;
@@ -212,7 +220,7 @@ namespace Transport
         /// </summary>
         private bool Write(Connection current, Message message)
         {
-            byte[] data = message.ToStream();
+            byte[] data = this.ToFrame(message);
             try
             {
                 lock (current)

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using App.Connection;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using MessageSessions;
 using SecureSocketServer;
 
 namespace Transport
@@ -20,7 +19,7 @@ namespace Transport
                     return new SslClientSession(certificate, sslProtocols, sslFlag);
                 return new PassThroughTlsHandler();
             }
-            return new ClientSession();
+            return new MessageSessions.ClientSession();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

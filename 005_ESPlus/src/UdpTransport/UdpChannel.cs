@@ -9,7 +9,7 @@ namespace UdpTransport
     /// <summary>
     /// 基于UdpClient的UDP通道，IPv4与IPv6各用一个UdpClient。
     /// </summary>
-    internal class UdpChannel : Channels.UdpSocket
+    internal class UdpChannel : UdpSending.UdpSocket
     {
         private UdpClient udpClientV4; //用于IPv4通讯
         private UdpClient udpClientV6; //用于IPv6通讯
@@ -20,6 +20,43 @@ namespace UdpTransport
         private bool recordLog = false;//是否记录日志。
         private bool initialized = false;
         private object locker = new object();
+
+        /// <summary>
+        /// Binds to the port on every IPv4 address; port 0 lets the system pick one.
+        /// </summary>
+        public UdpChannel(int port) : this(new IPEndPoint(IPAddress.Any, port))
+        {
+        }
+
+        /// <summary>
+        /// Binds one client to the endpoint, in the slot of the endpoint's address family.
+        /// </summary>
+        public UdpChannel(IPEndPoint localEndPoint)
+        {
+            if (localEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
+                this.udpClientV6 = new UdpClient(localEndPoint);
+            else
+                this.udpClientV4 = new UdpClient(localEndPoint);
+        }
+
+        /// <summary>
+        /// Uses the shared channel's socket for the endpoint's address family. When the shared channel
+        /// already receives, its datagrams and errors are handed on here instead of starting a second
+        /// receive on the same socket.
+        /// </summary>
+        public UdpChannel(UdpChannel shared, IPEndPoint localEndPoint)
+        {
+            if (localEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
+                this.udpClientV6 = shared.udpClientV6;
+            else
+                this.udpClientV4 = shared.udpClientV4;
+            if (shared.initialized)
+            {
+                this.initialized = true;
+                shared.AddDataReceived((ipe, data) => this.RawDataArrived?.Invoke(ipe, data));
+                shared.AddErrorOccurred(e => this.ExceptionOccured?.Invoke(e));
+            }
+        }
 
         #region ===================实现UdpSocket API==
 

@@ -2,7 +2,7 @@ using System;
 
 namespace App.Connection
 {
-    internal partial class DefaultBufferPool : MF54gnGspkSZGBRk91q.IChainLink, Transport.IBufferPool, KwdpyDFSHSexfk7C338.IPeerChannelHost, oer962mDVHtKqy4J0J3.IBusyResponder, IDisposable, SessionCore.ISessionChannel
+    internal partial class DefaultBufferPool : UdpEngineBase, SessionBase.IChainLink, Transport.IBufferPool, PeerChannels.IPeerChannelHost, SessionBase.IBusyResponder, IDisposable, SessionCore.ISessionChannel
     {
         /// <summary>
         /// False when no server status exists; otherwise the status decides.
@@ -15,16 +15,16 @@ namespace App.Connection
         /// <summary>
         /// Shares the existing socket when there is one, else opens its own on EndPoint.
         /// </summary>
-        protected override m7UxF2GfCQmMd6hKkMl.IUdpSocket CreateChannel()
+        protected override UdpTransport.UdpChannel CreateChannel()
         {
-            return this.GetSharedSocket() != null ? new m7UxF2GfCQmMd6hKkMl.IUdpSocket(this.GetSharedSocket(), this.EndPoint) : new m7UxF2GfCQmMd6hKkMl.IUdpSocket(this.EndPoint);
+            return this.GetSharedSocket() != null ? new UdpTransport.UdpChannel(this.GetSharedSocket(), this.EndPoint) : new UdpTransport.UdpChannel(this.EndPoint);
         }
 
         /// <summary>
         /// Returns false without sending only for a reachable peer with Discard; otherwise always
         /// sends and returns true.
         /// </summary>
-        public bool Post(System.Net.IPEndPoint opponent, oHcQ8dmvc4ghKLTu4Q0.k0mptLmcuRaxtaaTnc5 obj, SelneVex.ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy)
+        public bool Post(System.Net.IPEndPoint opponent, Messages.Message obj, SelneVex.ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy)
         {
             if (this.IsAddressReachable(opponent) && actionTypeOnChannelIsBusy == SelneVex.ActionTypeOnChannelIsBusy.Discard)
             {
@@ -38,7 +38,7 @@ namespace App.Connection
         /// <summary>
         /// Same drop rule as Post, but sends via SendObjectDirect.
         /// </summary>
-        public bool TrySendWithPriority(System.Net.IPEndPoint opponent, oHcQ8dmvc4ghKLTu4Q0.k0mptLmcuRaxtaaTnc5 obj, SelneVex.ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy)
+        public bool TrySendWithPriority(System.Net.IPEndPoint opponent, Messages.Message obj, SelneVex.ActionTypeOnChannelIsBusy actionTypeOnChannelIsBusy)
         {
             if (this.IsAddressReachable(opponent) && actionTypeOnChannelIsBusy == SelneVex.ActionTypeOnChannelIsBusy.Discard)
             {
@@ -49,7 +49,7 @@ namespace App.Connection
             return true;
         }
 
-        public bool TrySendWithOptions(System.Net.IPEndPoint opponent, oHcQ8dmvc4ghKLTu4Q0.k0mptLmcuRaxtaaTnc5 obj, string msgType, int msgId, bool msgIsRequest)
+        public bool TrySendWithOptions(System.Net.IPEndPoint opponent, Messages.Message obj, string msgType, int msgId, bool msgIsRequest)
         {
             return false;
         }

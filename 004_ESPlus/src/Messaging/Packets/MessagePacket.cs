@@ -10,7 +10,7 @@ namespace Messaging.Packets
     /// part (FileTransfer/Client/FileUploadHandler.cs). Flags carry the length of the body that
     /// follows the header on the wire.
     /// </summary>
-    internal partial class MessagePacket
+    internal partial class MessagePacket : SelneVex.Core.IMessageHeader
     {
         public MessagePacket()
         {

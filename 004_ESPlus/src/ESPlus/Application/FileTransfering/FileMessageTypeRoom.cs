@@ -7,7 +7,9 @@ namespace ESPlus.Application.FileTransfering
     /// side and the notice that one file of a project has arrived.
     /// Each property holds its offset (1, 2, ... in declaration order) until Initialize adds
     /// StartKey 50, so the room covers 50 to 56. Client and server build the rooms from this class,
-    /// so both ends agree on the numbers.
+    /// so both ends agree on the numbers. Every message of this room is one-way (no request of
+    /// the client waits for an answer here), so PushKeyList stays empty and the client's receive
+    /// queue hands them all to the file room's MessageHandler.
     /// </summary>
     public class FileMessageTypeRoom : BaseMessageTypeRoom
     {
