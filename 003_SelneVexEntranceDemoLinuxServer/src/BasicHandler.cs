@@ -1,4 +1,3 @@
-using SelneVex.Server.UserManagement.Model;
 using ESPlus.Application.Basic.Server;
 
 namespace SelneVex.EntranceDemo.Linux.Server

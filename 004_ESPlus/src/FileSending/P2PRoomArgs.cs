@@ -11,6 +11,11 @@ namespace FileSending
     {
         private IP2PController p2pController;
 
+        public P2PRoomArgs(IP2PController p2pController)
+        {
+            this.p2pController = p2pController;
+        }
+
         public SendingFileParas PlanFileSending(string userID, ClientType clientType)
         {
             try

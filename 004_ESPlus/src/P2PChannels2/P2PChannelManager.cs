@@ -24,7 +24,7 @@ using System.Threading.Tasks;
 
 namespace P2PChannels2
 {
-	internal class P2PChannelManager : IP2PChannelService, ChannelObserver, IDisposable, IFeedbackSender
+	internal class P2PChannelManager : IP2PChannelService, ChannelObserver, IDisposable, IFeedbackSender, P2PSession.Dispatch.P2PConnector
 	{
 		internal static bool IsStarted;
 
@@ -40,7 +40,7 @@ namespace P2PChannels2
 
 		private AgileIPE publicEndPoint;
 
-		private SafeDictionary<string, P2PChannelState> channelStates;
+		private SafeDictionary<string, P2PChannelState> channelStates = new SafeDictionary<string, P2PChannelState>();
 
 		private CbGeneric readyHandler;
 
@@ -97,6 +97,11 @@ namespace P2PChannels2
 				cbGeneric = Interlocked.CompareExchange(ref readyHandler, value, cbGeneric2);
 			}
 			while (cbGeneric != cbGeneric2);
+		}
+
+		public void SetServerEndPoint(AgileIPE endPoint)
+		{
+			serverEndPoint = endPoint;
 		}
 
 		public void SetSettings(ClientSettings clientSettings)
@@ -170,15 +175,15 @@ namespace P2PChannels2
 		private void StartEngine()
 		{
 			udpEngine = new DefaultBufferPool();
-			udpEngine.OHNjG6MGof8(settings.rMsHeQluAM());
-			udpEngine.B0TjG9kjWCG(settings.V3JjGXW7wJB());
+			udpEngine.SetHeartbeatInterval(settings.GetHeartbeatInterval());
+			udpEngine.SetSessionTimeout(settings.GetSessionTimeout());
 			udpEngine.SetLogger(logger);
-			udpEngine.lWrjGNV3Zbn(settings.FWdjGYfxj9M());
-			udpEngine.d4ZjGZ41BZ3(settings.oCljGSN9Xpb());
-			udpEngine.BuCjGsdtgsL(0);
+			udpEngine.SetResendInterval(settings.GetResendInterval());
+			udpEngine.SetMaxResendCount(settings.GetMaxResendCount());
+			udpEngine.SetLocalPort(0);
 			udpEngine.SocketReceiveBuffSize = settings.SocketReceiveBuffSize;
 			udpEngine.SocketSendBuffSize = settings.SocketSendBuffSize;
-			udpEngine.bvjsCSDib3(udpSocket, true, this, currentUserID);
+			udpEngine.Initialize(udpSocket, true, this, currentUserID);
 			udpEngine.GetServerStatus().UdpSessionClosed += OnUdpSessionClosed;
 			udpEngine.GetServerStatus().UdpSessionOpened += OnUdpSessionOpened;
 		}

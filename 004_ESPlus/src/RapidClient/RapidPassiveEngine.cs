@@ -5,6 +5,7 @@ using ConnectionEvents;
 using ContactMessageRouting;
 using ContactsPassiveHandlers;
 using EngineHeartbeat;
+using FileSending;
 using GroupClient;
 using MessageRouting;
 using Messaging;

@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace ReliableUdp
 {
-    class ReliableOutSession : UbMQiM8qAJdRb84TEsl.UdpSessionBase
+    class ReliableOutSession : UdpSessionTypes.UdpSessionBase
     {
         /// <summary>
         /// 已发送但未被确认的数据流ID跨度上限，达到时暂停发送
@@ -24,7 +24,7 @@ namespace ReliableUdp
         /// <summary>
         /// 发送数据报的Socket
         /// </summary>
-        private lUAAq2GNvcPKCHIxSCx.DatagramSender datagramSender;
+        private UdpSending.UdpSocket datagramSender;
         /// <summary>
         /// 每次接受Feedback时记录的 
         /// </summary>
@@ -33,12 +33,12 @@ namespace ReliableUdp
         /// <summary>
         /// 已经发送、尚未被对方确认的数据包
         /// </summary>
-        private eaDc0p8h8R1nm3VWNXR.VacancyRanges<WEoAsxGRX0LyQ4lUPbs.SentPacket> sentPackets;
+        private VacancyRanges<App.Messaging2.SentPacket> sentPackets;
 
         /// <summary>
         /// 会话断开事件
         /// </summary>
-        public event ESBasic.CbGeneric<UbMQiM8qAJdRb84TEsl.UdpSessionBase, SelneVex.Engine.Udp.Reliable.SessionClosedCause> Closed;
+        public event ESBasic.CbGeneric<UdpSessionTypes.UdpSessionBase, SelneVex.Engine.Udp.Reliable.SessionClosedCause> Closed;
 
         /// <summary>
         /// 连接是否关闭
@@ -68,10 +68,67 @@ namespace ReliableUdp
         private ESBasic.Collections.SortedArray<ulong> pendingResendIDs;
         private object resendLocker;
 
-        public bool IsOpen
+        /// <summary>
+        /// Starts at the smallest MTU with resendInterval as resend timeout and probes the larger
+        /// MTUs in the background.
+        /// </summary>
+        public ReliableOutSession(UdpSending.UdpSocket datagramSender, System.Net.IPEndPoint remoteEndPoint, string sessionKey, int resendInterval)
         {
-            // Always true; closing state is reported through IsClosing.
-            get { return true; }
+            this.datagramSender = datagramSender;
+            this.remoteEndPoint = remoteEndPoint;
+            this.sessionKey = sessionKey;
+            this.resendTimeout = resendInterval;
+            this.maxUnconfirmedSpan = 1000;
+            this.sendLocker = new object();
+            this.resendLocker = new object();
+            this.sentPackets = new VacancyRanges<App.Messaging2.SentPacket>(this.maxUnconfirmedSpan);
+            this.resentIDs = new ESBasic.Collections.SortedArray<ulong>();
+            this.pendingResendIDs = new ESBasic.Collections.SortedArray<ulong>();
+            this.lastFeedback = new SelneVex.Engine.Udp.Reliable.FeedbackVacancyBody(0, 0, null);
+            this.lastFeedbackTime = DateTime.Now;
+            this.lastBusyTime = DateTime.Now;
+            this.SetMtu(SelneVex.Engine.Udp.Enhanced.MTUs.MTUValueArrayInAscOrder[0]);
+            new Thread(new ThreadStart(this.ProbeMtuSafely)) { IsBackground = true }.Start();
+        }
+
+        private void ProbeMtuSafely()
+        {
+            try
+            {
+                this.ProbeMtu();
+            }
+            catch (Exception)
+            {
+                // A size the path cannot carry fails to send; the MTU stays at the last answered one.
+            }
+        }
+
+        /// <summary>
+        /// Always true: this is the outbound side; closing state is reported through IsClosing.
+        /// </summary>
+        public bool IsOpen()
+        {
+            return true;
+        }
+
+        public System.Net.IPEndPoint GetRemoteEndPoint()
+        {
+            return this.remoteEndPoint;
+        }
+
+        public string GetSessionId()
+        {
+            return this.sessionKey;
+        }
+
+        public void AddClosedHandler(ESBasic.CbGeneric<UdpSessionTypes.UdpSessionBase, SelneVex.Engine.Udp.Reliable.SessionClosedCause> handler)
+        {
+            this.Closed += handler;
+        }
+
+        public void RemoveClosedHandler(ESBasic.CbGeneric<UdpSessionTypes.UdpSessionBase, SelneVex.Engine.Udp.Reliable.SessionClosedCause> handler)
+        {
+            this.Closed -= handler;
         }
 
         public bool IsClosing
@@ -166,7 +223,7 @@ namespace ReliableUdp
             // empty buffer, which is sent as a Whole fragment of length 0.
             if (data.Length <= this.maxBodySize)
             {
-                this.SendFragment(data, 0, data.Length, sTPOU7GzVBXK01PqU7n.FragmentMode.Whole);
+                this.SendFragment(data, 0, data.Length, Protocol.Framing.FragmentMode.Whole);
                 return;
             }
             // Fragment count is a ceiling division, e.g. 2500 bytes with maxBodySize 1000 gives 3
@@ -176,14 +233,14 @@ namespace ReliableUdp
             {
                 if (i == 0)
                 {
-                    this.SendFragment(data, i * this.maxBodySize, this.maxBodySize, sTPOU7GzVBXK01PqU7n.FragmentMode.First);
+                    this.SendFragment(data, i * this.maxBodySize, this.maxBodySize, Protocol.Framing.FragmentMode.First);
                 }
                 else
                 {
-                    sTPOU7GzVBXK01PqU7n.FragmentMode mode = sTPOU7GzVBXK01PqU7n.FragmentMode.Middle;
+                    Protocol.Framing.FragmentMode mode = Protocol.Framing.FragmentMode.Middle;
                     if (i == (num - 1))
                     {
-                        this.SendFragment(data, i * this.maxBodySize, data.Length - (i * this.maxBodySize), sTPOU7GzVBXK01PqU7n.FragmentMode.Last);
+                        this.SendFragment(data, i * this.maxBodySize, data.Length - (i * this.maxBodySize), Protocol.Framing.FragmentMode.Last);
                     }
                     else
                     {
@@ -194,7 +251,7 @@ namespace ReliableUdp
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void SendFragment(byte[] data, int offset, int count, sTPOU7GzVBXK01PqU7n.FragmentMode mode)
+        private void SendFragment(byte[] data, int offset, int count, Protocol.Framing.FragmentMode mode)
         {
             if (this.isClosing)
             {
@@ -205,6 +262,7 @@ namespace ReliableUdp
             // starts closing.
             while (this.MustWait(1))
             {
+                this.lastBusyTime = DateTime.Now;
                 Thread.Sleep(2);
                 if (this.isClosing)
                 {
@@ -213,7 +271,7 @@ namespace ReliableUdp
             }
             // A Middle or Last fragment with currentStreamID still 0 is dropped without sending
             // and without taking an ID.
-            if (this.currentStreamID == 0 && (mode == sTPOU7GzVBXK01PqU7n.FragmentMode.Middle || mode == sTPOU7GzVBXK01PqU7n.FragmentMode.Last))
+            if (this.currentStreamID == 0 && (mode == Protocol.Framing.FragmentMode.Middle || mode == Protocol.Framing.FragmentMode.Last))
             {
                 return;
             }
@@ -248,18 +306,18 @@ namespace ReliableUdp
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool CanResend(int count)
         {
-            return ((this.sentPackets.IZcKyKyWkT() >= this.resendTimeout) || this.sentPackets.F7fKEvMtyA(count));
+            return ((this.sentPackets.Count() >= this.resendTimeout) || this.sentPackets.IsFull(count));
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void SendPacket(ulong streamID, byte[] data, int offset, int count, sTPOU7GzVBXK01PqU7n.FragmentMode mode)
+        private void SendPacket(ulong streamID, byte[] data, int offset, int count, Protocol.Framing.FragmentMode mode)
         {
             ESBasic.DataBuffer buffer = new ESBasic.DataBuffer(data, offset, count);
-            ML98ZZ8Qv6kSC07F80R.DataPacket packet = ML98ZZ8Qv6kSC07F80R.DataPacket.lXhFSHFclW(streamID, buffer, mode);
-            byte[] datagram = packet.B7nFImRcO6();
+            DataPacket packet = DataPacket.CreateData(streamID, buffer, mode);
+            byte[] datagram = packet.ToBytes();
             // The datagram is recorded before it is sent, so feedback that arrives quickly can
             // already find it for resend or release.
-            this.sentPackets.rF5K88LfsX(streamID, new WEoAsxGRX0LyQ4lUPbs.SentPacket(datagram, streamID));
+            this.sentPackets.Add(streamID, new App.Messaging2.SentPacket(datagram, streamID));
             this.datagramSender.Send(datagram, this.remoteEndPoint);
             // sentInCycle counts only first transmissions; resends are counted in sentCount, and
             // AdjustWindow compares the two.
@@ -272,9 +330,9 @@ namespace ReliableUdp
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void ProbeMtu()
         {
-            for (int i = 0; ((i < SelneVex.Engine.Udp.Reliable.MTUs.MTUValueArrayInAscOrder.Length)); i++)
+            for (int i = 0; ((i < SelneVex.Engine.Udp.Enhanced.MTUs.MTUValueArrayInAscOrder.Length)); i++)
             {
-                ushort num2 = SelneVex.Engine.Udp.Reliable.MTUs.MTUValueArrayInAscOrder[i];
+                ushort num2 = SelneVex.Engine.Udp.Enhanced.MTUs.MTUValueArrayInAscOrder[i];
                 // Each size is probed twice, 400 ms then 100 ms apart, from the smallest size to
                 // the largest.
                 Thread.Sleep(400);
@@ -293,7 +351,7 @@ namespace ReliableUdp
         {
             // 40 and 4 are subtracted from the probed MTU to get the probe body size, e.g. 1500
             // gives a body of 1456.
-            byte[] datagram = ML98ZZ8Qv6kSC07F80R.DataPacket.L97FeVY5Ti((ushort)(probeMtu - 40 - 4)).B7nFImRcO6();
+            byte[] datagram = DataPacket.CreateProbe((ushort)(probeMtu - 40 - 4)).ToBytes();
             this.datagramSender.Send(datagram, this.remoteEndPoint);
         }
 
@@ -312,7 +370,7 @@ namespace ReliableUdp
                 this.mtu = newMtu;
                 // Same 44-byte overhead as SendProbe, minus the packet header size, so one
                 // fragment fits in one datagram of the new MTU.
-                this.maxBodySize = (this.mtu - 40 - 4) - aRcWUjGndWEl5K8QQwd.PacketLimits.dc9Frpmyx0;
+                this.maxBodySize = (this.mtu - 40 - 4) - Protocol.Framing.PacketLimits.HeaderLength;
             }
         }
 
@@ -325,10 +383,10 @@ namespace ReliableUdp
             }
             // On each tick the oldest unconfirmed packet is resent once, whatever the window
             // state.
-            WEoAsxGRX0LyQ4lUPbs.SentPacket oldest = this.sentPackets.XefKFJZIUL();
+            App.Messaging2.SentPacket oldest = this.sentPackets.GetOldest();
             if (oldest != null)
             {
-                TimeSpan span = (DateTime.Now - oldest.eqkdC7O3He());
+                TimeSpan span = (DateTime.Now - oldest.Timestamp());
                 // If the oldest unconfirmed packet is more than 30 seconds old, the session closes
                 // with ResendTimeout instead of resending.
                 if (span.TotalSeconds > 30.0)
@@ -336,7 +394,7 @@ namespace ReliableUdp
                     this.Close(SelneVex.Engine.Udp.Reliable.SessionClosedCause.ResendTimeout, true);
                     return;
                 }
-                this.datagramSender.Send(oldest.t9mdnMVppT(), this.remoteEndPoint);
+                this.datagramSender.Send(oldest.Payload(), this.remoteEndPoint);
                 this.sentCount += 1;
             }
             this.elapsedTicks += interval;
@@ -440,21 +498,21 @@ namespace ReliableUdp
                     {
                         // Everything below the first gap was received, so it is released from
                         // sentPackets before any resend.
-                        this.sentPackets.KUfKOsbLKm(id - 1L);
+                        this.sentPackets.RemoveUpTo(id - 1L);
                     }
-                    WEoAsxGRX0LyQ4lUPbs.SentPacket packet = this.sentPackets.QGDKs5FNHI(id);
+                    App.Messaging2.SentPacket packet = this.sentPackets.Get(id);
                     // A gap already resent after the previous feedback is skipped this round, so
                     // each missing packet goes out at most every other feedback.
                     if (packet != null && !this.resentIDs.Contains(id))
                     {
-                        this.datagramSender.Send(packet.t9mdnMVppT(), this.remoteEndPoint);
+                        this.datagramSender.Send(packet.Payload(), this.remoteEndPoint);
                         this.pendingResendIDs.Add(id);
                         this.sentCount += 1;
                     }
                     if (i < vacancyIDs.Length - 1)
                     {
                         // IDs between this gap and the next one were received and are released.
-                        this.sentPackets.ISXKAO6Fer(id + 1L, vacancyIDs[i + 1] - 1L);
+                        this.sentPackets.RemoveRange(id + 1L, vacancyIDs[i + 1] - 1L);
                     }
                 }
                 // The two sets are swapped and the old one cleared, so resentIDs holds exactly the
@@ -470,12 +528,12 @@ namespace ReliableUdp
         public SelneVex.Engine.Udp.Reliable.OutUdpSessionState GetSessionState()
         {
             ulong num2 = 0L;
-            WEoAsxGRX0LyQ4lUPbs.SentPacket oldest = this.sentPackets.XefKFJZIUL();
+            App.Messaging2.SentPacket oldest = this.sentPackets.GetOldest();
             if (oldest != null)
             {
-                num2 = oldest.TVCszjrfFu();
+                num2 = oldest.MessageId();
             }
-            return new SelneVex.Engine.Udp.Reliable.OutUdpSessionState(this.remoteEndPoint, this.sessionKey, this.lastBusyTime, this.resendTimeout, this.sentPackets.IZcKyKyWkT(), num2, (ulong)this.sentCount, this.currentStreamID, this.lastFeedback.MaxIDInReceivedCache, 0, this.mtu, 0L, 0L, 0L);
+            return new SelneVex.Engine.Udp.Reliable.OutUdpSessionState(this.remoteEndPoint, this.sessionKey, this.lastBusyTime, this.resendTimeout, this.sentPackets.Count(), num2, (ulong)this.sentCount, this.currentStreamID, this.lastFeedback.MaxIDInReceivedCache, 0, this.mtu, 0L, 0L, 0L);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -492,7 +550,7 @@ namespace ReliableUdp
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void SendHeartbeat()
         {
-            byte[] datagram = ML98ZZ8Qv6kSC07F80R.DataPacket.W4uFZW67ri().B7nFImRcO6();
+            byte[] datagram = DataPacket.CreateHeartbeat().ToBytes();
             this.datagramSender.Send(datagram, this.remoteEndPoint);
         }
     }

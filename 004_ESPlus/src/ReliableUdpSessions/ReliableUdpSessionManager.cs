@@ -9,17 +9,23 @@ using System.Threading;
 using ESBasic.Helpers;
 using ESBasic.ObjectManagement.Managers;
 using ReliableUdp;
+using App.Protocol;
+using Protocol.Framing;
+using Protocol.Pairs;
+using Protocol.Text;
+using UdpSending;
+using UdpSessionTypes;
 using ResourceCipher;
 
 namespace ReliableUdpSessions
 {
-    internal class ReliableUdpSessionManager : ReliableUdpManagerBase, DatagramSender, IUdpSessionStateViewer
+    internal class ReliableUdpSessionManager : UdpSessions.ReliableUdpManagerBase, UdpSocket, IUdpSessionStateViewer
     {
         #region Fields
         private volatile bool isDisposed;
         private IAgileLogger logger;
         private IFeedbackSender feedbackSender;
-        private IUdpSocket udpSocket;
+        private UdpSocket udpSocket;
 
         private int mtuSize;
         private int updateInterval;
@@ -28,7 +34,25 @@ namespace ReliableUdpSessions
         private SafeDictionary<IPEndPoint, InUdpSession> inSessions;
         private CbGeneric<IPEndPoint, byte[]> cb_udpServerReceived;
         private string localIdentity;
+        private int heartbeatSpan;
+        private int sessionTimeout;
         #endregion
+
+        /// <summary>
+        /// Runs its sessions over udpSocket; feedbackSender relays what must also go through the
+        /// server. resendInterval and heartbeatInterval in ms, sessionTimeout in seconds.
+        /// </summary>
+        public ReliableUdpSessionManager(UdpSocket udpSocket, IFeedbackSender feedbackSender, string localIdentity, IAgileLogger logger, int resendInterval, int heartbeatInterval, int sessionTimeout)
+        {
+            this.udpSocket = udpSocket;
+            this.feedbackSender = feedbackSender;
+            this.localIdentity = localIdentity;
+            this.logger = logger;
+            this.updateInterval = resendInterval;
+            this.heartbeatSpan = Math.Max(1, heartbeatInterval / 100);
+            this.sessionTimeout = sessionTimeout;
+            this.mtuSize = 10 * 1024 * 1024;
+        }
 
         public void AddDataReceived(CbGeneric<IPEndPoint, byte[]> handler)
         {
@@ -83,8 +107,22 @@ namespace ReliableUdpSessions
             }
         }
 
+        /// <summary>
+        /// Hooks the socket and the relayed handlers and starts the tick and update loops.
+        /// </summary>
         public void Initialize()
         {
+            this.outSessions = new SafeDictionary<IPEndPoint, ReliableOutSession>();
+            this.inSessions = new SafeDictionary<IPEndPoint, InUdpSession>();
+            this.eventTrigger = new EventSafeTrigger(this.logger, typeof(ReliableUdpSessionManager).ToString());
+            this.feedbackSender.AddMessageReceivedHandler(new CbGeneric<IPEndPoint, string>(this.onSessionAccepted));
+            this.feedbackSender.AddFeedbackVacancyHandler(new CbGeneric<IPEndPoint, FeedbackVacancyBody>(this.feedbackVacancies));
+            this.feedbackSender.AddDisconnectedHandler(new CbGeneric<IPEndPoint>(this.SessionHopTimeout));
+            this.feedbackSender.AddChannelAddressHandler(new CbGeneric<IPEndPoint, string, ushort>(this.SessionBinding));
+            this.udpSocket.AddDataReceived(new CbGeneric<IPEndPoint, byte[]>(this._onPacketReceived));
+            this.udpSocket.Initialize();
+            new Thread(new ThreadStart(this._tick)) { IsBackground = true }.Start();
+            new Thread(new ThreadStart(this._update)) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -102,29 +140,29 @@ namespace ReliableUdpSessions
                     return;
                 }
 
-                switch (p.GetPacketType())
+                switch (p.Type())
                 {
                     case 0:
-                        UdpConnectRequest request = UdpConnectRequest.Parse(packetData, 4, p.GetBodyLength());
-                        this.AcceptInboundSession(p.GetSessionId(), request.GetIdentity(), epFrom, new AgileIPE(request.GetHost(), request.GetPort()));
+                        UdpConnectRequest request = UdpConnectRequest.FromBytes(packetData, 4, p.Length());
+                        this.AcceptInboundSession(p.Flags(), request.Key, epFrom, new AgileIPE(request.Value, request.Code));
                         break;
                     case 1:
-                        UdpTextMessage message = UdpTextMessage.Parse(packetData, 4, p.GetBodyLength());
-                        this.Execute_OutSessionRequest(epFrom, message.GetText());
+                        UdpTextMessage message = UdpTextMessage.FromBytes(packetData, 4, p.Length());
+                        this.Execute_OutSessionRequest(epFrom, message.Text);
                         break;
                     case 2:
                         {
                             InUdpSession inSes = this.inSessions.Get(epFrom);
-                            if (inSes != null && inSes.GetSessionId() == p.GetSessionId())
+                            if (inSes != null && inSes.GetConnectionID() == p.Flags())
                             {
-                                PacketLimits body = PacketLimits.Parse(packetData, 4, p.GetBodyLength());
+                                PacketLimits body = PacketLimits.FromBytes(packetData, 4, p.Length());
                                 inSes.ReceiveData(body);
                             }
                         }
                         break;
                     case 4:
                         {
-                            FeedbackVacancyBody feedbackVacanBody = FeedbackVacancyBody.Parse(packetData, 4, p.GetBodyLength());
+                            FeedbackVacancyBody feedbackVacanBody = FeedbackVacancyBody.Parse(packetData, 4, p.Length());
                             ReliableOutSession outSes = this.outSessions.Get(epFrom);
                             if (outSes != null)
                             {
@@ -147,10 +185,10 @@ namespace ReliableUdpSessions
                     case 7:
                         {
                             InUdpSession inSes = this.inSessions.Get(epFrom);
-                            if (inSes != null && inSes.GetSessionId() == p.GetSessionId())
+                            if (inSes != null && inSes.GetConnectionID() == p.Flags())
                             {
-                                UdpSegmentBody segment = UdpSegmentBody.Parse(packetData, 4, p.GetBodyLength());
-                                this.feedbackSender.ReportReceived(inSes.SessionKey(), (ushort)(44 + segment.BodyTotalLength));
+                                UdpSegmentBody segment = UdpSegmentBody.Parse(packetData, 4, p.Length());
+                                this.feedbackSender.ForwardAddress(inSes.GetSessionId(), (ushort)(44 + segment.BodyTotalLength));
                             }
                         }
                         break;
@@ -197,7 +235,7 @@ namespace ReliableUdpSessions
         private void _update()
         {
             int tick = 0;
-            int heartbeatSpan = 50;
+            int heartbeatSpan = this.heartbeatSpan;
             while (!this.isDisposed)
             {
                 try
@@ -209,7 +247,7 @@ namespace ReliableUdpSessions
                         FeedbackVacancyBody feedbackVacanBody = inUs.GetFeedbackVacancies();
                         if (feedbackVacanBody != null)
                         {
-                            this.feedbackSender.SendFeedback(inUs.RemoteEndPoint(), feedbackVacanBody);
+                            this.feedbackSender.ForwardFeedbackToChannel(inUs.GetRemoteEndPoint(), feedbackVacanBody);
                         }
                     }
 
@@ -257,8 +295,16 @@ namespace ReliableUdpSessions
 
         private void Execute_OutSessionRequest(IPEndPoint relEP, string destIdentity)
         {
+            // The accept can arrive both directly and relayed by the server; the second one must
+            // not restart the stream IDs of the session already open.
+            ReliableOutSession existing = this.outSessions.Get(relEP);
+            if (existing != null && !existing.IsClosing)
+            {
+                return;
+            }
+
             ReliableOutSession us = new ReliableOutSession(this.udpSocket, relEP, destIdentity, this.updateInterval);
-            us.AddClosed(new CbGeneric<UdpSessionBase, SessionClosedCause>(this.onUdpSessionClosed));
+            us.AddClosedHandler(new CbGeneric<UdpSessionBase, SessionClosedCause>(this.onUdpSessionClosed));
 
             this.outSessions.Add(relEP, us);
 
@@ -291,7 +337,7 @@ namespace ReliableUdpSessions
             InUdpSession tmpSes = this.inSessions.Get(serverEP);
             if (tmpSes != null)
             {
-                if (tmpSes.GetSessionId() == destIdentityID)
+                if (tmpSes.GetConnectionID() == destIdentityID)
                 {
                     return;
                 }
@@ -300,10 +346,10 @@ namespace ReliableUdpSessions
                 this.RemoveUdpSession(tmpSes, SessionClosedCause.DestIdentityChanged);
             }
 
-            InUdpSession us = new InUdpSession(this.udpSocket, destIdentityID, serverEP, destIdentity, this.updateInterval);
+            InUdpSession us = new InUdpSession(this.udpSocket, destIdentityID, serverEP, destIdentity, this.updateInterval, this.sessionTimeout);
             us.SetDuplex(this.outSessions.Get(serverEP) != null);
             us.AddDataReceived(new CbGeneric<UdpSessionBase, byte[]>(this.onSessionDataReceived));
-            us.AddClosed(new CbGeneric<UdpSessionBase, SessionClosedCause>(this.onUdpSessionClosed));
+            us.AddClosedHandler(new CbGeneric<UdpSessionBase, SessionClosedCause>(this.onUdpSessionClosed));
 
             this.inSessions.Add(serverEP, us);
             this.eventTrigger.Action<UdpSessionBase>(StringTable.GetString(20860), this.UdpSessionOpened, us);
@@ -311,14 +357,14 @@ namespace ReliableUdpSessions
             DataPacket reply = DataPacket.CreateAccept(this.localIdentity);
             byte[] replyBytes = reply.ToBytes();
             this.udpSocket.Send(replyBytes, serverEP);
-            this.feedbackSender.Register(destIdentity, relayIPE, this.localIdentity);
+            this.feedbackSender.ForwardSend(destIdentity, relayIPE, this.localIdentity);
         }
 
         private void onSessionDataReceived(UdpSessionBase session, byte[] data)
         {
             if (this.cb_udpServerReceived != null)
             {
-                this.cb_udpServerReceived(session.RemoteEndPoint(), data);
+                this.cb_udpServerReceived(session.GetRemoteEndPoint(), data);
             }
         }
 
@@ -355,11 +401,11 @@ namespace ReliableUdpSessions
         {
             if (session.IsOpen())
             {
-                this.outSessions.Remove(session.RemoteEndPoint());
+                this.outSessions.Remove(session.GetRemoteEndPoint());
             }
             else
             {
-                this.inSessions.Remove(session.RemoteEndPoint());
+                this.inSessions.Remove(session.GetRemoteEndPoint());
             }
 
             this.eventTrigger.Action<UdpSessionBase, SessionClosedCause>(StringTable.GetString(20940), this.UdpSessionClosed, session, cause);
@@ -406,7 +452,10 @@ namespace ReliableUdpSessions
             this.outSessions.Clear();
         }
 
-        public bool CanSendTo(IPEndPoint destEP)
+        /// <summary>
+        /// True while the outbound session to destEP has to hold back new data (the channel is busy).
+        /// </summary>
+        public bool IsAddressReachable(IPEndPoint destEP)
         {
             ReliableOutSession session = this.outSessions.Get(destEP);
             if (session == null)
@@ -414,6 +463,19 @@ namespace ReliableUdpSessions
                 return false;
             }
             return session.CanResend(1);
+        }
+
+        /// <summary>
+        /// Null when there is no outbound session with destEP; else whether it is still open.
+        /// </summary>
+        public bool? IsSessionLive(IPEndPoint destEP)
+        {
+            ReliableOutSession session = this.outSessions.Get(destEP);
+            if (session == null)
+            {
+                return null;
+            }
+            return !session.IsClosing;
         }
 
         public List<OutUdpSessionState> GetOutUdpSessionStates()
@@ -456,14 +518,14 @@ namespace ReliableUdpSessions
             this.isDisposed = true;
             foreach (InUdpSession session in this.inSessions.GetAll())
             {
-                this.sendDestroySession(session.RemoteEndPoint());  //通知对方
-                this.feedbackSender.Unregister(session.SessionKey());
+                this.sendDestroySession(session.GetRemoteEndPoint());  //通知对方
+                this.feedbackSender.SendToPublicEndPoint(session.GetSessionId());
             }
 
             foreach (ReliableOutSession session in this.outSessions.GetAll())
             {
-                this.sendDestroySession(session.RemoteEndPoint());  //通知对方
-                this.feedbackSender.Unregister(session.SessionKey());
+                this.sendDestroySession(session.GetRemoteEndPoint());  //通知对方
+                this.feedbackSender.SendToPublicEndPoint(session.GetSessionId());
             }
 
             this.udpSocket.Dispose();

@@ -28,6 +28,16 @@ namespace Transport
         /// </summary>
         private const int RebuildRetrySpanInMSecs = 1000;
 
+        /// <summary>
+        /// Settings of the reliable UDP engine of the P2P channels: a heartbeat every 5 seconds
+        /// (50 ticks of 100 ms), sessions dropped after 30 seconds without an answer, a resend every
+        /// 100 ms tick, so at most 300 resends in those 30 seconds.
+        /// </summary>
+        private const int UdpHeartbeatIntervalInMSecs = 5000;
+        private const int UdpSessionTimeoutInSecs = 30;
+        private const int UdpResendIntervalInMSecs = 100;
+        private const int UdpMaxResendCount = UdpSessionTimeoutInSecs * 1000 / UdpResendIntervalInMSecs;
+
         private readonly object stateLocker = new object();
         private readonly Queue<Message> postQueue = new Queue<Message>();
         private bool posting;
@@ -88,6 +98,10 @@ namespace Transport
         public void SetMaxMessageLength(int maxLength) { this.maxMessageLength = maxLength; }
         public void SetWriteTimeout(int timeoutInMSecs) { this.writeTimeout = timeoutInMSecs; }
         public void SetRebuildCompletedCallback(CbGeneric callback) { this.rebuildCompleted = callback; }
+        public int GetHeartbeatInterval() { return UdpHeartbeatIntervalInMSecs; }
+        public int GetSessionTimeout() { return UdpSessionTimeoutInSecs; }
+        public int GetResendInterval() { return UdpResendIntervalInMSecs; }
+        public int GetMaxResendCount() { return UdpMaxResendCount; }
 
         public bool IsConnected()
         {

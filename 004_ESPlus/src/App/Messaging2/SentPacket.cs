@@ -17,6 +17,14 @@ namespace App.Messaging2
         /// </summary>
         private int retryCount;
 
+        public SentPacket(byte[] payload, ulong messageId)
+        {
+            this.payload = payload;
+            this.messageId = messageId;
+            this.createdAt = System.DateTime.Now;
+            this.timestamp = this.createdAt;
+        }
+
         public ulong MessageId()
         {
             return this.messageId;

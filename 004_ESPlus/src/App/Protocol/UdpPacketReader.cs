@@ -10,6 +10,13 @@ namespace App.Protocol
 
         private ushort length;
 
+        public UdpPacketReader(byte type, byte flags, ushort length)
+        {
+            this.type = type;
+            this.flags = flags;
+            this.length = length;
+        }
+
         public byte Type()
         {
             return this.type;

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Protocol.Faults;
+using Streaming;
 
 namespace Protocol.Framing
 {
@@ -17,6 +18,12 @@ namespace Protocol.Framing
         private FragmentMode messageType;
         private ESBasic.DataBuffer body = null;//Body部分
 
+        public PacketLimits(ulong session, ESBasic.DataBuffer body, FragmentMode messageType)
+        {
+            this.session = session;
+            this.body = body;
+            this.messageType = messageType;
+        }
         
 
         #region Body序列化

@@ -1,4 +1,5 @@
 using Protocol.Faults;
+using Streaming;
 
 namespace Protocol.Pairs
 {
@@ -7,6 +8,13 @@ namespace Protocol.Pairs
         private string friendURI = "";
         private string fileID = "";
         private int chunkSize = 0;
+
+        public UdpConnectRequest(string friendURI, string fileID, int chunkSize)
+        {
+            this.friendURI = friendURI;
+            this.fileID = fileID;
+            this.chunkSize = chunkSize;
+        }
 
         /// <summary>
         /// Key, Value and Code carry the uri, id and code fields of the layout.

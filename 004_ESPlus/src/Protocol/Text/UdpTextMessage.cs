@@ -1,8 +1,15 @@
+using Streaming;
+
 namespace Protocol.Text
 {
     partial class UdpTextMessage : IStreamableBody
     {
         private string uri = "";
+
+        public UdpTextMessage(string uri)
+        {
+            this.uri = uri;
+        }
 
         public string Text
         {

@@ -24,6 +24,7 @@ using ESPlus.Application.DynamicGroup;
 using ESPlus.Application.DynamicGroup.Server;
 using App.BasicServer;
 using ChannelActions;
+using ConnectionEvents;
 using LoginSessions;
 using Messages;
 using P2PSessionHandlers;

@@ -11,5 +11,15 @@ namespace ESPlus.Application.P2PSession.Passive
         /// Every P2P channel of this client has closed.
         /// </summary>
         event CbGeneric AllP2PChannelClosed;
+
+        /// <summary>
+        /// The channel to that device of the user; null when there is none.
+        /// </summary>
+        P2PChannelState GetP2PChannelState(string userID, SelneVex.ClientType clientType);
+
+        /// <summary>
+        /// The state of the reliable UDP sessions under the UDP channels.
+        /// </summary>
+        SelneVex.Engine.Udp.Reliable.IUdpSessionStateViewer GetUdpSessionStateViewer();
     }
 }
