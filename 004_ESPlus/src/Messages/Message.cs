@@ -3,6 +3,7 @@ global using OutObjectMessage = Messages.Message;
 global using ProtocolMessage = Messages.Message;
 global using NetworkMessage = Messages.Message;
 global using MessageObject = Messages.Message;
+global using MessageBody = Streaming.IStreamableBody;
 
 using System;
 using Messaging.Packets;

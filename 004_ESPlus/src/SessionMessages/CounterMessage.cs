@@ -7,6 +7,11 @@ namespace SessionMessages
         public int GetCounter() => this.counter;
         private int counter;
 
+        public CounterMessage(int counter)
+        {
+            this.counter = counter;
+        }
+
         /// <summary>
         /// Fixed at four bytes, the size of one Int32.
         /// </summary>

@@ -5,6 +5,6 @@ namespace SelneVex
     /// </summary>
     public enum ActionTypeOnChannelIsBusy
     {
-        Continue, Discard
+        Continue, Discard, AutoChoice
     }
 }

@@ -1,10 +1,16 @@
 using System;
+using Streaming;
 
 namespace Protocol.Raw
 {
     partial class RawBytesPacket : IStreamableBody
     {
         private byte[] mgrClientRequest;
+
+        public RawBytesPacket(byte[] mgrClientRequest)
+        {
+            this.mgrClientRequest = mgrClientRequest;
+        }
 
         public byte[] Payload
         {

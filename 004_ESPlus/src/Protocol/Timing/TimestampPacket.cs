@@ -1,11 +1,17 @@
 using System;
 using System.Text;
+using Streaming;
 
 namespace Protocol.Timing
 {
     partial class TimestampPacket : IStreamableBody
     {
         private DateTime time;
+
+        public TimestampPacket(DateTime time)
+        {
+            this.time = time;
+        }
 
         public DateTime Timestamp
         {

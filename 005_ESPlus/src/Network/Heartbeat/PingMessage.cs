@@ -21,6 +21,15 @@ namespace Network.Heartbeat
         /// </summary>
         int vacancyIndex;
 
+        public PingMessage(DateTime ackTime, ulong ackIndex, ulong discontinuousIndex, uint vacancyFlag, int vacancyIndex)
+        {
+            this.ackTime = ackTime;
+            this.ackIndex = ackIndex;
+            this.discontinuousIndex = discontinuousIndex;
+            this.vacancyFlag = vacancyFlag;
+            this.vacancyIndex = vacancyIndex;
+        }
+
         public int BodyTotalLength
         {
             // Fixed layout: 8 time + 8 ackIndex + 8 discontinuousIndex + 4 flag + 4 vacancyIndex =
