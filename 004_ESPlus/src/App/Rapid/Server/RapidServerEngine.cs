@@ -789,6 +789,8 @@ namespace ESPlus.Rapid
                 this.serverManager.ClientNotifier = this.tokenManager;
                 // The forward target is set only after the cluster connection starts, so the
                 // forwarder gains the cluster route last.
+                this.serverManager.PassiveEngine.ConnectionInterrupted += new CbGeneric(this.OnPlatformConnectionInterrupted);
+                this.serverManager.PassiveEngine.RelogonCompleted += new CbGeneric<LogonResponse>(this.OnRelogonCompleted);
                 this.serverManager.StartServer(this.platformServerIP, this.platformServerPort, this);
                 actionForwarder.SetForwardTarget(this.serverManager);
             }
@@ -811,6 +813,11 @@ namespace ESPlus.Rapid
         {
             UserData userData = this.userManager.GetUserData(userID);
             return userData == null ? new List<string>() : userData.GetDevices().ConvertAll(device => device.LoginID);
+        }
+
+        internal bool IsRunning()
+        {
+            return this.hasInitialized;
         }
 
         private void OnUserEndPointNotified(string userID, IPEndPoint endPoint)
