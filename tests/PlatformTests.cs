@@ -46,7 +46,11 @@ namespace SelneVex.Tests
         [Fact]
         public void LogonsGoToNormalServersOnlyByThePolicy()
         {
+            // The controller's own cycle runs once at start; it is stopped so that only the test's
+            // cycles assign.
             ServerClusterController poll = new ServerClusterController(ServerAssignedPolicy.Poll, new EmptyAgileLogger(), 5);
+            poll.StopEngine();
+            System.Threading.Thread.Sleep(100);
             poll.RegisterServer(Node("a", 1));
             poll.RegisterServer(Node("b", 2));
             poll.FreezeServer("a");
@@ -59,16 +63,16 @@ namespace SelneVex.Tests
             Assert.Null(poll.GetServerToLogon());
             poll.DefreezeServer("a");
             Assert.Equal("a", poll.GetServerToLogon().ServerID);
-            poll.StopEngine();
 
             ServerClusterController least = new ServerClusterController(ServerAssignedPolicy.MinUserCount, new EmptyAgileLogger(), 5);
+            least.StopEngine();
+            System.Threading.Thread.Sleep(100);
             least.RegisterServer(Node("a", 1));
             least.RegisterServer(Node("b", 2));
             least.UpdateOnlineDeviceCount("a", 7);
             least.UpdateOnlineDeviceCount("b", 3);
             least.EngineAction();
             Assert.Equal("b", least.GetServerToLogon().ServerID);
-            least.StopEngine();
         }
 
         [Fact]

@@ -192,7 +192,16 @@ namespace Transport
             }
             if (!post)
             {
-                return this.Write(current, message);
+                // While posted messages are still being written, a direct one queues behind them
+                // so that the connection keeps the order of the sends.
+                lock (this.postQueue)
+                {
+                    post = this.posting;
+                }
+                if (!post)
+                {
+                    return this.Write(current, message);
+                }
             }
             lock (this.postQueue)
             {
