@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Threading.Tasks;
 using ESPlus.Application.Basic.Server;
 using ESPlus.Application.CustomizeInfo;
 using ESPlus.Rapid;
@@ -36,11 +35,7 @@ namespace SelneVex.Tests
             // The server's own accept engine is behind the licence check: the test accepts for it.
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Task.Run(() =>
-            {
-                TcpClient accepted = listener.AcceptTcpClient();
-                transport.OnClientConnected(accepted.GetStream(), (IPEndPoint)accepted.Client.RemoteEndPoint);
-            });
+            Wire.AcceptFor(transport, listener);
 
             IRapidPassiveEngine client = RapidEngineFactory.CreatePassiveEngine();
             string answer = client.QueryBeforeLogin("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 7, "ping");

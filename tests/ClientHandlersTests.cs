@@ -259,25 +259,7 @@ namespace SelneVex.Tests
             this.server.SetSessionHandler(new RoomConnector(new SendTargetAdapter(new Messaging.Routing.ProcessorResolver(controllers)), channelHandler, true));
 
             this.listener.Start();
-            Thread accepting = new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        TcpClient accepted = this.listener.AcceptTcpClient();
-                        this.server.OnClientConnected(accepted.GetStream(), (IPEndPoint)accepted.Client.RemoteEndPoint);
-                    }
-                }
-                catch (SocketException)
-                {
-                }
-                catch (ObjectDisposedException)
-                {
-                }
-            });
-            accepting.IsBackground = true;
-            accepting.Start();
+            Wire.AcceptFor(this.server, this.listener);
         }
 
         private Client Connect(string loginID)

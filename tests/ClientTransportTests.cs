@@ -82,25 +82,7 @@ namespace SelneVex.Tests
             this.server.SetSessionHandler(new RoomConnector(new SendTargetAdapter(new Messaging.Routing.ProcessorResolver(new ControllerBase[] { this.serverController })), new ChannelHandler(), true));
             this.server.SomeOneConnected += endPoint => this.clientEndPoints.Add(endPoint);
             this.listener.Start();
-            Thread accepting = new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        TcpClient accepted = this.listener.AcceptTcpClient();
-                        this.server.OnClientConnected(accepted.GetStream(), (IPEndPoint)accepted.Client.RemoteEndPoint);
-                    }
-                }
-                catch (SocketException)
-                {
-                }
-                catch (ObjectDisposedException)
-                {
-                }
-            });
-            accepting.IsBackground = true;
-            accepting.Start();
+            Wire.AcceptFor(this.server, this.listener);
 
             this.client.SetServerAddress(new AgileIPE("127.0.0.1", ((IPEndPoint)this.listener.LocalEndpoint).Port));
             this.client.SetLocalIdentity(this.alice);

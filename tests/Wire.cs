@@ -26,6 +26,32 @@ namespace SelneVex.Tests
             return client.GetStream();
         }
 
+        /// <summary>
+        /// Accepts on the listener for the transport, in the background, until the listener stops.
+        /// </summary>
+        public static void AcceptFor(ConnectionBase transport, TcpListener listener)
+        {
+            System.Threading.Thread accepting = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient accepted = listener.AcceptTcpClient();
+                        transport.OnClientConnected(accepted.GetStream(), (IPEndPoint)accepted.Client.RemoteEndPoint);
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            });
+            accepting.IsBackground = true;
+            accepting.Start();
+        }
+
         public static void Write(NetworkStream stream, Message message)
         {
             byte[] bytes = message.ToStream();
