@@ -140,20 +140,9 @@ namespace RapidClient
 
         private void OfferFile(string accepterID, string fileOrDirPath, string comment, SendingFileParas paras, string projectID)
         {
-            bool isFolder = Directory.Exists(fileOrDirPath);
-            ulong totalSize = isFolder ? (ulong)new DirectoryInfo(fileOrDirPath).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : (ulong)new FileInfo(fileOrDirPath).Length;
-            DateTime lastUpdateTime = isFolder ? Directory.GetLastWriteTime(fileOrDirPath) : File.GetLastWriteTime(fileOrDirPath);
-            this.sendingManager.AddSendingProject(accepterID, fileOrDirPath, isFolder, totalSize, lastUpdateTime, projectID, paras, comment);
+            BeginSendFileContract contract = BeginSendFileContract.Describe(projectID, fileOrDirPath, comment, MSideHelper.DefaultClientType);
+            this.sendingManager.AddSendingProject(accepterID, fileOrDirPath, contract.IsFolder, contract.TotalSize, contract.LastUpdateTime, projectID, paras, comment);
             TransferingProject project = this.sendingManager.GetProject(projectID);
-
-            BeginSendFileContract contract = new BeginSendFileContract();
-            contract.ProjectID = projectID;
-            contract.IsFolder = isFolder;
-            contract.OriginPath = fileOrDirPath;
-            contract.TotalSize = totalSize;
-            contract.LastUpdateTime = lastUpdateTime;
-            contract.Comment = comment;
-            contract.SenderClientType = MSideHelper.DefaultClientType;
             this.Send(accepterID, this.messageTypeRoom.BeginSendFile, contract);
             this.FileRequestSent(project);
         }

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using ESBasic;
 using ESPlus.Rapid;
 using ESPlus.Serialization;
@@ -78,5 +80,23 @@ namespace ESPlus.Application.FileTransfering
 			get { return senderClientType; }
 			set { senderClientType = value; }
 		}
+
+        /// <summary>
+        /// The offer of a file or folder on this machine: its size (a folder's files together) and
+        /// its last write time.
+        /// </summary>
+        internal static BeginSendFileContract Describe(string projectID, string fileOrDirPath, string comment, ClientType senderClientType)
+        {
+            bool isFolder = Directory.Exists(fileOrDirPath);
+            BeginSendFileContract contract = new BeginSendFileContract();
+            contract.ProjectID = projectID;
+            contract.IsFolder = isFolder;
+            contract.OriginPath = fileOrDirPath;
+            contract.TotalSize = isFolder ? (ulong)new DirectoryInfo(fileOrDirPath).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : (ulong)new FileInfo(fileOrDirPath).Length;
+            contract.LastUpdateTime = isFolder ? Directory.GetLastWriteTime(fileOrDirPath) : File.GetLastWriteTime(fileOrDirPath);
+            contract.Comment = comment;
+            contract.SenderClientType = senderClientType;
+            return contract;
+        }
     }
 }

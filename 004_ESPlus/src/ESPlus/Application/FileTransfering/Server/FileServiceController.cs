@@ -103,21 +103,10 @@ namespace ESPlus.Application.FileTransfering.Server
         public void BeginSendFile(string accepterID, ClientType accepterType, string fileOrDirPath, string comment, out string projectID)
         {
             projectID = Guid.NewGuid().ToString();
-            bool isFolder = Directory.Exists(fileOrDirPath);
-            ulong totalSize = isFolder ? (ulong)new DirectoryInfo(fileOrDirPath).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : (ulong)new FileInfo(fileOrDirPath).Length;
-            DateTime lastUpdateTime = isFolder ? Directory.GetLastWriteTime(fileOrDirPath) : File.GetLastWriteTime(fileOrDirPath);
-            this.transferService.AddSendingProject(accepterID, fileOrDirPath, isFolder, totalSize, lastUpdateTime, projectID, null, comment);
+            BeginSendFileContract contract = BeginSendFileContract.Describe(projectID, fileOrDirPath, comment, ClientType.ServerSide);
+            this.transferService.AddSendingProject(accepterID, fileOrDirPath, contract.IsFolder, contract.TotalSize, contract.LastUpdateTime, projectID, null, comment);
             TransferingProject project = this.transferService.GetProject(projectID);
             project.DestClientType = accepterType;
-
-            BeginSendFileContract contract = new BeginSendFileContract();
-            contract.ProjectID = projectID;
-            contract.IsFolder = isFolder;
-            contract.OriginPath = fileOrDirPath;
-            contract.TotalSize = totalSize;
-            contract.LastUpdateTime = lastUpdateTime;
-            contract.Comment = comment;
-            contract.SenderClientType = ClientType.ServerSide;
             this.Send(accepterID, accepterType, this.messageTypeRoom.BeginSendFile, contract);
             this.FileRequestSent(project);
         }
