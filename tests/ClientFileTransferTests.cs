@@ -34,6 +34,9 @@ namespace SelneVex.Tests
     /// to it as its accept engine would. The login ID is a plain user ID: the prefixed ones come from
     /// a hidden string.
     /// </summary>
+    // The receiving manager keeps its temp folder in a static field (DownloadRoot), so the test
+    // classes that set it run one after the other.
+    [Collection("FileTransferManager.DownloadRoot")]
     public class ClientFileTransferTests : IDisposable
     {
         private class BasicHandler : IBasicHandler

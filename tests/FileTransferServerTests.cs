@@ -20,6 +20,9 @@ namespace SelneVex.Tests
     /// router hands the file room to. Alice's client messages are built by a client LocalIdentity
     /// and cross the wire as bytes; what the server sends goes to a recording sender.
     /// </summary>
+    // The receiving manager keeps its temp folder in a static field (DownloadRoot), so the test
+    // classes that set it run one after the other.
+    [Collection("FileTransferManager.DownloadRoot")]
     public class FileTransferServerTests : IDisposable
     {
         private class RecordingSender : IMessageSender
