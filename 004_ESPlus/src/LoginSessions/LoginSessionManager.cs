@@ -51,13 +51,13 @@ namespace LoginSessions
         }
 
         /// <summary>
-        /// Follows the server's connections: a connection bound at logon registers its device, and
-        /// the device goes when its connection closes. Every message keeps it alive.
+        /// Follows the server's connections: a connection bound at logon registers its device (on
+        /// the server's ID), and the device goes when its connection closes. Every message keeps it alive.
         /// </summary>
         public void SetServer(ITlsHandler server)
         {
             this.server = server;
-            this.server.ConnectionBound += (endPoint, loginID, clientType) => this.AddDevice(new LoginDeviceData { UserID = MSideHelper.GetUserID(loginID), LoginID = loginID, ClientType = clientType, Address = endPoint });
+            this.server.ConnectionBound += (endPoint, loginID, clientType) => this.AddDevice(new LoginDeviceData { UserID = MSideHelper.GetUserID(loginID), LoginID = loginID, ClientType = clientType, Address = endPoint, AppServerID = this.server.ServerID });
             this.server.SomeOneDisconnected += (endPoint, disconnectedType) => this.OnConnectionClosed(endPoint, disconnectedType);
             this.server.SomeOneActivated += endPoint => this.OnConnectionActive(endPoint);
         }

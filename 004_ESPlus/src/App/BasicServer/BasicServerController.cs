@@ -26,6 +26,9 @@ namespace App.BasicServer
         public BasicMessageTypeRoom MessageTypeRoom { get; set; }
         public ContractFactory ContractRouter { get; set; }
         public IUserManager UserManager { get; set; }
+        /// <summary>
+        /// The engine's AutoRespondHeartBeat: each heartbeat is answered to the device that sent it.
+        /// </summary>
         public bool IsRepeatLoginAllowed { get; set; }
         public IMessageSender ClientChannel { get; set; }
         public IBasicHandler BasicHandler { get; set; }
@@ -96,7 +99,11 @@ namespace App.BasicServer
             {
                 return this.Reply(message, new ResUsersContract(this.UserManager.GetOnlineUserList()));
             }
-            // A heartbeat needs no answer: every message keeps its device alive.
+            if (messageType == this.MessageTypeRoom.HeartBeat && this.IsRepeatLoginAllowed)
+            {
+                return this.Reply<Routing.InviteRequestContract>(message, null);
+            }
+            // Otherwise a heartbeat needs no answer: every message keeps its device alive.
             return null;
         }
 
@@ -131,10 +138,6 @@ namespace App.BasicServer
                 LoginDeviceData existing = userData.GetDevice(clientType);
                 if (existing != null)
                 {
-                    if (existing.Address.Equals(message.GetRemoteEndPoint()) && this.IsRepeatLoginAllowed)
-                    {
-                        return new ResLogonContract(LogonResult.Succeed, failureCause, true, true, this.IsSecureLogon);
-                    }
                     if (this.UserManager.RelogonMode == RelogonMode.IgnoreNew)
                     {
                         return new ResLogonContract(LogonResult.HadLoggedOn, failureCause, false, false, false);

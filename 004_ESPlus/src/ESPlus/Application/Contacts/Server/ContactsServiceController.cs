@@ -99,10 +99,15 @@ namespace ESPlus.Application.Contacts.Server
         }
 
         /// <summary>
-        /// AllClientType tells whether the user's last device went.
+        /// AllClientType tells whether the user's last device went. With no contacts manager there
+        /// is nobody to tell.
         /// </summary>
         private void OnDeviceDisconnected(LoginDeviceData device, DisconnectedType disconnectedType)
         {
+            if (this.contactsManager == null)
+            {
+                return;
+            }
             bool allGone = !this.userManager.IsUserOnLine(device.UserID);
             if (this.ContactsDisconnectedNotifyEnabled)
             {
