@@ -78,6 +78,31 @@ namespace SelneVex.Tests
             }
         }
 
+        [Fact]
+        public void AVoiceItemFromEitherSideDrawsItsIconInsideItsBubble()
+        {
+            SurfaceControl control = new SurfaceControl(new System.Drawing.Size(500, 200));
+            IChatRender render = ChatRenderFactory.CreateChatRender(new DataProvider(), control, "me", "friend", false);
+            using (SKBitmap surface = new SKBitmap(500, 200))
+            using (SKCanvas canvas = new SKCanvas(surface))
+            {
+                CPF.Drawing.DrawingContext drawingContext = new CPF.Drawing.DrawingContext(canvas);
+                render.Render(drawingContext);
+                render.AddChatItemAudio("m1", "friend", 30, "voice");
+                render.AddChatItemAudio("m2", "me", 30, "voice");
+                canvas.Clear(SKColors.Transparent);
+                render.Render(drawingContext);
+                // A friend's body starts at x 64 and mine end at x 436; a bubble's tail reaches 7 px beyond.
+                for (int y = 0; y < 200; y++)
+                {
+                    for (int x = 0; x < 500; x++)
+                    {
+                        Assert.True((x >= 64 - 7 && x <= 436 + 7) || surface.GetPixel(x, y).Alpha == 0, "drawn at " + x + "," + y);
+                    }
+                }
+            }
+        }
+
         private static byte[] Png(int width, int height, SKColor color)
         {
             using (SKBitmap bitmap = new SKBitmap(width, height))

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -10,8 +11,6 @@ using ESPlus.Application.Basic;
 using ESPlus.Application.CustomizeInfo;
 using ESPlus.Rapid;
 using ESPlus.Serialization;
-using OMCS;
-using OMCS.Server;
 using Telrorix.Demos.VideoChat.Server.NetCore;
 using Transport;
 using Xunit;
@@ -50,37 +49,52 @@ namespace SelneVex.Tests
             return output.ToString();
         }
 
+        /// <summary>
+        /// 010 started as the README says: its signalling start is refused, and the multimedia
+        /// server goes on serving OMCS_Port (App.config) until the process is stopped.
+        /// </summary>
         [Fact]
-        public void StartFromAppConfigRunsTheMultimediaServerAndReportsTheRefusedSignalling()
+        public void StartedFromAppConfigItKeepsServingTheMultimediaPortUntilStopped()
         {
-            string output = CaptureConsole(() => typeof(EsfManager).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }), "启动服务失败");
-            Assert.StartsWith("启动服务失败", output);
-            using (TcpClient client = new TcpClient())
+            ProcessStartInfo startInfo = new ProcessStartInfo("dotnet", "\"" + typeof(EsfManager).Assembly.Location + "\"") { RedirectStandardOutput = true };
+            StringBuilder output = new StringBuilder();
+            Func<string, bool> printed = line =>
             {
-                client.Connect(IPAddress.Loopback, 9900);
-            }
-        }
-
-        [Fact]
-        public void MultimediaConnectAndLeaveAreLogged()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string output = CaptureConsole(() =>
-            {
-                new OmcsManager(MultimediaServerFactory.CreateMultimediaServer(port, new DefaultUserVerifier(), new OMCSConfiguration(), false));
-                using (TcpClient client = new TcpClient())
+                for (DateTime deadline = DateTime.Now.AddSeconds(10); DateTime.Now < deadline; Thread.Sleep(20))
                 {
-                    client.Connect(IPAddress.Loopback, port);
-                    byte[] line = Encoding.UTF8.GetBytes("alice\n");
-                    client.GetStream().Write(line, 0, line.Length);
-                    Thread.Sleep(300);
+                    lock (output)
+                    {
+                        if (output.ToString().Contains(line))
+                        {
+                            return true;
+                        }
+                    }
                 }
-            }, "alice已连接OMCS！", "alice断开OMCS连接！");
-            Assert.Contains("alice已连接OMCS！", output);
-            Assert.Contains("alice断开OMCS连接！", output);
+                return false;
+            };
+            using (Process server = Process.Start(startInfo))
+            {
+                server.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
+                server.BeginOutputReadLine();
+                try
+                {
+                    Assert.True(printed("启动服务失败"), output.ToString());
+                    Thread.Sleep(500);
+                    Assert.False(server.HasExited, output.ToString());
+                    using (TcpClient client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, 9900);
+                        byte[] line = Encoding.UTF8.GetBytes("alice\n");
+                        client.GetStream().Write(line, 0, line.Length);
+                        Assert.True(printed("alice已连接OMCS！"), output.ToString());
+                    }
+                    Assert.True(printed("alice断开OMCS连接！"), output.ToString());
+                }
+                finally
+                {
+                    server.Kill();
+                }
+            }
         }
 
         [Fact]

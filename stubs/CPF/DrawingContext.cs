@@ -137,7 +137,7 @@ namespace CPF.Drawing
             this.Path.LineTo(x, y);
         }
 
-        public void ArcTo(Point endPoint, Size radius, float angle, bool isLargeArc, bool sweepClockwise)
+        public void ArcTo(Point endPoint, Size radius, float angle, bool sweepClockwise, bool isLargeArc)
         {
             this.Path.ArcTo(radius.Width, radius.Height, angle, isLargeArc ? SKPathArcSize.Large : SKPathArcSize.Small, sweepClockwise ? SKPathDirection.Clockwise : SKPathDirection.CounterClockwise, endPoint.X, endPoint.Y);
         }

@@ -8,9 +8,9 @@ using System.Threading;
 namespace ESBasic.Threading.Engines
 {
     /// <summary>
-    /// Runs DoDetect over and over on a background thread between Start and Stop, waiting
-    /// DetectSpanInSecs seconds between two runs (zero: no wait). The thread ends when DoDetect
-    /// returns false. An exception from DoDetect is dropped and the cycle goes on.
+    /// Runs DoDetect over and over on a foreground thread (it keeps the process alive) between
+    /// Start and Stop, waiting DetectSpanInSecs seconds between two runs (zero: no wait). The
+    /// thread ends when DoDetect returns false. An exception from DoDetect is dropped and the cycle goes on.
     /// Stop does not wait for a DoDetect that is running to finish.
     /// </summary>
     public abstract class BaseCycleEngine
@@ -36,7 +36,7 @@ namespace ESBasic.Threading.Engines
                 int myGeneration = this.generation;
                 ManualResetEvent mySignal = this.stopSignal;
                 Thread thread = new Thread(() => this.Cycle(myGeneration, mySignal));
-                thread.IsBackground = true;
+                thread.IsBackground = false;
                 thread.Start();
             }
         }

@@ -9,6 +9,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace OMCS.Server
@@ -36,17 +37,18 @@ namespace OMCS.Server
         {
             this.listener = new TcpListener(IPAddress.Any, this.port);
             this.listener.Start();
-            _ = Task.Run(this.AcceptLoop);
+            // A foreground thread: the listening server keeps its process alive.
+            new Thread(this.AcceptLoop).Start();
         }
 
-        private async Task AcceptLoop()
+        private void AcceptLoop()
         {
             while (true)
             {
                 TcpClient client;
                 try
                 {
-                    client = await this.listener.AcceptTcpClientAsync().ConfigureAwait(false);
+                    client = this.listener.AcceptTcpClient();
                 }
                 catch (ObjectDisposedException)
                 {
