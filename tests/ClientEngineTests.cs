@@ -1,6 +1,8 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using ESPlus.Application.Basic;
 using ESPlus.Application.Basic.Server;
 using ESPlus.Application.CustomizeInfo;
 using ESPlus.Rapid;
@@ -13,7 +15,7 @@ namespace SelneVex.Tests
     /// The client engine as a program gets it from the factory, against the server engine started
     /// behind its checks.
     /// </summary>
-    public class ClientEngineTests
+    public class ClientEngineTests : IDisposable
     {
         private class QueryAnswering : EmptyBasicHandler, IBasicHandler
         {
@@ -23,24 +25,54 @@ namespace SelneVex.Tests
             }
         }
 
+        private readonly RapidServerEngine server = (RapidServerEngine)RapidEngineFactory.CreateServerEngine();
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+        /// <summary>
+        /// Starts the server engine behind its checks; its own accept engine is behind the licence
+        /// check, so the test accepts for it. Returns the port.
+        /// </summary>
+        private int StartServer(IBasicHandler basicHandler)
+        {
+            var parts = this.server.Compose(0, new EmptyCustomizeHandler(), basicHandler);
+            this.server.ConfigureServer(0, parts.LocalIdentity, parts.Connector, false);
+            this.server.CompleteInitialize(0, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
+            PassThroughTlsHandler transport = (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.server);
+            this.listener.Start();
+            Wire.AcceptFor(transport, this.listener);
+            return ((IPEndPoint)this.listener.LocalEndpoint).Port;
+        }
+
+        public void Dispose()
+        {
+            this.listener.Stop();
+        }
+
         [Fact]
         public void QueryBeforeLoginIsAnsweredByTheServersBasicHandler()
         {
-            RapidServerEngine server = (RapidServerEngine)RapidEngineFactory.CreateServerEngine();
-            var parts = server.Compose(0, new EmptyCustomizeHandler(), new QueryAnswering());
-            server.ConfigureServer(0, parts.LocalIdentity, parts.Connector, false);
-            server.CompleteInitialize(0, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
-            PassThroughTlsHandler transport = (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
-
-            // The server's own accept engine is behind the licence check: the test accepts for it.
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Wire.AcceptFor(transport, listener);
+            int port = this.StartServer(new QueryAnswering());
 
             IRapidPassiveEngine client = RapidEngineFactory.CreatePassiveEngine();
-            string answer = client.QueryBeforeLogin("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 7, "ping");
-            listener.Stop();
+            string answer = client.QueryBeforeLogin("127.0.0.1", port, 7, "ping");
             Assert.Equal("7:ping", answer);
+        }
+
+        /// <summary>
+        /// The password the client logs on with is the one the server's basic handler checks. The
+        /// engine's Initialize stops at the hidden login-ID prefix, so the client is its stack as
+        /// Initialize wires it.
+        /// </summary>
+        [Fact]
+        public void LogonDeliversThePasswordToTheServersBasicHandler()
+        {
+            int port = this.StartServer(new ClientHandlersTests.BasicHandler());
+
+            using (ClientHandlersTests.Client alice = new ClientHandlersTests.Client("alice", port), bob = new ClientHandlersTests.Client("bob", port))
+            {
+                Assert.Equal(LogonResult.Succeed, alice.Logon("pw").LogonResult);
+                Assert.Equal("wrong password", bob.Logon("guess").FailureCause);
+            }
         }
     }
 }

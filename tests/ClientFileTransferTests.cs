@@ -12,6 +12,7 @@ using ConnectionEvents;
 using ESPlus.Application.Basic;
 using ESPlus.Application.Basic.Server;
 using ESPlus.Application.FileTransfering;
+using ESPlus.Application.FileTransfering.Passive;
 using ESPlus.Application.FileTransfering.Server;
 using ESPlus.Core;
 using ESPlus.FileTransceiver;
@@ -229,8 +230,9 @@ namespace SelneVex.Tests
                 this.serverFiles.BeginReceiveFile(projectID, savePath);
             };
 
+            IFileOutter outter = this.fileOutter;
             string id;
-            this.fileOutter.BeginSendFile(this.serverID, path, null, out id);
+            outter.BeginSendFile(this.serverID, path, null, out id);
 
             Assert.Equal("alice:report.bin:5000", this.Next(this.serverEvents));
             Assert.Equal("completed:" + id, this.Next(this.serverEvents));
@@ -250,19 +252,20 @@ namespace SelneVex.Tests
             BlockingCollection<string> requests = new BlockingCollection<string>();
             this.serverFiles.FileRequestReceived += (projectID, senderID, senderType, fileName, size, resumed, comment) => requests.Add(projectID);
 
+            IFileOutter outter = this.fileOutter;
             string rejected;
-            this.fileOutter.BeginSendFile(this.serverID, path, null, out rejected);
+            outter.BeginSendFile(this.serverID, path, null, out rejected);
             this.serverFiles.CancelTransfering(this.Next(requests));
             Assert.Equal(rejected + ":" + FileTransDisrupttedType.RejectAccepting, this.Next(this.serverEvents));
             Assert.Equal(rejected + ":" + FileTransDisrupttedType.RejectAccepting, this.Next(this.clientEvents));
 
             string cancelled;
-            this.fileOutter.BeginSendFile(this.serverID, path, null, out cancelled);
+            outter.BeginSendFile(this.serverID, path, null, out cancelled);
             Assert.Equal(cancelled, this.Next(requests));
-            this.fileOutter.CancelTransfering(cancelled);
+            outter.CancelTransfering(cancelled);
             Assert.Equal(cancelled + ":" + FileTransDisrupttedType.ActiveCancel, this.Next(this.clientEvents));
             Assert.Equal(cancelled + ":" + FileTransDisrupttedType.DestCancel, this.Next(this.serverEvents));
-            Assert.Null(this.fileOutter.GetProject(cancelled));
+            Assert.Null(outter.GetProject(cancelled));
         }
     }
 }

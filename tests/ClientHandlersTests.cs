@@ -15,9 +15,11 @@ using ESPlus.Advanced;
 using ESPlus.Application.Basic;
 using ESPlus.Application.Basic.Server;
 using ESPlus.Application.Contacts;
+using ESPlus.Application.Contacts.Passive;
 using ESPlus.Application.Contacts.Server;
 using ESPlus.Application.CustomizeInfo;
 using ESPlus.Application.DynamicGroup;
+using ESPlus.Application.DynamicGroup.Passive;
 using ESPlus.Core;
 using LoginSessions;
 using MessageRouting;
@@ -41,7 +43,7 @@ namespace SelneVex.Tests
     /// </summary>
     public class ClientHandlersTests : IDisposable
     {
-        private class BasicHandler : IBasicHandler
+        internal class BasicHandler : IBasicHandler
         {
             public bool VerifyUser(ClientType clientType, string systemToken, string userID, string password, out string failureCause)
             {
@@ -55,7 +57,7 @@ namespace SelneVex.Tests
             }
         }
 
-        private class Handler : ICustomizeHandler
+        internal class Handler : ICustomizeHandler
         {
             public readonly BlockingCollection<string> Informations = new BlockingCollection<string>();
 
@@ -73,14 +75,14 @@ namespace SelneVex.Tests
         /// <summary>
         /// The client side as the engine's Initialize builds it.
         /// </summary>
-        private class Client : IDisposable
+        internal class Client : IDisposable
         {
             public readonly FallbackConnectionInfo Engine = new FallbackConnectionInfo();
             public readonly ResponseQueue ResponseQueue = new ResponseQueue(10, 5);
             public readonly BasicOutterClient BasicOutter = new BasicOutterClient();
             public readonly MessageOutbox CustomizeOutter = new MessageOutbox();
-            public readonly PassiveContactsHandler ContactsOutter = new PassiveContactsHandler();
-            public readonly GroupClient.DynamicGroupOutterImpl DynamicGroupOutter = new GroupClient.DynamicGroupOutterImpl();
+            public readonly IContactsOutter ContactsOutter;
+            public readonly IDynamicGroupOutter DynamicGroupOutter;
             public readonly Handler Handler = new Handler();
             public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
             private readonly MessageQueue messageQueue;
@@ -127,26 +129,30 @@ namespace SelneVex.Tests
                 relayHandler.SetChannel(channel);
                 relayHandler.MessageReceived += (userID, clientType, type, message, tag) => this.Received.Add(userID + ":" + type + ":" + Encoding.UTF8.GetString(message) + ":" + tag);
 
-                this.ContactsOutter.SetChannel(channel);
-                this.ContactsOutter.SetTransport(localIdentity);
-                this.ContactsOutter.SetMessageTypeRoom(contactsRoom);
-                this.ContactsOutter.SetRequestFormatter(this.Engine);
-                this.ContactsOutter.Start(loginID);
+                PassiveContactsHandler contactsOutter = new PassiveContactsHandler();
+                this.ContactsOutter = contactsOutter;
+                contactsOutter.SetChannel(channel);
+                contactsOutter.SetTransport(localIdentity);
+                contactsOutter.SetMessageTypeRoom(contactsRoom);
+                contactsOutter.SetRequestFormatter(this.Engine);
+                contactsOutter.Start(loginID);
 
                 RoomDispatcher roomDispatcher = new RoomDispatcher();
                 roomDispatcher.SetMessageTypeRoom(contactsRoom);
-                roomDispatcher.SetContactsOutter(this.ContactsOutter);
+                roomDispatcher.SetContactsOutter(contactsOutter);
                 roomDispatcher.SetLocalIdentity(localIdentity);
 
-                this.DynamicGroupOutter.SetChannel(channel);
-                this.DynamicGroupOutter.SetLocalIdentity(localIdentity);
-                this.DynamicGroupOutter.SetMessageTypeRoom(groupRoom);
-                this.DynamicGroupOutter.SetEngine(this.Engine);
-                this.DynamicGroupOutter.SetCurrentUserId(loginID);
+                GroupClient.DynamicGroupOutterImpl groupOutter = new GroupClient.DynamicGroupOutterImpl();
+                this.DynamicGroupOutter = groupOutter;
+                groupOutter.SetChannel(channel);
+                groupOutter.SetLocalIdentity(localIdentity);
+                groupOutter.SetMessageTypeRoom(groupRoom);
+                groupOutter.SetEngine(this.Engine);
+                groupOutter.SetCurrentUserId(loginID);
                 RoomSender roomSender = new RoomSender();
                 roomSender.SetMessageTypeRoom(groupRoom);
                 roomSender.SetLocalIdentity(localIdentity);
-                roomSender.SetDynamicGroupOutter(this.DynamicGroupOutter);
+                roomSender.SetDynamicGroupOutter(groupOutter);
 
                 this.messageQueue = new MessageQueue(new ControllerBase[] { basicHandler, relayHandler, roomDispatcher, roomSender }, this.ResponseQueue);
                 this.messageQueue.SetChannel(channel);

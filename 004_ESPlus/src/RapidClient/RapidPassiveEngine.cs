@@ -380,7 +380,7 @@ namespace RapidClient
 			clientEngine.ConnectionRebuildStart += OnConnectionRebuildStart;
 			clientEngine.Initialize();
 
-			ESPlus.Application.Basic.LogonFullResponse response = basicOutter.Logon(password, systemToken);
+			ESPlus.Application.Basic.LogonFullResponse response = basicOutter.Logon(systemToken, password);
 			// On a failed logon the connection is shut down and initialized stays false. The
 			// locked setters remain usable and Initialize can be called again, which builds a
 			// fresh stack.
@@ -474,7 +474,7 @@ namespace RapidClient
 		{
 			try {
 				// Relogon after a rebuild reuses the token and password stored by Initialize.
-				ESPlus.Application.Basic.LogonResponse response = basicOutter.Logon(password, systemToken);
+				ESPlus.Application.Basic.LogonResponse response = basicOutter.Logon(systemToken, password);
 				if (response.LogonResult == ESPlus.Application.Basic.LogonResult.Succeed)
 				{
 					// This repeats the post-logon steps of Initialize. P2P, though, is not set up

@@ -6,5 +6,9 @@ namespace ESPlus.Application.FileTransfering
     /// </summary>
     public interface IBaseFileController
     {
+        /// <summary>
+        /// Offers the file or folder to the accepter; projectID keys the transfer.
+        /// </summary>
+        void BeginSendFile(string accepterID, string fileOrDirPath, string comment, out string projectID);
     }
 }

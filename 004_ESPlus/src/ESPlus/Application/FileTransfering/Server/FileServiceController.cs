@@ -111,6 +111,11 @@ namespace ESPlus.Application.FileTransfering.Server
             this.FileRequestSent(project);
         }
 
+        public void BeginSendFile(string accepterID, string fileOrDirPath, string comment, out string projectID)
+        {
+            this.BeginSendFile(accepterID, MSideHelper.DefaultClientType, fileOrDirPath, comment, out projectID);
+        }
+
         /// <summary>
         /// Accepts a file a user offered and starts receiving it into savePath. It goes on from an
         /// earlier cut-off transfer of the same file when that was being saved to the same path.
