@@ -46,6 +46,7 @@ namespace SelneVex.Tests
         public void Dispose()
         {
             this.listener.Stop();
+            this.server.Close();
         }
 
         [Fact]
