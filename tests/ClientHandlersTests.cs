@@ -20,10 +20,13 @@ using ESPlus.Application.Contacts.Server;
 using ESPlus.Application.CustomizeInfo;
 using ESPlus.Application.DynamicGroup;
 using ESPlus.Application.DynamicGroup.Passive;
+using ESPlus.Application.P2PSession;
 using ESPlus.Core;
 using LoginSessions;
 using MessageRouting;
 using Messaging;
+using P2PSession.Dispatch;
+using P2PSession.Sender;
 using RapidClient;
 using Responses;
 using RoomMessaging;
@@ -36,10 +39,11 @@ namespace SelneVex.Tests
 {
     /// <summary>
     /// The client engine's handlers and outters, wired as RapidPassiveEngine.Initialize wires them
-    /// (without its P2P and file parts), on the client transport against the server's basic,
-    /// customize and contacts controllers on the server transport, on loopback. The server's
-    /// listener is behind its licence check, so its connections are handed to it as its accept
-    /// engine would. Login IDs are plain user IDs: the prefixed ones come from a hidden string.
+    /// (without its file parts; P2PTests starts the P2P parts), on the client transport against
+    /// the server's basic, customize and contacts controllers on the server transport, on
+    /// loopback. The server's listener is behind its licence check, so its connections are handed
+    /// to it as its accept engine would. Login IDs are plain user IDs: the prefixed ones come from
+    /// a hidden string.
     /// </summary>
     public class ClientHandlersTests : IDisposable
     {
@@ -73,7 +77,9 @@ namespace SelneVex.Tests
         }
 
         /// <summary>
-        /// The client side as the engine's Initialize builds it.
+        /// The client side as the engine's Initialize builds it. The async queue is the engine's
+        /// with AsynMessageQueueEnabled: the P2P router answers an invite with a query to the
+        /// server, whose answer the receiving thread must be free to read.
         /// </summary>
         internal class Client : IDisposable
         {
@@ -85,14 +91,22 @@ namespace SelneVex.Tests
             public readonly IDynamicGroupOutter DynamicGroupOutter;
             public readonly Handler Handler = new Handler();
             public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
+            public P2PContext P2P;
             private readonly MessageQueue messageQueue;
+            private readonly string loginID;
+            private readonly P2PNetworking.MessageRouter router;
+            private readonly P2PSessionMessageTypeRoom p2pRoom = new P2PSessionMessageTypeRoom();
+            private readonly P2PSessionSender p2pSender;
+            private readonly P2PMessageRouter p2pRouter = new P2PMessageRouter();
 
-            public Client(string loginID, int port)
+            public Client(string loginID, int port, bool asyncQueue = false)
             {
+                this.loginID = loginID;
                 LocalIdentity localIdentity = new LocalIdentity(MSideHelper.DefaultClientType);
                 ChannelHandler channelHandler = new ChannelHandler();
                 this.ResponseQueue.Attach(this.Engine);
-                ChannelSession channel = new ChannelSession(this.ResponseQueue, new P2PNetworking.MessageRouter(this.Engine, channelHandler, null));
+                this.router = new P2PNetworking.MessageRouter(this.Engine, channelHandler, null);
+                ChannelSession channel = new ChannelSession(this.ResponseQueue, this.router);
 
                 BasicMessageTypeRoom basicRoom = new BasicMessageTypeRoom();
                 basicRoom.Initialize();
@@ -154,10 +168,18 @@ namespace SelneVex.Tests
                 roomSender.SetLocalIdentity(localIdentity);
                 roomSender.SetDynamicGroupOutter(groupOutter);
 
-                this.messageQueue = new MessageQueue(new ControllerBase[] { basicHandler, relayHandler, roomDispatcher, roomSender }, this.ResponseQueue);
+                this.p2pRoom.Initialize();
+                this.p2pSender = new P2PSessionSender(channel, localIdentity, this.p2pRoom);
+                this.p2pSender.SetPeerId(loginID);
+                this.p2pRouter.MessageTypes(this.p2pRoom);
+                this.p2pRouter.SetLocalIdentity(localIdentity);
+                this.p2pRouter.SetSender(this.p2pSender);
+
+                this.messageQueue = new MessageQueue(new ControllerBase[] { basicHandler, relayHandler, roomDispatcher, roomSender, this.p2pRouter }, this.ResponseQueue);
+                this.messageQueue.SetAsyncEnabled(asyncQueue);
                 this.messageQueue.SetChannel(channel);
                 this.messageQueue.Start();
-                new RoomManager(new IMessageTypeRoom[] { basicRoom, customizeRoom, contactsRoom, groupRoom }, this.messageQueue).RegisterKeys();
+                new RoomManager(new IMessageTypeRoom[] { basicRoom, customizeRoom, contactsRoom, groupRoom, this.p2pRoom }, this.messageQueue).RegisterKeys();
                 RoomConnector roomConnector = new RoomConnector(new SendTargetAdapter(new Messaging.Routing.ProcessorResolver(this.messageQueue)), channelHandler, false);
 
                 this.Engine.SetServerAddress(new AgileIPE("127.0.0.1", port));
@@ -176,8 +198,26 @@ namespace SelneVex.Tests
                 return response;
             }
 
+            /// <summary>
+            /// The engine's P2P setup after a logon, from the server's answer to the public-IP
+            /// query on (that answer needs a login ID with a device prefix).
+            /// </summary>
+            public void StartP2P(int p2pServerPort)
+            {
+                this.P2P = new P2PContext();
+                this.P2P.SetP2PServerAddress(new AgileIPE("127.0.0.1", p2pServerPort));
+                this.P2P.SetLogger(null);
+                this.P2P.SetEngine(this.Engine);
+                this.P2P.SetSessionSender(this.p2pSender);
+                this.P2P.SetMessageTypeRoom(this.p2pRoom);
+                this.P2P.Initialize(this.loginID, false, "127.0.0.1");
+                this.router.SetPacketHandler(this.P2P);
+                this.p2pRouter.Initialize(this.P2P);
+            }
+
             public void Dispose()
             {
+                this.P2P?.Dispose();
                 this.Engine.Shutdown();
                 this.messageQueue.Dispose();
                 this.ResponseQueue.Dispose();

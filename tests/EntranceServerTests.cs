@@ -62,18 +62,6 @@ namespace SelneVex.Tests
             return stream;
         }
 
-        private Message NextOfType(NetworkStream stream, int messageType)
-        {
-            while (true)
-            {
-                Message message = Wire.Read(stream);
-                if (message.GetHeader().GetPriority() == messageType)
-                {
-                    return message;
-                }
-            }
-        }
-
         [Fact]
         public void StartIsRefusedAndReported()
         {
@@ -106,12 +94,12 @@ namespace SelneVex.Tests
             NetworkStream bob = this.LogOn("bob");
             byte[] text = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new EmotionTextChatContract { ListenerID = "bob", ContentStr = "hi" }));
             Wire.Write(alice, this.client.CreateMessage<BinaryInformationContract>("alice", this.customizeRoom.InformationBySend, new BinaryInformationContract(InformationTypes.TextChat, text)));
-            BlobFragmentContract fragment = this.client.ReadMessage<BlobFragmentContract>(this.NextOfType(bob, this.customizeRoom.BlobInformation));
+            BlobFragmentContract fragment = this.client.ReadMessage<BlobFragmentContract>(Wire.NextOfType(bob, this.customizeRoom.BlobInformation));
             Assert.Equal(text, fragment.Fragment);
 
             byte[] recall = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new BaseChatContract { ListenerID = "bob" }));
             Wire.Write(alice, this.client.CreateMessage<BinaryInformationContract>("alice", this.customizeRoom.InformationBySend, new BinaryInformationContract(InformationTypes.RecallMsg, recall)));
-            BinaryInformationContract relayed = this.client.ReadMessage<BinaryInformationContract>(this.NextOfType(bob, this.customizeRoom.InformationBySend));
+            BinaryInformationContract relayed = this.client.ReadMessage<BinaryInformationContract>(Wire.NextOfType(bob, this.customizeRoom.InformationBySend));
             Assert.Equal(InformationTypes.RecallMsg, relayed.InformationType);
             Assert.Equal(recall, relayed.Content);
         }
@@ -122,7 +110,7 @@ namespace SelneVex.Tests
             NetworkStream alice = this.LogOn("alice");
             byte[] query = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new MathModel { FirstAddEnd = 20, SecondAddEnd = 22 }));
             Wire.Write(alice, this.client.CreateMessage<BinaryInformationContract>("alice", this.customizeRoom.Request, new BinaryInformationContract(InformationTypes.ClientSyncCallServer, query)));
-            BinaryInformationContract answer = this.client.ReadMessage<BinaryInformationContract>(this.NextOfType(alice, this.customizeRoom.Response));
+            BinaryInformationContract answer = this.client.ReadMessage<BinaryInformationContract>(Wire.NextOfType(alice, this.customizeRoom.Response));
             Assert.Equal("42", Encoding.UTF8.GetString(answer.Content));
         }
 
@@ -131,9 +119,9 @@ namespace SelneVex.Tests
         {
             NetworkStream alice = this.LogOn("alice");
             NetworkStream bob = this.LogOn("bob");
-            Assert.Equal("bob", this.client.ReadMessage<UserContract>(this.NextOfType(alice, this.contactsRoom.ContactsConnectedNotify)).UserID);
+            Assert.Equal("bob", this.client.ReadMessage<UserContract>(Wire.NextOfType(alice, this.contactsRoom.ContactsConnectedNotify)).UserID);
             bob.Close();
-            UserContract offline = this.client.ReadMessage<UserContract>(this.NextOfType(alice, this.contactsRoom.ContactsOfflineNotify));
+            UserContract offline = this.client.ReadMessage<UserContract>(Wire.NextOfType(alice, this.contactsRoom.ContactsOfflineNotify));
             Assert.Equal("bob", offline.UserID);
             Assert.True(offline.AllClientType);
             string log = File.ReadAllText(Path.Combine("SecurityLog", "SecurityLog.txt"));

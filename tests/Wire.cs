@@ -44,8 +44,9 @@ namespace SelneVex.Tests
                 catch (SocketException)
                 {
                 }
-                catch (ObjectDisposedException)
+                catch (InvalidOperationException)
                 {
+                    // Stopped during an accept (ObjectDisposedException) or before one began.
                 }
             });
             accepting.IsBackground = true;
@@ -66,6 +67,21 @@ namespace SelneVex.Tests
             header.CopyTo(whole, 0);
             ReadExactly(stream, bodyLength).CopyTo(whole, header.Length);
             return Message.Parse(whole, 0);
+        }
+
+        /// <summary>
+        /// Reads past the messages of other types.
+        /// </summary>
+        public static Message NextOfType(NetworkStream stream, int messageType)
+        {
+            while (true)
+            {
+                Message message = Read(stream);
+                if (message.GetHeader().GetPriority() == messageType)
+                {
+                    return message;
+                }
+            }
         }
 
         private static byte[] ReadExactly(NetworkStream stream, int count)

@@ -55,6 +55,10 @@ namespace UdpSessions
         /// Null when there is no session with the endpoint.
         /// </summary>
         bool? IsSessionLive(System.Net.IPEndPoint destEP);
+        /// <summary>
+        /// The handler gets each whole buffer a session receives, with the peer's endpoint.
+        /// </summary>
+        void AddDataReceived(ESBasic.CbGeneric<System.Net.IPEndPoint, byte[]> handler);
     }
 }
 

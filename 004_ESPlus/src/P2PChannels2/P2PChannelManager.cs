@@ -186,6 +186,15 @@ namespace P2PChannels2
 			udpEngine.Initialize(udpSocket, true, this, currentUserID);
 			udpEngine.GetServerStatus().UdpSessionClosed += OnUdpSessionClosed;
 			udpEngine.GetServerStatus().UdpSessionOpened += OnUdpSessionOpened;
+			udpEngine.GetServerStatus().AddDataReceived(OnSessionDataReceived);
+		}
+
+		/// <summary>
+		/// A message from a peer goes to the client's handlers the way one from the server does.
+		/// </summary>
+		private void OnSessionDataReceived(IPEndPoint remoteEndPoint, byte[] data)
+		{
+			settings.HandOver(Message.Parse(data, 0));
 		}
 
 		private void OnUdpSessionOpened(UdpSessionBase session)
@@ -196,9 +205,8 @@ namespace P2PChannels2
 				return;
 			}
 			string loginID = MSideHelper.ParseLoginID(session.GetSessionId(), out ClientType? clientType);
-			// clientType.Value assumes ParseLoginID always yields a client type for a session key.
-			// A null here would throw inside the engine's event.
-			P2PChannelState p2PChannelState = new P2PChannelState(loginID, clientType.Value, ProtocolType.UDP, new AgileIPE(session.GetRemoteEndPoint()), DateTime.Now, allowNotification: true, originator: false)
+			// A session key without a device prefix (a plain login ID) yields no client type.
+			P2PChannelState p2PChannelState = new P2PChannelState(loginID, clientType.GetValueOrDefault(), ProtocolType.UDP, new AgileIPE(session.GetRemoteEndPoint()), DateTime.Now, allowNotification: true, originator: false)
 			{
 				Enabled = enabled
 			};

@@ -114,10 +114,11 @@ namespace P2PSessionHandlers
                 return result3;
             }
 
-            bool flag3 = a.GetHeader().GetPriority() == messageTypeRoom.InviteTcpP2P;
+            bool flag3 = a.GetHeader().GetPriority() == messageTypeRoom.InviteTcpP2P || a.GetHeader().GetPriority() == messageTypeRoom.InviteUdpP2P;
             if (flag3)
             {
-                // Invite messages are passed on unchanged and nothing is returned to the sender.
+                // Invite messages, TCP and UDP, are passed on unchanged and nothing is returned to
+                // the sender.
                 return ((Func<Messages.Message>)delegate
                 {
                     messageSender.SendMessage(true, a, null, SelneVex.ActionTypeOnChannelIsBusy.Continue);

@@ -329,11 +329,7 @@ namespace Transport
                     {
                         Buffer.BlockCopy(buffer, consumed, buffer, 0, offset - consumed);
                         offset -= consumed;
-                        Message reply = this.sessionHandler.ProcessMessage(message);
-                        if (reply != null)
-                        {
-                            this.SendMessage(reply, false, ActionTypeOnChannelIsBusy.Continue);
-                        }
+                        this.HandOver(message);
                         message = this.ReadMessage(buffer, offset, out consumed);
                     }
                 }
@@ -346,6 +342,19 @@ namespace Transport
                 }
             }
             this.OnConnectionLost(current);
+        }
+
+        /// <summary>
+        /// Gives a whole message to the session handler and sends its reply back: every message
+        /// read from the server, and every one a P2P channel brings from a peer.
+        /// </summary>
+        public void HandOver(Message message)
+        {
+            Message reply = this.sessionHandler.ProcessMessage(message);
+            if (reply != null)
+            {
+                this.SendMessage(reply, false, ActionTypeOnChannelIsBusy.Continue);
+            }
         }
 
         /// <summary>

@@ -66,8 +66,17 @@ namespace P2PSession.Dispatch
         /// </summary>
         public void Initialize(string loginID, bool securityLogEnabled)
         {
+            this.Initialize(loginID, securityLogEnabled, this.sessionSender.GetPublicEndPoint().Address.ToString());
+        }
+
+        /// <summary>
+        /// The steps of Initialize after the server's answer to the public-IP query (the server
+        /// finds that address by the device prefix of the login ID).
+        /// </summary>
+        internal void Initialize(string loginID, bool securityLogEnabled, string publicIP)
+        {
             this.securityLogEnabled = securityLogEnabled;
-            this.publicIP = this.sessionSender.GetPublicEndPoint().Address.ToString();
+            this.publicIP = publicIP;
 
             this.channelManager = new P2PChannels2.P2PChannelManager();
             this.channelManager.SetServerEndPoint(this.p2pServerAddress);
@@ -144,6 +153,18 @@ namespace P2PSession.Dispatch
         public IUdpSessionStateViewer GetUdpSessionStateViewer()
         {
             return this.channelManager.GetUdpSession() as IUdpSessionStateViewer;
+        }
+
+        /// <summary>
+        /// The inviting side: the UDP invite, passed on by the server, has the user's devices
+        /// connect to this client (P2PMessageRouter answers it), and this client connects to the
+        /// device at the address the server gives, as an invited side does. Each side sends on the
+        /// session it opened, so the channel is there both ways once both are accepted.
+        /// </summary>
+        public void P2PConnect(string userID, ClientType clientType)
+        {
+            this.sessionSender.InviteUdp(userID);
+            this.channelManager.P2PConnectAsyn(this.sessionSender.GetUserData(userID, clientType));
         }
 
         public bool IsP2PChannelExist(string userID)

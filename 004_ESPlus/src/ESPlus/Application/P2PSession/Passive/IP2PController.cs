@@ -18,6 +18,13 @@ namespace ESPlus.Application.P2PSession.Passive
         P2PChannelState GetP2PChannelState(string userID, SelneVex.ClientType clientType);
 
         /// <summary>
+        /// Opens a channel with that device of the user: invites the user through the server and
+        /// connects to the device. Waits for the server's answer with its address, not for the
+        /// channel, which is there (GetP2PChannelState) once both sides' connects are answered.
+        /// </summary>
+        void P2PConnect(string userID, SelneVex.ClientType clientType);
+
+        /// <summary>
         /// The state of the reliable UDP sessions under the UDP channels.
         /// </summary>
         SelneVex.Engine.Udp.Reliable.IUdpSessionStateViewer GetUdpSessionStateViewer();
