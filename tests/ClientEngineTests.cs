@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using ESPlus.Application.Basic;
 using ESPlus.Application.Basic.Server;
 using ESPlus.Application.CustomizeInfo;
@@ -34,10 +33,7 @@ namespace SelneVex.Tests
         /// </summary>
         private int StartServer(IBasicHandler basicHandler)
         {
-            var parts = this.server.Compose(0, new EmptyCustomizeHandler(), basicHandler);
-            this.server.ConfigureServer(0, parts.LocalIdentity, parts.Connector, false);
-            this.server.CompleteInitialize(0, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
-            PassThroughTlsHandler transport = (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.server);
+            PassThroughTlsHandler transport = Wire.Start(this.server, 0, new EmptyCustomizeHandler(), basicHandler);
             this.listener.Start();
             Wire.AcceptFor(transport, this.listener);
             return ((IPEndPoint)this.listener.LocalEndpoint).Port;

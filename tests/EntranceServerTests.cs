@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using ESPlus.Application;
 using ESPlus.Application.Basic;
@@ -24,7 +23,6 @@ namespace SelneVex.Tests
     [Collection("Console")]
     public class EntranceServerTests
     {
-        private readonly BasicMessageTypeRoom basicRoom = new BasicMessageTypeRoom();
         private readonly CustomizeMessageTypeRoom customizeRoom = new CustomizeMessageTypeRoom();
         private readonly ContactsMessageTypeRoom contactsRoom = new ContactsMessageTypeRoom();
         private readonly LocalIdentity client = new LocalIdentity(ClientType.DotNET);
@@ -33,7 +31,6 @@ namespace SelneVex.Tests
 
         public EntranceServerTests()
         {
-            this.basicRoom.Initialize();
             this.customizeRoom.Initialize();
             this.contactsRoom.Initialize();
 
@@ -43,23 +40,16 @@ namespace SelneVex.Tests
             ESPlus.Application.Contacts.Server.DefaultContactsManager contacts = new ESPlus.Application.Contacts.Server.DefaultContactsManager();
             this.engine.ContactsManager = contacts;
             this.engine.SecurityLogEnabled = true;
-            var parts = this.engine.Compose(0, new CustomizeHandler(), new BasicHandler());
-            this.engine.ConfigureServer(0, parts.LocalIdentity, parts.Connector, false);
-            this.engine.CompleteInitialize(0, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
+            this.transport = Wire.Start(this.engine, 0, new CustomizeHandler(), new BasicHandler());
             contacts.UserManager = this.engine.UserManager;
             this.engine.ContactsController.ContactsConnectedNotifyEnabled = true;
             this.engine.ContactsController.ContactsDisconnectedNotifyEnabled = true;
             this.engine.UserManager.RelogonMode = SelneVex.Server.UserManagement.RelogonMode.IgnoreNew;
-            this.transport = (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.engine);
         }
 
         private NetworkStream LogOn(string userID, LogonResult expected = LogonResult.Succeed)
         {
-            NetworkStream stream = Wire.Connect(this.transport);
-            Wire.Write(stream, this.client.CreateMessage<ReqLogonContract>(userID, this.basicRoom.Logon, new ReqLogonContract("", "pw", "")));
-            Message reply = Wire.Read(stream);
-            Assert.Equal(expected, this.client.ReadMessage<ResLogonContract>(reply).LogonResult);
-            return stream;
+            return Wire.LogOn(this.transport, userID, expected);
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using App.Connection;
@@ -38,10 +37,7 @@ namespace SelneVex.Tests
             this.server.UseAsP2PServer = true;
             this.listener.Start();
             int port = ((IPEndPoint)this.listener.LocalEndpoint).Port;
-            var parts = this.server.Compose(port, new EmptyCustomizeHandler(), new EmptyBasicHandler());
-            this.server.ConfigureServer(port, parts.LocalIdentity, parts.Connector, false);
-            this.server.CompleteInitialize(port, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
-            this.transport = (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.server);
+            this.transport = Wire.Start(this.server, port, new EmptyCustomizeHandler(), new EmptyBasicHandler());
             Wire.AcceptFor(this.transport, this.listener);
             return port;
         }
@@ -109,21 +105,14 @@ namespace SelneVex.Tests
         {
             this.StartServer();
             LocalIdentity identity = new LocalIdentity(MSideHelper.DefaultClientType);
-            BasicMessageTypeRoom basicRoom = new BasicMessageTypeRoom();
-            basicRoom.Initialize();
             P2PSessionMessageTypeRoom p2pRoom = new P2PSessionMessageTypeRoom();
             p2pRoom.Initialize();
-            NetworkStream[] streams = new NetworkStream[2];
-            for (int i = 0; i < 2; i++)
-            {
-                streams[i] = Wire.Connect(this.transport);
-                Wire.Write(streams[i], identity.CreateMessage<ReqLogonContract>(i == 0 ? "alice" : "bob", basicRoom.Logon, new ReqLogonContract("", "pw", "")));
-                Wire.NextOfType(streams[i], basicRoom.Logon);
-            }
+            NetworkStream alice = Wire.LogOn(this.transport, "alice");
+            NetworkStream bob = Wire.LogOn(this.transport, "bob");
 
-            Wire.Write(streams[0], identity.CreateMessage<Routing.InviteRequestContract>("alice", p2pRoom.InviteUdpP2P, null, "bob"));
+            Wire.Write(alice, identity.CreateMessage<Routing.InviteRequestContract>("alice", p2pRoom.InviteUdpP2P, null, "bob"));
 
-            Assert.Equal("alice", Wire.NextOfType(streams[1], p2pRoom.InviteUdpP2P).GetHeader().GetSenderName());
+            Assert.Equal("alice", Wire.NextOfType(bob, p2pRoom.InviteUdpP2P).GetHeader().GetSenderName());
         }
 
         /// <summary>

@@ -34,33 +34,14 @@ namespace SelneVex.Tests
             this.basicRoom.Initialize();
         }
 
-        private static PassThroughTlsHandler Start(RapidServerEngine engine, ICustomizeHandler customizeHandler = null, IBasicHandler basicHandler = null, bool complete = true)
-        {
-            var parts = engine.Compose(0, customizeHandler, basicHandler);
-            engine.ConfigureServer(0, parts.LocalIdentity, parts.Connector, false);
-            if (complete)
-            {
-                engine.CompleteInitialize(0, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
-            }
-            return (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
-        }
-
-        private NetworkStream LogOn(PassThroughTlsHandler transport, string userID)
-        {
-            NetworkStream stream = Wire.Connect(transport);
-            Wire.Write(stream, this.client.CreateMessage<ReqLogonContract>(userID, this.basicRoom.Logon, new ReqLogonContract("", "pw", "")));
-            Assert.Equal(LogonResult.Succeed, this.client.ReadMessage<ResLogonContract>(Wire.Read(stream)).LogonResult);
-            return stream;
-        }
-
         [Fact]
         public void WithoutAContactsManagerAUserLeavesAndTheEngineClosesEveryConnection()
         {
             RapidServerEngine engine = new RapidServerEngine();
-            PassThroughTlsHandler transport = Start(engine, new EmptyCustomizeHandler());
+            PassThroughTlsHandler transport = Wire.Start(engine, 0, new EmptyCustomizeHandler(), null);
             engine.UserManager.RelogonMode = RelogonMode.IgnoreNew;
-            NetworkStream alice = this.LogOn(transport, "alice");
-            NetworkStream bob = this.LogOn(transport, "bob");
+            NetworkStream alice = Wire.LogOn(transport, "alice");
+            NetworkStream bob = Wire.LogOn(transport, "bob");
 
             alice.Close();
             for (int i = 0; i < 50 && engine.UserManager.IsUserOnLine("alice"); i++)
@@ -80,7 +61,7 @@ namespace SelneVex.Tests
         {
             RapidServerEngine engine = new RapidServerEngine();
             engine.AutoRespondHeartBeat = autoRespond;
-            NetworkStream alice = this.LogOn(Start(engine), "alice");
+            NetworkStream alice = Wire.LogOn(Wire.Start(engine, 0, null, null), "alice");
 
             Wire.Write(alice, this.client.CreateMessage<Routing.InviteRequestContract>("alice", this.basicRoom.HeartBeat, null));
             Wire.Write(alice, this.client.CreateMessage<Routing.InviteRequestContract>("alice", this.basicRoom.GetMyIPE, null));
@@ -94,9 +75,9 @@ namespace SelneVex.Tests
             // Node B: a user logs on, and the device data it would report to the platform server.
             RapidServerEngine node = new RapidServerEngine("B", "127.0.0.1", 1);
             LoginDeviceData reported = null;
-            PassThroughTlsHandler nodeTransport = Start(node, complete: false);
+            PassThroughTlsHandler nodeTransport = Wire.Start(node, 0, null, null, false);
             node.UserManager.ClientDeviceConnected += device => reported = device;
-            this.LogOn(nodeTransport, "alice");
+            Wire.LogOn(nodeTransport, "alice");
             Assert.Equal("B", reported.AppServerID);
 
             // The platform server (its gateway behind the engine's checks), with node B logged on.
@@ -107,7 +88,7 @@ namespace SelneVex.Tests
             typeof(PlatformGateway).GetField("clusterInfo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(gateway, cluster);
             typeof(PlatformGateway).GetField("mSideController", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(gateway, platform);
             typeof(PlatformGateway).GetField("userManager", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(gateway, new ObjectManager<string, UserData>());
-            NetworkStream nodeB = this.LogOn(Start(platform, gateway, gateway), "B");
+            NetworkStream nodeB = Wire.LogOn(Wire.Start(platform, 0, gateway, gateway), "B");
             gateway.RegisterServer(new ApplicationServerInfo(new ServerConfiguration { ServerID = "B", IP = "127.0.0.1", Port = 1 }));
 
             gateway.HandleInformation("B", ClientType.DotNET, 104, CompactPropertySerializer.Default.Serialize(reported));

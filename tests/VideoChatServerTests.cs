@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using ESPlus.Application;
@@ -102,12 +101,7 @@ namespace SelneVex.Tests
         {
             RapidServerEngine engine = (RapidServerEngine)RapidEngineFactory.CreateServerEngine();
             engine.ContactsManager = new ESPlus.Application.Contacts.Server.DefaultContactsManager();
-            var parts = engine.Compose(0, new CustomizeHandler(), new BasicHandler());
-            engine.ConfigureServer(0, parts.LocalIdentity, parts.Connector, false);
-            engine.CompleteInitialize(0, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
-            PassThroughTlsHandler transport = (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
-            BasicMessageTypeRoom basicRoom = new BasicMessageTypeRoom();
-            basicRoom.Initialize();
+            PassThroughTlsHandler transport = Wire.Start(engine, 0, new CustomizeHandler(), new BasicHandler());
             CustomizeMessageTypeRoom customizeRoom = new CustomizeMessageTypeRoom();
             customizeRoom.Initialize();
             LocalIdentity client = new LocalIdentity(SelneVex.ClientType.DotNET);
@@ -115,9 +109,7 @@ namespace SelneVex.Tests
             string output = CaptureConsole(() =>
             {
                 new EsfManager(engine);
-                NetworkStream stream = Wire.Connect(transport);
-                Wire.Write(stream, client.CreateMessage<ReqLogonContract>("alice", basicRoom.Logon, new ReqLogonContract("", "", "")));
-                Wire.Read(stream);
+                NetworkStream stream = Wire.LogOn(transport, "alice");
                 byte[] blob = CompactPropertySerializer.Default.Serialize<BlobAndTagContract>(new BlobAndTagContract(new byte[] { 1 }, "t"));
                 Wire.Write(stream, client.CreateMessage<BlobFragmentContract>("alice", customizeRoom.BlobByRapidEngine, new BlobFragmentContract(1, 5, 0, blob, true)));
                 Thread.Sleep(300);

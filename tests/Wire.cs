@@ -2,8 +2,15 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using ESPlus.Application.Basic;
+using ESPlus.Application.Basic.Server;
+using ESPlus.Application.CustomizeInfo;
+using ESPlus.Rapid;
 using Messages;
 using SecureSocketServer;
+using Transport;
+using Xunit;
 
 namespace SelneVex.Tests
 {
@@ -13,6 +20,35 @@ namespace SelneVex.Tests
     /// </summary>
     internal static class Wire
     {
+        /// <summary>
+        /// The engine's Initialize run behind its checks (Compose, ConfigureServer and, unless told
+        /// not to, CompleteInitialize); returns its transport.
+        /// </summary>
+        public static PassThroughTlsHandler Start(RapidServerEngine engine, int port, ICustomizeHandler customizeHandler, IBasicHandler basicHandler, bool complete = true)
+        {
+            var parts = engine.Compose(port, customizeHandler, basicHandler);
+            engine.ConfigureServer(port, parts.LocalIdentity, parts.Connector, false);
+            if (complete)
+            {
+                engine.CompleteInitialize(port, parts.Forwarder, parts.CustomizeHandler, parts.BasicHandler);
+            }
+            return (PassThroughTlsHandler)typeof(RapidServerEngine).GetField("serverEngine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
+        }
+
+        /// <summary>
+        /// A DotNET client connects and logs on with password "pw"; the answer must be the expected one.
+        /// </summary>
+        public static NetworkStream LogOn(ConnectionBase transport, string userID, LogonResult expected = LogonResult.Succeed)
+        {
+            LocalIdentity client = new LocalIdentity(ClientType.DotNET);
+            BasicMessageTypeRoom basicRoom = new BasicMessageTypeRoom();
+            basicRoom.Initialize();
+            NetworkStream stream = Connect(transport);
+            Write(stream, client.CreateMessage<ReqLogonContract>(userID, basicRoom.Logon, new ReqLogonContract("", "pw", "")));
+            Assert.Equal(expected, client.ReadMessage<ResLogonContract>(NextOfType(stream, basicRoom.Logon)).LogonResult);
+            return stream;
+        }
+
         public static NetworkStream Connect(ConnectionBase transport)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);

@@ -10,8 +10,8 @@ namespace ESBasic.Threading.Engines
     /// <summary>
     /// Runs DoDetect over and over on a foreground thread (it keeps the process alive) between
     /// Start and Stop, waiting DetectSpanInSecs seconds between two runs (zero: no wait). The
-    /// thread ends when DoDetect returns false. An exception from DoDetect is dropped and the cycle goes on.
-    /// Stop does not wait for a DoDetect that is running to finish.
+    /// thread ends when DoDetect returns false. An exception from DoDetect is dropped and the
+    /// cycle goes on. Stop does not wait for a DoDetect that is running to finish.
     /// </summary>
     public abstract class BaseCycleEngine
     {

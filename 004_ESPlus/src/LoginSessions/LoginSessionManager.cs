@@ -52,7 +52,8 @@ namespace LoginSessions
 
         /// <summary>
         /// Follows the server's connections: a connection bound at logon registers its device (on
-        /// the server's ID), and the device goes when its connection closes. Every message keeps it alive.
+        /// the server's ID), and the device goes when its connection closes. Every message keeps
+        /// it alive.
         /// </summary>
         public void SetServer(ITlsHandler server)
         {
