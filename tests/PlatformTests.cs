@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using ESBasic.Loggers;
 using ESPlatform.Core;
@@ -19,6 +20,27 @@ namespace SelneVex.Tests
         private static ApplicationServerInfo Node(string serverID, int port)
         {
             return new ApplicationServerInfo(new ServerConfiguration { ServerID = serverID, IP = "127.0.0.1", Port = port });
+        }
+
+        /// <summary>
+        /// A program whose platform server is refused (the expiry check) ends once Main returns:
+        /// the cluster's reselection cycle, started before the refusal, does not hold it.
+        /// </summary>
+        [Fact]
+        public void AProgramWhosePlatformServerIsRefusedEnds()
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo("dotnet", "\"" + typeof(PlatformTests).Assembly.Location + "\" platform-server") { RedirectStandardOutput = true };
+            using (Process program = Process.Start(startInfo))
+            {
+                bool ended = program.WaitForExit(10000);
+                if (!ended)
+                {
+                    program.Kill();
+                }
+                string output = program.StandardOutput.ReadToEnd();
+                Assert.StartsWith("refused: ", output);
+                Assert.True(ended, output);
+            }
         }
 
         [Fact]

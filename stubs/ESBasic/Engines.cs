@@ -3,6 +3,8 @@
 
 using System;
 using System.Collections.Concurrent;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 
 namespace ESBasic.Threading.Engines
@@ -36,7 +38,7 @@ namespace ESBasic.Threading.Engines
                 int myGeneration = this.generation;
                 ManualResetEvent mySignal = this.stopSignal;
                 Thread thread = new Thread(() => this.Cycle(myGeneration, mySignal));
-                thread.IsBackground = false;
+                thread.IsBackground = !this.HoldsListener();
                 thread.Start();
             }
         }
@@ -58,6 +60,18 @@ namespace ESBasic.Threading.Engines
         /// One run of the cycle. Return false to end the engine's thread.
         /// </summary>
         protected abstract bool DoDetect();
+
+        private bool HoldsListener()
+        {
+            foreach (FieldInfo field in this.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (typeof(TcpListener).IsAssignableFrom(field.FieldType))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
 
         private bool IsCurrent(int myGeneration)
         {
