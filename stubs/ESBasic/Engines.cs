@@ -10,10 +10,12 @@ using System.Threading;
 namespace ESBasic.Threading.Engines
 {
     /// <summary>
-    /// Runs DoDetect over and over on a foreground thread (it keeps the process alive) between
-    /// Start and Stop, waiting DetectSpanInSecs seconds between two runs (zero: no wait). The
-    /// thread ends when DoDetect returns false. An exception from DoDetect is dropped and the
-    /// cycle goes on. Stop does not wait for a DoDetect that is running to finish.
+    /// Runs DoDetect over and over on a thread of its own between Start and Stop, waiting
+    /// DetectSpanInSecs seconds between two runs (zero: no wait). The thread ends when DoDetect
+    /// returns false. An exception from DoDetect is dropped and the cycle goes on. Stop does not
+    /// wait for a DoDetect that is running to finish. The thread of an engine that holds a
+    /// TcpListener (an accept engine) is a foreground one, so a listening server keeps its
+    /// process alive; every other engine runs in the background.
     /// </summary>
     public abstract class BaseCycleEngine
     {
