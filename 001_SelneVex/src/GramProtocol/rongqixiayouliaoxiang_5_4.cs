@@ -159,7 +159,7 @@ namespace UdpReceiving
             {
                 return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.InvalidToken);
             }
-            int totalLength = contractHelper.MessageHeaderLength + header.MessageBodyLength;
+            long totalLength = (long)contractHelper.MessageHeaderLength + header.MessageBodyLength;
             // A negative body length is rejected before totalLength is compared. Otherwise it
             // could pass the length check.
             if (header.MessageBodyLength < 0)
