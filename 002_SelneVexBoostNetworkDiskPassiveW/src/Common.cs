@@ -60,7 +60,6 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
 
         public void OpenFileOrUrl(String url)
         {
-            url = url.Replace("&", "^&");
             System.Diagnostics.Process.Start(url);
         }
 
