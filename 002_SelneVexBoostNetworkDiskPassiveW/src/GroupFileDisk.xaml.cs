@@ -158,8 +158,8 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
         private void LoadDirectory()
         {
             // When offline, the method returns before fileModelList is built. In that case
-            // fileModelList keeps its previous value, which is null on the first load, and
-            // searching then relies on it.
+            // fileModelList keeps its previous value, which is null on the first load; a search
+            // then shows an empty list.
             if (!this.rapidPassiveEngine.Connected)
             {
                 SelneVexCommonHelper.ShowToolTip("您已掉线！");
@@ -385,7 +385,7 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
             // The filter is case-sensitive and matches a substring of FileName. Each change builds
             // a new list, and an empty or whitespace-only key restores the full list.
             string searchKey = this.search.Text.Trim();
-            if (!string.IsNullOrEmpty(searchKey))
+            if (!string.IsNullOrEmpty(searchKey) && this.fileModelList != null)
             {
                 this.searchFileList = new System.Collections.Generic.List<FileModel>();
                 foreach (var fileModel in fileModelList)
