@@ -140,7 +140,7 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
                     btn_cancel.Content = "中止";
                     break;
                 case ButtonEnum.YesNoCancel:
-                    btn_cancel.Visibility = Visibility.Collapsed;
+                    btn_cancel.Visibility = Visibility.Visible;
                     btn_ok.Content = "是";
                     break;
                 case ButtonEnum.YesNoAbort:
