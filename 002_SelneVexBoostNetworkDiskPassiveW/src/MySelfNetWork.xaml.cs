@@ -194,10 +194,14 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
         private bool FileIsExist(string fileName)
         {
             // This asks the server again instead of trusting fileModelList, so a file removed
-            // since the last refresh is caught before downloading. It assumes the server returns a
-            // directory; a null result would throw here.
+            // since the last refresh is caught before downloading. A null result from the server
+            // counts as not found.
             SharedDirectory sharedDirectiory = fileDirectoryOutter.GetSharedDirectory(ownerID, netDiskID,currentDirPath);
             bool haveFile = false;
+            if (sharedDirectiory == null)
+            {
+                return false;
+            }
             if (sharedDirectiory.FileList.Count > 0)
             {
                 sharedDirectiory.FileList.Sort();
@@ -551,7 +555,7 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
             if (!string.IsNullOrEmpty(key))           //如果文本框为空，显示全部文件，否则按关键字筛选
             {
                 this.searchFileList = new List<FileModel>();
-                foreach (FileModel Item in this.fileModelList)
+                foreach (FileModel Item in this.fileModelList ?? new List<FileModel>())
                 {
                     if (Item.FileName.Contains(key))
                     {
