@@ -101,7 +101,7 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
             this.fileDirectoryOutter = outter;
 
             this.logger = log;           
-            this.LoadDirectory(netDiskID,true);
+            this.LoadDirectory(null,true);
             this.initialized = true;
         }
 
