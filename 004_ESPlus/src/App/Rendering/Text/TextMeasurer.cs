@@ -261,14 +261,14 @@ namespace App.Rendering.Text
                         (int length, float width, _) = MeasureSegment(list, start, (float)Math.Ceiling(maxWidth), false);
                         // The target character lies in this row; X is the sum of the widths before
                         // it in the row.
-                        if (length >= index)
+                        if (length > index)
                         {
                             float charX = 0f;
                             for (int j = 0; j < index; j++)
                             {
                                 charX += list[start + j].w;
                             }
-                            return new Rect(new Point(charX, num), new Size(list[index].w, sKPaint.FontSpacing));
+                            return new Rect(new Point(charX, num), new Size(list[start + index].w, sKPaint.FontSpacing));
                         }
                         if (start + length <= list.Count)
                         {
