@@ -79,7 +79,14 @@ namespace Chat.Animated
                 GifFrame gf = gifImage.Frames[frameIndex];
                 // Period 0 makes this a one-shot timer, rearmed each tick with the delay of the
                 // frame just shown, so frames with different delays keep their own timing.
-                playTimer.Change((int)gf.Delay.TotalMilliseconds, 0);
+                try
+                {
+                    playTimer.Change((int)gf.Delay.TotalMilliseconds, 0);
+                }
+                catch (System.ObjectDisposedException)
+                {
+                    return; //子项已释放，停止播放。
+                }
 
                 // Runs on a thread-pool thread, so the redraw is requested here rather than drawn
                 // directly.
