@@ -268,7 +268,9 @@ namespace ChatFileTransfer {
         public void SetTransferState(FileTransState state, string text) {
             transState = state;
             stateText = text;
-            UpdateButtons();
+            if (openButton != null) {
+                UpdateButtons();
+            }
             OnMainBodyChanged(true);
             SpringNeedRedraw();
         }
