@@ -112,9 +112,9 @@ namespace ChatPanel
             {
                 IChatItem chatItem = this.chatItems[i];
                 chatItem.ChangeSurfaceRenderWidth(this.surfaceSize.Width);
-                // During a resize the gap added is RenderSettings.MinFontSize, not the item's
-                // NextItemSpaceLength that AddChatItem uses.
-                this.totalChatHeights += (chatItem.RenderHeight + RenderSettings.MinFontSize);
+                // During a resize the gap added is the item's NextItemSpaceLength, the same one
+                // AddChatItem uses.
+                this.totalChatHeights += (chatItem.RenderHeight + chatItem.NextItemSpaceLength);
             }
             this.sufaceControl.SetRenderTotalHeight(this.totalChatHeights);
         }
@@ -466,16 +466,12 @@ namespace ChatPanel
         {
             this.sysRender.SetDrawingContext(drawingContext);
             // The first drawing context received triggers a pass that fits every existing item to
-            // the current surface width and drops the cached page. Later contexts only replace the
-            // one used for drawing.
+            // the current surface width, rebuilds the total height and drops the cached page. Later
+            // contexts only replace the one used for drawing.
             if (this.drawingContext == null)
             {
                 this.drawingContext = drawingContext;
-                this.roorNode = null;
-                foreach (IChatItem chatItem in chatItems)
-                {
-                    chatItem.ChangeSurfaceRenderWidth(this.surfaceSize.Width);
-                }
+                this.sufaceControl_RenderSurfaceSizeChanged(this.surfaceSize);
             }
 
             ChatSession.ChatSessionState page = this.GetVisiblePage();
@@ -578,6 +574,10 @@ namespace ChatPanel
             bool extractUserName = (this.extractUserName && !isMyMsg);
 
             EmotionTextChatItem chatItem = new EmotionTextChatItem(this.sysRender, this.renderDataProvider, this.sufaceControl.RenderSize.Width, messageID, speakerID, isMyMsg, extractUserName, content, textColor);
+            ReferencedChatItem item = referencedMessage == null ? null : new ReferencedChatItem(this.sysRender, this.renderDataProvider, this.sufaceControl.RenderSize.Width, isMyMsg, referencedMessage);
+            // The anchor link lets recall and remove delete the quote together with its text. It is
+            // set before the text is added, so the gap added is the one layout and removal use.
+            chatItem.Anchor = item;
             this.AddChatItem(chatItem, position);
 
             if (referencedMessage != null)
@@ -589,10 +589,6 @@ namespace ChatPanel
                     // end, both are appended in that order.
                     itemPostion = position + 1;
                 }
-                ReferencedChatItem item = new ReferencedChatItem(this.sysRender, this.renderDataProvider, this.sufaceControl.RenderSize.Width, isMyMsg, referencedMessage);
-
-                // The anchor link lets recall and remove delete the quote together with its text.
-                chatItem.Anchor = item;
                 this.AddChatItem(item, itemPostion);
             }
         }
@@ -752,12 +748,15 @@ namespace ChatPanel
             {
                 // The project is fetched before the transfer is cancelled, so its origin path can
                 // be used to resend the file offline.
-                TransferingProject project = ft.GetProject(projectId) as TransferingProject;
+                TransferingProject project = ft?.GetProject(projectId) as TransferingProject;
                 if (ft != null)
                 {
                     ft.CancelTransfering(projectId);
                 }
-                pcOperator.TurnOfflineSendFile(project.OriginPath);
+                if (pcOperator != null && project != null)
+                {
+                    pcOperator.TurnOfflineSendFile(project.OriginPath);
+                }
             }
         }
 
@@ -928,8 +927,36 @@ namespace ChatPanel
         #region ---------------------------------------------------------------------------------------- IDispose
         public void Dispose()
         {
-            // Items are disposed, but the handlers subscribed on the surface and on the file
-            // controllers remain attached.
+            // Items are disposed, and the handlers subscribed on the surface and on the file
+            // controllers are detached.
+            if (this.sufaceControl != null)
+            {
+                this.sufaceControl.WhenMouseDown -= new Action<bool, Point>(sufaceControl_WhenMouseDown);
+                this.sufaceControl.WhenMouseLeave -= new Action<Point>(sufaceControl_WhenMouseLeave);
+                this.sufaceControl.WhenMouseMove -= new Action<Point>(sufaceControl_WhenMouseMove);
+                this.sufaceControl.WhenMouseUp -= new Action<bool, Point>(sufaceControl_WhenMouseUp);
+                this.sufaceControl.RenderSurfaceSizeChanged -= new Action<Size>(sufaceControl_RenderSurfaceSizeChanged);
+                this.sufaceControl.RenderSurfaceYScrollChanged -= new Action<int>(sufaceControl_RenderSurfaceYScrollChanged);
+            }
+            if (this.fileController != null)
+            {
+                this.fileController.FileRequestSent -= new CbGeneric<ITransferingProject>(fileController_FileRequestSent);
+                this.fileController.FileRequestReceived -= new CbFileRequestReceived(fileController_FileRequestReceived);
+                this.fileController.FileTransferingEvents.FileTransStarted -= new CbGeneric<ITransferingProject>(FileTransferingEvents_FileTransStarted);
+                this.fileController.FileTransferingEvents.FileTransProgress -= new CbFileSendedProgress(FileTransferingEvents_FileTransProgress);
+                this.fileController.FileTransferingEvents.FileTransDisruptted -= new CbGeneric<ITransferingProject, FileTransDisrupttedType, string>(FileTransferingEvents_FileTransDisruptted);
+                this.fileController.FileTransferingEvents.FileTransCompleted -= new CbGeneric<ITransferingProject>(FileTransferingEvents_FileTransCompleted);
+                this.fileController.FileTransferingEvents.FileResumedTransStarted -= new CbGeneric<ITransferingProject>(FileTransferingEvents_FileResumedTransStarted);
+            }
+            if (this.fileOutter != null && this.fileOutter != this.fileController)
+            {
+                this.fileOutter.FileRequestReceived -= new CbFileRequestReceived(fileController_FileRequestReceived);
+                this.fileOutter.FileTransferingEvents.FileTransStarted -= new CbGeneric<ITransferingProject>(FileTransferingEvents_FileTransStarted);
+                this.fileOutter.FileTransferingEvents.FileTransProgress -= new CbFileSendedProgress(FileTransferingEvents_FileTransProgress);
+                this.fileOutter.FileTransferingEvents.FileTransDisruptted -= new CbGeneric<ITransferingProject, FileTransDisrupttedType, string>(FileTransferingEvents_FileTransDisruptted);
+                this.fileOutter.FileTransferingEvents.FileTransCompleted -= new CbGeneric<ITransferingProject>(FileTransferingEvents_FileTransCompleted);
+                this.fileOutter.FileTransferingEvents.FileResumedTransStarted -= new CbGeneric<ITransferingProject>(FileTransferingEvents_FileResumedTransStarted);
+            }
             foreach (IChatItem chatItem in this.chatItems)
             {
                 chatItem.Dispose();

@@ -127,16 +127,12 @@ namespace App.Chat
         {
             this.sysRender.SetDrawingContext(drawingContext);
 
-            // On the first call with a drawing context, the cached page is dropped and every item
-            // is re-measured to the current surface width.
+            // On the first call with a drawing context, the cached page is dropped, every item is
+            // re-measured to the current surface width and the total height is rebuilt.
             if (this.lastDrawingContext == null)
             {
                 this.lastDrawingContext = drawingContext;
-                this.currentPage = null;
-                foreach (ChatBubbleBase chatItem in this.oChatList)
-                {
-                    chatItem.UpdateWidth(this.renderSurSize.Width);
-                }
+                this.chatControl_RenderControlLoaded(this.renderSurSize);
             }
 
             SessionData page = this.GetCurrentPage();
