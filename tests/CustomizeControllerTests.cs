@@ -167,6 +167,15 @@ namespace SelneVex.Tests
         }
 
         [Fact]
+        public void AnAckForAUserWhoIsOfflineIsDroppedQuietly()
+        {
+            Message ack = this.FromAlice<BinaryInformationContract>(this.room.Ack, null, "carol");
+            Assert.Null(this.controller.ProcessMessage(ack));
+
+            Assert.Empty(this.sender.Sent);
+        }
+
+        [Fact]
         public void ServerQueryToAClientReturnsItsResponse()
         {
             LocalIdentity bobClient = new LocalIdentity(ClientType.DotNET);

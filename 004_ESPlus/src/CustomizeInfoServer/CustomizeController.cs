@@ -392,7 +392,15 @@ namespace CustomizeInfoServer
                     bool flag2 = SelneVex.NetServer.IsServerUser(message.GetHeader().GetReceiverName());
                     if (flag2)
                     {
-                        DispatchMessage(message);
+                        // The echo variant is handled before its header is rewritten below.
+                        if (this.messageQueue != null && message.GetHeader().GetPriority() == messageTypeRoom.BlobByRapidEngineNeedEcho)
+                        {
+                            ProcessQueuedMessage(message);
+                        }
+                        else
+                        {
+                            DispatchMessage(message);
+                        }
                     }
                     else
                     {
@@ -496,16 +504,19 @@ namespace CustomizeInfoServer
                 if (!flag)
                 {
                     bool flag2;
-                    // Plain and rapid-engine blob fragments to an offline user are dropped without
-                    // raising TransmitFailed, since a fragment cannot be parsed as a whole
-                    // information contract.
+                    // Blob fragments and acks to an offline user are dropped without raising
+                    // TransmitFailed, since neither can be parsed as a whole information contract.
                     if (message.GetHeader().GetPriority() == messageTypeRoom.BlobByRapidEngine)
                     {
                         flag2 = true;
                     }
                     else
                     {
-                        flag2 = message.GetHeader().GetPriority() == messageTypeRoom.BlobInformation;
+                        flag2 = message.GetHeader().GetPriority() == messageTypeRoom.BlobInformation
+                            || message.GetHeader().GetPriority() == messageTypeRoom.BlobByRapidEngineNeedEcho
+                            || message.GetHeader().GetPriority() == messageTypeRoom.BlobByRapidEngineToSpecialDevice
+                            || message.GetHeader().GetPriority() == messageTypeRoom.BlobQuery
+                            || message.GetHeader().GetPriority() == messageTypeRoom.Ack;
                     }
                     bool flag3 = flag2;
                     if (!flag3)
@@ -566,7 +577,7 @@ namespace CustomizeInfoServer
         public void Send(string loginId, int informationType, byte[] content, ClientType? clientType = null)
         {
             ServerMessage message = messageFactory.CreateMessage<BinaryInformationContract>(StringTable.Get(2232), messageTypeRoom.InformationBySend, new BinaryInformationContract(informationType, content), loginId);
-            this.messageSender.SendMessage(false, message, ActionTypeOnChannelIsBusy.Continue);
+            this.messageSender.SendMessage(false, message, clientType, ActionTypeOnChannelIsBusy.Continue);
         }
 
         public void SendCertainlyToLocalClient(string loginId, int informationType, byte[] content, ClientType clientType)
