@@ -23,6 +23,10 @@ namespace DeviceLogins
             lock (locker)
             {
                 // The login-id map is written first, and both writes happen inside the same lock.
+                if (loginIdsByAddress.ContainsKey(device.Address))
+                {
+                    throw new System.ArgumentException("An item with the same key has already been added.");
+                }
                 devicesByLoginId.Add(device.LoginID, device);
                 loginIdsByAddress.Add(device.Address, device.LoginID);
             }
@@ -88,12 +92,18 @@ namespace DeviceLogins
 
         public bool ContainsLoginId(string loginId)
         {
-            return devicesByLoginId.ContainsKey(loginId);
+            lock (locker)
+            {
+                return devicesByLoginId.ContainsKey(loginId);
+            }
         }
 
         public bool ContainsAddress(IPEndPoint address)
         {
-            return loginIdsByAddress.ContainsKey(address);
+            lock (locker)
+            {
+                return loginIdsByAddress.ContainsKey(address);
+            }
         }
 
         public IPEndPoint GetAddress(string loginId)
@@ -137,7 +147,7 @@ namespace DeviceLogins
 
         public int Count
         {
-            get { return devicesByLoginId.Count; }
+            get { lock (locker) { return devicesByLoginId.Count; } }
         }
     }
 }
