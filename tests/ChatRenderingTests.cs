@@ -103,6 +103,30 @@ namespace SelneVex.Tests
             }
         }
 
+        [Fact]
+        public void TextCopiedFromAMessageWithAnEmotionHoldsTheEmotionCodeNotItsMark()
+        {
+            SurfaceControl control = new SurfaceControl(new System.Drawing.Size(500, 200));
+            IChatRender render = ChatRenderFactory.CreateChatRender(new DataProvider(), control, "me", "friend", false);
+            using (SKBitmap surface = new SKBitmap(500, 200))
+            using (SKCanvas canvas = new SKCanvas(surface))
+            {
+                CPF.Drawing.DrawingContext drawingContext = new CPF.Drawing.DrawingContext(canvas);
+                render.Render(drawingContext);
+                int top = control.TotalHeight;
+                render.AddChatItemText("m1", "friend", "hello[001]world");
+                render.Render(drawingContext);
+                // A right click on the bubble selects its whole text, as the copy menu uses it.
+                control.RightClick(new System.Drawing.Point(70, top + 4));
+                render.Render(drawingContext);
+                string selected = render.GetSelectedText();
+                Assert.StartsWith("hello", selected);
+                Assert.EndsWith("world", selected);
+                Assert.Contains("001", selected);
+                Assert.DoesNotContain("\u25CF", selected);
+            }
+        }
+
         private static byte[] Png(int width, int height, SKColor color)
         {
             using (SKBitmap bitmap = new SKBitmap(width, height))
@@ -135,6 +159,12 @@ namespace SelneVex.Tests
             public void MouseDown(System.Drawing.Point point)
             {
                 this.WhenMouseDown(true, point);
+            }
+
+            public void RightClick(System.Drawing.Point point)
+            {
+                this.WhenMouseDown(false, point);
+                this.WhenMouseUp(false, point);
             }
 
             public void InvalidateSurface()

@@ -218,7 +218,8 @@ namespace EmotionTextRendering
 			uint start = 0u;
 			for (int j = 0; j < positions.Count; j++)
 			{
-				uint length = positions[j] - start;
+				// The text before an emotion ends before its mark, two chars ahead of the key.
+				uint length = positions[j] - 2u - start;
 				string textBefore = renderText.Substring((int)start, (int)length);
 				emotionLocation = this.GetEmotionLocation(origin, textBefore, fontSize, (double)maxWidth);
 				float offsetX = this.GetEmotionOffsetX((float)emotionSize.Width, fontSize);
@@ -324,15 +325,15 @@ namespace EmotionTextRendering
 			bool endAdjusted = false;
 			foreach (uint current in keys)
 			{
-				// A selection edge falling strictly inside an emotion's two-char span is widened
-				// so the whole emotion is selected: the start moves back to the key, the end moves
-				// to key + 2.
-				if ((long)(ulong)current < (long)start && (long)start < (long)(ulong)(current + 2u) && !startAdjusted)
+				// A selection edge falling strictly inside an emotion's span (the mark at key - 2, the
+				// dots up to key + 1) is widened so the whole emotion is selected: the start moves
+				// back to the mark, the end moves to key + 2.
+				if ((long)current - 2 < (long)start && (long)start < (long)(ulong)(current + 2u) && !startAdjusted)
 				{
-					start = (int)current;
+					start = (int)current - 2;
 					startAdjusted = true;
 				}
-				if ((long)(ulong)current < (long)end && (long)end < (long)(ulong)(current + 2u) && !endAdjusted)
+				if ((long)current - 2 < (long)end && (long)end < (long)(ulong)(current + 2u) && !endAdjusted)
 				{
 					end = (int)(current + 2u);
 					endAdjusted = true;
@@ -355,17 +356,17 @@ namespace EmotionTextRendering
 				stringBuilder.Append(renderText[j].ToString());
 				if (j >= start && j < end)
 				{
-					// 26408 is compared as a raw character code following an emotion key; when
-					// found, the two-char emotion span is replaced by its text code.
-					if ((int)renderText[j] == 26408 && j - 1 >= 0)
+					// A dot following an emotion key ends the mark-and-dots span; when found, the
+					// whole span is replaced by its text code.
+					if (renderText[j] == '.' && j - 3 >= start)
 					{
-						if (renderText[j - 1] == '!' && renderEmotions.ContainsKey((uint)(j - 1)))
+						if (renderText[j - 1] == '.' && renderEmotions.ContainsKey((uint)(j - 1)))
 						{
 							uint emotionId = renderEmotions[(uint)(j - 1)];
 							// The code pads the id to three digits; e.g. id 5 becomes
 							// "![]({$005})".
 							string emotionCode = "![]({$" + emotionId.ToString().PadLeft(3, '0') + "})";
-							stringBuilder.Remove(stringBuilder.Length - 2, 2);
+							stringBuilder.Remove(stringBuilder.Length - 4, 4);
 							stringBuilder.Append(emotionCode);
 						}
 					}
@@ -466,9 +467,9 @@ namespace EmotionTextRendering
 						}
 						stringBuilder.Append(this.emotionMark + "...");
 						uint emotionId = sourceEmotions[positions[i]];
-						// The stored render position is the index of the mark's second-to-last
-						// appended char counted back 2, i.e. one past the mark; e.g. builder
-						// length 12 after appending gives key 10.
+						// The stored render position is the builder length counted back 2, i.e.
+						// the second dot, two past the mark; e.g. builder length 12 after
+						// appending gives key 10.
 						int renderPosition = stringBuilder.ToString().Length - 2;
 						renderEmotions.Add((uint)renderPosition, emotionId);
 						if (i == positions.Count - 1)
