@@ -184,8 +184,8 @@ namespace MessageSessions
             catch (Exception ex)
             {
                 // IOException and ObjectDisposedException mean the stream was closed by either
-                // side and are treated as a network drop; any other error is only logged, and no
-                // further read is started.
+                // side and are treated as a network drop; any other error is logged and the
+                // client is disconnected, since no further read is started.
                 if (ex is IOException || ex is ObjectDisposedException)
                 {
                     this.CloseSession(connection, SelneVex.Server.DisconnectedType.NetworkInterrupted); //对方或自己关闭了连接。
@@ -193,6 +193,7 @@ namespace MessageSessions
                 else
                 {
                     Logger.Log(ex, StringTable.GetString(23284), ErrorLevel.Standard);
+                    this.CloseSession(connection, SelneVex.Server.DisconnectedType.InvalidMessage);
                 }
             }
         }
