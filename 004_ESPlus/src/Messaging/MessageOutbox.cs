@@ -467,6 +467,7 @@ namespace Messaging
                 if (this.blobData.Contains(trans))
                 {
                     Byte[] newBlob = this.blobData.Get(trans);
+                    this.blobData.Remove(trans);
                     return newBlob;
                 }
 
