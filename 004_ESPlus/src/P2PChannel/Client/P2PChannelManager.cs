@@ -20,6 +20,7 @@ namespace P2PChannel.Client
     internal class P2PChannelManager : ChannelManagerBase
     {
         private ClientSettings config;
+        private int port;
         private ITlsHandler tcpServer;
         private LoginSessionManager sessionManager;
         private bool isSelfChannel;
@@ -33,6 +34,7 @@ namespace P2PChannel.Client
         public void StartChannel(string ownerID, int port, ClientSettings config, P2PSessionMessageTypeRoom channelTestMessageType)
         {
             this.config = config;
+            this.port = port;
             this.channelTestMessageType = channelTestMessageType;
             // When the owner ID matches the configured owner this is a self channel, and opened
             // channels are then reported with the last flag false.
@@ -43,10 +45,10 @@ namespace P2PChannel.Client
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void InitServer()
         {
-            // The listener port comes from the settings, not from the port argument of
+            // The listener port comes from the port argument of
             // StartChannel.
             this.tcpServer = TransportFactory.CreateTlsHandler(this.config.GetTransportOptions(), false, null, SslProtocols.None, false);
-            this.tcpServer.SetPort(this.config.Port);
+            this.tcpServer.SetPort(this.port);
             this.tcpServer.SetListeningAddress(null);
             this.tcpServer.SetServerMode(true);
             this.tcpServer.SetChannelManager(this);
