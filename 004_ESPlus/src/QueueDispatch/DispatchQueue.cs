@@ -81,12 +81,18 @@ namespace QueueDispatch
 				}
 				draining = true;
 			}
-			while (queue.Count > 0)
+			try
 			{
-				T item = queue.Dequeue();
-				callback(item);
+				while (queue.Count > 0)
+				{
+					T item = queue.Dequeue();
+					callback(item);
+				}
 			}
-			draining = false;
+			finally
+			{
+				draining = false;
+			}
 			// Re-checks after clearing the flag, catching items enqueued while another caller saw
 			// draining still true.
 			Drain();
