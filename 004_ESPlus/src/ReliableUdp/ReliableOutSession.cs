@@ -487,6 +487,11 @@ namespace ReliableUdp
         {
             if (vacancyIDs.Length == 0)
             {
+                lock (this.resendLocker)
+                {
+                    // No gaps: everything up to the maximum received ID is released.
+                    this.sentPackets.RemoveUpTo(maxID);
+                }
                 return;
             }
             lock (this.resendLocker)
