@@ -177,9 +177,13 @@ namespace SecureSocketServer
             catch (System.Exception e)
             {
                 // IO and dispose errors mean the connection is gone and close the session; other
-                // errors are only logged and stop further reads on it.
+                // errors are logged and then close the session as well.
                 if (e is System.IO.IOException || e is System.ObjectDisposedException) CloseSession(session, SelneVex.Server.DisconnectedType.NetworkInterrupted);
-                else Logger.Log(e, "endreading", ESBasic.Loggers.ErrorLevel.High);
+                else
+                {
+                    Logger.Log(e, "endreading", ESBasic.Loggers.ErrorLevel.High);
+                    CloseSession(session, SelneVex.Server.DisconnectedType.NetworkInterrupted);
+                }
             }
         }
     }
