@@ -127,6 +127,14 @@ namespace SelneVex
             return result;
         }
 
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                return ((ip == null ? 0 : ip.GetHashCode()) * 31) + port;
+            }
+        }
+
         /// <summary>
         /// Two nulls are equal, and a null never equals a non-null instance. Reference checks go
         /// through object so this operator does not call itself.
