@@ -59,7 +59,7 @@ namespace SelneVex.Extensions.ChatRendering
                         textSize = sysRender.ComputeStringRenderSize(tempStr, fontSize);
                         if (textSize.Width >= maxWidth)
                         {
-                            tempStr = tempStr.Substring(0, tempStr.Length - 2);
+                            tempStr = tempStr.Substring(0, Math.Max(0, tempStr.Length - 2));
                             tempStr += "..";
                             break;
                         }
