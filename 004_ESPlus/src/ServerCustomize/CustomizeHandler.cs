@@ -540,14 +540,14 @@ namespace ServerCustomize
                         this.passiveEngine.CustomizeOutter.Send(12, CompactPropertySerializer.Default.Serialize<PerformanceContract>(new PerformanceContract { OnlineCount = this.userManager.GetAllLoginDevice().Count }));
                         this.lastReportTime = DateTime.Now;
                     }
-                    // The sleep is inside the try, so an exception skips the wait and the loop
-                    // retries at once, logging on every pass until the send works again.
-                    Thread.Sleep(this.reportIntervalSecs * 1000);
                 }
                 catch (Exception ee)
                 {
                     this.logger.Log(ee, StringTable.GetString(444), ErrorLevel.Standard);
                 }
+                // The sleep is outside the try, so an exception still waits a full interval
+                // before the next attempt.
+                Thread.Sleep(this.reportIntervalSecs * 1000);
             }
             this.logger.LogWithTime(StringTable.GetString(568));
         }
@@ -560,6 +560,12 @@ namespace ServerCustomize
                 // from unregistering or closing are swallowed, so Stop never throws.
                 this.stopped = true;
                 this.rapidUserManager.UnregisterServer(this.serverConfig.ServerID);
+            }
+            catch
+            {
+            }
+            try
+            {
                 this.passiveEngine.Close();
             }
             catch
