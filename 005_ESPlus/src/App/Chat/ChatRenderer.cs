@@ -207,10 +207,13 @@ namespace App.Chat
         {
             this.currentPage = null;
             this.renderSurSize = surfaceSize;    
+            this.totalRenderHeight = this.startY;
             for (int index = 0; index < this.oChatList.Count; index++)
             {
                 this.oChatList[index].UpdateWidth(this.renderSurSize.Width);
+                this.totalRenderHeight += this.oChatList[index].GetBottom() + ChatStyle.ChatItemBlank;
             }
+            this.chatControl.SetRenderTotalHeight(this.totalRenderHeight);
         }
 
         private void chatControl_RenderControlScaned(int surfaceYScrollPosition)
