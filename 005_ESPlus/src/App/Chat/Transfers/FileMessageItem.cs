@@ -152,7 +152,7 @@ namespace App.Chat.Transfers
                 // Progress width is barWidth scaled by loaded/total in 64-bit arithmetic, so large
                 // files don't overflow int. For example, barWidth 298, 50 of 200 bytes loaded
                 // gives 74 pixels.
-                int tranferingWidth = (int)((ulong)(barWidth * (long)totalLoadedSize) / totalSize);
+                int tranferingWidth = totalSize == 0 ? 0 : (int)((ulong)(barWidth * (long)totalLoadedSize) / totalSize);
                 g.FillRectangle(ChatStyle.OnlineColor, new Rectangle(rect.X + 1, rect.Y + tipOffSetY, tranferingWidth, barHeight));
                 g.DrawString(ChatStyle.SelfBubbleColor, new Point(rect.X + 14, rect.Y + 70), showSpeedString, 12, 0);
             }
@@ -161,7 +161,7 @@ namespace App.Chat.Transfers
             {
                 // A paused transfer keeps the progress reached so far and shows the note instead
                 // of the speed.
-                int tranferingWidth = (int)((ulong)(barWidth * (long)totalLoadedSize) / totalSize);
+                int tranferingWidth = totalSize == 0 ? 0 : (int)((ulong)(barWidth * (long)totalLoadedSize) / totalSize);
                 g.FillRectangle(ChatStyle.OnlineColor, new Rectangle(rect.X + 1, rect.Y + tipOffSetY, tranferingWidth, barHeight));
                 g.DrawString(ChatStyle.PlaceholderColor, new Point(rect.X + 14, rect.Y + 70), leftString, 12, 0);
             }
@@ -217,6 +217,7 @@ namespace App.Chat.Transfers
                 // is acted on.
                 if (btn.GetVisible() && btn.HitTest(point0))
                 {
+                    OnButtonClicked(btn);
                     btn.RaisePainting();
                     return;
                 }
