@@ -493,6 +493,11 @@ namespace App.ReliableUdp.Sessions
         /// </summary>
         private void OpenOutSession(IPEndPoint target, string destNodeId)
         {
+            if (this.outSessionDict.Get(target) != null)//重复的确认
+            {
+                return;
+            }
+
             ReliableOutSession outSession = new ReliableOutSession(this.udpClient, target, destNodeId, this.myInstanceCode);
             outSession.AddSessionClosed(new CbGeneric<IUdpSession, SessionClosedCause>(session_SessionClosed));
             this.outSessionDict.Add(target, outSession);
