@@ -369,9 +369,10 @@ namespace BlobMessaging
                 }
             }
 
-            // The reply is read but not removed from the store, so replies stay in smallKBlobDic
-            // after they are returned.
+            // The reply is read and then removed from the store, so smallKBlobDic does not keep
+            // replies after they are returned.
             byte[] returnValue = this.smallKBlobDic.Get(messageID);
+            this.smallKBlobDic.Remove(messageID);
             return returnValue;
         }
 
