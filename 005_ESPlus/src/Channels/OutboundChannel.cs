@@ -375,6 +375,7 @@
 				while (true)
 				{	if (this.blobReplies.Contains(msgID))
 					{	byte[] reply = this.blobReplies.Get(msgID);
+						this.blobReplies.Remove(msgID);
 						return reply;
 					}
 
