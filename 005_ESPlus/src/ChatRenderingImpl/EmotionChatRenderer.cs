@@ -70,7 +70,7 @@ namespace ChatRenderingImpl {
             drawingContext.AntialiasMode = AntialiasMode.AntiAlias;
 
             placeholderWidth = MeasureTextWidth(
-                                   "中", 14);
+                                   "\u3000", 14);
         }
 
         private SolidColorBrush GetBrush(System.Drawing.Color
@@ -113,7 +113,7 @@ namespace ChatRenderingImpl {
             drawingContext.DrawString(
 
                               new CPF.Drawing.Point(location.X, location.Y),
-                              brush, text, defaultFont, TextAlignment.Left, maxWidth, new TextDecoration(), float.MaxValue,
+                              brush, text, CreateFont(fontSize), TextAlignment.Left, maxWidth, new TextDecoration(), float.MaxValue,
                               TextTrimming.None,
                               new Stroke(), null);
         }
@@ -417,14 +417,14 @@ namespace ChatRenderingImpl {
         private string BuildPadding(int fontSize, double width) {
             double charWidth = MeasureTextWidth(
 
-                                 "中", fontSize);
+                                 "\u3000", fontSize);
 
             int count = (int)Math.Ceiling(width / charWidth);
 
             string padding = "";
 
             for (int index = 0; index < count; index++) {
-                padding += "中";
+                padding += "\u3000";
             }
 
             return padding;
