@@ -303,13 +303,16 @@ namespace CustomizeServer
 
         public MessageModels.Message ProcessMessage(MessageModels.Message message)
         {
-            // Ack and blob fragments are left out here because their payload is not a
-            // BinaryInformationContract and could not be read as one.
-            if (InformationReceived != null && message.Header.MessageType != messageTypes.Ack && message.Header.MessageType != messageTypes.BlobInformation && message.Header.MessageType != messageTypes.BlobByRapidEngine)
+            // Ack, blob fragments and the client time reply are left out here because their payload
+            // is not a BinaryInformationContract and could not be read as one. An empty body raises nothing.
+            if (InformationReceived != null && message.Header.MessageType != messageTypes.Ack && message.Header.MessageType != messageTypes.BlobInformation && message.Header.MessageType != messageTypes.BlobByRapidEngine && message.Header.MessageType != messageTypes.BlobQuery && message.Header.MessageType != messageTypes.GetClientTimeResponse)
             {
                 var content = messageFactory.BB2KaSynsx<BinaryInformationContract>(message);
-                var binaryInformation = new Information(message.Header.UserID, message.Header.DestUserID, content.InformationType, content.Content);
-                InformationReceived(binaryInformation);
+                if (content != null)
+                {
+                    var binaryInformation = new Information(message.Header.UserID, message.Header.DestUserID, content.InformationType, content.Content);
+                    InformationReceived(binaryInformation);
+                }
             }
 
             if (message.Header.MessageType == messageTypes.InformationBySend || message.Header.MessageType == messageTypes.InformationByPost)
@@ -401,14 +404,14 @@ namespace CustomizeServer
                 return;
             }
 
-            // Blob fragments for an offline user are dropped without raising TransmitFailed, since
-            // their payload cannot be read as a BinaryInformationContract.
+            // Blob fragments and acks for an offline user are dropped without raising TransmitFailed,
+            // since their payload cannot be read as a BinaryInformationContract.
             if (message.Header.MessageType == messageTypes.BlobByRapidEngine)
             {
                 return;
             }
 
-            if (message.Header.MessageType == messageTypes.BlobInformation)
+            if (message.Header.MessageType == messageTypes.BlobInformation || message.Header.MessageType == messageTypes.BlobQuery || message.Header.MessageType == messageTypes.Ack)
             {
                 return;
             }
