@@ -181,6 +181,8 @@ namespace FileTransfer4
                 {
                     this.fStream.Flush();
                     this.fStream.Close();
+                    this.fStream = null;
+                    this.isCanceled = true;
                     // The temporary file is moved only when no file exists at the destination;
                     // otherwise the destination is left untouched.
                     if (!File.Exists(this.desPath))
