@@ -240,7 +240,7 @@ namespace GroupServer
                             {
                                 var groupCt = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.GroupContract>(request);
                                 var info2 = this.groupStore.nQNW2pKZ9D(groupCt.GroupID);
-                                value = this.messageFactory.d52KxAwkU4(utility, info2.nFDW5ZNaCg());
+                                value = this.messageFactory.d52KxAwkU4(utility, info2?.nFDW5ZNaCg());
                             }
                             else
                             {
