@@ -72,7 +72,7 @@ namespace LayoutUtilities
 
                 if (predSize.Width >= desiredLength)
                 {
-                    tempString = tempString.Substring(0, tempString.Length - 2);
+                    tempString = tempString.Substring(0, Math.Max(0, tempString.Length - 2));
                     tempString += "...";
                     someString = tempString;
                     break;
