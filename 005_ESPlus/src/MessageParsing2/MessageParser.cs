@@ -36,7 +36,7 @@ namespace MessageParsing2
                 return new ParseModel.ParseResult { Endpoint = endpoint, InvalidType = SelneVex.Core.MessageInvalidType.InvalidToken };
             }
             // Header size plus body length, e.g. 8 and 20 need at least 28 bytes.
-            int totalLength = connection.GetHeaderSize() + header.GetOffset();
+            long totalLength = (long)connection.GetHeaderSize() + header.GetOffset();
             // A negative body length is a broken header and is rejected before the length
             // comparison.
             if (header.GetOffset() < 0)
