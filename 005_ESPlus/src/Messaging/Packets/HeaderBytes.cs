@@ -91,7 +91,9 @@ namespace Messaging.Packets
             set{ messageID=value;}
         }        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]        public object Clone()
         {
-            return new HeaderBytes(userID, messageType, bodyLength, destUserID, messageID);
+            HeaderBytes clone = new HeaderBytes(userID, messageType, bodyLength, destUserID, messageID);
+            clone.status = status;
+            return clone;
         }
 
         /// <summary>
