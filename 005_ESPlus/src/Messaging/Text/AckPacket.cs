@@ -45,14 +45,14 @@ namespace Messaging.Text
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static AckPacket Deserialize(byte[] buffer, int offset, int bodyLength)
         {
-            // The text runs from offset to the end of the buffer. An empty tail decodes to "", so
+            // The text runs from offset for bodyLength bytes. An empty body decodes to "", so
             // a null text comes back as "" after a round trip.
-            if (buffer.Length - offset <= 0)
+            if (bodyLength <= 0)
             {
                 return new AckPacket("");
             }
 
-            string notification = Encoding.UTF8.GetString(buffer, offset, buffer.Length - offset);            
+            string notification = Encoding.UTF8.GetString(buffer, offset, bodyLength);            
             AckPacket re = new AckPacket(notification);
             return re;
         }
