@@ -128,6 +128,8 @@ namespace P2PChannels
         {
             // A new channel replaces any earlier one on each call, including from RetryHandshake;
             // the server's reply must come back to this socket for the port to match.
+            if (this._UdpChannel != null)
+                this._UdpChannel.RemoveDataReceived(new CbGeneric<IPEndPoint, byte[]>(this.OnAddressDataReceived));
             this._UdpChannel = new UdpChannel(0);
             this._UdpChannel.AddDataReceived(new CbGeneric<IPEndPoint, byte[]>(this.OnAddressDataReceived));
             this._UdpChannel.Initialize();
@@ -148,19 +150,20 @@ namespace P2PChannels
         /// </summary>
         private void CreateUdpSessionHost()
         {
-            this._UdpSessionHost = new UdpSessionHost();
-            this._UdpSessionHost.SetHeartbeatInterval(this._ListenSettings.GetHeartbeatInterval());
-            this._UdpSessionHost.SetSessionTimeout(this._ListenSettings.GetSessionTimeout());
-            this._UdpSessionHost.SetLogger(this._Logger);
-            this._UdpSessionHost.SetResendInterval(this._ListenSettings.GetResendInterval());
-            this._UdpSessionHost.SetMaxResendCount(this._ListenSettings.GetMaxResendCount());
+            UdpSessionHost host = new UdpSessionHost();
+            host.SetHeartbeatInterval(this._ListenSettings.GetHeartbeatInterval());
+            host.SetSessionTimeout(this._ListenSettings.GetSessionTimeout());
+            host.SetLogger(this._Logger);
+            host.SetResendInterval(this._ListenSettings.GetResendInterval());
+            host.SetMaxResendCount(this._ListenSettings.GetMaxResendCount());
             // Port 0 here is only a setting; the socket passed to Initialize is already bound.
-            this._UdpSessionHost.SetLocalPort(0);
-            this._UdpSessionHost.SetMtu(this._ListenSettings.GetMtu());
-            this._UdpSessionHost.SocketSendBuffSize = this._ListenSettings.SocketSendBuffSize;
-            this._UdpSessionHost.Initialize(this._UdpChannel, true, this, this._LoggedUserID);
-            this._UdpSessionHost.GetUdpNetwork().UdpSessionClosed += new CbGeneric<IUdpSession, SessionClosedCause>(this.OnUdpSessionClosed);
-            this._UdpSessionHost.GetUdpNetwork().UdpSessionOpened += new CbGeneric<IUdpSession>(this.OnUdpSessionOpened);
+            host.SetLocalPort(0);
+            host.SetMtu(this._ListenSettings.GetMtu());
+            host.SocketSendBuffSize = this._ListenSettings.SocketSendBuffSize;
+            host.Initialize(this._UdpChannel, true, this, this._LoggedUserID);
+            host.GetUdpNetwork().UdpSessionClosed += new CbGeneric<IUdpSession, SessionClosedCause>(this.OnUdpSessionClosed);
+            host.GetUdpNetwork().UdpSessionOpened += new CbGeneric<IUdpSession>(this.OnUdpSessionOpened);
+            this._UdpSessionHost = host;
         }
 
         /// <summary>
