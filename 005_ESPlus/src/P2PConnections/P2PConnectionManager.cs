@@ -122,6 +122,10 @@ namespace P2PConnections
             {
                 // A failed open disposes the half-built channel and raises no event; callers
                 // detect failure only by the channel being absent.
+                if (channels.Get(peerID) == newChannel)
+                {
+                    channels.Remove(peerID);
+                }
                 newChannel.Dispose();
             }
         }
