@@ -88,16 +88,21 @@ namespace QueueDispatch
                 dispatching = true;
             }
 
-            while (queue.Count > 0)
+            try
             {
-                T item = queue.Dequeue();
-                handler(item);
+                while (queue.Count > 0)
+                {
+                    T item = queue.Dequeue();
+                    handler(item);
+                }
             }
-
-            // After the flag is cleared, Dispatch runs again to pick up items that were added
-            // while this thread was finishing its loop, which other threads skipped because
-            // dispatching was true.
-            dispatching = false;
+            finally
+            {
+                // After the flag is cleared, Dispatch runs again to pick up items that were added
+                // while this thread was finishing its loop, which other threads skipped because
+                // dispatching was true.
+                dispatching = false;
+            }
             Dispatch();
         }
     }
