@@ -524,12 +524,23 @@ namespace RapidPassiveClient
             // Logon goes through only after the connection is initialized and every handler and
             // message type room has been registered. Replies that arrive during logon must already
             // have somewhere to go.
-            LogonFullResponse logonResult = this.peerProxy.Logon(this.m_systemToken, this.m_logonPassword);
+            LogonFullResponse logonResult;
+            try
+            {
+                logonResult = this.peerProxy.Logon(this.m_systemToken, this.m_logonPassword);
+            }
+            catch
+            {
+                this.terminalConnection.Shutdown();
+                this.ReleaseParts();
+                throw;
+            }
             // On a failed logon the connection is shut down, but m_initialized stays false.
             // IsClosed then reports true, and the engine can be initialized again.
             if (logonResult.LogonResult != LogonResult.Succeed)
             {
                 this.terminalConnection.Shutdown();
+                this.ReleaseParts();
                 return logonResult;
             }
 
@@ -827,16 +838,33 @@ namespace RapidPassiveClient
             this.terminalConnection.ConnectionRebuildStart += new CbGeneric(this.terminalConnection_ConnectionRebuildStart);
             this.terminalConnection.Initialize();
 
-            // The connection is shut down right after the single query. The parts created here
-            // stay in the fields until Initialize replaces them.
-            string result = this.peerProxy.QueryBeforeLogon(queryType, query);
-            this.terminalConnection.Shutdown();
+            // The connection is shut down and the started parts are released right after the
+            // single query, even when it throws. The parts stay in the fields until Initialize
+            // replaces them.
+            string result;
+            try
+            {
+                result = this.peerProxy.QueryBeforeLogon(queryType, query);
+            }
+            finally
+            {
+                this.terminalConnection.Shutdown();
+                this.ReleaseParts();
+            }
             return result;
         }
 
         #endregion Methods
 
         #region Auxiliary Methods
+
+        private void ReleaseParts()
+        {
+            this.responseTracker.Dispose();
+            this.receiveMessageDispatcher.Dispose();
+            this.fileEngine.Dispose();
+            this.fileTransferManager.Dispose();
+        }
 
         private void customizeMessageHandler_MessageReceived(string sourceUserID, int informationType, byte[] info, string tag)
         {
