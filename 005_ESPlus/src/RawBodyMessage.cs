@@ -46,8 +46,10 @@ partial class RawBodyMessage : MessageBody
     /// <returns></returns>
     public static RawBodyMessage ReadFrom(byte[] p_bodyDataSource, int p_bodyStartIndex, int p_bodyLength)
     {
-        // Length is taken from the buffer end minus the start index, not from p_bodyLength, and is
-        // cast to ushort, so spans over 65535 bytes wrap.
-        return new RawBodyMessage((ushort)(p_bodyDataSource.Length - p_bodyStartIndex));
+        // Length is taken from p_bodyLength and the body bytes are copied into the payload.
+        RawBodyMessage message = new RawBodyMessage((ushort)0);
+        message.payload = new byte[p_bodyLength];
+        Buffer.BlockCopy(p_bodyDataSource, p_bodyStartIndex, message.payload, 0, p_bodyLength);
+        return message;
     }
 }
