@@ -490,6 +490,10 @@ namespace ReliableUdp.Outbound
         {
             if (idArray.Length == 0)
             {
+                lock (fbStateLocker)
+                {
+                    this.sendBodyQueue.RemoveUpTo(maxID);
+                }
                 return;
             }
 
@@ -519,6 +523,10 @@ namespace ReliableUdp.Outbound
                     if (index < idArray.Length - 1)//两个缺口之间的包已被接收
                     {
                         this.sendBodyQueue.RemoveRange(id + 1, idArray[index + 1] - 1);
+                    }
+                    else
+                    {
+                        this.sendBodyQueue.RemoveRange(id + 1, maxID);
                     }
                     index++;
                 }
