@@ -75,6 +75,11 @@ namespace SelneVex
             return this.Equals(obj as AgileIPE);
         }
 
+        public override int GetHashCode()
+        {
+            return (this.ipAddress == null ? 0 : this.ipAddress.GetHashCode()) ^ this.port;
+        }
+
         public static bool operator ==(AgileIPE a, AgileIPE b)
         {
             // The casts to object compare references, so this operator does not call itself.
