@@ -25,7 +25,7 @@ namespace SelneVex.Extensions.ChatRendering
         /// <summary>
         /// 消息类型
         /// </summary>
-        public ChatMessageType ChatMessageType { get; set; } = ChatMessageType.Text;
+        public ChatMessageType ChatMessageType { get; set; } = ChatMessageType.TextEmotion;
 
         /// <summary>
         /// 文本内容
