@@ -128,7 +128,7 @@ namespace TextMeasurement
 						var segment = TakeSegment(chars, start, (float)Math.Ceiling(width), false);
 						// From here index is relative to the current row's start, because it is
 						// reduced by each consumed row's count.
-						if (segment.Item1 >= index)
+						if (segment.Item1 > index)
 						{
 							float left = 0f;
 							for (int i = 0; i < index; i++)
