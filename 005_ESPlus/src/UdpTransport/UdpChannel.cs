@@ -313,6 +313,15 @@ namespace UdpTransport
                 {
                     this.ExceptionOccured(e);
                 }
+                // After the error handlers, the receive loop is started again on this socket.
+                try
+                {
+                    udpClient.BeginReceive(new AsyncCallback(this.ReceiveCallback), udpClient);
+                }
+                catch (Exception ee)
+                {
+                    if (!(ee is ObjectDisposedException) && this.recordLog) this.logger.Log(ee, "BeginReceive发生异常:", ErrorLevel.Standard);
+                }
             }
 
             // Handlers run outside the try, so an exception thrown by a data handler does not
