@@ -79,7 +79,7 @@ namespace SelneVex.Engine.Tcp.Server
 
             //解析头
             IStreamMessageHeader messageHeader = this._messageHelp.ParseMessageHeader(streamKey.GetBuffer(), 0);
-            if (messageHeader == null || messageHeader.StartToken != this._messageHelp.MessageStartToken || parsedLen + messageHeader.MessageBodyLength > this.MaxMessageSize)
+            if (messageHeader == null || messageHeader.StartToken != this._messageHelp.MessageStartToken || messageHeader.MessageBodyLength > this.MaxMessageSize - parsedLen)
             {
                 MessageInvalidType invalidType = MessageInvalidType.InvalidHeader;
                 if (messageHeader != null)
@@ -149,6 +149,7 @@ namespace SelneVex.Engine.Tcp.Server
                 else
                 {
                     this.esfLogger.Log(ex, StringHelpers.DecodeBase64Unicode("RQBTAEYAcgBhAG0AZQB3AG8AcgBrAC4ARQBuAGcAaQBuAGUALgBUAGMAcAAuAFMAZQByAHYAZQByAC4AUwB0AHIAZQBhAG0AVABjAHAARQBuAGcAaQBuAGUALgBTAGUAcgB2AGUATwB2AGUAcgBMAGEAcAA="), ESBasic.Loggers.ErrorLevel.High);
+                    DisposeUser(streamKey.UserAddress, DisconnectedType.InvalidMessage);
                 }
             }
         }
