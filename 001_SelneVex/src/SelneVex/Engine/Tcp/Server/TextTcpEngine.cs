@@ -129,6 +129,7 @@ namespace SelneVex.Engine.Tcp.Server
                 else
                 {
                     this.esfLogger.Log(ex, StringHelpers.DecodeBase64Unicode("RQBTAEYAcgBhAG0AZQB3AG8AcgBrAC4ARQBuAGcAaQBuAGUALgBUAGMAcAAuAFMAZQByAHYAZQByAC4AVABlAHgAdABUAGMAcABFAG4AZwBpAG4AZQAuAFMAZQByAHYAZQBPAHYAZQByAEwAYQBwAA=="), ESBasic.Loggers.ErrorLevel.High);
+                    DisposeUser(textKey.UserAddress, DisconnectedType.InvalidMessage);
                 }
             }
         }
