@@ -349,7 +349,7 @@ namespace SecureSocketServer
                 consumed = count;
                 return new Message(invalid, null);
             }
-            if (count < headerLength + header.GetFlags())
+            if (count - headerLength < header.GetFlags())
             {
                 return null;
             }
