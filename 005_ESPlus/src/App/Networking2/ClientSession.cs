@@ -161,6 +161,7 @@ namespace App.Networking2
 					return;
 				}
 				logger.Log(ex, EmbeddedTextLoader.ReadEmbeddedString(21254), ErrorLevel.High);
+				DisconnectSession(context, DisconnectedType.InvalidMessage);
 			}
 		}
 	}
