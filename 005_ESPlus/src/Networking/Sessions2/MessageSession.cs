@@ -173,8 +173,8 @@ namespace Networking.Sessions2
 			}
 			catch (Exception ex)
 			{
-				// IO and disposal errors mean the link is gone; other exceptions are logged but
-				// leave the session open with no further read scheduled.
+				// IO and disposal errors mean the link is gone; other exceptions are logged and
+				// close the session, since no further read is scheduled.
 				if (ex is System.IO.IOException || ex is System.ObjectDisposedException)
 				{
 					DisconnectSession(rku, DisconnectedType.NetworkInterrupted);
@@ -182,6 +182,7 @@ namespace Networking.Sessions2
 				else
 				{
 					logger.Log(ex, EmbeddedTextLoader.ReadEmbeddedString(21598), ErrorLevel.High);
+					DisconnectSession(rku, DisconnectedType.InvalidMessage);
 				}
 			}
 		}
