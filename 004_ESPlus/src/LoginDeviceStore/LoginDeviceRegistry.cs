@@ -20,8 +20,12 @@ namespace LoginDeviceStore
         {
             lock (this.syncLock)
             {
-                // Dictionary.Add throws on a duplicate login ID or endpoint; if the second Add
-                // throws, the first entry stays and the maps drift apart.
+                // A duplicate endpoint is refused before either map is written, so the maps stay
+                // in step; Dictionary.Add throws on a duplicate login ID.
+                if (this.loginIdsByEndPoint.ContainsKey(device.Address))
+                {
+                    throw new System.ArgumentException("An item with the same key has already been added.");
+                }
                 this.devicesByLoginId.Add(device.LoginID, device);
                 this.loginIdsByEndPoint.Add(device.Address, device.LoginID);
             }
@@ -89,17 +93,20 @@ namespace LoginDeviceStore
             }
         }
 
-        /// <summary>
-        /// These reads take no lock, unlike the other lookups, so they can run alongside a write.
-        /// </summary>
         public bool ContainsLoginId(string loginId)
         {
-            return this.devicesByLoginId.ContainsKey(loginId);
+            lock (this.syncLock)
+            {
+                return this.devicesByLoginId.ContainsKey(loginId);
+            }
         }
 
         public bool ContainsEndPoint(IPEndPoint endPoint)
         {
-            return this.loginIdsByEndPoint.ContainsKey(endPoint);
+            lock (this.syncLock)
+            {
+                return this.loginIdsByEndPoint.ContainsKey(endPoint);
+            }
         }
 
         public IPEndPoint GetEndPoint(string loginId)
@@ -143,7 +150,10 @@ namespace LoginDeviceStore
 
         public int GetDeviceCount()
         {
-            return this.devicesByLoginId.Count;
+            lock (this.syncLock)
+            {
+                return this.devicesByLoginId.Count;
+            }
         }
 
         private object syncLock;
