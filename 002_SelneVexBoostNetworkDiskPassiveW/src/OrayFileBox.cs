@@ -490,7 +490,7 @@ namespace SelneVex.Boost.NetworkDisk.Passive.WPF
                     return_str += arr[i].ToString();
                     if (GetStringSize(return_str, font).Width >= AllWidth)
                     {
-                        return_str = return_str.Substring(0, return_str.Length - 2);
+                        return_str = return_str.Substring(0, Math.Max(0, return_str.Length - 2));
                         return_str += "...";
                         return return_str;
                     }
