@@ -362,8 +362,12 @@ namespace GroupClient
             // Blocks until the server replies to this message type.
             var reply = this.messageSender.Query(request, this.messageTypes.GetGroupInfomation);
             var groupInfo = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.GroupInfo>(reply);
-            // Keyed by the ID the server returns, not the ID that was asked for.
-            this.groups.Add(groupInfo.ID, groupInfo);
+            // Keyed by the ID the server returns, not the ID that was asked for. An unknown group
+            // comes back empty and is not cached.
+            if (groupInfo != null)
+            {
+                this.groups.Add(groupInfo.ID, groupInfo);
+            }
             return groupInfo;
         }
 
