@@ -380,13 +380,24 @@ namespace RapidClient
 			clientEngine.ConnectionRebuildStart += OnConnectionRebuildStart;
 			clientEngine.Initialize();
 
-			ESPlus.Application.Basic.LogonFullResponse response = basicOutter.Logon(systemToken, password);
-			// On a failed logon the connection is shut down and initialized stays false. The
-			// locked setters remain usable and Initialize can be called again, which builds a
-			// fresh stack.
+			ESPlus.Application.Basic.LogonFullResponse response;
+			try
+			{
+				response = basicOutter.Logon(systemToken, password);
+			}
+			catch
+			{
+				clientEngine.Shutdown();
+				this.ReleaseParts();
+				throw;
+			}
+			// On a failed logon the connection is shut down, the started parts are released and
+			// initialized stays false. The locked setters remain usable and Initialize can be
+			// called again, which builds a fresh stack.
 			if (response.LogonResult != ESPlus.Application.Basic.LogonResult.Succeed)
 			{
 				clientEngine.Shutdown();
+				this.ReleaseParts();
 				return response;
 			}
 
@@ -731,9 +742,25 @@ namespace RapidClient
 			clientEngine.ConnectionRebuildStart += OnConnectionRebuildStart;
 			clientEngine.Initialize();
 
-			string result = basicOutter.QueryBeforeLogin(queryType, query);
-			clientEngine.Shutdown();
+			string result;
+			try
+			{
+				result = basicOutter.QueryBeforeLogin(queryType, query);
+			}
+			finally
+			{
+				clientEngine.Shutdown();
+				this.ReleaseParts();
+			}
 			return result;
+		}
+
+		private void ReleaseParts()
+		{
+			responseQueue.Dispose();
+			messageQueue.Dispose();
+			fileOutter.Dispose();
+			fileTransferManager.Dispose();
 		}
 	}
 }
