@@ -97,6 +97,10 @@ namespace App.P2PChannels
             catch (Exception)
             {
                 // A failed connect is swallowed: no event is raised and no channel is recorded.
+                if (channelDictionary.Get(loginID) == conn)
+                {
+                    channelDictionary.Remove(loginID);
+                }
                 conn.Dispose();
             }
         }
