@@ -55,18 +55,18 @@ namespace Protocol.Text
         }
 
         /// <summary>
-        /// With no bytes after offset the text comes back empty, so null text round-trips as an
-        /// empty string.
+        /// With a zero length the text comes back empty, so null text round-trips as an empty
+        /// string.
         /// </summary>
         public static UdpTextMessage FromBytes(byte[] streamBuffer, int offset, int length) 
         {
-            if (streamBuffer.Length - offset <= 0)
+            if (length <= 0)
             {
                 return new UdpTextMessage("");
             }
             else
             {
-                string uri = System.Text.Encoding.UTF8.GetString(streamBuffer, offset, streamBuffer.Length - offset);
+                string uri = System.Text.Encoding.UTF8.GetString(streamBuffer, offset, length);
                 return new UdpTextMessage(uri);
             }
         }
