@@ -56,7 +56,7 @@ namespace RingBuffering
             return this.highestSequence;
         }
 
-        public bool HasRoomFor(int count)
+        public bool IsOverCapacity(int count)
         {
             // With length 16, lowest 10, highest 20 and count 3, this is 10 >= 12, so false.
             return (int)(this.highestSequence - this.lowestSequence) >= this.items.Length - 1 - count;
