@@ -132,7 +132,7 @@ namespace UdpReceiving
             appServerId = appServerID;
         }
 
-        public N8Z5i0WVL0oPJneZNR.ReceivedMessage Receive()
+        public MessageReceiving.ReceivedMessage Receive()
         {
             System.Net.IPEndPoint remoteEndPoint = null;
             // Each datagram is treated as exactly one message, and a null datagram yields null.
@@ -152,24 +152,24 @@ namespace UdpReceiving
             // end of the datagram.
             if (datagram.Length < contractHelper.MessageHeaderLength)
             {
-                return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.DataLacked);
+                return new MessageReceiving.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.DataLacked);
             }
             SelneVex.Engine.ContractStyle.Stream.IStreamMessageHeader header = contractHelper.ParseMessageHeader(datagram, 0);
             if (header.StartToken != contractHelper.MessageStartToken)
             {
-                return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.InvalidToken);
+                return new MessageReceiving.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.InvalidToken);
             }
             long totalLength = (long)contractHelper.MessageHeaderLength + header.MessageBodyLength;
             // A negative body length is rejected before totalLength is compared. Otherwise it
             // could pass the length check.
             if (header.MessageBodyLength < 0)
             {
-                return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.InvalidHeader);
+                return new MessageReceiving.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.InvalidHeader);
             }
             // Bytes beyond totalLength are ignored.
             if (totalLength > datagram.Length)
             {
-                return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.DataLacked);
+                return new MessageReceiving.ReceivedMessage(address, SelneVex.Core.MessageInvalidType.DataLacked);
             }
             // A zero-length body leaves body null.
             byte[] body = null;
@@ -179,7 +179,7 @@ namespace UdpReceiving
                 Buffer.BlockCopy(datagram, contractHelper.MessageHeaderLength, body, 0, header.MessageBodyLength);
             }
             SelneVex.Engine.ContractStyle.Stream.StreamMessage message = new SelneVex.Engine.ContractStyle.Stream.StreamMessage(header, body, 0, address);
-            return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(address, message);
+            return new MessageReceiving.ReceivedMessage(address, message);
         }
     }
 }
@@ -212,7 +212,7 @@ namespace TextReceiving
             reader = new DelimitedReceiver(source, null, null);
         }
 
-        public N8Z5i0WVL0oPJneZNR.ReceivedMessage Receive()
+        public MessageReceiving.ReceivedMessage Receive()
         {
             string text;
             // Reading continues until a delimited message is found or the reader's buffer is full.
@@ -231,21 +231,21 @@ namespace TextReceiving
             // receiveBufferSize allows.
             if (text == null)
             {
-                return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(userAddress, SelneVex.Core.MessageInvalidType.MessageSizeOverflow);
+                return new MessageReceiving.ReceivedMessage(userAddress, SelneVex.Core.MessageInvalidType.MessageSizeOverflow);
             }
             // The header is checked before the format, so a text that fails both is reported as
             // InvalidHeader.
             SelneVex.Core.IMessageHeader header = contractHelper.ParseMessageHeader(text);
             if (header == null)
             {
-                return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(userAddress, SelneVex.Core.MessageInvalidType.InvalidHeader);
+                return new MessageReceiving.ReceivedMessage(userAddress, SelneVex.Core.MessageInvalidType.InvalidHeader);
             }
             if (!contractHelper.IsRightFormatMessage(text))
             {
-                return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(userAddress, SelneVex.Core.MessageInvalidType.InvalidToken);
+                return new MessageReceiving.ReceivedMessage(userAddress, SelneVex.Core.MessageInvalidType.InvalidToken);
             }
             SelneVex.Core.IMessage message = new SelneVex.Engine.ContractStyle.Text.TextMessage(header, text, userAddress);
-            return new N8Z5i0WVL0oPJneZNR.ReceivedMessage(userAddress, message);
+            return new MessageReceiving.ReceivedMessage(userAddress, message);
         }
     }
 }

@@ -5,6 +5,6 @@ namespace MessageReceiving
     /// </summary>
     internal interface IContract
     {
-        N8Z5i0WVL0oPJneZNR.ReceivedMessage Receive();
+        MessageReceiving.ReceivedMessage Receive();
     }
 }

@@ -185,7 +185,7 @@ namespace LoginSessions
         /// <summary>
         /// Gets the login-device displayer.
         /// </summary>
-        public ILoginDeviceDisplayer zdkj7NbkwCt()
+        public ILoginDeviceDisplayer GetLoginDeviceDisplayer()
         {
             return this.loginDeviceDisplayer;
         }
@@ -193,7 +193,7 @@ namespace LoginSessions
         /// <summary>
         /// Sets the login-device displayer, which is told of every device added and removed.
         /// </summary>
-        public void V2Qj7W1Yxaj(ILoginDeviceDisplayer displayer)
+        public void SetLoginDeviceDisplayer(ILoginDeviceDisplayer displayer)
         {
             this.loginDeviceDisplayer = displayer;
         }
@@ -201,7 +201,7 @@ namespace LoginSessions
         /// <summary>
         /// Disconnects a device: it is removed as pushed out and its connection closed.
         /// </summary>
-        public void oEZj7u9Kai7(string loginID)
+        public void DisconnectDevice(string loginID)
         {
             LoginDeviceData device = this.registry.GetByLoginId(loginID);
             if (device != null)
@@ -213,7 +213,7 @@ namespace LoginSessions
         /// <summary>
         /// Gets the device of a login ID, or null.
         /// </summary>
-        public LoginDeviceData i8Cj7mocxvE(string loginID)
+        public LoginDeviceData GetDevice(string loginID)
         {
             return this.registry.GetByLoginId(loginID);
         }
@@ -221,7 +221,7 @@ namespace LoginSessions
         /// <summary>
         /// Gets all devices logged on.
         /// </summary>
-        public List<LoginDeviceData> rvRj7dfRvAj()
+        public List<LoginDeviceData> GetAllDevices()
         {
             return this.registry.GetAllDevices();
         }

@@ -11,7 +11,7 @@ using ESPlus.FileTransceiver;
 using Messages;
 using ResourceLookup;
 using SelneVex;
-using WxlNj222ohKxWpGJspt;
+using FileTransferEvents;
 
 namespace RapidClient
 {

@@ -11,11 +11,11 @@ namespace UserSessions
         /// <summary>
         /// A device has connected.
         /// </summary>
-        void nqsjG2uy1eo(LoginDeviceData device);
+        void DeviceConnected(LoginDeviceData device);
 
         /// <summary>
         /// A device has disconnected.
         /// </summary>
-        void nPfjG5jcUlN(LoginDeviceData device);
+        void DeviceDisconnected(LoginDeviceData device);
     }
 }

@@ -69,11 +69,11 @@ namespace UserSessions
         {
             get 
             {
-                return sessionBackend.zdkj7NbkwCt();
+                return sessionBackend.GetLoginDeviceDisplayer();
             }
             set
             {
-                sessionBackend.V2Qj7W1Yxaj(value);
+                sessionBackend.SetLoginDeviceDisplayer(value);
             }
         }
 
@@ -82,7 +82,7 @@ namespace UserSessions
         /// </summary>
         public void DisconnectUser(string userID, string cause)
         {
-            sessionBackend.oEZj7u9Kai7(userID);
+            sessionBackend.DisconnectDevice(userID);
         }
 
         /// <summary>
@@ -91,10 +91,10 @@ namespace UserSessions
         /// </summary>
         public void DisconnectStaleUser(string userID)
         {
-            LoginDeviceData device = sessionBackend.i8Cj7mocxvE(userID);
+            LoginDeviceData device = sessionBackend.GetDevice(userID);
             if (device != null)
             {
-                sessionBackend.oEZj7u9Kai7(userID);
+                sessionBackend.DisconnectDevice(userID);
             }
         }
 
@@ -157,7 +157,7 @@ namespace UserSessions
 
         public List<LoginDeviceData> GetAllLoginDevice()
         {
-            return sessionBackend.rvRj7dfRvAj();
+            return sessionBackend.GetAllDevices();
         }
 
         public void SetP2PAddress(string userID, P2PAddress address)
@@ -226,7 +226,7 @@ namespace UserSessions
             // handlers see the user already removed when it was the last device.
             if (deviceEventSink != null)
             {
-                deviceEventSink.nPfjG5jcUlN(device);
+                deviceEventSink.DeviceDisconnected(device);
             }
 
             if (ClientDeviceDisconnected != null)
@@ -274,7 +274,7 @@ namespace UserSessions
             // ClientDeviceConnected can already find the user online.
             if (deviceEventSink != null)
             {
-                deviceEventSink.nqsjG2uy1eo(device);
+                deviceEventSink.DeviceConnected(device);
             }
 
             if (ClientDeviceConnected != null)

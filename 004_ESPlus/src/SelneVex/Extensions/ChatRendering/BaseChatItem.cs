@@ -292,8 +292,8 @@ namespace SelneVex.Extensions.ChatRendering
             }
 
             //绘制头像
-            var jvruLt = new Rectangle(this.headImgPosition.X, this.headImgPosition.Y + startY, RenderSettings.MediumEmotionSize.Width, RenderSettings.MediumEmotionSize.Height);
-            sysRender.DrawImage(this.renderDataProvider.GetUserHeadImage(this.speakerID), jvruLt);
+            var headImageRect = new Rectangle(this.headImgPosition.X, this.headImgPosition.Y + startY, RenderSettings.MediumEmotionSize.Width, RenderSettings.MediumEmotionSize.Height);
+            sysRender.DrawImage(this.renderDataProvider.GetUserHeadImage(this.speakerID), headImageRect);
         }
 
 

@@ -8,7 +8,7 @@ using Dispatch2;
 using Messages;
 using Messaging.Sending;
 using SelneVex;
-using WxlNj222ohKxWpGJspt;
+using FileTransferEvents;
 
 namespace ESPlus.Application.FileTransfering.Server
 {

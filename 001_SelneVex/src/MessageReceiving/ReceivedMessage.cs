@@ -1,6 +1,6 @@
 using SelneVex.Core;
 
-namespace N8Z5i0WVL0oPJneZNR
+namespace MessageReceiving
 {
     /// <summary>
     /// What a contract read from a user: a message, or the reason the data was no valid message.

@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 using ESBasic;
 using ESPlus.FileTransceiver;
 
-namespace WxlNj222ohKxWpGJspt
+namespace FileTransferEvents
 {
     /// <summary>
     /// Implements IFileTransferingEvents. Each event has a private raiser, attached to the sources'
