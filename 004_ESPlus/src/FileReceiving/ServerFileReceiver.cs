@@ -133,7 +133,7 @@ namespace FileReceiving
             this.FileTransferService.PvpkgYCjIF(projectID, FileTransDisrupttedType.RejectAccepting);
             // The contract carries false with zero and an empty string, which marks it as a reject
             // rather than an accept.
-            MessageModel.BasicMessage message = this.ContractClient.wW4ByTR6eO<ESPlus.Application.FileTransfering.RejectOrAcceptFileContract>(this.QJxRTPJNuP, FileOperation.RejectOrAcceptFile, new ESPlus.Application.FileTransfering.RejectOrAcceptFileContract(SelneVex.MSideHelper.grpMATMY0O, projectID, false, 0UL, ""), serverInstanceName);
+            MessageModel.BasicMessage message = this.ContractClient.wW4ByTR6eO<ESPlus.Application.FileTransfering.RejectOrAcceptFileContract>(this.QJxRTPJNuP, FileOperation.RejectOrAcceptFile, new ESPlus.Application.FileTransfering.RejectOrAcceptFileContract(SelneVex.MSideHelper.DefaultClientType, projectID, false, 0UL, ""), serverInstanceName);
             this.ML5RdsnCc6(message, false);
         }
 

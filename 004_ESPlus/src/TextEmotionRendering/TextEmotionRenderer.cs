@@ -275,7 +275,7 @@ namespace TextEmotionRendering
         /// </summary>
         private float ComputeEmotionOffset(float emotionWidth, int fontSize)
         {
-            var placeholderBounds = TextMeasurer.uJT4QvliMl(placeholderText + StringTable.dIWMYTDhvq(15888) + placeholderText, GetFont(fontSize), 188);
+            var placeholderBounds = TextMeasurer.MeasureTextBounds(placeholderText + StringTable.dIWMYTDhvq(15888) + placeholderText, GetFont(fontSize), 188);
             float offset = (float)(placeholderBounds.X / 2 - emotionWidth / 2);
             return offset;
         }
@@ -297,7 +297,7 @@ namespace TextEmotionRendering
                 var y = (float)(location.Y + lineHeight);
                 location = new CPF.Drawing.Point(x, y);
             }
-            var placeholderBounds = TextMeasurer.uJT4QvliMl(placeholderText + StringTable.dIWMYTDhvq(15888) + placeholderText, GetFont(fontSize), 199);
+            var placeholderBounds = TextMeasurer.MeasureTextBounds(placeholderText + StringTable.dIWMYTDhvq(15888) + placeholderText, GetFont(fontSize), 199);
             // The background uses the configured text font size rather than fontSize, so its
             // height can differ from the emotion's.
             drawingContext.FillRectangle(backBrush, new CPF.Drawing.Rect(location, new CPF.Drawing.Size(placeholderBounds.X, SelneVex.Extensions.ChatRendering.RenderSettings.TextFontSize + 3)));
@@ -326,7 +326,7 @@ namespace TextEmotionRendering
             CPF.Drawing.Point end;
             while (true)
             {
-                bounds = TextMeasurer.uJT4QvliMl(text, font, maxWidth);
+                bounds = TextMeasurer.MeasureTextBounds(text, font, maxWidth);
                 CPF.Drawing.Point topRight = bounds.TopRight;
                 topRight.Offset(origin.X, origin.Y);
                 end = topRight;
@@ -406,7 +406,7 @@ namespace TextEmotionRendering
                 }
 
                 var selectionBrush = GetSelectionBrush(selectionColor);
-                ObjectManager<float, CPF.Drawing.Rect> selectionRects = TextMeasurer.foi4lcAmB5(displayText, origin, font, maxWidth, low, high);
+                ObjectManager<float, CPF.Drawing.Rect> selectionRects = TextMeasurer.ComputeCharacterBounds(displayText, origin, font, maxWidth, low, high);
                 List<CPF.Drawing.Rect> rects = selectionRects.GetAll();
                 foreach (CPF.Drawing.Rect rect in rects)
                 {
@@ -606,7 +606,7 @@ namespace TextEmotionRendering
         private int FindCharIndexAt(string text, CPF.Drawing.Point location, CPF.Drawing.Point target, bool forward, ref int low, ref int high, CPF.Drawing.Font font, int maxWidth)
         {
             var lineHeight = (int)font.DefaultLineHeight;
-            CPF.Drawing.Rect whole = TextMeasurer.uJT4QvliMl(text, font, maxWidth);
+            CPF.Drawing.Rect whole = TextMeasurer.MeasureTextBounds(text, font, maxWidth);
             var wholeOrigin = new CPF.Drawing.Point(whole.X, whole.Y);
             wholeOrigin.Offset(location.X, location.Y);
             whole.X = wholeOrigin.X;
@@ -629,7 +629,7 @@ namespace TextEmotionRendering
             }
 
             int middle = low + (high - low) / 2;
-            CPF.Drawing.Rect part = TextMeasurer.uJT4QvliMl(text.Substring(0, middle), font, maxWidth);
+            CPF.Drawing.Rect part = TextMeasurer.MeasureTextBounds(text.Substring(0, middle), font, maxWidth);
             var partOrigin = new CPF.Drawing.Point(part.X, part.Y);
             partOrigin.Offset(location.X, location.Y);
             part.X = partOrigin.X;
@@ -672,8 +672,8 @@ namespace TextEmotionRendering
             CPF.Drawing.Rect textBounds; CPF.Drawing.Rect withEmotionBounds;
             while (true)
             {
-                textBounds = TextMeasurer.uJT4QvliMl(text, GetFont(fontSize), maxWidth);
-                withEmotionBounds = TextMeasurer.uJT4QvliMl(
+                textBounds = TextMeasurer.MeasureTextBounds(text, GetFont(fontSize), maxWidth);
+                withEmotionBounds = TextMeasurer.MeasureTextBounds(
                     text + placeholderText + StringTable.dIWMYTDhvq(15888) + placeholderText, GetFont(fontSize),
                     maxWidth);
                 break;

@@ -120,7 +120,7 @@
 	            {   informationType = this.messageTypes.InformationBySend;
 	            }
 	            // The target set by SetTarget goes into every message this channel builds.
-	            MessageModels.Message message = this.requestBuilder.d52KxAwkU4<BinaryInformationContract>(this.target, informationType, new BinaryInformationContract(messageType, content), endPoint);
+	            MessageModels.Message message = this.requestBuilder.CreateMessage<BinaryInformationContract>(this.target, informationType, new BinaryInformationContract(messageType, content), endPoint);
 
 	            // A null endPoint was replaced above with the same embedded string, so sends to
 	            // the server always take the server route, whatever channelMode is.
@@ -148,7 +148,7 @@
 	            else
 	            {   informationType = this.messageTypes.InformationBySend;
 	            }
-	            MessageModels.Message message = this.requestBuilder.d52KxAwkU4<BinaryInformationContract>(this.target, informationType, new BinaryInformationContract(messageType, content), endPoint);
+	            MessageModels.Message message = this.requestBuilder.CreateMessage<BinaryInformationContract>(this.target, informationType, new BinaryInformationContract(messageType, content), endPoint);
 	            // Unlike Send, a null endPoint is passed through unchanged here, and the caller
 	            // decides what happens when no P2P channel exists.
 	            return this.connection.SendByP2PChannel(message, actionTypeOnNoP2PChannel, isPost, endPoint, actionType);
@@ -160,7 +160,7 @@
 	        public void TransferByServer(string endPoint, int messageType, byte[] content)
 	        {   BinaryInformationContract transfer = new BinaryInformationContract(messageType, content);
 	            // Always uses the InformationBySend type, whatever the caller intends.
-	            MessageModels.Message posting = this.requestBuilder.d52KxAwkU4<BinaryInformationContract>(this.target, this.messageTypes.InformationBySend, transfer, endPoint);
+	            MessageModels.Message posting = this.requestBuilder.CreateMessage<BinaryInformationContract>(this.target, this.messageTypes.InformationBySend, transfer, endPoint);
 	            this.connection.O0kQbAwufG(posting, null);
 	        }
 
@@ -172,7 +172,7 @@
 				{	endPoint = EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714);
 				}
 
-				MessageModels.Message informationNeedAck = this.requestBuilder.d52KxAwkU4<BinaryInformationContract>(this.target, this.messageTypes.InformationNeedAck, new BinaryInformationContract(messageType, content), endPoint);
+				MessageModels.Message informationNeedAck = this.requestBuilder.CreateMessage<BinaryInformationContract>(this.target, this.messageTypes.InformationNeedAck, new BinaryInformationContract(messageType, content), endPoint);
 				// The Ack message type is given as the expected reply to this InformationNeedAck
 				// message.
 				this.connection.MIacz6Uirx(informationNeedAck, this.messageTypes.Ack);
@@ -187,7 +187,7 @@
 				{	endPoint = EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714);
 				}
 
-				MessageModels.Message informationNeedAck = this.requestBuilder.d52KxAwkU4<BinaryInformationContract>(this.target, this.messageTypes.InformationNeedAck, new BinaryInformationContract(messageType, content), endPoint);
+				MessageModels.Message informationNeedAck = this.requestBuilder.CreateMessage<BinaryInformationContract>(this.target, this.messageTypes.InformationNeedAck, new BinaryInformationContract(messageType, content), endPoint);
 				this.connection.MIacz6Uirx(informationNeedAck, this.messageTypes.Ack, OnSendCertainlyCompleted, new CallbackState<ResultHandler>(resultHandler, tag));
 			}
 
@@ -262,7 +262,7 @@
 					// marked as last, so the receiver sees the blob complete. This path always
 					// uses the same call as the server route, whatever channelMode is.
 					BlobFragmentContract fragmentWithoutContent = new BlobFragmentContract(msb, messageType, 0, null, true);
-					MessageModels.Message posting = this.requestBuilder.d52KxAwkU4<BlobFragmentContract>(this.target, blobType, fragmentWithoutContent, endPoint);
+					MessageModels.Message posting = this.requestBuilder.CreateMessage<BlobFragmentContract>(this.target, blobType, fragmentWithoutContent, endPoint);
 					bool suc = this.connection.zFfcJEudPX(posting, false, ActionTypeOnChannelIsBusy.Continue);
 					if (!suc)
 					{	if (observer != null)
@@ -320,7 +320,7 @@
 					// The index and the last flag let the receiver put the fragments back in order
 					// and know when the blob is complete.
 					BlobFragmentContract f = new BlobFragmentContract(msb, messageType, i, fragment, i == messageCount - 1);
-					MessageModels.Message posting = this.requestBuilder.d52KxAwkU4<BlobFragmentContract>(this.target, blobType, f, endPoint);
+					MessageModels.Message posting = this.requestBuilder.CreateMessage<BlobFragmentContract>(this.target, blobType, f, endPoint);
 					lastMessageID = posting.Header.MessageID;
 
 					bool suc;
@@ -400,11 +400,11 @@
 				{	endPoint = EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714);
 				}
 
-				MessageModels.Message informationNeedAck = this.requestBuilder.d52KxAwkU4<BinaryInformationContract>(this.target, this.messageTypes.Request, new BinaryInformationContract(messageType, content), endPoint);
+				MessageModels.Message informationNeedAck = this.requestBuilder.CreateMessage<BinaryInformationContract>(this.target, this.messageTypes.Request, new BinaryInformationContract(messageType, content), endPoint);
 				MessageModels.Message response = this.connection.MIacz6Uirx(informationNeedAck, this.messageTypes.Response);
 				// The reply to a Request must decode as a BinaryInformationContract. A null result
 				// is turned into a HandingException that names the endpoint and message type.
-				BinaryInformationContract reply = this.requestBuilder.BB2KaSynsx<BinaryInformationContract>(response);
+				BinaryInformationContract reply = this.requestBuilder.ReadMessage<BinaryInformationContract>(response);
 				if (reply == null)
 				{	string error = string.Format(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(7778), endPoint, messageType);
 					throw new HandingException(error);
@@ -423,7 +423,7 @@
 				{	endPoint = EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714);
 				}
 
-				MessageModels.Message informationNeedAck = this.requestBuilder.d52KxAwkU4<BinaryInformationContract>(this.target, this.messageTypes.Request, new BinaryInformationContract(messageType, content), endPoint);
+				MessageModels.Message informationNeedAck = this.requestBuilder.CreateMessage<BinaryInformationContract>(this.target, this.messageTypes.Request, new BinaryInformationContract(messageType, content), endPoint);
 				this.connection.MIacz6Uirx(informationNeedAck, this.messageTypes.Response, OnQueryCompleted, new CallbackState<CallbackHandler>(resultHandler, tag));
 			}
 
@@ -435,7 +435,7 @@
 				// The reply is decoded only when no error occurred. A reply that fails to decode
 				// is reported as an exception with a null reply.
 				if (ex == null)
-				{	BinaryInformationContract bytes = this.requestBuilder.BB2KaSynsx<BinaryInformationContract>(response);
+				{	BinaryInformationContract bytes = this.requestBuilder.ReadMessage<BinaryInformationContract>(response);
 					if (bytes == null)
 					{	ex = new HandingException(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(7910));
 					}

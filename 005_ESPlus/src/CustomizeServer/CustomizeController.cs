@@ -193,14 +193,14 @@ namespace CustomizeServer
         {
             if (message.Header.MessageType == messageTypes.InformationBySend || message.Header.MessageType == messageTypes.InformationByPost)
             {
-                var content = messageFactory.BB2KaSynsx<BinaryInformationContract>(message);
+                var content = messageFactory.ReadMessage<BinaryInformationContract>(message);
                 customizeHandler.HandleInformation(message.Header.UserID, content.InformationType, content.Content);
                 return;
             }
 
             if (message.Header.MessageType == messageTypes.BlobInformation || message.Header.MessageType == messageTypes.BlobByRapidEngine)
             {
-                var fragment = messageFactory.BB2KaSynsx<BlobFragmentContract>(message);
+                var fragment = messageFactory.ReadMessage<BlobFragmentContract>(message);
                 var blobData = messageRouter.dAdDBM37v3(message.Header.UserID, message.Header.DestUserID, fragment);
                 // Null means the blob is still incomplete; each fragment before the last returns
                 // here.
@@ -229,7 +229,7 @@ namespace CustomizeServer
 
             if (message.Header.MessageType == messageTypes.BlobQuery)
             {
-                var fragment = messageFactory.BB2KaSynsx<BlobFragmentContract>(message);
+                var fragment = messageFactory.ReadMessage<BlobFragmentContract>(message);
                 var queryInformation = messageRouter.dAdDBM37v3(message.Header.UserID, message.Header.DestUserID, fragment);
                 // A null result means the fragments are not all in yet; the query is answered only
                 // once the whole blob has arrived.
@@ -249,21 +249,21 @@ namespace CustomizeServer
             {
                 // The ack is built from the incoming header and sent before the handler runs, so
                 // the sender is acknowledged even if handling later throws.
-                var ack = messageFactory.hvvKHjx4Y5(message.Header);
+                var ack = messageFactory.CreateResponseHeader(message.Header);
                 ack.MessageType = messageTypes.Ack;
-                var ackMessage = messageFactory.d52KxAwkU4<EmptyContract>(ack, null);
+                var ackMessage = messageFactory.CreateMessage<EmptyContract>(ack, null);
                 messageSender.SendMessage(true, ackMessage, SelneVex.ActionTypeOnChannelIsBusy.Continue);
 
-                var content = messageFactory.BB2KaSynsx<BinaryInformationContract>(message);
+                var content = messageFactory.ReadMessage<BinaryInformationContract>(message);
                 customizeHandler.HandleInformation(message.Header.UserID, content.InformationType, content.Content);
                 return;
             }
 
             if (message.Header.MessageType == messageTypes.Request)
             {
-                var responseData = messageFactory.hvvKHjx4Y5(message.Header);
+                var responseData = messageFactory.CreateResponseHeader(message.Header);
                 responseData.MessageType = messageTypes.Response;
-                var requestContent = messageFactory.BB2KaSynsx<BinaryInformationContract>(message);
+                var requestContent = messageFactory.ReadMessage<BinaryInformationContract>(message);
                 BinaryInformationContract responseContent = null;
 
                 // The response goes out in finally, so the requester gets a reply even if the
@@ -276,7 +276,7 @@ namespace CustomizeServer
                 }
                 finally
                 {
-                    var response = messageFactory.d52KxAwkU4<BinaryInformationContract>(responseData, responseContent);
+                    var response = messageFactory.CreateMessage<BinaryInformationContract>(responseData, responseContent);
                     messageSender.SendMessage(true, response, message.Header.UserID, SelneVex.ActionTypeOnChannelIsBusy.Continue);
                 }
             }
@@ -307,7 +307,7 @@ namespace CustomizeServer
             // is not a BinaryInformationContract and could not be read as one. An empty body raises nothing.
             if (InformationReceived != null && message.Header.MessageType != messageTypes.Ack && message.Header.MessageType != messageTypes.BlobInformation && message.Header.MessageType != messageTypes.BlobByRapidEngine && message.Header.MessageType != messageTypes.BlobQuery && message.Header.MessageType != messageTypes.GetClientTimeResponse)
             {
-                var content = messageFactory.BB2KaSynsx<BinaryInformationContract>(message);
+                var content = messageFactory.ReadMessage<BinaryInformationContract>(message);
                 if (content != null)
                 {
                     var binaryInformation = new Information(message.Header.UserID, message.Header.DestUserID, content.InformationType, content.Content);
@@ -418,7 +418,7 @@ namespace CustomizeServer
 
             // Other types for an offline user raise TransmitFailed with the decoded content, so
             // the application can keep or resend it.
-            var content = messageFactory.BB2KaSynsx<BinaryInformationContract>(message);
+            var content = messageFactory.ReadMessage<BinaryInformationContract>(message);
             var info = new Information(message.Header.UserID, message.Header.DestUserID, content.InformationType, content.Content);
             if (TransmitFailed != null)
             {
@@ -446,7 +446,7 @@ namespace CustomizeServer
         /// </summary>
         public void Send(string destUserID, int informationType, byte[] message)
         {
-            var msg = messageFactory.d52KxAwkU4<BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.InformationBySend, new BinaryInformationContract(informationType, message), destUserID);
+            var msg = messageFactory.CreateMessage<BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.InformationBySend, new BinaryInformationContract(informationType, message), destUserID);
             messageSender.SendMessage(false, msg, destUserID, SelneVex.ActionTypeOnChannelIsBusy.Continue);
         }
 
@@ -462,7 +462,7 @@ namespace CustomizeServer
                 throw new Exception(string.Format(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(7690), destUserID));
             }
 
-            MessageModels.Message m = this.messageFactory.d52KxAwkU4<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.InformationNeedAck, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
+            MessageModels.Message m = this.messageFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.InformationNeedAck, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
             messageSender.SendMessage(false, m, destUserID, SelneVex.ActionTypeOnChannelIsBusy.Continue);
             // Blocks until the ack with this message id arrives, or the tracker gives up.
             responseTracker.PickupResponse(messageTypes.Ack, m.Header.MessageID);
@@ -478,7 +478,7 @@ namespace CustomizeServer
                 throw new Exception(string.Format(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(7690), destUserID));
             }
 
-            MessageModels.Message m = this.messageFactory.d52KxAwkU4<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.InformationNeedAck, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
+            MessageModels.Message m = this.messageFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.InformationNeedAck, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
 
             // The callback is registered before sending, so a fast ack cannot arrive before
             // anything waits for it.
@@ -514,7 +514,7 @@ namespace CustomizeServer
                 t = messageTypes.InformationByPost;
             }
 
-            MessageModels.Message a = messageFactory.d52KxAwkU4<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), t, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
+            MessageModels.Message a = messageFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), t, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
             return messageSender.SendMessage(needAck, a, destUserID, actionType);
         }
 
@@ -523,7 +523,7 @@ namespace CustomizeServer
         /// </summary>
         public bool Post(string destUserID, int informationType, byte[] message, string tag, string thirdPartyName, int pickupCode, bool needAck)
         {
-            MessageModels.Message a = this.messageFactory.d52KxAwkU4<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(thirdPartyName, messageTypes.InformationBySend, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
+            MessageModels.Message a = this.messageFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(thirdPartyName, messageTypes.InformationBySend, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(informationType, message), destUserID);
 
             return messageSender.WZpcr3JJP3(a, destUserID, tag, pickupCode, needAck);
         }
@@ -538,12 +538,12 @@ namespace CustomizeServer
                 throw new Exception(string.Format(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(7690), destUserID));
             }
 
-            MessageModels.Message a = this.messageFactory.d52KxAwkU4<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.Request, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(infoType, message), destUserID);
+            MessageModels.Message a = this.messageFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.Request, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(infoType, message), destUserID);
             messageSender.SendMessage(false, a, destUserID, SelneVex.ActionTypeOnChannelIsBusy.Continue);
 
             // Blocks until the Response with the request's id arrives, or the tracker gives up.
             a = this.responseTracker.PickupResponse(messageTypes.Response, a.Header.MessageID);
-            ESPlus.Application.CustomizeInfo.BinaryInformationContract content = this.messageFactory.BB2KaSynsx<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(a);
+            ESPlus.Application.CustomizeInfo.BinaryInformationContract content = this.messageFactory.ReadMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(a);
             // Null content means the client's handler failed and sent an empty response.
             if (content == null)
             {
@@ -562,7 +562,7 @@ namespace CustomizeServer
                 throw new Exception(string.Format(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(7690), destUserID));
             }
 
-            MessageModels.Message m = this.messageFactory.d52KxAwkU4<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.Request, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(infoType, message), destUserID);
+            MessageModels.Message m = this.messageFactory.CreateMessage<ESPlus.Application.CustomizeInfo.BinaryInformationContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.Request, new ESPlus.Application.CustomizeInfo.BinaryInformationContract(infoType, message), destUserID);
 
             // The callback is registered before sending so a fast response is not missed.
             responseTracker.RegisterCallback(messageTypes.Response, m.Header.MessageID, new CompletionCallback(OnQueryResult), new ESPlus.Application.CustomizeInfo.CallbackState<ESPlus.Application.CallbackHandler>(callback, tag));
@@ -576,7 +576,7 @@ namespace CustomizeServer
             byte[] v = null;
             if (error == null)
             {
-                var r = messageFactory.BB2KaSynsx<BinaryInformationContract>(response);
+                var r = messageFactory.ReadMessage<BinaryInformationContract>(response);
                 // An empty response body means the client side failed to handle the query.
                 if (r == null)
                 {
@@ -605,11 +605,11 @@ namespace CustomizeServer
                 return null;
             }
 
-            var m = messageFactory.d52KxAwkU4<EmptyContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.GetClientTimeRequest, (EmptyContract)null, destUserID);
+            var m = messageFactory.CreateMessage<EmptyContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageTypes.GetClientTimeRequest, (EmptyContract)null, destUserID);
             messageSender.SendMessage(false, m, destUserID, SelneVex.ActionTypeOnChannelIsBusy.Continue);
             // Blocks until the matching GetClientTimeResponse arrives.
             var res = responseTracker.PickupResponse(messageTypes.GetClientTimeResponse, m.Header.MessageID);
-            var time = messageFactory.BB2KaSynsx<ESPlus.Application.CustomizeInfo.ResGetTimeContract>(res);
+            var time = messageFactory.ReadMessage<ESPlus.Application.CustomizeInfo.ResGetTimeContract>(res);
             return time.Time;
         }
 
@@ -676,7 +676,7 @@ namespace CustomizeServer
                 // Fragments carry their index and a last-fragment flag so the receiver can
                 // reassemble them and knows when the blob is complete.
                 ESPlus.Application.BlobFragmentContract blobFragmentContract = new ESPlus.Application.BlobFragmentContract(num, informationType, v, array, v == num2 - 1);
-                var request = messageFactory.d52KxAwkU4<ESPlus.Application.BlobFragmentContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageType, blobFragmentContract, destUserID);
+                var request = messageFactory.CreateMessage<ESPlus.Application.BlobFragmentContract>(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), messageType, blobFragmentContract, destUserID);
                 // Only the final fragment takes the caller's message id, so a blob query result
                 // arrives under the id of the original request.
                 if (v == num2 - 1 && lastMessageID.HasValue)

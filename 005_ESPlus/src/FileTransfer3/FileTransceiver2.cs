@@ -139,14 +139,14 @@ namespace FileTransfer3
             // Each project is keyed by its own ProjectID; it gets no sender until StartTransfer is
             // called with that ID.
             TransferingProject transferingProject = new TransferingProject(accepterID, isFolder, destPath, serverCreateTime, originPath, this.localFileInfoPath, startPos, true, remindText);
-            transferingProject.FqJlbjLsFn(paras);
+            transferingProject.SetSendingFileParas(paras);
             this.projectDictionary.Add(transferingProject.ProjectID, transferingProject);
         }
 
         public void AddStreamSendingProject(string fileNameWithoutPath, Stream stream, string destPath, ulong totalSize, string accepterID, SendingFileParas paras, string remindText)
         {
             TransferingProject transferingProject = new TransferingProject(accepterID, stream, destPath, fileNameWithoutPath, this.localFileInfoPath, totalSize, true, remindText);
-            transferingProject.FqJlbjLsFn(paras);
+            transferingProject.SetSendingFileParas(paras);
             this.projectDictionary.Add(transferingProject.ProjectID, transferingProject);
         }
 
@@ -164,10 +164,10 @@ namespace FileTransfer3
             int sendingSpan = value2.SendingSpanInMSecs;
             // A project's own sending parameters, set when it was added, take precedence over the
             // parameters the resolver gives for the accepter.
-            if (value.X9ClEH2gWJ() != null)
+            if (value.GetSendingFileParas() != null)
             {
-                packageSize = value.X9ClEH2gWJ().FilePackageSize;
-                sendingSpan = value.X9ClEH2gWJ().SendingSpanInMSecs;
+                packageSize = value.GetSendingFileParas().FilePackageSize;
+                sendingSpan = value.GetSendingFileParas().SendingSpanInMSecs;
             }
 
             // Caps the package size at 100 below the largest message length, leaving room in each
@@ -252,7 +252,7 @@ namespace FileTransfer3
 
             // The mirror segment is recorded on the project before it leaves the dictionaries, so
             // a project later taken from the pending list still carries it.
-            transferProject.a8Dlnm0Weh(mirrorSegment);
+            transferProject.SetDisruptMessage(mirrorSegment);
 
             // Both entries are removed before any event is raised, so handlers see the project as
             // no longer tracked and a repeated disruption for the same ID finds nothing and
@@ -293,7 +293,7 @@ namespace FileTransfer3
             }
             this.projectDictionary.Remove(projectID);
 
-            transferingProject.a8Dlnm0Weh(mirrorSegment);
+            transferingProject.SetDisruptMessage(mirrorSegment);
 
             this.FileTransDisruptted?.Invoke(transferingProject, disruptType);
         }

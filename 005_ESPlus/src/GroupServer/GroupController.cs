@@ -78,8 +78,8 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnUserConnected(string param, string intoken)
         {
-            List<string> groupIds = this.groupStore.GtXWB2iwu1(param);
-            var notify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.GroupmateOnlineNotify, new ESPlus.Application.DynamicGroup.UserContract(param));
+            List<string> groupIds = this.groupStore.GetGroupmates(param);
+            var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.GroupmateOnlineNotify, new ESPlus.Application.DynamicGroup.UserContract(param));
             foreach (string just in groupIds)
             {
                 if (just == param)
@@ -96,8 +96,8 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnUserDisconnected(string param, string intoken)
         {
-            List<string> groupIds = this.groupStore.GtXWB2iwu1(param);
-            var notify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.GroupmateOfflineNotify, new ESPlus.Application.DynamicGroup.UserContract(param));
+            List<string> groupIds = this.groupStore.GetGroupmates(param);
+            var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.GroupmateOfflineNotify, new ESPlus.Application.DynamicGroup.UserContract(param));
             foreach (string just2 in groupIds)
             {
                 if (just2 == param)
@@ -109,17 +109,17 @@ namespace GroupServer
                     SelneVex.ActionTypeOnChannelIsBusy.Continue);
             }
 
-            List<string> group = this.groupStore.emKWPjV12t(param);
+            List<string> group = this.groupStore.GetGroupsOfMember(param);
             foreach (string just in group)
             {
-                bool flag = this.groupStore.fq7WWf9MnQ(just);
+                bool flag = this.groupStore.IsQuitOnOffline(just);
                 if (!flag)
                 {
                     continue;
                 }
-                this.groupStore.YkpWOk56rJ(just, param);
-                var someneQuit = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneQuitGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(just, param));
-                List<string> groupmates = this.groupStore.YLxWyaHXbr(just);
+                this.groupStore.QuitGroup(just, param);
+                var someneQuit = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneQuitGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(just, param));
+                List<string> groupmates = this.groupStore.GetMembers(just);
                 if (groupmates == null)
                 {
                     continue;
@@ -145,15 +145,15 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         public MessageModels.Message ProcessMessage(MessageModels.Message request)
         {
-            var utility = this.messageFactory.hvvKHjx4Y5(request.Header);
+            var utility = this.messageFactory.CreateResponseHeader(request.Header);
             MessageModels.Message value;
             bool flag = request.Header.MessageType == this.messageTypes.JoinGroup;
             if (flag)
             {
-                var joinInfo = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.GroupContract>(request);
-                List<string> members = this.groupStore.YLxWyaHXbr(joinInfo.GroupID);
-                bool flag2 = this.groupStore.CwqWd1e2RR(joinInfo.GroupID, request.Header.UserID);
-                var notify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneJoinGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(joinInfo.GroupID, request.Header.UserID));
+                var joinInfo = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.GroupContract>(request);
+                List<string> members = this.groupStore.GetMembers(joinInfo.GroupID);
+                bool flag2 = this.groupStore.JoinGroup(joinInfo.GroupID, request.Header.UserID);
+                var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneJoinGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(joinInfo.GroupID, request.Header.UserID));
                 if (members != null)
                 {
                     foreach (string just in members)
@@ -184,10 +184,10 @@ namespace GroupServer
                 bool flag3 = request.Header.MessageType == this.messageTypes.QuitGroup;
                 if (flag3) 
                 {
-                    var info = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.GroupContract>(request);
-                    List<string> groupmates = this.groupStore.YLxWyaHXbr(info.GroupID);
-                    bool flag4 = this.groupStore.YkpWOk56rJ(info.GroupID, request.Header.UserID);
-                    MessageModels.Message notify3 = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneQuitGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(info.GroupID, request.Header.UserID));
+                    var info = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.GroupContract>(request);
+                    List<string> groupmates = this.groupStore.GetMembers(info.GroupID);
+                    bool flag4 = this.groupStore.QuitGroup(info.GroupID, request.Header.UserID);
+                    MessageModels.Message notify3 = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneQuitGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(info.GroupID, request.Header.UserID));
                     if (groupmates != null)
                     {
                         foreach (string just in groupmates)
@@ -217,37 +217,37 @@ namespace GroupServer
                     bool flag5 = request.Header.MessageType == this.messageTypes.GetOnlineGroupmates;
                     if (flag5)
                     {
-                        List<string> groupmates = this.groupStore.GtXWB2iwu1(request.Header.UserID);
+                        List<string> groupmates = this.groupStore.GetGroupmates(request.Header.UserID);
                         List<string> onlines2 = this.platformUserManager.SelectOnlineUserFrom(groupmates);
-                        value = this.messageFactory.d52KxAwkU4(utility, onlines2);
+                        value = this.messageFactory.CreateMessage(utility, onlines2);
                     }
                     else
                     {
                         bool flag6 = request.Header.MessageType == this.messageTypes.GetMyGroups;
                         if (flag6)
                         {
-                            List<string> groupIds = this.groupStore.emKWPjV12t(request.Header.UserID);
+                            List<string> groupIds = this.groupStore.GetGroupsOfMember(request.Header.UserID);
                             if (this.groupListProvider != null)
                             {
                                 groupIds.AddRange(this.groupListProvider.zX9B4aDCvP(request.Header.UserID));
                             }
-                            value = this.messageFactory.d52KxAwkU4(utility, groupIds);
+                            value = this.messageFactory.CreateMessage(utility, groupIds);
                         }
                         else
                         {
                             bool flag7 = request.Header.MessageType == this.messageTypes.GetGroupInfomation;
                             if (flag7)
                             {
-                                var groupCt = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.GroupContract>(request);
-                                var info2 = this.groupStore.nQNW2pKZ9D(groupCt.GroupID);
-                                value = this.messageFactory.d52KxAwkU4(utility, info2?.nFDW5ZNaCg());
+                                var groupCt = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.GroupContract>(request);
+                                var info2 = this.groupStore.GetGroup(groupCt.GroupID);
+                                value = this.messageFactory.CreateMessage(utility, info2?.ToGroupInfo());
                             }
                             else
                             {
                                 bool flag8 = request.Header.MessageType == this.messageTypes.SetGroupTag;
                                 if (flag8)
                                 {
-                                    ESPlus.Application.DynamicGroup.SetGroupTagContract contract = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.SetGroupTagContract>(request);
+                                    ESPlus.Application.DynamicGroup.SetGroupTagContract contract = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.SetGroupTagContract>(request);
                                     this.SetGroupTag(contract.GroupID, contract.Tag, request.Header.UserID);
                                     value = null;
                                 }
@@ -256,13 +256,13 @@ namespace GroupServer
                                     bool flag9 = request.Header.MessageType == this.messageTypes.Broadcast;
                                     if (flag9)
                                     {
-                                        ESPlus.Application.DynamicGroup.BroadcastContract2 content = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.BroadcastContract2>(request);
+                                        ESPlus.Application.DynamicGroup.BroadcastContract2 content = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.BroadcastContract2>(request);
                                         bool flag10 = this.BroadcastReceived != null;
                                         if (flag10)
                                         {
                                             this.BroadcastReceived.Invoke(request.Header.UserID, content.GroupID, content.InformationType, content.Content, content.Tag);
                                         }
-                                        List<string> groupMembers = this.groupStore.YLxWyaHXbr(content.GroupID);
+                                        List<string> groupMembers = this.groupStore.GetMembers(content.GroupID);
                                         if ( groupMembers != null)
                                         {
                                             foreach (string uerid in groupMembers)
@@ -281,15 +281,15 @@ namespace GroupServer
                                         bool flag12 = request.Header.MessageType == this.messageTypes.InviteJoinGroup;
                                         if (flag12)
                                         {
-                                            var contract = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.RecruitOrFireContract>(request);
-                                            UserInfo groupInfo = this.groupStore.nQNW2pKZ9D(contract.GroupID);
+                                            var contract = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.RecruitOrFireContract>(request);
+                                            UserInfo groupInfo = this.groupStore.GetGroup(contract.GroupID);
                                             if (groupInfo == null)
                                             {
                                                 value = null;
                                             }
                                             else
                                             {
-                                                var notify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.InvitedJoinGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract2(groupInfo.nFDW5ZNaCg(), contract.OperatorID));
+                                                var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.InvitedJoinGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract2(groupInfo.ToGroupInfo(), contract.OperatorID));
                                                 foreach (string just in contract.Members)
                                                 {
                                                     notify.Header.DestUserID = just;
@@ -303,7 +303,7 @@ namespace GroupServer
                                             bool flag13 = request.Header.MessageType == this.messageTypes.PullIntoGroup;
                                             if (flag13)
                                             {
-                                                var contract = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.RecruitOrFireContract>(request);
+                                                var contract = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.RecruitOrFireContract>(request);
                                                 this.PullIntoGroup(contract.GroupID, contract.Members, request.Header.UserID);
                                                 value = null;
                                             }
@@ -312,7 +312,7 @@ namespace GroupServer
                                                 bool flag14 = request.Header.MessageType == this.messageTypes.RemoveFromGroup;
                                                 if (flag14)
                                                 {
-                                                    var contract = this.messageFactory.BB2KaSynsx<ESPlus.Application.DynamicGroup.RecruitOrFireContract>(request);
+                                                    var contract = this.messageFactory.ReadMessage<ESPlus.Application.DynamicGroup.RecruitOrFireContract>(request);
                                                     this.RemoveFromGroup(contract.GroupID, contract.Members, request.Header.UserID);
                                                     value = null;
                                                 }
@@ -336,14 +336,14 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetGroupTag(string groupID, string tag, string operatorID)
         {
-            this.groupStore.jDPW1IoZKk(groupID, tag); 
-            List<string> members = this.groupStore.YLxWyaHXbr(groupID);
+            this.groupStore.SetGroupTag(groupID, tag); 
+            List<string> members = this.groupStore.GetMembers(groupID);
             if (null == members)
             {
                 return;
             }
 
-            var notify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.GroupTagChangedNotify, new ESPlus.Application.DynamicGroup.GroupTagChangedNotifyContract(groupID, tag, operatorID));
+            var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.GroupTagChangedNotify, new ESPlus.Application.DynamicGroup.GroupTagChangedNotifyContract(groupID, tag, operatorID));
             foreach (string memerid in members)
             {
                 if (memerid != operatorID)
@@ -374,16 +374,16 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void PullIntoGroup(string groupID, List<string> members, string operatorID)
         {
-            List<string> oldOnlineMembers = this.groupStore.YLxWyaHXbr(groupID);
-            bool isFirst = this.groupStore.u1hWCbge6R(groupID, members);
-            UserInfo info = this.groupStore.nQNW2pKZ9D(groupID);
-            var pulledNotify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.PullIntoGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract2(info.nFDW5ZNaCg(), operatorID));
+            List<string> oldOnlineMembers = this.groupStore.GetMembers(groupID);
+            bool isFirst = this.groupStore.AddMembers(groupID, members);
+            UserInfo info = this.groupStore.GetGroup(groupID);
+            var pulledNotify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.PullIntoGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract2(info.ToGroupInfo(), operatorID));
             foreach (string just in members)
             {
                 pulledNotify.Header.DestUserID = just;
                 this.messageSender.SendMessage(true, pulledNotify, just, SelneVex.ActionTypeOnChannelIsBusy.Continue);
             }
-            var oldNotify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeonePullIntoGroupNotify, new ESPlus.Application.DynamicGroup.RecruitOrFireContract(groupID, members, operatorID));
+            var oldNotify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeonePullIntoGroupNotify, new ESPlus.Application.DynamicGroup.RecruitOrFireContract(groupID, members, operatorID));
 
             if (oldOnlineMembers != null)
             {
@@ -416,15 +416,15 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RemoveFromGroup(string groupID, List<string> members, string operatorID)
         {
-            bool clearTag = this.groupStore.FdqWDvr5ZT(groupID, members);
-            var notify = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.RemoveFromGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(groupID, operatorID));
+            bool clearTag = this.groupStore.RemoveMembers(groupID, members);
+            var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.RemoveFromGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(groupID, operatorID));
             foreach (string just in members)
             {
                 notify.Header.DestUserID = just;
                 this.messageSender.SendMessage(true, notify, just, SelneVex.ActionTypeOnChannelIsBusy.Continue);
             }
-            List<string> groupmates = this.groupStore.YLxWyaHXbr(groupID);
-            var notify2 = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneRemoveFromGroupNotify, new ESPlus.Application.DynamicGroup.RecruitOrFireContract(groupID, members, operatorID));
+            List<string> groupmates = this.groupStore.GetMembers(groupID);
+            var notify2 = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneRemoveFromGroupNotify, new ESPlus.Application.DynamicGroup.RecruitOrFireContract(groupID, members, operatorID));
             if (groupmates != null)
             {
                 foreach (string just in groupmates)
@@ -452,39 +452,39 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         public List<string> GetGroupMembers(string groupID)
         {
-            List<string> list = this.groupStore.YLxWyaHXbr(groupID);
+            List<string> list = this.groupStore.GetMembers(groupID);
             return list;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public List<string> GetGroupmates(string userID)
         {
-            List<string> list = this.groupStore.GtXWB2iwu1(userID);
+            List<string> list = this.groupStore.GetGroupmates(userID);
             return list;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public List<string> GetGroupList()
         {
-            return this.groupStore.KIOWrj7qXU();
+            return this.groupStore.GetGroupList();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetGroupActionType(string groupID, bool persist)
         {
-            this.groupStore.Q9qWJlvRce(groupID, persist);
+            this.groupStore.SetGroupActionType(groupID, persist);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PresetGroup(string groupID, List<string> members)
         {
-            this.groupStore.hbTWsB7sMB(groupID, members);
+            this.groupStore.PresetGroup(groupID, members);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public List<string> GetUserGroups(string userID)
         {
-            List<string> list = this.groupStore.emKWPjV12t(userID);
+            List<string> list = this.groupStore.GetGroupsOfMember(userID);
             return list;
         }
 
@@ -492,13 +492,13 @@ namespace GroupServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Broadcast(string groupID, int informationType, byte[] content, string tag)
         {
-            List<string> groupmateIDs = this.groupStore.YLxWyaHXbr(groupID);
+            List<string> groupmateIDs = this.groupStore.GetMembers(groupID);
             if (groupmateIDs == null || groupmateIDs.Count <= 0)
             {
                 return;
             }
             ESPlus.Application.DynamicGroup.BroadcastContract2 broadcastContract = new ESPlus.Application.DynamicGroup.BroadcastContract2(groupID, informationType, content, tag);
-            MessageModels.Message utility = this.messageFactory.d52KxAwkU4(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.Broadcast, broadcastContract);
+            MessageModels.Message utility = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.Broadcast, broadcastContract);
 
             this.messageSender.SendMessage(true, utility, groupmateIDs, 
                 SelneVex.ActionTypeOnChannelIsBusy.Continue);

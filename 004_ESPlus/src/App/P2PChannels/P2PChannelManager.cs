@@ -80,7 +80,7 @@ namespace App.P2PChannels
                 // Passing zero here is paired with the null above; both go through members named
                 // only by short codes, so their effect is left as it stands.
                 conn.BuCjGsdtgsL(0);
-                conn.Le0jG484x2B(dest);
+                conn.SetServerAddress(dest);
                 // A dropped peer channel is never redialed; it is removed and reported closed
                 // instead, and a new channel comes only from a later address report.
                 conn.AutoReconnect = false;
@@ -92,7 +92,7 @@ namespace App.P2PChannels
                 // The channel is registered only after Initialize succeeds, so a failed attempt
                 // leaves no key and the private-address retry in HandleUserAddress still runs.
                 channelDictionary.Add(loginID, conn);
-                this.P2PChannelOpened(userID, clientType, conn.wgUjGid79JQ().IPEndPoint, bPrivateIP);
+                this.P2PChannelOpened(userID, clientType, conn.GetServerAddress().IPEndPoint, bPrivateIP);
             }
             catch (Exception)
             {
@@ -191,7 +191,7 @@ namespace App.P2PChannels
             return channelDictionary.Contains(loginID);
         }
 
-        public void SendMessage(string peerLoginID, Messages.k0mptLmcuRaxtaaTnc5 tranPacket, bool bSync, ActionTypeOnChannelIsBusy actionType)
+        public void SendMessage(string peerLoginID, Messages.Message tranPacket, bool bSync, ActionTypeOnChannelIsBusy actionType)
         {
             ClientSettings conn = channelDictionary.Get(peerLoginID);
             if (conn == null)
@@ -199,7 +199,7 @@ namespace App.P2PChannels
                 return;
             }
 
-            conn.vAqjG0sHWBy(tranPacket, bSync, actionType);
+            conn.SendMessage(tranPacket, bSync, actionType);
         }
 
         /// <summary>

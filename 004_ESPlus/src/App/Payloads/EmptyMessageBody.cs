@@ -3,7 +3,7 @@ namespace App.Payloads
     /// <summary>
     /// Body of zero bytes; ToStream writes nothing to the buffer.
     /// </summary>
-    internal class EmptyMessageBody : PeEfOSGyCBvXp8XR6ap.IStreamableBody
+    internal class EmptyMessageBody : Streaming.IStreamableBody
     {
         public int BodyTotalLength
         {

@@ -96,7 +96,7 @@ namespace Networking.Sessions2
 				// other ChannelHost throws InvalidCastException and is only logged, not
 				// disconnected.
 				ReadOperation rku = (ReadOperation)session;
-				rku.X6NjTwd13M().BeginRead(rku.bghT2cA67U(), rku.GjVTrSAHlb(), rku.LoiTssdRRe(), new AsyncCallback(OnAcceptCompleted), rku);
+				rku.GetStream().BeginRead(rku.bghT2cA67U(), rku.GjVTrSAHlb(), rku.LoiTssdRRe(), new AsyncCallback(OnAcceptCompleted), rku);
 			}
 			catch (Exception ex)
 			{
@@ -123,7 +123,7 @@ namespace Networking.Sessions2
 			}
 			try
 			{
-				int readBytesLen = rku.X6NjTwd13M().EndRead(ar);
+				int readBytesLen = rku.GetStream().EndRead(ar);
 
 				// A zero-byte read means the peer closed the connection, so it is treated as a
 				// network interruption.
@@ -146,11 +146,11 @@ namespace Networking.Sessions2
 					if (com == null)
 					{
 						DisconnectSession(rku, DisconnectedType.InvalidMessage);
-						logger.Log(EmbeddedTextLoader.ReadEmbeddedString(17074), string.Format(EmbeddedTextLoader.ReadEmbeddedString(17102), rku.jPCj03kgjA(), MessageInvalidType.InvalidHeader), EmbeddedTextLoader.ReadEmbeddedString(21598), ErrorLevel.Standard);
-						OnInvalidMessageReceived(rku.jPCj03kgjA(), MessageInvalidType.InvalidHeader);
+						logger.Log(EmbeddedTextLoader.ReadEmbeddedString(17074), string.Format(EmbeddedTextLoader.ReadEmbeddedString(17102), rku.GetRemoteEndPoint(), MessageInvalidType.InvalidHeader), EmbeddedTextLoader.ReadEmbeddedString(21598), ErrorLevel.Standard);
+						OnInvalidMessageReceived(rku.GetRemoteEndPoint(), MessageInvalidType.InvalidHeader);
 						return;
 					}
-					Envelope mi = new Envelope(com, compId, rku.jPCj03kgjA());
+					Envelope mi = new Envelope(com, compId, rku.GetRemoteEndPoint());
 					OnMessageReceived(rku, mi);
 					compId = rku.lKSTDUO7Rp();
 				}
@@ -164,11 +164,11 @@ namespace Networking.Sessions2
 					if (rku.qYnTPTD3A9())
 					{
 						DisconnectSession(rku, DisconnectedType.InvalidMessage);
-						logger.Log(EmbeddedTextLoader.ReadEmbeddedString(17074), string.Format(EmbeddedTextLoader.ReadEmbeddedString(17102), rku.jPCj03kgjA(), MessageInvalidType.MessageSizeOverflow), EmbeddedTextLoader.ReadEmbeddedString(21598), ErrorLevel.Standard);
-						OnInvalidMessageReceived(rku.jPCj03kgjA(), MessageInvalidType.MessageSizeOverflow);
+						logger.Log(EmbeddedTextLoader.ReadEmbeddedString(17074), string.Format(EmbeddedTextLoader.ReadEmbeddedString(17102), rku.GetRemoteEndPoint(), MessageInvalidType.MessageSizeOverflow), EmbeddedTextLoader.ReadEmbeddedString(21598), ErrorLevel.Standard);
+						OnInvalidMessageReceived(rku.GetRemoteEndPoint(), MessageInvalidType.MessageSizeOverflow);
 						return;
 					}
-					rku.X6NjTwd13M().BeginRead(rku.bghT2cA67U(), rku.GjVTrSAHlb(), rku.LoiTssdRRe(), new AsyncCallback(OnAcceptCompleted), rku);
+					rku.GetStream().BeginRead(rku.bghT2cA67U(), rku.GjVTrSAHlb(), rku.LoiTssdRRe(), new AsyncCallback(OnAcceptCompleted), rku);
 				}
 			}
 			catch (Exception ex)
