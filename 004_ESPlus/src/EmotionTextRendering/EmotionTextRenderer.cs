@@ -328,12 +328,12 @@ namespace EmotionTextRendering
 				// A selection edge falling strictly inside an emotion's span (the mark at key - 2, the
 				// dots up to key + 1) is widened so the whole emotion is selected: the start moves
 				// back to the mark, the end moves to key + 2.
-				if ((long)current - 2 < (long)start && (long)start < (long)(ulong)(current + 2u) && !startAdjusted)
+				if ((long)current - 2 < (long)start && (long)start < (long)(current + 2u) && !startAdjusted)
 				{
 					start = (int)current - 2;
 					startAdjusted = true;
 				}
-				if ((long)current - 2 < (long)end && (long)end < (long)(ulong)(current + 2u) && !endAdjusted)
+				if ((long)current - 2 < (long)end && (long)end < (long)(current + 2u) && !endAdjusted)
 				{
 					end = (int)(current + 2u);
 					endAdjusted = true;
