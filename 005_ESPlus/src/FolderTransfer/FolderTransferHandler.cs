@@ -266,7 +266,7 @@ namespace FolderTransfer
             }
             catch (Exception err)
             {
-                this.logger.Log(err, "nsiOQb3jnr.FileTransceiver.NwGGlqVWym.RJvhFUnvvD", ErrorLevel.Standard);
+                this.logger.Log(err, "FolderTransferHandler.ReceivePackage", ErrorLevel.Standard);
             }
         }
 
