@@ -539,10 +539,7 @@ namespace RapidClient
 			// Does nothing before Initialize or QueryBeforeLogin has created the engine.
 			if (clientEngine == null) return;
 			heartBeatMonitor.Stop();
-			responseQueue.Dispose();
-			messageQueue.Dispose();
-			fileOutter.Dispose();
-			fileTransferManager.Dispose();
+			this.ReleaseParts();
 			// Reconnect is turned off before disposal, so the drop caused by closing doesn't start
 			// a rebuild.
 			clientEngine.AutoReconnect = false;

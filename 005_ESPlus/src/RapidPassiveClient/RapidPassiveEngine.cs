@@ -607,10 +607,7 @@ namespace RapidPassiveClient
             }
 
             this.heartBeatEngine.Stop();
-            this.responseTracker.Dispose();
-            this.receiveMessageDispatcher.Dispose();
-            this.fileEngine.Dispose();
-            this.fileTransferManager.Dispose();
+            this.ReleaseParts();
             // Auto-reconnect must be cleared before Dispose. Otherwise the drop caused by Dispose
             // would be treated as an interruption and start a reconnect.
             this.terminalConnection.AutoReconnect = false;//否则会自动重连。
