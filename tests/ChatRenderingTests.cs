@@ -31,15 +31,11 @@ namespace SelneVex.Tests
         [Fact]
         public void ItemsAreLaidOutOneBelowTheOtherWithTheReportedHeights()
         {
-            SurfaceControl control = new SurfaceControl(new System.Drawing.Size(500, 800));
-            IChatRender render = ChatRenderFactory.CreateChatRender(new DataProvider(), control, "me", "friend", false);
-            using (SKBitmap surface = new SKBitmap(500, 800))
-            using (SKCanvas canvas = new SKCanvas(surface))
+            using (Chat chat = new Chat(800))
             {
-                CPF.Drawing.DrawingContext drawingContext = new CPF.Drawing.DrawingContext(canvas);
-                // The control paints once before any message arrives.
-                render.Render(drawingContext);
-
+                SurfaceControl control = chat.Control;
+                IChatRender render = chat.Render;
+                SKBitmap surface = chat.Surface;
                 List<int> tops = new List<int> { control.TotalHeight };
                 render.AddChatItemText("m1", "friend", "hello[001]");
                 tops.Add(control.TotalHeight);
@@ -50,8 +46,7 @@ namespace SelneVex.Tests
                 render.AddChatItemAudio("m4", "me", 30, "voice");
                 tops.Add(control.TotalHeight);
 
-                canvas.Clear(SKColors.Transparent);
-                render.Render(drawingContext);
+                chat.Paint();
 
                 // A friend's body starts at x 64; mine end at x 436 (surface 500 less margins and avatar).
                 var expected = new (ChatMessageType type, string id, int x, System.Drawing.Color color)[]
@@ -81,23 +76,17 @@ namespace SelneVex.Tests
         [Fact]
         public void AVoiceItemFromEitherSideDrawsItsIconInsideItsBubble()
         {
-            SurfaceControl control = new SurfaceControl(new System.Drawing.Size(500, 200));
-            IChatRender render = ChatRenderFactory.CreateChatRender(new DataProvider(), control, "me", "friend", false);
-            using (SKBitmap surface = new SKBitmap(500, 200))
-            using (SKCanvas canvas = new SKCanvas(surface))
+            using (Chat chat = new Chat(200))
             {
-                CPF.Drawing.DrawingContext drawingContext = new CPF.Drawing.DrawingContext(canvas);
-                render.Render(drawingContext);
-                render.AddChatItemAudio("m1", "friend", 30, "voice");
-                render.AddChatItemAudio("m2", "me", 30, "voice");
-                canvas.Clear(SKColors.Transparent);
-                render.Render(drawingContext);
+                chat.Render.AddChatItemAudio("m1", "friend", 30, "voice");
+                chat.Render.AddChatItemAudio("m2", "me", 30, "voice");
+                chat.Paint();
                 // A friend's body starts at x 64 and mine end at x 436; a bubble's tail reaches 7 px beyond.
                 for (int y = 0; y < 200; y++)
                 {
                     for (int x = 0; x < 500; x++)
                     {
-                        Assert.True((x >= 64 - 7 && x <= 436 + 7) || surface.GetPixel(x, y).Alpha == 0, "drawn at " + x + "," + y);
+                        Assert.True((x >= 64 - 7 && x <= 436 + 7) || chat.Surface.GetPixel(x, y).Alpha == 0, "drawn at " + x + "," + y);
                     }
                 }
             }
@@ -106,24 +95,54 @@ namespace SelneVex.Tests
         [Fact]
         public void TextCopiedFromAMessageWithAnEmotionHoldsTheEmotionCodeNotItsMark()
         {
-            SurfaceControl control = new SurfaceControl(new System.Drawing.Size(500, 200));
-            IChatRender render = ChatRenderFactory.CreateChatRender(new DataProvider(), control, "me", "friend", false);
-            using (SKBitmap surface = new SKBitmap(500, 200))
-            using (SKCanvas canvas = new SKCanvas(surface))
+            using (Chat chat = new Chat(200))
             {
-                CPF.Drawing.DrawingContext drawingContext = new CPF.Drawing.DrawingContext(canvas);
-                render.Render(drawingContext);
-                int top = control.TotalHeight;
-                render.AddChatItemText("m1", "friend", "hello[001]world");
-                render.Render(drawingContext);
+                int top = chat.Control.TotalHeight;
+                chat.Render.AddChatItemText("m1", "friend", "hello[001]world");
+                chat.Paint();
                 // A right click on the bubble selects its whole text, as the copy menu uses it.
-                control.RightClick(new System.Drawing.Point(70, top + 4));
-                render.Render(drawingContext);
-                string selected = render.GetSelectedText();
+                chat.Control.RightClick(new System.Drawing.Point(70, top + 4));
+                chat.Paint();
+                string selected = chat.Render.GetSelectedText();
                 Assert.StartsWith("hello", selected);
                 Assert.EndsWith("world", selected);
                 Assert.Contains("001", selected);
                 Assert.DoesNotContain("\u25CF", selected);
+            }
+        }
+
+        /// <summary>
+        /// A renderer made by ChatRenderFactory on a 500-pixel-wide surface, painted once before
+        /// any message arrives, as the control does.
+        /// </summary>
+        private sealed class Chat : IDisposable
+        {
+            public readonly SurfaceControl Control;
+            public readonly IChatRender Render;
+            public readonly SKBitmap Surface;
+            private readonly SKCanvas canvas;
+            private readonly CPF.Drawing.DrawingContext drawingContext;
+
+            public Chat(int height)
+            {
+                this.Control = new SurfaceControl(new System.Drawing.Size(500, height));
+                this.Render = ChatRenderFactory.CreateChatRender(new DataProvider(), this.Control, "me", "friend", false);
+                this.Surface = new SKBitmap(500, height);
+                this.canvas = new SKCanvas(this.Surface);
+                this.drawingContext = new CPF.Drawing.DrawingContext(this.canvas);
+                this.Paint();
+            }
+
+            public void Paint()
+            {
+                this.canvas.Clear(SKColors.Transparent);
+                this.Render.Render(this.drawingContext);
+            }
+
+            public void Dispose()
+            {
+                this.canvas.Dispose();
+                this.Surface.Dispose();
             }
         }
 
