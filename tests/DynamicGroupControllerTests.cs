@@ -150,11 +150,27 @@ namespace SelneVex.Tests
         }
 
         [Fact]
+        public void AnInvitationNamesItsSenderAsOperatorNotTheContractsClaim()
+        {
+            this.controller.PullIntoGroup("g1", new List<string> { "alice" });
+
+            this.controller.ProcessMessage(this.From("alice", this.room.InviteJoinGroup, new RecruitOrFireContract("g1", new List<string> { "bob" }, "dave")));
+
+            Message invitation = Assert.Single(this.sender.Of(this.room.InvitedJoinGroupNotify, 1));
+            Assert.Equal("bob", invitation.GetHeader().GetReceiverName());
+            Assert.Equal("alice", this.Read<GroupNotifyContract2>(invitation).UserID);
+        }
+
+        [Fact]
         public void MemberGoingOfflineQuitsOnlyQuitOnOfflineGroups()
         {
             this.controller.PullIntoGroup("g1", new List<string> { "alice", "carol" });
             this.controller.PullIntoGroup("g2", new List<string> { "bob", "carol" });
+            this.controller.PullIntoGroup("g3", new List<string> { "carol" });
             this.controller.SetGroupActionType("g2", false);
+            List<string> events = new List<string>();
+            this.controller.SomeoneQuitGroup += (groupID, userID) => events.Add(userID + " quit " + groupID);
+            this.controller.GroupDestroyed += groupID => events.Add(groupID + " destroyed");
             this.sender.Sent.Clear();
 
             this.sessions.RemoveDevice("carol", DisconnectedType.NetworkInterrupted);
@@ -167,6 +183,7 @@ namespace SelneVex.Tests
             Assert.Equal("g1", contract.GroupID);
             Assert.Equal("carol", contract.UserID);
             Assert.Equal(new[] { "alice", "bob" }, this.sender.Of(this.room.GroupmateOfflineNotify, 2).Select(m => m.GetHeader().GetReceiverName()).OrderBy(n => n));
+            Assert.Equal(new[] { "carol quit g1", "carol quit g3", "g3 destroyed" }, events.OrderBy(e => e));
         }
     }
 }

@@ -95,7 +95,7 @@ namespace DynamicGroupControllers
             {
                 if (this.groupStore.IsQuitOnOffline(groupID))
                 {
-                    this.groupStore.QuitGroup(groupID, user);
+                    bool groupDestroyed = this.groupStore.QuitGroup(groupID, user);
                     List<string> members = this.groupStore.GetMembers(groupID);
                     if (members != null && members.Count > 0)
                     {
@@ -109,6 +109,14 @@ namespace DynamicGroupControllers
                             message2.GetHeader().SetReceiverName(member);
                             this.channelManager.SendMessage(true, message2, ActionTypeOnChannelIsBusy.Continue);
                         }
+                    }
+                    if (this.SomeoneQuitGroup != null)
+                    {
+                        this.SomeoneQuitGroup(groupID, user);
+                    }
+                    if (groupDestroyed && this.GroupDestroyed != null)
+                    {
+                        this.GroupDestroyed(groupID);
                     }
                 }
             }
@@ -256,7 +264,7 @@ namespace DynamicGroupControllers
                 {
                     return null;
                 }
-                MessageObject message2 = this.contractFactory.CreateMessage<GroupNotifyContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.InvitedJoinGroupNotify, new GroupNotifyContract2(group.ToGroupInfo(), contract.OperatorID));
+                MessageObject message2 = this.contractFactory.CreateMessage<GroupNotifyContract2>(Encoding.Default.GetString(new byte[] { 232, 170 }), this.messageTypeRoom.InvitedJoinGroupNotify, new GroupNotifyContract2(group.ToGroupInfo(), header.GetPayloadText()));
                 foreach (string id in contract.Members)
                 {
                     message2.GetHeader().SetReceiverName(id);

@@ -117,7 +117,15 @@ namespace GroupServer
                 {
                     continue;
                 }
-                this.groupStore.QuitGroup(just, param);
+                bool destroyed = this.groupStore.QuitGroup(just, param);
+                if (this.SomeoneQuitGroup != null)
+                {
+                    this.SomeoneQuitGroup.Invoke(just, param);
+                }
+                if (destroyed && null != this.GroupDestroyed)
+                {
+                    this.GroupDestroyed.Invoke(just);
+                }
                 var someneQuit = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.SomeoneQuitGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract(just, param));
                 List<string> groupmates = this.groupStore.GetMembers(just);
                 if (groupmates == null)
@@ -289,7 +297,7 @@ namespace GroupServer
                                             }
                                             else
                                             {
-                                                var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.InvitedJoinGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract2(groupInfo.ToGroupInfo(), contract.OperatorID));
+                                                var notify = this.messageFactory.CreateMessage(EmbeddedTextCodec.EmbeddedTextLoader.ReadEmbeddedString(2714), this.messageTypes.InvitedJoinGroupNotify, new ESPlus.Application.DynamicGroup.GroupNotifyContract2(groupInfo.ToGroupInfo(), request.Header.UserID));
                                                 foreach (string just in contract.Members)
                                                 {
                                                     notify.Header.DestUserID = just;
