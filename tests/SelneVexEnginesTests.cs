@@ -47,6 +47,43 @@ namespace SelneVex.Tests
         }
 
         [Fact]
+        public void ProxyDropsThePairWhenTheServerStopsReadingPastTheWriteTimeout()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Server.ReceiveBufferSize = 4096;
+            server.Start();
+            TCPProxy proxy = new TCPProxy(0, "127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port);
+            proxy.WriteTimeoutInMSecs = 500;
+            ManualResetEventSlim pairDisposed = new ManualResetEventSlim();
+            proxy.ConnectionPairDisposed += ipe => pairDisposed.Set();
+
+            Socket accepted = Accept(out TcpClient client);
+            proxy.OnNewClient(new NetworkStream(accepted, true), accepted.RemoteEndPoint);
+            TcpClient stalled = server.AcceptTcpClient();
+            server.Stop();
+            Thread writing = new Thread(() =>
+            {
+                try
+                {
+                    byte[] chunk = new byte[65536];
+                    for (int i = 0; i < 4096; i++)
+                    {
+                        client.GetStream().Write(chunk, 0, chunk.Length);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            });
+            writing.IsBackground = true;
+            writing.Start();
+
+            Assert.True(pairDisposed.Wait(15000));
+            client.Close();
+            stalled.Close();
+        }
+
+        [Fact]
         public void TextEngineSplitsTheStreamAtTheEndTokenAndAnswers()
         {
             List<string> received = new List<string>();
@@ -147,6 +184,41 @@ namespace SelneVex.Tests
             Assert.Equal("one", Encoding.UTF8.GetString(got[0]));
             Assert.Equal(big, got[1]);
             Assert.Equal("three", Encoding.UTF8.GetString(got[2]));
+        }
+
+        [Fact]
+        public void UdpSessionReceivePathWaitsNeitherForMtuProbingNorForABlockedSend()
+        {
+            UdpClient udpA = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            UdpClient udpB = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            udpA.Client.ReceiveTimeout = 5000;
+            UdpSession a = new UdpSession(udpA, (IPEndPoint)udpB.Client.LocalEndPoint, 30, 102400, 1500, true);
+            App.ReliableUdp.ReliableUdpSender b = new App.ReliableUdp.ReliableUdpSender(udpB, (IPEndPoint)udpA.Client.LocalEndPoint, 30);
+            IPEndPoint from = null;
+
+            b.SendTimestamp(DateTime.Now, 0, 0);
+            byte[] pingAck = udpA.Receive(ref from);
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            a.OnReceive(pingAck);
+            long pingAckMs = watch.ElapsedMilliseconds;
+
+            Thread sending = new Thread(() => a.Send(new byte[100000], true));
+            sending.IsBackground = true;
+            sending.Start();
+            for (int i = 0; i < 100 && !a.IsBufferFull(); i++)
+            {
+                Thread.Sleep(20);
+            }
+            b.SendMtuAck(1000);
+            byte[] mtuAck = udpA.Receive(ref from);
+            bool mtuAckHandled = System.Threading.Tasks.Task.Run(() => a.OnReceive(mtuAck)).Wait(2000);
+            a.Close();
+            b.Stop();
+            udpA.Close();
+            udpB.Close();
+
+            Assert.True(pingAckMs < 400, "a ping ack waited " + pingAckMs + " ms for MTU probing");
+            Assert.True(mtuAckHandled, "an MTU ack waited for a send blocked on a full window");
         }
 
         private static void Pump(UdpClient udp, UdpSession session, Func<byte[], bool> drop)

@@ -106,8 +106,8 @@ internal class UdpSession
         // the reply is turned back into an MTU when MtuAck arrives.
         int sizeOfEggShell = maxPackageSize - _headerOverhead - 4;
 
-        // Only one probe is sent. If the ack comes within 500 ms, the receive path has already
-        // raised _currentMTU and called IncreaseMTU again, which walks up the table step by step.
+        // Only one probe is sent. If the ack comes within 500 ms, its handler has already raised
+        // _currentMTU and started IncreaseMTU again, which walks up the table step by step.
         for (int i = 0; i < 1; i++)
         {
             _sender.SendMtuProbe((ushort)sizeOfEggShell);
@@ -125,6 +125,27 @@ internal class UdpSession
     #endregion
 
     #region 内部使用的方法
+
+    /// <summary>
+    /// MTU steps run off the receive path: SetPackageSize waits for a send that holds the lock
+    /// until acks free the window, and IncreaseMTU waits 500 ms for its probe's ack. A socket
+    /// error there closes the session as one in Ping does.
+    /// </summary>
+    private void RunOffReceivePath(Action step)
+    {
+        System.Threading.ThreadPool.QueueUserWorkItem(state =>
+        {
+            try
+            {
+                step();
+            }
+            catch (System.Exception)
+            {
+                this.Close();
+                this.SessionClosed(this._ipe, SessionClosedCause.SocketException);
+            }
+        });
+    }
 
     private void ResetSession(SessionResetCause cause)
     {
@@ -354,7 +375,7 @@ internal class UdpSession
             if (!this._mtuProbeStarted)
             {
                 this._mtuProbeStarted = true;
-                this.IncreaseMTU();
+                this.RunOffReceivePath(this.IncreaseMTU);
             }
         }
         else if (mbb.GetGramType() == 5)//xEggShell
@@ -374,9 +395,12 @@ internal class UdpSession
             // cannot shrink it.
             if (mtu > this._currentMTU && mtu <= this._mtuOfCurrentMachine)
             {
-                this.SetPackageSize((ushort)mtu);
+                this.RunOffReceivePath(() =>
+                {
+                    this.SetPackageSize((ushort)mtu);
 
-                this.IncreaseMTU();
+                    this.IncreaseMTU();
+                });
             }
         }
         else if (mbb.GetGramType() == 7)//遇到SessionPartner重置会话

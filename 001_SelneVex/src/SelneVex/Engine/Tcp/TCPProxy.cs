@@ -207,6 +207,7 @@ namespace SelneVex.Engine.Tcp
             {
                 tcpClient = new TcpConnection(_serverIP, _serverPort);
                 _serverStream = tcpClient.Connect();
+                _serverStream.WriteTimeout = _writeTimeoutInMSecs;
             }
             catch (Exception ex)
             {
