@@ -64,6 +64,22 @@ namespace SelneVex.Tests
         }
 
         [Fact]
+        public void ATlsClientThatSendsNoHandshakeIsGivenUp()
+        {
+            using (System.Security.Cryptography.RSA key = System.Security.Cryptography.RSA.Create(2048))
+            {
+                System.Security.Cryptography.X509Certificates.CertificateRequest request = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=localhost", key, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+                SecureSocketServer.SslClientSession transport = new SecureSocketServer.SslClientSession(request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)), System.Security.Authentication.SslProtocols.None, true);
+
+                System.Threading.Tasks.Task connecting = System.Threading.Tasks.Task.Run(() => Wire.Connect(transport));
+
+                Assert.True(((IAsyncResult)connecting).AsyncWaitHandle.WaitOne(20000), "the handshake still waits");
+                Assert.True(connecting.IsFaulted);
+                Assert.Equal(0, transport.ConnectionCount);
+            }
+        }
+
+        [Fact]
         public void AHeaderOfAnotherProtocolClosesTheConnection()
         {
             (PassThroughTlsHandler transport, NetworkStream stream) = Connect();

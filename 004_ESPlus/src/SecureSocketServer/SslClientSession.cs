@@ -13,6 +13,7 @@ namespace SecureSocketServer
         private System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
         private System.Security.Authentication.SslProtocols sslProtocols;
         private bool sslForAll;
+        private const int HandshakeTimeoutInMSecs = 10000;
 
         public SslClientSession(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, System.Security.Authentication.SslProtocols sslProtocols, bool sslForAll)
         {
@@ -42,10 +43,13 @@ namespace SecureSocketServer
                 var ssl = new System.Net.Security.SslStream(networkStream, false);
                 try
                 {
-                    // This handshake runs synchronously on the accepting path. On failure the
-                    // SslStream is disposed and the exception rethrown, so no session is created
-                    // for that client.
+                    // This handshake runs synchronously on the accepting path, so a client that
+                    // sends no handshake is given up after HandshakeTimeoutInMSecs rather than
+                    // stalling later connections. On failure the SslStream is disposed and the
+                    // exception rethrown, so no session is created for that client.
+                    networkStream.ReadTimeout = HandshakeTimeoutInMSecs;
                     ssl.AuthenticateAsServer(certificate, false, sslProtocols, false);
+                    networkStream.ReadTimeout = System.Threading.Timeout.Infinite;
                     s = ssl;
                 }
                 catch (System.Exception)
