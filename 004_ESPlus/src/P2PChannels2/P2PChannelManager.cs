@@ -382,10 +382,10 @@ namespace P2PChannels2
 			{
 				return;
 			}
-			// The engine session is closed before the state is removed and the close event is
-			// raised, so listeners never see a channel that is still open in the engine.
-			udpEngine.GetServerStatus().CloseSessionActively(p2PChannelState.DestIPE.IPEndPoint);
+			// The state is removed before the engine session is closed, so the engine's own close
+			// event finds no channel; the close event is raised once, after the engine closed it.
 			channelStates.Remove(key);
+			udpEngine.GetServerStatus().CloseSessionActively(p2PChannelState.DestIPE.IPEndPoint);
 			this.P2PChannelClosed?.Invoke(p2PChannelState);
 		}
 
