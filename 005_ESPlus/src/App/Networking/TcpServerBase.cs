@@ -710,9 +710,12 @@ namespace App.Networking
                 f.Add(g, true);
                 return false;
             }
-            // The result of SendMessageCore is ignored. The pair is cleared and true is returned
-            // even if the session was missing or the write failed to start.
-            SendMessageCore(a, b, ActionTypeOnChannelIsBusy.Continue, c);
+            // The pair is cleared only when the send started; a missing session or a write that
+            // failed to start returns false.
+            if (!SendMessageCore(a, b, ActionTypeOnChannelIsBusy.Continue, c))
+            {
+                return false;
+            }
             f.Add(g, false);
             return true;
         }
