@@ -66,7 +66,7 @@ namespace Chat.Referenced
                 // 图片
                 this.textSize = basicRender.ComputeTextEmotionRenderSize(RenderSettings.TextFontName, RenderSettings.ReferencedTextFontSize, RenderSettings.ReferencedTextEmotionSize, this.MainBodyMaxWidth, this.text, this.emotionMap);
                 // The picture is scaled to a limit before its size is used for layout and drawing.
-                this.imageSize = ChatRenderHelper.GetBitmapMaxSize(referencedMessage.ImageSize, RenderSettings.MaxCacheCount);
+                this.imageSize = ChatRenderHelper.GetBitmapMaxSize(referencedMessage.ImageSize, RenderSettings.ReferencedImageMaxSize);
 
                 // 维度和
                 int width = ((this.textSize.Width > this.imageSize.Width) ?

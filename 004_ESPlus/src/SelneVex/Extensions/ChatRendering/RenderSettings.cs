@@ -53,7 +53,7 @@ namespace SelneVex.Extensions.ChatRendering
         public static Color ReferencedTextFontColor;
         public static int ReferencedTextFontSize;
         public static Size ReferencedTextEmotionSize;
-        internal static int MaxCacheCount;
+        internal static int ReferencedImageMaxSize;
         internal static Color ShadowColor;
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace SelneVex.Extensions.ChatRendering
             RenderSettings.ReferencedTextFontColor = Color.FromArgb(58, 54, 53);
             RenderSettings.ReferencedTextFontSize = 11;
             RenderSettings.ReferencedTextEmotionSize = new Size(12, 12);
-            RenderSettings.MaxCacheCount = 100;
+            RenderSettings.ReferencedImageMaxSize = 100;
             RenderSettings.ShadowColor = Color.Black;
         }
     }
