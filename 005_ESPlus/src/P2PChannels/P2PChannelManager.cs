@@ -358,10 +358,11 @@ namespace P2PChannels
             if (state == null)
                 return;
 
-            // The entry is removed and the event raised here directly; when the session host later
-            // reports the closed session, OnUdpSessionClosed finds no entry and does nothing.
-            this._UdpSessionHost.GetUdpNetwork().CloseSession(state.DestIPE.IPEndPoint);
+            // The entry is removed before the session is closed and the event raised here directly;
+            // when the session host reports the closed session, OnUdpSessionClosed finds no entry
+            // and does nothing.
             this._P2PChannelStateDic.Remove(destUserID);
+            this._UdpSessionHost.GetUdpNetwork().CloseSession(state.DestIPE.IPEndPoint);
 
             this.P2PChannelClosed(state);
         }
